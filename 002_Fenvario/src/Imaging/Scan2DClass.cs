@@ -1,0 +1,902 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Threading;
+using Fenvario.Controls;
+
+namespace Fenvario.Imaging
+{
+    public partial class Scan2DClass
+    {
+        private const int MAX_IMAGES = 4;
+
+        private const int iFirstVectorNb1 = 64;
+        private const int iFirstVectorNb2 = 128;
+        private const int iLastVectorNb = 128;
+        
+        private static int iMaxWidth = (241);
+
+        private static int iMaxDepth = 1024;
+
+        private Bitmap bmpShow;
+        private Thread trdScanShow;
+        internal static byte[,] bytTmpVert = new byte[ScanConverter.HeightScan, 243];
+        internal static byte[,] bytUpDnVert = new byte[ScanConverter.HeightScan, 243];
+
+        internal static bool bFrameAvg = true;
+        internal static bool bRawData = true;
+        internal static bool bRFData = false;
+        internal static bool bA_RFData = false;
+        internal static bool b360Acq = false;
+        internal static bool bDoFiltering = true;
+
+        delegate void ReadFromDeviceDelegate(uint bufferLength, ref int index, ref bool success);
+        delegate void RFReadFromDeviceDelegate(uint bufferLength, ref bool success);
+        delegate void A_RFReadFromDeviceDelegate(uint bufferLength, ref int index, ref bool success);
+
+        public delegate void NewImageHandler(Scan2DClass Scan2D, EventArgs e);
+        public event NewImageHandler NewImageTick;
+
+        private EventArgs eventImage;
+
+        private static bool bScanOn = false;
+
+        private static int iInitXfer = 0;
+        private static int iXferNumber = iInitXfer;
+        private static int iInitSlide = 0;
+        private static int iSlideNumber = iInitSlide;
+        private static int iPrevSlideNumber = iInitSlide;
+        private static int iImageNumber = 0;
+        private static object lockObject = new object();
+        private static bool bIsBuilding = false;
+  
+
+        private byte[][,] abytJaggedTest = new byte[MAX_IMAGES][,];
+        private ushort[][,] aushJaggedTest = new ushort[MAX_IMAGES][,];
+        private byte[][] abytDataToRead = new byte[MAX_IMAGES][];
+        private byte[][] abytRFDataToRead = new byte[MAX_IMAGES][];
+        private bool[] abValidXfer = new bool[MAX_IMAGES];
+        private bool[] abBusyXfer = new bool[MAX_IMAGES];
+       // Note that the 241 constant might not be correct for all modes. Specifically,
+       // for 3.0 high frequency, acquisitions are up to 241 lines. The first raw image
+       // that comes back only has 128 lines. Subsequent raw images have all 241 lines.
+
+        private byte[,] ReadBuffer = new Byte[241, 1024];
+        private byte[,] ReadBuffer360 = new Byte[ScanConverter.HeightAcq, 1024];
+        private ushort[,] aushRFReadBuffer = new ushort[241, 1024 * 2];
+        
+        /// <summary>
+        /// 1024 * 241 = 246784 bytes for one B-mode frame.
+        /// </summary>
+        private uint bytesBToRead = (uint)(iMaxDepth * 241);
+        private uint bytesB360ToRead = (uint)(iMaxDepth * ScanConverter.HeightAcq);
+        /// <summary>
+        /// 241 lines * 2048 samples * 2 bytes = 987136.
+        /// </summary>
+        private uint bytesRFToRead = 987136u;
+        /// <summary>
+        /// One line of 2048 samples * 2 bytes.
+        /// </summary>
+        private uint bytesA_RFToRead = 4096u;
+        private bool success;
+        private ReadFromDeviceDelegate MyReadFromDeviceDelegate;
+        private IAsyncResult ar;
+        private AsyncCallback Callback;
+        private object objBuild = new object();
+        private object objGet = new object();
+        private uint bytesToRead;
+        private bool bTimeToBuild;
+        private bool RFsuccess;
+        RFReadFromDeviceDelegate MyRFReadFromDeviceDelegate;
+        IAsyncResult arRF;
+        AsyncCallback RFCallback;
+        private static int iErrorCounter = 0;
+        private bool A_RFsuccess;       
+        A_RFReadFromDeviceDelegate MyA_RFReadFromDeviceDelegate;
+        IAsyncResult arA_RF;
+        AsyncCallback A_RFCallback;
+        private bool bRestart;
+
+        internal static byte[,] bytTmpVertDN = new byte[ScanConverter.HeightScan / 2, 131];
+        internal static byte[,] bytTmpVertUP = new byte[ScanConverter.HeightScan / 2, 131];
+        internal static byte[,] bytTmpVertRight = new byte[ScanConverter.HeightScan / 2, 131];
+        internal static byte[,] bytTmpVertLeft = new byte[ScanConverter.HeightScan / 2, 131];
+
+        public Scan2DClass()
+        {
+            InitScan2D();
+        }
+
+        public void InitScan2D()
+        {
+            ImageProcessing.SetPalette(0.0f, 0, false);
+            RFData = false;
+            A_RFData = false;
+           
+           for (int i = 0; i < 4; i++)
+            {
+                if (!b360Acq)
+                {
+                    // One spare row beyond the 241 lines. 246784 = 241 lines * 1024 samples.
+                    abytJaggedTest[i] = new byte[241 + 1, iMaxDepth];
+                    abytDataToRead[i] = new byte[246784];
+                }
+                else
+                {
+                    abytJaggedTest[i] = new byte[ScanConverter.HeightAcq +1, iMaxDepth];
+                    // HeightAcq lines of 1024 samples each.
+                    abytDataToRead[i] = new byte[ScanConverter.HeightAcq * iMaxDepth];   // 524288
+                }
+               
+                // RF frames hold 2048 samples per line, and 987136 = 241 * 2048 samples * 2 bytes.
+                aushJaggedTest[i] = new ushort[241 + 1, iMaxDepth * 2];
+                    abytRFDataToRead[i] =   new byte[987136];    
+            }
+      
+        }
+        bool XferRawData
+        { get { return bRawData; } set { bRawData = value; } }
+
+        // performs frame Avg when xfering Raw data
+        public bool FrameAvg { get { return bFrameAvg; } set { bFrameAvg = value; } }
+
+        public double TrueDepth
+        {
+            get { return ScanConverterClass.dblTrueDepth; }
+        }
+       public int GetNumberOfAcqLines
+       {
+            // 512 lines in 360 mode, one line in A-RF mode, and 241 otherwise.
+            get
+            {
+                if (b360Acq)
+                    return 512;
+                else
+                 if (bA_RFData)
+                    return 1;
+                else
+                    return 241;
+            }
+        }
+
+        public int GetNumberOfSamples
+        {
+            get
+            {
+                // RF modes sample twice as deep as B mode.
+                if ((bRFData)|| (bA_RFData))
+                    return 2048;
+                else
+                    return 1024;
+            }
+        }
+        
+        public bool RFData
+        {
+            get { return bRFData; }
+            set { bRFData = value; }
+        }
+        
+        public bool A_RFData
+        {
+            get { return bA_RFData; }
+            set { bA_RFData = value; }
+        }
+        public bool Acq360
+        {
+            get { return b360Acq; }
+            set { b360Acq = value; }
+        }
+       
+        internal bool DoFiltering
+        {
+            get { return bDoFiltering; }
+            set { bDoFiltering = value; }
+        }
+
+        public void Build2D(ref Bitmap bmpDest, byte[,] abytRaw)
+        {
+           // The 360 mode uses its own scan conversion, with the same display window.
+           if (!Acq360)
+               Build2D(ref bmpDest, abytRaw, ScanConverterClass.stScanConverter.iXStart, ScanConverterClass.stScanConverter.iXEnd, ScanConverterClass.stScanConverter.iYStart, ScanConverterClass.stScanConverter.iYEnd);
+            else
+                Build2D360(ref bmpDest, abytRaw, ScanConverterClass.stScanConverter.iXStart, ScanConverterClass.stScanConverter.iXEnd, ScanConverterClass.stScanConverter.iYStart, ScanConverterClass.stScanConverter.iYEnd);
+            
+        }
+
+        public bool ScanOn
+        {
+            get { return bScanOn; }
+        }
+
+        internal static int ImageNumber
+        {
+            get { return iImageNumber; }
+        }
+           
+        /// <summary>
+        /// Scan2DClass.DisposeScan
+        /// </summary>
+        /// <param name="none"></param>
+        public void DisposeScan()
+        {
+            if (trdScanShow != null)
+                StopReadScan();
+           
+        }
+
+        public void AbortScan()
+        {
+            // This aborts the RF thread outright, without the reset done by StopReadScan.
+            if(trdScanShow != null)
+                trdScanShow.Abort();
+        }
+
+        /// <summary>
+        /// Scan2DClass.StartReadScan
+        /// </summary>
+        /// <param name="none"></param>
+        private void StartReadScan()
+        {
+            // A second start while scanning does nothing.
+            if (bScanOn) return;
+            // The ring state is reset so each scan starts with slot 0 filling and every slot
+            // marked free and invalid.
+            abValidXfer = new bool[4];
+            abBusyXfer = new bool[4];
+            iSlideNumber = iInitSlide;
+            iXferNumber = iInitXfer;
+            bScanOn = true;
+            // In RF mode, ScanShow polls in its own loop, so it runs on a dedicated thread. The
+            // caller spins until that thread is alive. Other modes only arm the pump on the
+            // calling thread and are then driven by the callbacks.
+            if (RFData)  // This is a multi-therad scan show
+            {
+                trdScanShow = new Thread(ScanShow);
+                trdScanShow.Priority = ThreadPriority.Highest;
+                trdScanShow.Start();
+                while (!trdScanShow.IsAlive);
+            }
+            else
+                ScanShow();
+        }
+
+        /// <summary>
+        /// Scan2DClass.StartReadScan
+        /// </summary>
+        /// <param name="Bitmap"> the Bmp that should accept the Scan2D image</param>
+        private void StartReadScan(ref Bitmap bmp)
+        {
+            bmpShow = bmp;
+            StartReadScan();
+        }
+
+        /// <summary>
+        /// Scan2DClass.StartReadScan
+        /// </summary>
+        /// <param name="Buffer">a buffer that should accept the raw Scan2D data</param>
+        public void StartReadScan(ref byte[,] Buffer)
+        {
+            ReadBuffer = Buffer;
+            StartReadScan();
+        }
+
+        public void StartRFReadScan(ref ushort[,] Buffer)
+        {
+            aushRFReadBuffer = Buffer;
+            StartReadScan();
+        }
+        /// <summary>
+        /// Scan2DClass.StopReadScan
+        /// </summary>
+        /// <param name="none"></param>
+        public void StopReadScan()
+        {
+           // bScanOn is cleared first so that the callbacks and loops stop requeueing. The join
+           // waits at most one second before the reset.
+           if(bScanOn)
+            {
+            bScanOn = false;
+           
+            if (trdScanShow != null)
+                trdScanShow.Join(1000);
+
+            trdScanShow = null;
+            ControlsClass.DoUsbAndFifoReset();
+ 
+            }
+
+        }
+        
+        private void ArmThePump()
+        {
+            // Starting a fresh pump clears the error count and any pending build signal.
+            iErrorCounter = 0;
+            bTimeToBuild = false;
+
+            if (RFData)                                                   /// This is for 5720 RF data
+            {
+                    RFsuccess = false;
+                    arRF = MyRFReadFromDeviceDelegate.BeginInvoke(
+                                           bytesRFToRead, ref RFsuccess, RFCallback,
+                                           MyRFReadFromDeviceDelegate);
+
+                    RFsuccess = false;
+                    // Two reads are queued before returning so that a second transfer is already
+                    // pending while the first completes. The index advances between them, so with
+                    // iXferNumber at 3 the second read targets slot (4 + 3 + 1) % 4 = 0.
+                    iXferNumber = (MAX_IMAGES + iXferNumber + 1) % MAX_IMAGES;
+                    arRF = MyRFReadFromDeviceDelegate.BeginInvoke(
+                                           bytesRFToRead, ref RFsuccess, RFCallback,
+                                           MyRFReadFromDeviceDelegate);
+                    return;
+            }
+            if (A_RFData)                                                /// This is for 5720 multiline A_RF data
+            {
+                A_RFsuccess = false;
+                arA_RF = MyA_RFReadFromDeviceDelegate.BeginInvoke(
+                                        bytesA_RFToRead, ref iXferNumber, ref A_RFsuccess, A_RFCallback,
+                                        MyA_RFReadFromDeviceDelegate);
+
+                A_RFsuccess = false;
+                iXferNumber = (MAX_IMAGES + iXferNumber + 1) % MAX_IMAGES;
+                arA_RF = MyA_RFReadFromDeviceDelegate.BeginInvoke(
+                                        bytesA_RFToRead, ref iXferNumber, ref A_RFsuccess, A_RFCallback,
+                                        MyA_RFReadFromDeviceDelegate);
+                return;
+            }
+            
+             /// This is for 300 B & B360 data
+            if (!Acq360)
+            {
+                // The read length and line count are set here for both the read and the later copy
+                // in Build.
+                bytesToRead = bytesBToRead;
+                iMaxWidth = 241;
+            }
+            else
+            {
+                bytesToRead = bytesB360ToRead;
+                iMaxWidth = ScanConverter.HeightAcq;
+            }
+            success = false;
+            ar = MyReadFromDeviceDelegate.BeginInvoke(
+                                            bytesToRead, ref iXferNumber, ref success, Callback,
+                                            MyReadFromDeviceDelegate);
+
+            success = false;
+
+            iXferNumber = (MAX_IMAGES + iXferNumber + 1) % MAX_IMAGES;
+            ar = MyReadFromDeviceDelegate.BeginInvoke(
+                                            bytesToRead, ref iXferNumber, ref success, Callback,
+                                            MyReadFromDeviceDelegate);
+        }
+        /// <summary>
+        /// Scan2DClass.ScanShow
+        /// </summary>
+        /// <param name="none"></param>
+        private void ScanShow()
+        {
+            // The delegates and callbacks are created before any read is armed, because ArmThePump
+            // uses them.
+            MyReadFromDeviceDelegate = new ReadFromDeviceDelegate(ReceiveData);
+            Callback = new AsyncCallback(GetReceivedData);
+            MyRFReadFromDeviceDelegate = new RFReadFromDeviceDelegate(ReceiveRFData);
+            RFCallback = new AsyncCallback(GetReceivedRFData);
+            MyA_RFReadFromDeviceDelegate = new A_RFReadFromDeviceDelegate(ReceiveA_RFData);
+            A_RFCallback = new AsyncCallback(GetReceivedA_RFData);
+            
+
+            if (RFData)
+            {
+                ArmThePump();
+                while (bScanOn)
+                {
+                    // In RF mode, this loop keeps a read queued whenever the current slot is free.
+                    // The callback then marks the slot valid and advances iXferNumber.
+                    if (!abBusyXfer[iXferNumber])
+                    {
+                        RFsuccess = false;
+                        arRF = MyRFReadFromDeviceDelegate.BeginInvoke(
+                                               bytesRFToRead, ref RFsuccess, RFCallback,
+                                               MyRFReadFromDeviceDelegate);
+                    }
+
+                    // Wait until a buffer is full and ready to be processed.
+                    if (abValidXfer[iSlideNumber] == true && (bTimeToBuild) &&
+                        (!abBusyXfer[iSlideNumber]))
+                    {
+                        bTimeToBuild = false;
+                        if (!Build())
+                            RestartAcquisition();
+                    }
+                    // A 1 ms sleep keeps the polling loop from spinning on the CPU.
+                    Thread.Sleep(1);
+                   
+
+                }
+            }
+            else if(A_RFData)
+            {
+                // In A-RF and B modes, the callbacks keep reads going after the pump is armed, so
+                // nothing more runs here.
+                if (bScanOn)
+                    ArmThePump();
+            }   
+            else
+            {
+                if (bScanOn)
+                   ArmThePump();
+            }
+        }
+
+        /// <summary>
+        /// Acquisition is stopped and USB and the FIFO are reset before the buffers and ring
+        /// indices are reset, so no read in flight writes into a reused slot. The matching hardware
+        /// mode is started again before the pump is rearmed.
+        /// </summary>
+        private void RestartAcquisition()
+        {
+            if (!bScanOn) return;
+            HWControls.StopAcquisition();
+            ControlsClass.DoUsbAndFifoReset();
+     
+            // All buffers are reallocated at the sizes for the current mode, so a change of Acq360
+            // takes effect here.
+            for (int i = 0; i < MAX_IMAGES; i++)
+            {
+                if (!Acq360)
+                {
+                    abytJaggedTest[i] = new byte[241 + 1, iMaxDepth];
+                    abytDataToRead[i] = new byte[bytesBToRead]; 
+                }
+                else
+                {
+                    abytJaggedTest[i] = new byte[ScanConverter.HeightAcq +1, iMaxDepth];
+                    abytDataToRead[i] = new byte[bytesB360ToRead];
+                }
+                if (RFData)
+                {
+                    aushJaggedTest[i] = new ushort[241 + 1, iMaxDepth * 2];
+                    abytRFDataToRead[i] = new byte[bytesRFToRead];
+                }
+                if(A_RFData)
+                {
+                    aushJaggedTest[i] = new ushort[241 + 1, iMaxDepth * 2];
+                    abytRFDataToRead[i] = new byte[bytesRFToRead];
+                }
+                
+            }
+            abValidXfer = new Boolean[MAX_IMAGES];
+            abBusyXfer = new bool[MAX_IMAGES];
+            iSlideNumber = iInitSlide;
+            iXferNumber = iInitXfer;
+            
+            // The A_RFData test is separate from the RFData test. Its else branch starts B mode
+            // whenever A_RFData is false, even after StartRFmode has been called.
+            if (RFData)
+                HWControls.StartRFmode();
+            if (A_RFData)
+                HWControls.StartA_RFmode();
+            else
+                HWControls.StartBmode();
+                
+            ArmThePump();
+        }
+
+       
+        /// <summary>
+        /// Scan2DClass.Build
+        /// </summary>
+        /// <param name="none"></param>
+        private bool Build()
+        {
+            lock (objBuild)
+            {
+                if (RFData)
+                {
+                    if (!OrganizeRFData(iSlideNumber))
+                        return false;
+                    // 493568 = 241 lines * 2048 samples, so exactly the acquired lines are copied
+                    // and the spare row 241 is left out.
+                    Array.Copy(aushJaggedTest[iSlideNumber], aushRFReadBuffer, 493568);
+                    iSlideNumber = (MAX_IMAGES + iSlideNumber + 1) % MAX_IMAGES;
+                }
+                else if (A_RFData)
+                {
+                    if (!OrganizeA_RFData(iSlideNumber))
+                        return false;
+                    // 4096 elements cover row 0 (2048 samples) plus the following 2048 elements of
+                    // the 2D array.
+                    Array.Copy(aushJaggedTest[iSlideNumber], aushRFReadBuffer, 4096);
+                }
+                else
+                {
+                    if (false == OrganizeData(iSlideNumber)) return false;
+                   
+                    if (bRawData != true)
+                    {
+                        // With no target bitmap the frame is treated as handled, and no event is
+                        // raised.
+                        if (bmpShow == null) return true;
+                        Build2D(ref bmpShow, abytJaggedTest[iSlideNumber],
+                           ScanConverterClass.stScanConverter.iXStart, ScanConverterClass.stScanConverter.iXEnd,
+                           ScanConverterClass.stScanConverter.iYStart, ScanConverterClass.stScanConverter.iYEnd);
+                    
+                    }
+                    else
+                    {
+                        // iMaxWidth is set in ArmThePump to 241 or HeightAcq, so the copy length
+                        // follows the current mode: 1024 * 241 = 246784 bytes in B mode.
+                        Array.Copy(abytJaggedTest[iSlideNumber], ReadBuffer, iMaxDepth * iMaxWidth);
+                    }
+                }
+
+                // The event fires only while scanning, and it fires before the slot is released.
+                if (bScanOn && NewImageTick != null)
+                    NewImageTick(this, eventImage);
+                // The slot is marked consumed so the same data is not built twice.
+                abValidXfer[iSlideNumber] = false;
+            }
+            return true;
+        }
+        private bool OrganizeRFData(int Image)
+        {
+            int i, g, ggg;
+            int first, second;
+            
+            first = abytRFDataToRead[Image][0];
+            // This is the first byte of line 240 in the RF buffer: 240 * 2048 samples * 2 bytes =
+            // 983040. It must equal byte 0, or the frame is rejected and Build returns false.
+            second = abytRFDataToRead[Image][240 * 2048 * 2];
+                
+            if (first != second) 
+                return false; 
+
+            // The parity of the first byte selects the line order. When it is odd, the 241 lines
+            // are stored reversed, so input line 0 lands in row 240.
+            if (abytRFDataToRead[Image][0] % 2 == 0)
+            {
+                for (i = 0; i < 241; i++)
+                {
+                    for (g = 0, ggg = 0; g < iMaxDepth*4; g += 2, ggg++)
+                    {
+                        // Each sample is two little-endian bytes, so 4096 bytes per line give 2048
+                        // ushort samples.
+                        aushJaggedTest[Image][i, ggg] =
+                        (ushort)((abytRFDataToRead[Image][i * iMaxDepth * 2 * 2 + g] & 0xFF) |
+                                (abytRFDataToRead[Image][i * iMaxDepth * 2 * 2 + g + 1] << 8));
+                    }
+                }
+            }
+            else
+            {
+                int ii = 240;
+                for (i = 0; i < 241; i++, ii--)
+                {
+                    for (g = 0, ggg = 0; g < iMaxDepth * 4; g += 2, ggg++)
+                    {
+                        aushJaggedTest[Image][ii, ggg] =
+                        (ushort)((abytRFDataToRead[Image][i * iMaxDepth * 2 * 2 + g] & 0xFF) |
+                                (abytRFDataToRead[Image][i * iMaxDepth * 2 * 2 + g + 1] << 8));
+                    }
+                }
+            }
+            return true;
+        }
+        private bool OrganizeA_RFData(int Image)
+        {
+            int i, ii;
+            for (i = 0, ii = 0; i < (iMaxDepth * 2) * 2; i += 2, ii++)
+            { 
+                // A single line is decoded: 4096 bytes become 2048 ushort samples in row 0. No
+                // integrity check is done here; it is done in GetReceivedA_RFData.
+                aushJaggedTest[Image][0, ii] = (ushort)((abytRFDataToRead[Image][i] & 0xFF) | (abytRFDataToRead[Image][i + 1] << 8));
+            }      
+            return true;
+        }
+        
+        internal void ReceiveData(ref byte[] dataToRead, uint bytesToRead, ref bool success)
+        {
+            Fenvario.UsbAccess.UsbAccessApi.ReceiveInterrupt(ref dataToRead, bytesToRead, ref success);
+        }
+        private void ReceiveData(uint bytesToRead, ref int index, ref bool success)
+        {
+            if (!bScanOn)
+            {
+                return;
+            }                
+           
+            Fenvario.UsbAccess.UsbAccessApi.ReceiveBulk(ref abytDataToRead[index], bytesToRead, ref success);
+            // This signals that a transfer has finished, which allows the next build.
+            bTimeToBuild = true;
+        }
+        private void GetReceivedData(IAsyncResult ar)
+        {
+            bool RFsuccess = false;
+            bool Loopsuccess = false;
+            // EndInvoke overwrites this value with the slot index passed to BeginInvoke.
+            int index = 20;  
+            if (ar == null) throw new ArgumentNullException("ar");
+
+            ReadFromDeviceDelegate del = ar.AsyncState as ReadFromDeviceDelegate;
+
+            del.EndInvoke(ref index, ref RFsuccess, ar);
+            
+
+            if (bScanOn)
+            {
+                try
+                {
+                    lock (objGet)
+                    {
+                        if (RFsuccess == true)
+                        {
+                            RFsuccess = false;
+                            
+                           int first = abytDataToRead[index][0];
+                           int second = 0;
+                           if(Acq360)
+                               second = abytDataToRead[index][(ScanConverter.HeightAcq - 1) * iMaxDepth];
+                           else
+                               second = abytDataToRead[index][240 * iMaxDepth]; 
+                            
+                           // The first byte of the first line and of the last line must match for
+                           // the frame to count as whole. In B mode the last line starts at 240 *
+                           // 1024 = 245760; in 360 mode it starts at (HeightAcq - 1) * 1024.
+                           if ((first != second ))
+                           {
+                               iErrorCounter++;
+                               // A restart is requested only after more than five consecutive
+                               // mismatched frames, so the sixth failure in a row triggers it. Any
+                               // good frame resets the count to zero.
+                               if (iErrorCounter > 5)
+                               {
+                                   bRestart = true; // this will cause us to pick up a "fresh" start
+                                   iErrorCounter = 0;
+                               }
+                               abValidXfer[index] = false;
+                           }
+                           else
+                           {
+                               iErrorCounter = 0;
+                               abValidXfer[index] = true;
+                           }
+                           // The transfer index only advances when the completed slot is not the
+                           // slot awaiting build.
+                           if (index != iSlideNumber)
+                               iXferNumber = (MAX_IMAGES + iXferNumber + 1) % MAX_IMAGES;
+
+                           // The built slot trails the transfer slot by two in the ring of four.
+                           // For example, iXferNumber 1 gives iSlideNumber (4 + 1 - 2) % 4 = 3, so
+                           // the frame being built is never the one being filled.
+                           iSlideNumber = (MAX_IMAGES + iXferNumber - 2) % MAX_IMAGES;
+                           
+                       
+                            abBusyXfer[index] = false;
+                        }
+
+                    }
+                }
+                finally
+                {
+                    // Restart, requeueing and building run in finally, so the pump keeps going
+                    // even when checking the frame throws.
+                    lock (objGet)
+                    {
+                        if (bRestart == true)
+                        {
+                            bRestart = false;
+                            RestartAcquisition();
+                        }
+                        // A new read is queued only into a slot with no transfer in flight, and
+                        // that slot is then marked busy until its callback clears it.
+                        if (!abBusyXfer[iXferNumber])
+                        {                                                   
+
+                            ar = del.BeginInvoke(bytesToRead, ref iXferNumber,
+                                                        ref Loopsuccess, Callback, del);
+                            abBusyXfer[iXferNumber] = true;
+                        }                               
+                        // Wait until a buffer is full and has been successfully
+                        // transferred before asking USB for the buffer.  Then
+                        // set a flag indicating that it is ready for build
+                        if (abValidXfer[iSlideNumber] == true && (bTimeToBuild) && (!abBusyXfer[iSlideNumber]))
+                        {
+                            bTimeToBuild = false;
+                            
+                            if (!Build())
+                                RestartAcquisition();
+                        }
+                    }
+                }
+            }
+        }
+ 
+        private void ReceiveRFData(uint bytesToRead, ref bool success)
+        {
+            if (!bScanOn)
+                return;
+            // The current slot is marked busy for the duration of the bulk read, and
+            // GetReceivedRFData clears it on success.
+            abBusyXfer[iXferNumber] = true;
+            Fenvario.UsbAccess.UsbAccessApi.ReceiveBulk(ref abytRFDataToRead[iXferNumber], bytesToRead, ref success);
+            bTimeToBuild = true;
+        }
+
+        private void GetReceivedRFData(IAsyncResult ar)
+        {
+            bool RFsuccess = false;
+            if (ar == null) throw new ArgumentNullException("ar");
+
+            RFReadFromDeviceDelegate del = ar.AsyncState as RFReadFromDeviceDelegate;
+
+            del.EndInvoke(ref RFsuccess, ar);
+            if (RFsuccess == true && bScanOn)
+            {
+                RFsuccess = false;
+                abValidXfer[iXferNumber] = true;
+                abBusyXfer[iXferNumber] = false;
+                // The transfer index advances only after a successful read, so a failed read is
+                // retried into the same slot.
+                iXferNumber = (MAX_IMAGES + iXferNumber + 1) % MAX_IMAGES;
+            }
+        }
+        private void ReceiveA_RFData(uint bytesToRead, ref int index, ref bool success)
+        {
+            if (!bScanOn)
+            {
+                return;
+            }
+
+            Fenvario.UsbAccess.UsbAccessApi.ReceiveBulk(ref abytRFDataToRead[index], bytesToRead, ref success);
+            bTimeToBuild = true;
+        }
+        private void GetReceivedA_RFData(IAsyncResult ar)
+        {
+            bool RFsuccess = false;
+            bool Loopsuccess = false;
+            int index = 0;  
+            if (ar == null) throw new ArgumentNullException("ar");
+
+            A_RFReadFromDeviceDelegate del = ar.AsyncState as A_RFReadFromDeviceDelegate;
+
+            del.EndInvoke(ref index, ref RFsuccess, ar);
+            
+            Byte first, second, first1, second1;
+
+            if (bScanOn)
+            {
+                try
+                {
+                    lock (objGet)
+                    {
+                        if (RFsuccess == true)
+                        {
+                            RFsuccess = false;
+
+                            first = abytRFDataToRead[index][0];
+                            second = abytRFDataToRead[index][1];
+                            first1 = abytRFDataToRead[index][(iMaxDepth * 2) * 2 - 2];
+                            second1 = abytRFDataToRead[index][(iMaxDepth * 2) * 2 - 1];
+                            
+                            // An A-RF block is accepted only when its first and last sample pairs
+                            // are the bytes 0 and 128. Any other value counts toward the same
+                            // restart threshold as in B mode.
+                            if ((first != 0) || (second != 128) || (first1 != 0) || second1 != 128)
+                            {
+                                iErrorCounter++;
+                                if (iErrorCounter > 5)
+                                {
+                                    bRestart = true; // this will cause us to pick up a "fresh" start
+                                    iErrorCounter = 0;
+                                }
+                                abValidXfer[index] = false;
+                            }
+                            else
+                            {
+                                iErrorCounter = 0;
+                                abValidXfer[index] = true;
+                            }
+                            if (index != iSlideNumber)
+                                iXferNumber = (MAX_IMAGES + iXferNumber + 1) % MAX_IMAGES;
+
+                            iSlideNumber = (MAX_IMAGES + iXferNumber - 2) % MAX_IMAGES;
+
+
+                            abBusyXfer[index] = false;
+                        }
+
+                    }
+                }
+                finally
+                {
+                    lock (objGet)
+                    {
+                        if (bRestart == true)
+                        {
+                            bRestart = false;
+                            RestartAcquisition();
+                        }
+                        if (!abBusyXfer[iXferNumber])
+                        {
+
+                            ar = del.BeginInvoke(bytesA_RFToRead, ref iXferNumber,
+                                                        ref Loopsuccess, A_RFCallback, del);
+                            abBusyXfer[iXferNumber] = true;
+                        }
+                        // Wait until a buffer is full and has been successfully
+                        // transferred before asking USB for the buffer.  Then
+                        // set a flag indicating that it is ready for build
+                        if (abValidXfer[iSlideNumber] == true && (bTimeToBuild) && (!abBusyXfer[iSlideNumber]))
+                        {
+                            bTimeToBuild = false;
+
+                            if (!Build())
+                                RestartAcquisition();
+                        }
+                    }
+                }
+            }
+        }
+        
+
+        /// <summary>
+        /// This is a 3x3 median filter on an 8-bit indexed bitmap. Values are read from a clone so
+        /// that results already written do not feed later windows. The result is written to the
+        /// centre pixel of the original, and a one-pixel border is left unchanged.
+        /// </summary>
+        static unsafe Bitmap Filter(Bitmap bmp)
+        {
+            
+            Bitmap bmp1;
+            Rectangle r = new Rectangle(0, 0, bmp.Size.Width, bmp.Size.Height);
+            bmp1 = new Bitmap(bmp.Size.Width, bmp.Size.Height, PixelFormat.Format8bppIndexed);
+            bmp1 = (Bitmap)bmp.Clone();
+            BitmapData bd = bmp.LockBits(r, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format8bppIndexed); //getting the Bitmapdata
+            BitmapData bd1 = bmp1.LockBits(r, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format8bppIndexed); //bd1= the result image
+            int stride = bd.Stride;
+            // offset is two rows, the bottom row of the window.
+            int offset = stride * 2;
+            byte* p;
+            byte* p1;
+            p = (byte*)(void*)bd.Scan0; //getting the pointer to the first pixel of the image in memory
+            p1 = (byte*)(void*)bd1.Scan0;
+
+            int columns = bmp.Width - 2;
+            int rows = bmp.Height - 2;
+            List<byte> SortList = new List<byte>();
+            byte[] T = new byte[9];
+
+            // Applying median filter
+            for (int i = 0; i < rows; i++)
+            {
+                // The row pointers are recomputed from Scan0 for each row, because stride can
+                // exceed the width.
+                p = (byte*)(void*)bd.Scan0;
+                p1 = (byte*)(void*)bd1.Scan0;
+                p = p + i * stride; //setting the pointer to the first pixel of row i in memory
+                p1 = p1 + i * stride;
+
+                for (int j = 0; j < columns; j++)
+                {
+                    T[0] = *(p1); T[1] = *(p1+stride); T[2] = *(p1 + offset);
+                    T[3] = *(p1+1); T[4] = *(p1 + 1 + stride); T[5] = *(p1 + 1 + offset);
+                    T[6] = *(p1+2); T[7] = *(p1 + 2 + stride); T[8] = *(p1 + 2 + offset);
+
+                    // Sorting the nine values puts the median at index 4.
+                    Array.Sort(T);
+                    *(p + stride + 1) = T[4];//Middle value
+                    p = p + 1;
+                    p1 = p1 + 1;
+
+                }
+            }
+
+            bmp.UnlockBits(bd);
+            bmp1.UnlockBits(bd1);
+            return bmp;
+        }
+    }
+}
