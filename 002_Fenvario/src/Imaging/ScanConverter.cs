@@ -27,6 +27,10 @@ namespace Fenvario.Imaging
         /// </summary>
         public const int MAX_VECTORS = 241;
         public const int MAX_VECTORS_360 = 512;
+        /// <summary>
+        /// number of lines of one 360 degree acquisition.
+        /// </summary>
+        public const int HeightAcq = MAX_VECTORS_360;
         internal const int MAX_VECTORS_A = 1;
         /// <summary>
         /// maximum number of RF samples in data buffer by frame rate. 
