@@ -73,13 +73,15 @@ partial class USBProbe : IDisposable
     public void SetAPRF(int index)
     {
         HWControls.SetAPrf((byte)index);
+        this.iAPrfIndex = index;
     }
 
     public unsafe float* GetAPRF()
     {
         float* dthresholdout;
-        // Each call allocates a new 4-byte block. Its contents are not written here.
+        // Each call allocates a new 4-byte block holding the PRF that SetAPRF selected.
         dthresholdout = (float *)NativeModule.Allocate(4u);
+        *dthresholdout = HWControls.GetAPrf()[this.iAPrfIndex];
         float* derivativeArray = dthresholdout;
         return derivativeArray;
     }
@@ -209,6 +211,7 @@ partial class USBProbe : IDisposable
         // truncates to 0. Gain 100 gives 127.5, which becomes 127. Gain 0 gives -126.5, which
         // truncates toward zero to -126.
         sbyte n = (sbyte)((double)this.fOverallGainScaleFactor * gain - (double)this.iOverallGainScaleOffset + 0.5);
+        HWControls.SetRxTgcGain(n);
     }
 
     public void SetGainsRange(int min, int max)
@@ -272,6 +275,7 @@ partial class USBProbe : IDisposable
         ref sbyte local1 = ref this.scTGCValue[0];
         local1 = (sbyte)(((double)this.fGainsScaleFactor * this.scTGCValue[0]) - this.iGainsScaleOffset + 0.5);
         int laststep = this.scTGCValue[0];
+        HWControls.SetRxTgcInc(this.scTGCValue[0], HWControls.TgcStart);
         // scTGCValue must hold at least nine entries. Slots after s3 are not rewritten and keep
         // whatever they held before.
         for (i = 1; i < 9; i++)
@@ -293,6 +297,7 @@ partial class USBProbe : IDisposable
             // to 25 gives (25/2.0 + 0.5) = 13.
             byte tgcStep = (byte)((int)((double)(stepvalue - laststep) / 2.0 + 0.5));
             laststep = stepvalue;
+            HWControls.SetRxTgcInc((sbyte)tgcStep, (byte)i);
         }
     }
 
