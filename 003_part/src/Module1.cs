@@ -719,7 +719,7 @@ internal partial class Module1
 		*(int*)((byte*)e + 560) = SendMessageW(*(int*)((byte*)e + 908), 1024u, 0u, 0);
 		*(int*)((byte*)e + 564) = SendMessageW(*(int*)((byte*)e + 1024), 1024u, 0u, 0);
 		*(int*)((byte*)e + 568) = SendMessageW(*(int*)((byte*)e + 1372), 1024u, 0u, 0);
-		SetAdvChange(isAdvChange: true);
+		SetAdvChange(true);
 		SetParamsIndices(*(tagPARAMSINDICES*)((byte*)e + 532));
 	}
 
@@ -750,11 +750,11 @@ internal partial class Module1
 	internal unsafe static void ResetAdvancedDialogState(CDlgAdvanced* e)
 	{
 		SetCurrentTab(tagTABTYPE.Advanced);
-		SetMeasurements(inMeasurements: false);
-		SetInMeasurementsDialog(inDialog: false);
-		SetUsingSpaceBarForWriting(isUsed: false);
-		SetInAutoScanDialog(isAutoScanDialog: false);
-		SetInVBAutoScanDialog(isVBAutoScanDialog: false);
+		SetMeasurements(false);
+		SetInMeasurementsDialog(false);
+		SetUsingSpaceBarForWriting(false);
+		SetInAutoScanDialog(false);
+		SetInVBAutoScanDialog(false);
 	}
 
 	internal unsafe static void OnAdvancedDialogActivate(CDlgAdvanced* e)
@@ -767,7 +767,7 @@ internal partial class Module1
 
 	internal unsafe static void EnableSpaceBarWriting(CDlgAdvanced* e)
 	{
-		SetUsingSpaceBarForWriting(isUsed: true);
+		SetUsingSpaceBarForWriting(true);
 	}
 
 	internal unsafe static void RefreshAdvancedDialog(CDlgAdvanced* e)

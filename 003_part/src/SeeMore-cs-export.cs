@@ -1,4 +1,4 @@
-internal class USImageGraphics : System.IDisposable {
+internal partial class USImageGraphics : System.IDisposable {
     private System.Drawing.Graphics gOverlayGraphics;
     private System.Drawing.Graphics gScreenShotGraphics;
     private System.Drawing.Bitmap screenShotBmp;
@@ -613,7 +613,7 @@ internal struct NativeBlock {
     }
 }
 
-internal class USBProbeManager : System.IDisposable {
+internal partial class USBProbeManager : System.IDisposable {
     private static string DefaultIniFile = "\\Settings\\seemore.ini";
     public int iProbeIndex;
     private static unsafe tagPROBESETTINGS* ProbeSettings;

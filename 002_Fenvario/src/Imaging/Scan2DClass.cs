@@ -507,9 +507,8 @@ namespace Fenvario.Imaging
                 {
                     if (!OrganizeA_RFData(iSlideNumber))
                         return false;
-                    // 4096 elements cover row 0 (2048 samples) plus the following 2048 elements of
-                    // the 2D array.
-                    Array.Copy(aushJaggedTest[iSlideNumber], aushRFReadBuffer, 4096);
+                    // Row 0 holds the line's 2048 samples.
+                    Array.Copy(aushJaggedTest[iSlideNumber], aushRFReadBuffer, iMaxDepth * 2);
                 }
                 else
                 {

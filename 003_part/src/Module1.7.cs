@@ -1,0 +1,291 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+/// <summary>
+/// Module1, seventh part: the program's windows (main frame, view and control panel) with their
+/// message maps, the objects its framework code creates, and the start and close of the program.
+/// </summary>
+internal unsafe partial class Module1
+{
+    // Controls of the control panel (the UI window).
+    internal const int IDC_FREEZE = 1000;
+    internal const int IDC_CAPTURE_SCREEN = 1003;
+    internal const int IDC_CINE_FORWARD = 1004;
+    internal const int IDC_CINE_BACK = 1005;
+    internal const int IDC_TGC_OUT_OF_RANGE = 1018;
+    internal const int IDC_TGC_FIXED_BRIGHTNESS = 1019;
+    internal const int IDC_CINE_SLIDER = 1231;
+    internal const int IDC_VIEW_TAB = 1240;
+
+    private const uint WM_CLOSE = 0x10, WM_KEYDOWN = 0x100, WM_COMMAND = 0x111, WM_HSCROLL = 0x114;
+    private const uint WM_LBUTTONUP = 0x202, WM_LBUTTONDBLCLK = 0x203, WM_MOUSEWHEEL = 0x20A, WM_NOTIFY = 0x4E;
+    private const int TCN_SELCHANGE = -551;
+
+    internal static CUIWindow* pUiWindow;
+    internal static CSeeMoreGPView* pView;
+
+    private static AFX_MSGMAP* uiWindowMap, viewMap, frameMap, baseOnlyMap;
+    private static CRuntimeClass* docClass, viewClass, childFrameClass;
+
+    private static CPoint PointOf(int lParam)
+    {
+        CPoint point;
+        point.x = (short)(lParam & 0xFFFF);
+        point.y = (short)(lParam >> 16);
+        return point;
+    }
+
+    #region Message maps
+
+    internal static AFX_MSGMAP* GetUiWindowThisMessageMap()
+    {
+        if (uiWindowMap == null)
+            uiWindowMap = NewMessageMap(GetBaseMessageMap(),
+                MsgEntry(WM_COMMAND, 0, IDC_FREEZE, (w, m, wp, lp) => { OnFreezeClicked((CUIWindow*)w); return 0; }),
+                MsgEntry(WM_COMMAND, 0, IDC_CINE_FORWARD, (w, m, wp, lp) => { IncrementCineProgress((CUIWindow*)w); return 0; }),
+                MsgEntry(WM_COMMAND, 0, IDC_CINE_BACK, (w, m, wp, lp) => { DecrementCineProgress((CUIWindow*)w); return 0; }),
+                MsgEntry(WM_HSCROLL, 0, 0, (w, m, wp, lp) => { OnCineScroll((CUIWindow*)w, wp & 0xFFFF, wp >> 16, (CScrollBar*)CWndFromHandle(lp)); return 0; }),
+                MsgEntry(WM_MOUSEWHEEL, 0, 0, (w, m, wp, lp) => OnUiMouseWheel((CUIWindow*)w, wp & 0xFFFF, (short)(wp >> 16), PointOf(lp))),
+                MsgEntry(WM_NOTIFY, TCN_SELCHANGE, IDC_VIEW_TAB, (w, m, wp, lp) => { int result; OnTabChanged((CUIWindow*)w, (tagNMHDR*)lp, &result); return result; }));
+        return uiWindowMap;
+    }
+
+    internal static AFX_MSGMAP* GetViewThisMessageMap()
+    {
+        if (viewMap == null)
+            viewMap = NewMessageMap(GetBaseMessageMap(),
+                MsgEntry(WM_LBUTTONUP, 0, 0, (w, m, wp, lp) => { HandleLeftButtonUp((CSeeMoreGPView*)w, wp, PointOf(lp)); return 0; }),
+                MsgEntry(WM_LBUTTONDBLCLK, 0, 0, (w, m, wp, lp) => { HandleLeftButtonDblClk((CSeeMoreGPView*)w, wp, PointOf(lp)); return 0; }),
+                MsgEntry(WM_KEYDOWN, 0, 0, (w, m, wp, lp) => { HandleKeyDown((CSeeMoreGPView*)w, wp, 1, 0); return 0; }));
+        return viewMap;
+    }
+
+    /// <summary>
+    /// The main frame: the wheel steps the cine, the arrow keys step it one frame, and closing
+    /// the frame closes the program.
+    /// </summary>
+    private static AFX_MSGMAP* GetMainFrameThisMessageMap(CMainFrame* frame)
+    {
+        if (frameMap == null)
+            frameMap = NewMessageMap(GetMainFrameMessageMap(frame),
+                MsgEntry(WM_MOUSEWHEEL, 0, 0, (w, m, wp, lp) => OnMouseWheelStep((CMainFrame*)w, wp & 0xFFFF, (short)(wp >> 16), PointOf(lp))),
+                MsgEntry(WM_CLOSE, 0, 0, (w, m, wp, lp) => { CloseMainFrame((CMainFrame*)w); return 0; }),
+                MsgEntry(WM_KEYDOWN, 0, 0, (w, m, wp, lp) =>
+                {
+                    if (wp == (uint)Keys.Right)
+                        StepCineProgressForward((CMainFrame*)w);
+                    else if (wp == (uint)Keys.Left)
+                        StepCineProgressBackward((CMainFrame*)w);
+                    return 0;
+                }));
+        return frameMap;
+    }
+
+    // The other windows' maps route nothing of their own yet.
+    private static AFX_MSGMAP* BaseOnlyMap()
+    {
+        if (baseOnlyMap == null)
+            baseOnlyMap = NewMessageMap(GetBaseMessageMap());
+        return baseOnlyMap;
+    }
+
+    internal static AFX_MSGMAP* GetAppThisMessageMap() { return BaseOnlyMap(); }
+    internal static AFX_MSGMAP* GetAboutDialogThisMessageMap() { return BaseOnlyMap(); }
+    internal static AFX_MSGMAP* GetDocThisMessageMap() { return BaseOnlyMap(); }
+    internal static AFX_MSGMAP* GetSplashThisMessageMap() { return BaseOnlyMap(); }
+    internal static AFX_MSGMAP* GetTabPagesThisMessageMap() { return BaseOnlyMap(); }
+    internal static AFX_MSGMAP* GetChildFrameThisMessageMap() { return BaseOnlyMap(); }
+    internal static AFX_MSGMAP* GetImageEnhancementThisMessageMap() { return BaseOnlyMap(); }
+    internal static AFX_MSGMAP* GetAdvancedThisMessageMap() { return BaseOnlyMap(); }
+    internal static AFX_MSGMAP* AppAccessGetThisMessageMap() { return BaseOnlyMap(); }
+    internal static AFX_MSGMAP* AutoScanGetThisMessageMap() { return BaseOnlyMap(); }
+    internal static AFX_MSGMAP* FarmGetThisMessageMap() { return BaseOnlyMap(); }
+
+    #endregion
+
+    #region Objects the framework code creates
+
+    internal static CRuntimeClass* GetDocStaticRuntimeClass()
+    {
+        if (docClass == null)
+            docClass = NewRuntimeClass("CSeeMoreGPDoc", sizeof(CSeeMoreGPDoc));
+        return docClass;
+    }
+
+    internal static CRuntimeClass* GetViewStaticRuntimeClass()
+    {
+        if (viewClass == null)
+            viewClass = NewRuntimeClass("CSeeMoreGPView", sizeof(CSeeMoreGPView));
+        return viewClass;
+    }
+
+    internal static CRuntimeClass* GetChildFrameThisClass()
+    {
+        if (childFrameClass == null)
+            childFrameClass = NewRuntimeClass("CChildFrame", sizeof(CChildFrame));
+        return childFrameClass;
+    }
+
+    // The native blocks come zeroed from the allocator, which is the objects' initial state.
+    internal static CSeeMoreGPDoc* ConstructSeeMoreGPDoc(CSeeMoreGPDoc* document) { return document; }
+    internal static CSeeMoreGPView* ConstructSeeMoreGPView(CSeeMoreGPView* view) { return view; }
+    internal static CChildFrame* ConstructChildFrame(CChildFrame* frame) { return frame; }
+
+    // Nothing of the program's static objects needs cleaning at exit.
+    internal static void OnExitDestroy() { }
+    internal static void OnExitDocumentCleanup() { }
+    internal static void OnExitViewCleanup() { }
+    internal static void OnExitUiCleanup() { }
+
+    internal static void HideSplashScreen(CSplashWnd* splash)
+    {
+        WndShowWindow((CWnd*)splash, 0);
+    }
+
+    internal static void ShowTabPage(CTabCntrlUIPages* pages, int page)
+    {
+        TabControl tabs = ControlOf(*(int*)((byte*)pages + 32)) as TabControl;
+        if (tabs != null && page >= 0 && page < tabs.TabCount)
+            tabs.SelectedIndex = page;
+    }
+
+    internal static void UpdateAdvancedDialogDisplay(CDlgAdvanced* dialog)
+    {
+        UpdateDialogData((CWnd*)dialog, 0);
+    }
+
+    /// <summary>Moves the Farm dialog's slider (its handle at byte 720).</summary>
+    internal static void FarmSetSliderPosition(CDlgFarm* dialog, int position)
+    {
+        SendMessageW(*(int*)((byte*)dialog + 720), 0x405u, 1u, position);
+    }
+
+    internal static void AutoScanDestruct(CDlgAutoScan* dialog)
+    {
+    }
+
+    internal static int LoadFromFile(CPictureCtrl* picture, RawData* path)
+    {
+        PictureBox box = ControlOf(*(int*)((byte*)picture + 32)) as PictureBox;
+        string file = ATL.RawData.Get(path);
+        if (box == null || !System.IO.File.Exists(file))
+            return 0;
+        box.Image = Image.FromFile(file);
+        return 1;
+    }
+
+    #endregion
+
+    #region Start and close
+
+    /// <summary>
+    /// The Freeze button: freezes a running probe, or runs a frozen one.
+    /// </summary>
+    internal static void OnFreezeClicked(CUIWindow* ui)
+    {
+        Control button = ControlOf(*(int*)((byte*)&ui->m_FreezeBtn + 32));
+        if (GetScanRunning())
+            StopRunningProbe();
+        else
+            StartRunningProbe();
+        if (button != null)
+            button.Text = GetScanRunning() ? "Freeze" : "Run";
+    }
+
+    internal static void CloseProgram()
+    {
+        if (GetCineRunning())
+            StopPlayingCine();
+        if (usImage != null && GetScanRunning())
+            StopRunningProbe();
+    }
+
+    /// <summary>
+    /// Creates the program's objects, finds and selects the probe, opens the main frame with its
+    /// view and control panel, and sets up the imaging of the selected probe.
+    /// </summary>
+    internal static Form InitializeProgram()
+    {
+        CreateUsbProbe();
+        CreateUsbProbeManager();
+        CreateMeasurementsGraphics();
+        CreateAutoBladderVolume();
+        CreateImageEnhancement();
+        usImage = new USImage();
+        if (InitializeProbes() > 0)
+            SelectProbe(0);
+
+        CMainFrame* frame = (CMainFrame*)calloc(1u, (uint)sizeof(CMainFrame));
+        SetWindowFrame(frame);
+        Form form = new Form { Text = "Ultrasound scanner", ClientSize = new Size(860, 520), KeyPreview = true };
+        Panel viewPanel = new Panel { Bounds = new Rectangle(0, 0, 640, 520), BackColor = Color.Black };
+        Panel uiPanel = CreateControlPanel(new Rectangle(640, 0, 220, 520));
+        form.Controls.Add(viewPanel);
+        form.Controls.Add(uiPanel);
+        RegisterWindow(form, (CWnd*)frame, GetMainFrameThisMessageMap(frame));
+
+        pView = (CSeeMoreGPView*)CreateSeeMoreGPView();
+        int viewHandle = RegisterWindow(viewPanel, (CWnd*)pView, GetViewMessageMap(pView));
+        SetViewHandle((HWND__*)viewHandle);
+        SetImageHandle((HWND__*)viewHandle);
+
+        pUiWindow = (CUIWindow*)calloc(1u, (uint)sizeof(CUIWindow));
+        RegisterWindow(uiPanel, (CWnd*)pUiWindow, GetUiWindowMessageMap(pUiWindow), (w, dx) => ExchangeUiWindowData((CUIWindow*)w, dx));
+        UpdateDialogData((CWnd*)pUiWindow, 0);
+        // The cine slider is also the control that shows the cine position.
+        pUiWindow->m_wndCineProgressCtrl.m_hWnd = pUiWindow->m_wndCineSlider.m_hWnd;
+        RegisterWindow(DialogChildOf(uiPanel, IDC_VIEW_TAB), &pUiWindow->m_wndViewControlTab);
+
+        usImage.InitializeDisplay(viewPanel.Handle, viewPanel.ClientSize.Width, viewPanel.ClientSize.Height);
+        InitializePerProbeSelection();
+        ((TrackBar)DialogChildOf(uiPanel, IDC_CINE_SLIDER)).Maximum = Math.Max(1, GetCineFrames() - 1);
+        SetApplicationInitialized(true);
+        return form;
+    }
+
+    private static Control DialogChildOf(Control parent, int id)
+    {
+        foreach (Control c in parent.Controls)
+            if (c.Tag is int t && t == id)
+                return c;
+        return null;
+    }
+
+    /// <summary>
+    /// The control panel: Freeze, screen capture, the cine slider with its step buttons, the TGC
+    /// values and the tabs of the view controls.
+    /// </summary>
+    private static Panel CreateControlPanel(Rectangle bounds)
+    {
+        Panel panel = new Panel { Bounds = bounds };
+        panel.Controls.Add(new Button { Text = "Freeze", Tag = IDC_FREEZE, Bounds = new Rectangle(10, 10, 95, 30) });
+        panel.Controls.Add(new Button { Text = "Capture", Tag = IDC_CAPTURE_SCREEN, Bounds = new Rectangle(115, 10, 95, 30) });
+        panel.Controls.Add(new TrackBar { Tag = IDC_CINE_SLIDER, Bounds = new Rectangle(10, 50, 200, 45), TickStyle = TickStyle.None });
+        panel.Controls.Add(new Button { Text = "<", Tag = IDC_CINE_BACK, Bounds = new Rectangle(10, 100, 95, 30) });
+        panel.Controls.Add(new Button { Text = ">", Tag = IDC_CINE_FORWARD, Bounds = new Rectangle(115, 100, 95, 30) });
+        panel.Controls.Add(new TextBox { Tag = IDC_TGC_OUT_OF_RANGE, Bounds = new Rectangle(10, 140, 95, 24), Visible = false });
+        panel.Controls.Add(new TextBox { Tag = IDC_TGC_FIXED_BRIGHTNESS, Bounds = new Rectangle(115, 140, 95, 24), Visible = false });
+        TabControl tabs = new TabControl { Tag = IDC_VIEW_TAB, Bounds = new Rectangle(10, 175, 200, 120) };
+        tabs.TabPages.Add("Image");
+        tabs.TabPages.Add("Measure");
+        panel.Controls.Add(tabs);
+        return panel;
+    }
+
+    #endregion
+}
+
+internal static class ScannerProgram
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Form form = Module1.InitializeProgram();
+        if (Module1.prbGetNumberAttachedProbes() > 0)
+            Module1.StartRunningProbe();
+        Application.Run(form);
+        Module1.exit(0);
+    }
+}
