@@ -65,6 +65,11 @@ partial class USImage
         scan2D.NewImageTick += new Scan2DClass.NewImageHandler(ImageRefresh);
     }
 
+    public void SetImageRF(bool set)
+    {
+        scan2D.RFData = set;
+    }
+
     /// <summary>
     /// Sizes the frames to what the acquisition mode delivers.
     /// </summary>
@@ -180,14 +185,7 @@ partial class USImage
     /// </summary>
     private void RenderToView()
     {
-        Control view = Control.FromHandle(m_hWnd);
-        if (view != null && view.InvokeRequired)
-        {
-            if (view.IsHandleCreated && !view.IsDisposed)
-                view.Invoke(new MethodInvoker(RefreshDisplay));
-        }
-        else
-            RefreshDisplay();
+        OnViewThread(RefreshDisplay);
     }
 
     /// <summary>
@@ -196,10 +194,20 @@ partial class USImage
     public unsafe void DrawAScanImage(ushort* data)
     {
         lock (drawLock)
-        {
             BuildAScanRFData(data, ptRFImage);
-            DrawAScanImageGraphics();
+        OnViewThread(() => { lock (drawLock) DrawAScanImageGraphics(); });
+    }
+
+    private void OnViewThread(MethodInvoker draw)
+    {
+        Control view = Control.FromHandle(m_hWnd);
+        if (view != null && view.InvokeRequired)
+        {
+            if (view.IsHandleCreated && !view.IsDisposed)
+                view.BeginInvoke(draw);
         }
+        else
+            draw();
     }
 
     public void DisplayAscanOverlay()

@@ -1406,16 +1406,16 @@ partial class USImage : IDisposable {
         byte* imgbuffer;
         byte* buffer;
 
-        // Rebuilds the cine buffer after a wrap so the oldest frame sits at index 0. It copies the
-        // first m_iFrameCounter frames aside, shifts the rest down to the front, then appends the
-        // copied frames at the end. Example: 10 frames with counter 3 gives old frames 3..9 at
-        // 0..6 and old frames 0..2 at 7..9.
-        tot = IMAGE_BUFFER_SIZE * m_iFrameCounter;
+        // Rebuilds the cine buffer after a wrap so the oldest frame sits at index 0. The counter
+        // is the index of the newest frame; frames 0..counter are copied aside, the rest shifted
+        // down to the front, then the copied frames appended at the end. Example: 10 frames with
+        // counter 2 gives old frames 3..9 at 0..6 and old frames 0..2 at 7..9.
+        tot = IMAGE_BUFFER_SIZE * (m_iFrameCounter + 1);
 
 
         imgbuffer = (byte*)Module1.dnx((uint)(tot));
 
-        frame = m_iFrameCounter;
+        frame = m_iFrameCounter + 1;
 
         // The reorder runs only after the write index has wrapped at least once. Before that the
         // frames are already in order, from 0 to the counter.
@@ -1441,16 +1441,16 @@ partial class USImage : IDisposable {
                 }
             }
 
-            for (img = 0; img < m_iFrameCounter; img++)
+            for (img = 0; img < frame; img++)
             {
                 for (columnloc = 0; columnloc < IMAGE_BUFFER_SIZE; columnloc++)
                 {
-                    // The target index is img - m_iFrameCounter + iTotalCineFrames, which places
-                    // the saved frames after the shifted block. With 10 frames and counter 3, img
-                    // 0 lands at 7.
+                    // The target index is img - frame + iTotalCineFrames, which places the saved
+                    // frames after the shifted block. With 10 frames and counter 2, img 0 lands
+                    // at 7.
                     byte* pframe =
                         ulCineBuffer +
-                        (((img - m_iFrameCounter + iTotalCineFrames) * IMAGE_BUFFER_SIZE) + columnloc);
+                        (((img - frame + iTotalCineFrames) * IMAGE_BUFFER_SIZE) + columnloc);
 
                     *pframe = *(imgbuffer + ((IMAGE_BUFFER_SIZE * img) + columnloc));
                 }

@@ -38,6 +38,7 @@ static uint8_t button = 0;
 static int bad_frames = 0;
 static int acquisition_starts = 0;
 static unsigned frame_number = 0;
+static volatile int abort_generation = 0;
 static int initialized = 0;
 static struct timespec next_frame;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
@@ -102,7 +103,8 @@ static int phantom(int line, int lines, int sample, int samples, unsigned frame)
 }
 
 /* B mode: lines of 1024 bytes; RF: lines of 2048 16-bit samples around 0x8000, each starting
-   with the sample 0x8000. A one-line RF read (4096 bytes) is the A-RF line, also ending in it.
+   with the sample 0x8000. A one-line RF read (4096 bytes) is the A-RF line: signed samples
+   around 0, framed by the sample 0x8000 at both ends.
    The first byte of the first and last line agree unless a bad frame was asked for. */
 static uint32_t build_frame(uint8_t *buf, uint32_t len, int mode, unsigned frame, int bad)
 {
@@ -124,7 +126,8 @@ static uint32_t build_frame(uint8_t *buf, uint32_t len, int mode, unsigned frame
         int beam = lines == 1 ? 120 : l;
         for (int s = 0; s < 2048; s++) {
             double env = phantom(beam, 241, s / 2, 1024, frame) * 100.0;
-            put16(p + 2 * s, (int)(32768 + env * sin(s * 2 * M_PI * 3.5 / 60.0 * 2)));
+            int wave = (int)(env * sin(s * 2 * M_PI * 3.5 / 60.0 * 2));
+            put16(p + 2 * s, lines == 1 ? wave & 0xffff : 32768 + wave);
         }
         put16(p, 0x8000);
         if (lines == 1)
@@ -273,18 +276,21 @@ BOOL WinUsb_ControlTransfer(intptr_t interface, setup_packet setup, uint8_t *buf
 BOOL WinUsb_ReadPipe(intptr_t interface, uint8_t pipe, uint8_t *buffer, uint32_t length,
                      uint32_t *transferred, void *overlapped)
 {
-    struct timespec now, wait = {0, 20000000};
+    struct timespec now, wait = {0, 5000000};
     if (transferred)
         *transferred = 0;
     if (interface != WINUSB_HANDLE || pipe != PIPE_BULK_IN)
         return 0;
+    /* a read pends until acquisition runs; an abort, flush or reset of the pipes ends it, and
+       after a second it times out */
+    int generation = abort_generation;
+    for (int waited = 0; (fpga[0] & 3) == 0; waited++) {
+        if (abort_generation != generation || waited == 200)
+            return 0;
+        nanosleep(&wait, 0);
+    }
     pthread_mutex_lock(&lock);
     int mode = fpga[0] & 3;
-    if (mode == 0) {
-        pthread_mutex_unlock(&lock);
-        nanosleep(&wait, 0); /* nothing acquired: the read times out */
-        return 0;
-    }
     /* one frame every 30 ms */
     clock_gettime(CLOCK_MONOTONIC, &now);
     if (now.tv_sec > next_frame.tv_sec || (now.tv_sec == next_frame.tv_sec && now.tv_nsec > next_frame.tv_nsec))
@@ -315,9 +321,14 @@ BOOL WinUsb_WritePipe(intptr_t interface, uint8_t pipe, uint8_t *buffer, uint32_
     return interface == WINUSB_HANDLE && pipe == PIPE_BULK_OUT;
 }
 
-BOOL WinUsb_FlushPipe(intptr_t interface, uint8_t pipe) { return interface == WINUSB_HANDLE; }
-BOOL WinUsb_AbortPipe(intptr_t interface, uint8_t pipe) { return interface == WINUSB_HANDLE; }
-BOOL WinUsb_ResetPipe(intptr_t interface, uint8_t pipe) { return interface == WINUSB_HANDLE; }
+static BOOL end_pending_reads(intptr_t interface)
+{
+    abort_generation++;
+    return interface == WINUSB_HANDLE;
+}
+BOOL WinUsb_FlushPipe(intptr_t interface, uint8_t pipe) { return end_pending_reads(interface); }
+BOOL WinUsb_AbortPipe(intptr_t interface, uint8_t pipe) { return end_pending_reads(interface); }
+BOOL WinUsb_ResetPipe(intptr_t interface, uint8_t pipe) { return end_pending_reads(interface); }
 
 /* ---- a test's own calls to the simulated probe ---- */
 

@@ -20,6 +20,8 @@ namespace Scanner.Tests
         /// <summary>Finds the probes and selects the first, as the program does.</summary>
         public static HWControls SelectProbe()
         {
+            // The transfers that an earlier scan left pending end first.
+            Thread.Sleep(300);
             var hw = new HWControls();
             var names = new StringCollection();
             hw.FindAllProbes(ref names);

@@ -473,11 +473,9 @@ namespace Fenvario.Imaging
             iSlideNumber = iInitSlide;
             iXferNumber = iInitXfer;
             
-            // The A_RFData test is separate from the RFData test. Its else branch starts B mode
-            // whenever A_RFData is false, even after StartRFmode has been called.
             if (RFData)
                 HWControls.StartRFmode();
-            if (A_RFData)
+            else if (A_RFData)
                 HWControls.StartA_RFmode();
             else
                 HWControls.StartBmode();

@@ -1,0 +1,302 @@
+using System;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Scanner.Tests
+{
+    /// <summary>The program started as Main starts it, on its own UI thread, running the probe.</summary>
+    public class ProgramFixture
+    {
+        public static Form Form;
+
+        public ProgramFixture()
+        {
+            if (Form != null)
+                return;
+            var shown = new ManualResetEvent(false);
+            var ui = new Thread(() =>
+            {
+                Form = Module1.InitializeProgram();
+                Form.Shown += (s, e) => shown.Set();
+                Module1.StartRunningProbe();
+                Application.Run(Form);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            shown.WaitOne();
+        }
+
+        public static T Ui<T>(Func<T> f) => (T)Form.Invoke(f);
+        public static void Ui(Action a) => Form.Invoke(a);
+
+        public static bool WaitFor(Func<bool> done, int ms = 5000)
+        {
+            for (int t = 0; t < ms && !Ui(done); t += 20)
+                Thread.Sleep(20);
+            return Ui(done);
+        }
+
+        /// <summary>The view as displayed.</summary>
+        public static Bitmap Shot()
+        {
+            return Ui(() =>
+            {
+                Module1.BufferImageForPreview();
+                return Image.FromHbitmap(Module1.usImage.GetScreenBitmap());
+            });
+        }
+
+        public static double Mean(Bitmap b, int x, int y, int size = 20)
+        {
+            double sum = 0;
+            for (int i = x; i < x + size; i++)
+                for (int j = y; j < y + size; j++)
+                    sum += b.GetPixel(i, j).G;
+            return sum / (size * size);
+        }
+
+        /// <summary>Runs the probe for some frames, then freezes it.</summary>
+        public static void ScanThenFreeze(int frames = 4)
+        {
+            if (!Ui(() => Module1.GetScanRunning()))
+                Ui(() => Module1.StartRunningProbe());
+            try
+            {
+                Assert.True(WaitFor(() => Module1.GetTotalScans() >= frames));
+            }
+            finally
+            {
+                Ui(() => Module1.StopRunningProbe());
+            }
+        }
+
+        public static void Click(int id)
+        {
+            Ui(() => ((Button)Module1.ControlOf(Module1.HandleOf(FindById(Form, id)))).PerformClick());
+        }
+
+        public static Control FindById(Control parent, int id)
+        {
+            foreach (Control c in parent.Controls)
+            {
+                if (c.Tag is int t && t == id)
+                    return c;
+                Control d = FindById(c, id);
+                if (d != null)
+                    return d;
+            }
+            return null;
+        }
+    }
+
+    [CollectionDefinition("Program")]
+    public class ProgramCollection : ICollectionFixture<ProgramFixture> { }
+
+    [Collection("Program")]
+    public class ProgramTests
+    {
+        static int UiHandle => ProgramFixture.Ui(() => Module1.HandleOf(ProgramFixture.FindById(ProgramFixture.Form, Module1.IDC_FREEZE).Parent));
+
+        [Fact]
+        public void StartsWithTheProbeSelectedAndALiveSectorImage()
+        {
+            ProgramFixture.Ui(() => { if (!Module1.GetScanRunning()) Module1.StartRunningProbe(); });
+            Assert.Equal(1, ProgramFixture.Ui(() => Module1.GetNumberOfProbes()));
+            int start = ProgramFixture.Ui(() => Module1.GetTotalScans());
+            Assert.True(ProgramFixture.WaitFor(() => Module1.GetTotalScans() >= start + 3));
+            Bitmap view = ProgramFixture.Shot();
+            Assert.True(ProgramFixture.Mean(view, 310, 50) > 20);
+            Assert.Equal(0, ProgramFixture.Mean(view, 10, 400));
+            Assert.Equal(1, Sim.SimRegister(0x800));
+            ProgramFixture.Ui(() => Module1.StopRunningProbe());
+        }
+
+        [Fact]
+        public void FreezeStopsTheProbeAndKeepsTheFrameRunClearsTheCine()
+        {
+            ProgramFixture.ScanThenFreeze();
+            ProgramFixture.Click(Module1.IDC_FREEZE);
+            Assert.True(ProgramFixture.WaitFor(() => Module1.GetTotalScans() >= 3));
+            ProgramFixture.Click(Module1.IDC_FREEZE);
+            Assert.False(ProgramFixture.Ui(() => Module1.GetScanRunning()));
+            Assert.Equal(0, Sim.SimRegister(0x800));
+            Assert.Equal(0, Sim.SimRegister(0x200));
+            Assert.True(ProgramFixture.Ui(() => Module1.GetCineBufferLoaded()));
+            Bitmap first = ProgramFixture.Shot();
+            Thread.Sleep(200);
+            Bitmap second = ProgramFixture.Shot();
+            Assert.True(ProgramFixture.Mean(first, 310, 50) > 20);
+            Assert.Equal(ProgramFixture.Mean(first, 300, 60, 60), ProgramFixture.Mean(second, 300, 60, 60));
+
+            ProgramFixture.Ui(() =>
+            {
+                Module1.StartRunningProbe();
+                Assert.True(Module1.GetCineFrameNumber() <= 0);
+                Assert.False(Module1.GetCineBufferLoaded());
+                Module1.StopRunningProbe();
+            });
+        }
+
+        [Fact]
+        public void CineStepsByWheelAndSliderAndPlays()
+        {
+            ProgramFixture.ScanThenFreeze(6);
+            int frame = ProgramFixture.Ui(() => Module1.GetCineFrameNumber());
+            ProgramFixture.Ui(() => Module1.SendMessageW(UiHandle, 0x20A, unchecked((uint)(-120 << 16)), 0));
+            Assert.Equal(frame - 1, ProgramFixture.Ui(() => Module1.GetCineFrameNumber()));
+            ProgramFixture.Ui(() => Module1.SendMessageW(ProgramFixture.Ui(() => Module1.HandleOf(ProgramFixture.Form)), 0x100, (uint)Keys.Right, 1));
+
+            // The slider's scroll draws the frame at its position.
+            int slider = ProgramFixture.Ui(() => Module1.HandleOf(ProgramFixture.FindById(ProgramFixture.Form, Module1.IDC_CINE_SLIDER)));
+            ProgramFixture.Ui(() =>
+            {
+                Module1.SendMessageW(slider, 0x405, 1, 2);
+                Module1.SendMessageW(UiHandle, 0x114, 5 | 2 << 16, slider);
+            });
+            Assert.Equal(2, ProgramFixture.Ui(() => Module1.GetCineFrameNumber()));
+
+            ProgramFixture.Ui(() => Module1.StartPlayingCine());
+            int before = ProgramFixture.Ui(() => Module1.GetCineFrameNumber());
+            Assert.True(ProgramFixture.WaitFor(() => Module1.GetCineFrameNumber() != before));
+            ProgramFixture.Ui(() => Module1.StopPlayingCine());
+            int stopped = ProgramFixture.Ui(() => Module1.GetCineFrameNumber());
+            Thread.Sleep(200);
+            Assert.Equal(stopped, ProgramFixture.Ui(() => Module1.GetCineFrameNumber()));
+        }
+
+        [Fact]
+        public unsafe void CineBufferIsReorderedOldestFirstAfterAWrap()
+        {
+            ProgramFixture.ScanThenFreeze();
+            ProgramFixture.Ui(() =>
+            {
+                USImage image = Module1.usImage;
+                int size = image.GetImageBufferSize();
+                Module1.SetCineBuffer(32);
+                byte* frame = (byte*)Module1.dnx((uint)size);
+                image.SetScanRunning(true);
+                for (int k = 0; k < 35; k++)
+                {
+                    for (int i = 0; i < size; i++)
+                        frame[i] = (byte)k;
+                    image.DrawUSImage(frame);
+                }
+                Module1.dnt(frame);
+                image.StopImageScan();
+                for (int i = 0; i < 32; i++)
+                    Assert.Equal(i + 3, image.GetCineFramePtr(i)[100]);
+                Module1.SetCineBuffer(Module1.iDefaultCineFrames);
+            });
+        }
+
+        [Fact]
+        public void IntensityContrastGammaAndTgcChangeTheImage()
+        {
+            ProgramFixture.ScanThenFreeze();
+            double Patch() => ProgramFixture.Mean(ProgramFixture.Shot(), 300, 60, 40);
+            double plain = Patch();
+            ProgramFixture.Ui(() => { Module1.SetProbeIntensity(60); Module1.RedrawDisplay(); });
+            Assert.True(Patch() > plain + 10);
+            ProgramFixture.Ui(() => { Module1.SetProbeIntensity(0); Module1.SetProbeContrast(-80); Module1.RedrawDisplay(); });
+            Assert.NotEqual(plain, Patch());
+            tagCORRECTIONPARAMS gamma = new tagCORRECTIONPARAMS { fGamma = 2.0f };
+            ProgramFixture.Ui(() => { Module1.SetProbeContrast(0); Module1.ImageCompensation(gamma); Module1.RedrawDisplay(); });
+            Assert.True(Patch() < plain - 5);
+            gamma.fGamma = 1.01f;
+            ProgramFixture.Ui(() => { Module1.ImageCompensation(gamma); Module1.usImage.TurnOnTGC(); Module1.RedrawDisplay(); });
+            Assert.True(Patch() > plain + 10);
+            ProgramFixture.Ui(() => { Module1.usImage.TurnOffTGC(); Module1.RedrawDisplay(); });
+            Assert.InRange(Patch(), plain - 3, plain + 3);
+        }
+
+        [Fact]
+        public void OrientationZoomAndTheDepthScale()
+        {
+            ProgramFixture.ScanThenFreeze();
+            ProgramFixture.Ui(() =>
+            {
+                Module1.usImage.SetImageVerticalOrientation(true);
+                Module1.RebuildScanConverter();
+                Module1.RedrawDisplay();
+            });
+            // Upside down, the apex is at the bottom: the bottom corners of the sector are dark.
+            Bitmap flipped = ProgramFixture.Shot();
+            Assert.Equal(0, ProgramFixture.Mean(flipped, 250, 480, 10));
+            Assert.True(ProgramFixture.Mean(flipped, 310, 460) > 20);
+            ProgramFixture.Ui(() =>
+            {
+                Module1.usImage.SetImageVerticalOrientation(false);
+                Module1.RebuildScanConverter();
+                Module1.usImage.RotateImage(180);
+                Module1.RedrawDisplay();
+            });
+            Assert.Equal(0, ProgramFixture.Mean(ProgramFixture.Shot(), 250, 480, 10));
+            ProgramFixture.Ui(() => { Module1.usImage.RotateImage(0); Module1.RedrawDisplay(); });
+            Assert.True(ProgramFixture.Mean(ProgramFixture.Shot(), 250, 480, 10) > 20);
+
+            ProgramFixture.Ui(() => Module1.usImage.TestZoomImage());
+            Assert.True(ProgramFixture.Ui(() => Module1.GetZoomScale()) > 1f);
+            ProgramFixture.Ui(() => Module1.ResetZoomImage());
+            Assert.Equal(1f, ProgramFixture.Ui(() => Module1.GetZoomScale()));
+
+            ProgramFixture.Ui(() => { Module1.SetGrid(2); Module1.RedrawDisplay(); });
+            Bitmap scale = ProgramFixture.Shot();
+            ProgramFixture.Ui(() => { Module1.SetGrid(0); Module1.RedrawDisplay(); });
+            Assert.True(ProgramFixture.Mean(scale, 0, 26, 9) > ProgramFixture.Mean(ProgramFixture.Shot(), 0, 26, 9));
+        }
+
+        [Fact]
+        public unsafe void AScanDrawsTheWaveformAndRfIsCompressedIntoTheImage()
+        {
+            ProgramFixture.ScanThenFreeze();
+            try
+            {
+                ProgramFixture.Ui(() =>
+                {
+                    Module1.usImage.SetImageAScan(true);
+                    Module1.InitializeImageVariables();
+                });
+                ProgramFixture.ScanThenFreeze(3);
+                Bitmap ascan = ProgramFixture.Ui(() =>
+                {
+                    ushort* line = (ushort*)Module1.dnx(4096);
+                    for (int i = 0; i < 2048; i++)
+                        line[i] = (ushort)(short)(20000 * Math.Sin(i / 20.0));
+                    Module1.usImage.SetScanRunning(true);
+                    Module1.usImage.DrawAScanImage(line);
+                    Module1.usImage.SetScanRunning(false);
+                    Module1.dnt(line);
+                    Module1.BufferImageForPreview();
+                    return Image.FromHbitmap(Module1.usImage.GetScreenBitmap());
+                });
+                int green = 0;
+                for (int x = 0; x < 640; x += 2)
+                    for (int y = 0; y < 520; y += 2)
+                        if (ascan.GetPixel(x, y).G > 150 && ascan.GetPixel(x, y).R < 150)
+                            green++;
+                Assert.True(green > 50);
+
+                ProgramFixture.Ui(() =>
+                {
+                    Module1.usImage.SetImageAScan(false);
+                    Module1.usImage.SetImageRF(true);
+                    Module1.InitializeImageVariables();
+                });
+                ProgramFixture.ScanThenFreeze(3);
+                Assert.True(ProgramFixture.Mean(ProgramFixture.Shot(), 310, 50) > 20);
+            }
+            finally
+            {
+                ProgramFixture.Ui(() =>
+                {
+                    Module1.usImage.SetImageRF(false);
+                    Module1.usImage.SetImageAScan(false);
+                    Module1.InitializeImageVariables();
+                });
+            }
+        }
+    }
+}
