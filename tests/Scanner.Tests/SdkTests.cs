@@ -148,6 +148,36 @@ namespace Scanner.Tests
         }
 
         [Fact]
+        public void FrameAveragingHalvesTheChangeBetweenFrames()
+        {
+            double Change(bool average)
+            {
+                Sim.SelectProbe();
+                var scan = new Scan2DClass { FrameAvg = average };
+                var frame = new byte[241, 1024];
+                var frames = new System.Collections.Generic.List<byte[,]>();
+                scan.NewImageTick += (s, e) => { lock (frames) frames.Add((byte[,])frame.Clone()); };
+                HWControls.StartBmode();
+                scan.StartReadScan(ref frame);
+                try
+                {
+                    Assert.True(Sim.Pump(() => frames.Count >= 4, 5000));
+                }
+                finally
+                {
+                    scan.StopReadScan();
+                    HWControls.StopAcquisition();
+                }
+                double sum = 0;
+                for (int l = 0; l < 241; l++)
+                    for (int s = 0; s < 1024; s++)
+                        sum += Math.Abs(frames[3][l, s] - frames[2][l, s]);
+                return sum;
+            }
+            Assert.True(Change(true) < 0.75 * Change(false));
+        }
+
+        [Fact]
         public void RfFramesArriveAsSixteenBitSamples()
         {
             Sim.SelectProbe();
