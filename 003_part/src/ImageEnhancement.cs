@@ -1,67 +1,60 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// The image filter: an enable flag, a filter type and the filter parameters, and a smoothing
-/// filter on a frame of vectors x samples bytes (vector after vector, as USImage stores it).
+/// The image filter: for each probe an enable flag and a filter type; the parameters of the two
+/// outside filters (the speckle filter's through SetAcuFilterParameters, the sharpening filter's
+/// in the misc parameters), and their file. Frames are vectors of samples, one after the other,
+/// as USImage stores them.
 /// </summary>
 internal unsafe class ImageEnhancement {
-    /// <summary>How many ints the parameter arrays of Set/Read/WriteAcuFilterParams... hold.</summary>
-    public const int ACU_FILTER_PARAMS = 8;
+    /// <summary>How many ints the parameter arrays of Set/Read/WriteAcuFilterParams... hold: the
+    /// speckle filter's window radius and grey-level threshold.</summary>
+    public const int ACU_FILTER_PARAMS = 2;
 
-    private bool bFilterEnabled;
-    private int iFilterType;
+    private HashSet<int> enabledProbes = new HashSet<int>();
+    private Dictionary<int, int> filterTypes = new Dictionary<int, int>();
     private int iFilterVersion;
-    private int[] iAcuParams = new int[ACU_FILTER_PARAMS];
-    private int iSamples = 1024;
-    private int iVectors = 241;
-    private string sParamsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AcuFilterParams.txt");
+    private int[] iAcuParams = { 1, 32 };
+    private tagMISCFILTERPARAMS miscParams = new tagMISCFILTERPARAMS { iFieldSize = 3, fGain = 1.0f, fThreshold = 4.0f };
+    private string sParamsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FilterParams.txt");
 
+    /// <summary>Whether the filter is on for the selected probe.</summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    public bool GetImageFilterEnabled() { return bFilterEnabled; }
+    public bool GetImageFilterEnabled() { return enabledProbes.Contains(Module1.GetProbeIndex()); }
 
-    public void SetImageFilterEnabled([MarshalAs(UnmanagedType.U1)] bool enable) { bFilterEnabled = enable; }
+    public void SetImageFilterEnabled(int probe, [MarshalAs(UnmanagedType.U1)] bool enable) {
+        if (enable) enabledProbes.Add(probe);
+        else enabledProbes.Remove(probe);
+    }
 
-    public int GetImageFilterType() { return iFilterType; }
+    /// <summary>The tagIMAGEFILTERTYPE of the probe, NO_FILTER until one is set.</summary>
+    public int GetImageFilterType(int probe) {
+        int type;
+        return filterTypes.TryGetValue(probe, out type) ? type : 0;
+    }
 
-    public void SetImageFilterType(int type) { iFilterType = type; }
+    public void SetImageFilterType(int probe, int type) { filterTypes[probe] = type; }
 
     public void SetParamsFile(string path) { sParamsFile = path; }
 
-    /// <summary>The frame size that AcuImagesImageProcessing works on.</summary>
-    public void SetImageSize(int samples, int vectors) {
-        iSamples = samples;
-        iVectors = vectors;
-    }
-
-    /// <summary>Smooths the frame in place. Returns 1, or 0 for a null frame.</summary>
+    /// <summary>The speckle filter on a frame of the image's size, in place. Returns 1.</summary>
     public int AcuImagesImageProcessing(byte* data) {
-        return SapheneiaProcessImage(iSamples, iVectors, data, data) ? 1 : 0;
+        SpeckleFilter.Process(data, Module1.usImage.GetSamplesPerVector(), Module1.usImage.GetVectorsPerImage(), iAcuParams[0], iAcuParams[1]);
+        return 1;
     }
 
     /// <summary>
-    /// A [1 2 1]/4 smoothing along each vector and then across the vectors, from dataIn to dataOut
-    /// (they may be the same buffer). iWidth is the samples per vector, iHeight the vectors.
+    /// The sharpening filter with the misc parameters (field size, gain, threshold), from dataIn
+    /// to dataOut. iWidth is the samples per vector, iHeight the vectors. False for a null frame.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
     public bool SapheneiaProcessImage(int iWidth, int iHeight, byte* dataIn, byte* dataOut) {
-        if (dataIn == null || dataOut == null || iWidth < 1 || iHeight < 1) return false;
-        int size = iWidth * iHeight;
-        byte[] a = new byte[size];
-        Marshal.Copy((IntPtr)dataIn, a, 0, size);
-        byte[] b = new byte[size];
-        for (int v = 0; v < iHeight; v++)
-            for (int s = 0; s < iWidth; s++) {
-                int i = v * iWidth + s;
-                b[i] = (byte)((a[s > 0 ? i - 1 : i] + 2 * a[i] + a[s < iWidth - 1 ? i + 1 : i] + 2) / 4);
-            }
-        for (int v = 0; v < iHeight; v++)
-            for (int s = 0; s < iWidth; s++) {
-                int i = v * iWidth + s;
-                a[i] = (byte)((b[v > 0 ? i - iWidth : i] + 2 * b[i] + b[v < iHeight - 1 ? i + iWidth : i] + 2) / 4);
-            }
-        Marshal.Copy(a, 0, (IntPtr)dataOut, size);
+        if (dataIn == null || dataOut == null) return false;
+        SharpenFilter.Process(iWidth, iHeight, dataIn, dataOut, miscParams.iFieldSize, miscParams.fGain, miscParams.fThreshold);
         return true;
     }
 
@@ -72,34 +65,49 @@ internal unsafe class ImageEnhancement {
     }
 
     /// <summary>
-    /// Reads the parameter file: one int a line, first the ACU_FILTER_PARAMS parameters, then the
-    /// misc parameters as the ints of their struct. False if the file is missing or short.
+    /// Reads the parameter file into pars and fltrPrms and uses them: the speckle filter's
+    /// parameters, the misc parameters, and the filter type for the selected probe. False if the
+    /// file is missing, short or not numbers.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
     public bool ReadAcuFilterParamsFile(int* pars, tagMISCFILTERPARAMS* fltrPrms) {
-        int misc = sizeof(tagMISCFILTERPARAMS) / 4;
         if (!File.Exists(sParamsFile)) return false;
         string[] lines = File.ReadAllLines(sParamsFile);
-        if (lines.Length < ACU_FILTER_PARAMS + misc) return false;
-        int[] values = new int[ACU_FILTER_PARAMS + misc];
-        for (int i = 0; i < values.Length; i++)
-            if (!int.TryParse(lines[i].Trim(), out values[i])) return false;
-        for (int i = 0; i < ACU_FILTER_PARAMS; i++) iAcuParams[i] = pars[i] = values[i];
-        for (int i = 0; i < misc; i++) ((int*)fltrPrms)[i] = values[ACU_FILTER_PARAMS + i];
+        if (lines.Length < ACU_FILTER_PARAMS + 4) return false;
+        string[] v = Array.ConvertAll(lines, l => l.Substring(l.IndexOf('=') + 1).Trim());
+        int[] acu = new int[ACU_FILTER_PARAMS];
+        tagMISCFILTERPARAMS misc;
+        CultureInfo c = CultureInfo.InvariantCulture;
+        try {
+            for (int i = 0; i < ACU_FILTER_PARAMS; i++) acu[i] = int.Parse(v[i], c);
+            misc.iFilterType = int.Parse(v[ACU_FILTER_PARAMS], c);
+            misc.iFieldSize = int.Parse(v[ACU_FILTER_PARAMS + 1], c);
+            misc.fGain = float.Parse(v[ACU_FILTER_PARAMS + 2], c);
+            misc.fThreshold = float.Parse(v[ACU_FILTER_PARAMS + 3], c);
+        }
+        catch (FormatException) {
+            return false;
+        }
+        for (int i = 0; i < ACU_FILTER_PARAMS; i++) iAcuParams[i] = pars[i] = acu[i];
+        *fltrPrms = miscParams = misc;
+        SetImageFilterType(Module1.GetProbeIndex(), misc.iFilterType);
         return true;
     }
 
+    /// <summary>Writes pars and fltrPrms to the parameter file, one "name=value" a line.</summary>
     [return: MarshalAs(UnmanagedType.U1)]
     public bool WriteAcuFilterParamsFile(int* pars, tagMISCFILTERPARAMS fltrPrms) {
-        int misc = sizeof(tagMISCFILTERPARAMS) / 4;
-        string[] lines = new string[ACU_FILTER_PARAMS + misc];
-        for (int i = 0; i < ACU_FILTER_PARAMS; i++) lines[i] = (iAcuParams[i] = pars[i]).ToString();
-        for (int i = 0; i < misc; i++) lines[ACU_FILTER_PARAMS + i] = ((int*)&fltrPrms)[i].ToString();
+        var lines = new List<string>();
+        for (int i = 0; i < ACU_FILTER_PARAMS; i++) lines.Add("AcuParam" + i + "=" + pars[i]);
+        lines.Add("FilterType=" + fltrPrms.iFilterType);
+        lines.Add("FieldSize=" + fltrPrms.iFieldSize);
+        lines.Add("Gain=" + fltrPrms.fGain.ToString("R", CultureInfo.InvariantCulture));
+        lines.Add("Threshold=" + fltrPrms.fThreshold.ToString("R", CultureInfo.InvariantCulture));
         try {
             File.WriteAllLines(sParamsFile, lines);
             return true;
         }
-        catch (Exception) {
+        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) {
             return false;
         }
     }

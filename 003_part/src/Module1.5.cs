@@ -177,6 +177,7 @@ internal unsafe partial class Module1
         SetProbeContrast(iImageContrast);
         tagTGCGAINS gains = GetImageTGCGains();
         SetGains(gains);
+        InitializeAutoBladderVolume(GetImageGraphics((ImageGraphicsHandle*)measGraphics).GetOverlayGraphics());
     }
 
     internal static void RebuildScanConverter()
@@ -208,19 +209,21 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Image compensation: brightness and contrast, then gamma, in the compensation table.
+    /// Image compensation: its brightness and contrast, then its gamma, on top of the probe's
+    /// contrast in the compensation table.
     /// </summary>
     internal static void ImageCompensation(tagCORRECTIONPARAMS parameters)
     {
         byte* lut = stackalloc byte[256];
-        BrightnessContrastControl(lut, parameters.fBrightness, parameters.fContrast);
+        BrightnessContrastControl(lut, 0.0f, GetImageContrast() / 100.0f);
+        BrightnessContrastFunction(lut, parameters.fBrightness, parameters.fContrast);
         CreateLUT_GammaCompensation(lut, parameters.fGamma);
         usImage.CreateImageCompLUT(lut);
     }
 
     internal static tagIMAGEFILTERTYPE GetImageFilterType(int probeIndex)
     {
-        return (tagIMAGEFILTERTYPE)GetImageEnhancement((ImageEnhancementHandle*)prbImgEnhancement).GetImageFilterType();
+        return (tagIMAGEFILTERTYPE)GetImageEnhancement((ImageEnhancementHandle*)prbImgEnhancement).GetImageFilterType(probeIndex);
     }
 
     /// <summary>

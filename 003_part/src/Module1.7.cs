@@ -18,8 +18,9 @@ internal unsafe partial class Module1
     internal const int IDC_CINE_SLIDER = 1231;
     internal const int IDC_VIEW_TAB = 1240;
 
-    private const uint WM_CLOSE = 0x10, WM_KEYDOWN = 0x100, WM_COMMAND = 0x111, WM_HSCROLL = 0x114;
-    private const uint WM_LBUTTONUP = 0x202, WM_LBUTTONDBLCLK = 0x203, WM_MOUSEWHEEL = 0x20A, WM_NOTIFY = 0x4E;
+    private const uint WM_CLOSE = 0x10, WM_NCLBUTTONDBLCLK = 0xA3, WM_KEYDOWN = 0x100, WM_COMMAND = 0x111, WM_HSCROLL = 0x114;
+    private const uint WM_CHAR = 0x102, WM_MOUSEMOVE = 0x200, WM_LBUTTONDOWN = 0x201, WM_LBUTTONUP = 0x202, WM_LBUTTONDBLCLK = 0x203;
+    private const uint WM_MOUSEWHEEL = 0x20A, WM_NOTIFY = 0x4E;
     private const int TCN_SELCHANGE = -551;
 
     internal static CUIWindow* pUiWindow;
@@ -55,7 +56,10 @@ internal unsafe partial class Module1
     {
         if (viewMap == null)
             viewMap = NewMessageMap(GetBaseMessageMap(),
-                MsgEntry(WM_LBUTTONUP, 0, 0, (w, m, wp, lp) => { HandleLeftButtonUp((CSeeMoreGPView*)w, wp, PointOf(lp)); return 0; }),
+                MsgEntry(WM_LBUTTONDOWN, 0, 0, (w, m, wp, lp) => { HandleLeftButtonDown((CSeeMoreGPView*)w, wp, PointOf(lp)); return 0; }),
+                MsgEntry(WM_MOUSEMOVE, 0, 0, (w, m, wp, lp) => { HandleMouseMove((CSeeMoreGPView*)w, wp, PointOf(lp)); return 0; }),
+                MsgEntry(WM_LBUTTONUP, 0, 0, (w, m, wp, lp) => { HandleLeftButtonRelease((CSeeMoreGPView*)w, wp, PointOf(lp)); return 0; }),
+                MsgEntry(WM_CHAR, 0, 0, (w, m, wp, lp) => { HandleChar((CSeeMoreGPView*)w, wp); return 0; }),
                 MsgEntry(WM_LBUTTONDBLCLK, 0, 0, (w, m, wp, lp) => { HandleLeftButtonDblClk((CSeeMoreGPView*)w, wp, PointOf(lp)); return 0; }),
                 MsgEntry(WM_KEYDOWN, 0, 0, (w, m, wp, lp) => { HandleKeyDown((CSeeMoreGPView*)w, wp, 1, 0); return 0; }));
         return viewMap;
@@ -71,6 +75,12 @@ internal unsafe partial class Module1
             frameMap = NewMessageMap(GetMainFrameMessageMap(frame),
                 MsgEntry(WM_MOUSEWHEEL, 0, 0, (w, m, wp, lp) => OnMouseWheelStep((CMainFrame*)w, wp & 0xFFFF, (short)(wp >> 16), PointOf(lp))),
                 MsgEntry(WM_CLOSE, 0, 0, (w, m, wp, lp) => { CloseMainFrame((CMainFrame*)w); return 0; }),
+                MsgEntry(WM_NCLBUTTONDBLCLK, 0, 0, (w, m, wp, lp) =>
+                {
+                    tagMSG msg = default(tagMSG);
+                    *(int*)((byte*)&msg + 4) = (int)m;
+                    return TranslateNcDoubleClick((CMainFrame*)w, &msg);
+                }),
                 MsgEntry(WM_KEYDOWN, 0, 0, (w, m, wp, lp) =>
                 {
                     if (wp == (uint)Keys.Right)
@@ -93,14 +103,7 @@ internal unsafe partial class Module1
     internal static AFX_MSGMAP* GetAppThisMessageMap() { return BaseOnlyMap(); }
     internal static AFX_MSGMAP* GetAboutDialogThisMessageMap() { return BaseOnlyMap(); }
     internal static AFX_MSGMAP* GetDocThisMessageMap() { return BaseOnlyMap(); }
-    internal static AFX_MSGMAP* GetSplashThisMessageMap() { return BaseOnlyMap(); }
-    internal static AFX_MSGMAP* GetTabPagesThisMessageMap() { return BaseOnlyMap(); }
-    internal static AFX_MSGMAP* GetChildFrameThisMessageMap() { return BaseOnlyMap(); }
-    internal static AFX_MSGMAP* GetImageEnhancementThisMessageMap() { return BaseOnlyMap(); }
-    internal static AFX_MSGMAP* GetAdvancedThisMessageMap() { return BaseOnlyMap(); }
     internal static AFX_MSGMAP* AppAccessGetThisMessageMap() { return BaseOnlyMap(); }
-    internal static AFX_MSGMAP* AutoScanGetThisMessageMap() { return BaseOnlyMap(); }
-    internal static AFX_MSGMAP* FarmGetThisMessageMap() { return BaseOnlyMap(); }
 
     #endregion
 
@@ -241,6 +244,7 @@ internal unsafe partial class Module1
         InitializePerProbeSelection();
         ((TrackBar)DialogChildOf(uiPanel, IDC_CINE_SLIDER)).Maximum = Math.Max(1, GetCineFrames() - 1);
         SetApplicationInitialized(true);
+        RegisterDialogTemplates();
         return form;
     }
 

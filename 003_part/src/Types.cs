@@ -51,9 +51,11 @@ internal struct tagCORRECTIONPARAMS { public float fBrightness; public float fCo
 
 internal struct tagAERIALDATA { public float fArea; public float fCircumference; }
 
-internal struct tagPERIOD { public int iWeeks; public int iDays; }
+/// <summary>A gestational age and its spread (± days).</summary>
+internal struct tagPERIOD { public int iWeeks; public int iDays; public int iRangeDays; }
 
-internal struct CalibrationEntry { public float fValue; public int iWeeks; public int iDays; }
+/// <summary>One row of an OB table: the measured value in mm, then the tagPERIOD it gives.</summary>
+internal struct CalibrationEntry { public double dValue; public double dWeeks; public double dDays; public double dRangeDays; }
 
 internal struct tagMISCFILTERPARAMS { public int iFilterType; public int iFieldSize; public float fGain; public float fThreshold; }
 

@@ -154,6 +154,22 @@ partial class USImage
                 gDisplayGraphics.InterpolationMode = InterpolationMode.NearestNeighbor;
                 gDisplayGraphics.DrawImage(bmpImageOut, ImageRect, ZoomRect, GraphicsUnit.Pixel);
                 DrawOverlay();
+
+                // The bladder of each live frame, and of each frame drawn for the volume info: good
+                // frames are counted, a volume once shown stays shown, the peak frame is kept.
+                if (Module1.GetCalculationType() == tagCALCULATIONTYPE.BLADDER_CALCULATION &&
+                    (m_bImageScanOn || m_bGetDisplayAutoVolumeInfo))
+                {
+                    int quality;
+                    Module1.InitializeAutoBladderBitmap(bmpUSImage, iXOffset, 0);
+                    if (Module1.AutomaticBladderVolumeCalculation(bmpUSImage, m_iFrameCounter, scanConverter.ZeroOfYScale,
+                            fCorrecetedmmPerPixel, m_bVolumeDisplayed, &quality) > 0)
+                    {
+                        iQualityPackets++;
+                        m_bVolumeDisplayed = true;
+                    }
+                    iPeakVolumeIndex = Module1.GetAutoBladderVolume((VolumeHandle*)Module1.autoBladderVolume).GetPeakVolumeFrame();
+                }
                 RenderToView();
                 PushToStreaming();
             }

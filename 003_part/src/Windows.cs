@@ -26,6 +26,13 @@ internal struct CSeeMoreGPView
     public int bMeasurementMode;
     public int bDragging;
     public int nMeasureEntityCount;
+    // The press and move handlers (Module1.8): where the dragged measurement started, its last
+    // point and the length of a freehand outline so far (mm), and where the cursor is shown.
+    public tagPOINT ptAnchor;
+    public tagPOINT ptLast;
+    public float fOutlineLength;
+    public tagPOINT ptCursor;
+    public int bCursorShown;
 }
 
 internal struct CTabCntrlUIPages
@@ -59,14 +66,14 @@ internal struct CSeeMoreGPDoc { public CDocument baseDocument; }
 [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 2912)]
 internal struct CDlgAcuImageEnhancement { public CDialog baseDialog; }
 
-[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 2656)]
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 2720)]
 internal struct CDlgAdvanced { public CDialog baseDialog; }
 
 [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 152)]
 internal struct CDlgAppAccess { public CDialog baseDialog; }
 
-[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 2308)]
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 2368)]
 internal struct CDlgAutoScan { public CDialog baseDialog; }
 
-[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 1960)]
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 2240)]
 internal struct CDlgFarm { public CDialog baseDialog; }

@@ -84,16 +84,19 @@ static uint8_t noise(unsigned a, unsigned b)
 }
 
 /* Echo amplitude (0..255) of the phantom at a line and depth sample: speckle that fades with
-   depth, a dark round cyst (anechoic, the bladder) and a bright reflector that moves each frame. */
+   depth, a dark round cyst (anechoic, the bladder) and a bright reflector that moves each frame.
+   The sector's cyst is placed from the apex (the probe's 20 mm radius over its 100 mm depth), so
+   that echoes surround it inside the sector. */
 static int phantom(int line, int lines, int sample, int samples, unsigned frame)
 {
     double full = lines > 241 ? 2 * M_PI : 0.63;
     double angle = ((double)line / (lines - 1) - 0.5) * full;
     double r = (double)sample / samples;
-    double x = r * sin(angle), y = r * cos(angle);
-    double cx = 0.0, cy = lines > 241 ? 0.45 : 0.55, rad = 0.2;
+    double sn = sin(angle), cs = cos(angle), x = r * sn, y = r * cs;
+    double a = lines > 241 ? 0.0 : 0.2, cx = 0.0, cy = lines > 241 ? 0.45 : 0.75, rad = 0.2;
+    double ux = (r + a) * sn, uy = (r + a) * cs;
     double tx = 0.15 * sin(frame * 0.2), ty = 0.25;
-    if ((x - cx) * (x - cx) + (y - cy) * (y - cy) < rad * rad)
+    if ((ux - cx) * (ux - cx) + (uy - cy) * (uy - cy) < rad * rad)
         return noise(line, sample + frame) % 8;
     int v = 40 + noise(line * 7 + frame % 3, sample) % 120;
     v = (int)(v * (1.0 - 0.5 * r));
