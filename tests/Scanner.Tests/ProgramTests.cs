@@ -61,6 +61,8 @@ namespace Scanner.Tests
         /// <summary>Runs the probe for some frames, then freezes it.</summary>
         public static void ScanThenFreeze(int frames = 4)
         {
+            // The transfers that an earlier scan left pending end first.
+            Thread.Sleep(300);
             if (!Ui(() => Module1.GetScanRunning()))
                 Ui(() => Module1.StartRunningProbe());
             try
