@@ -112,21 +112,21 @@ internal unsafe partial class Module1
     internal static CRuntimeClass* GetDocStaticRuntimeClass()
     {
         if (docClass == null)
-            docClass = NewRuntimeClass("CSeeMoreGPDoc", sizeof(CSeeMoreGPDoc));
+            docClass = NewRuntimeClass("Document", sizeof(CSeeMoreGPDoc));
         return docClass;
     }
 
     internal static CRuntimeClass* GetViewStaticRuntimeClass()
     {
         if (viewClass == null)
-            viewClass = NewRuntimeClass("CSeeMoreGPView", sizeof(CSeeMoreGPView));
+            viewClass = NewRuntimeClass("View", sizeof(CSeeMoreGPView));
         return viewClass;
     }
 
     internal static CRuntimeClass* GetChildFrameThisClass()
     {
         if (childFrameClass == null)
-            childFrameClass = NewRuntimeClass("CChildFrame", sizeof(CChildFrame));
+            childFrameClass = NewRuntimeClass("ChildFrame", sizeof(CChildFrame));
         return childFrameClass;
     }
 
