@@ -669,10 +669,9 @@ namespace Fenvario.Imaging
                            // For example, iXferNumber 1 gives iSlideNumber (4 + 1 - 2) % 4 = 3, so
                            // the frame being built is never the one being filled.
                            iSlideNumber = (MAX_IMAGES + iXferNumber - 2) % MAX_IMAGES;
-                           
-                       
-                            abBusyXfer[index] = false;
                         }
+                        // A failed transfer releases its slot too, so the pump goes on.
+                        abBusyXfer[index] = false;
 
                     }
                 }
@@ -739,6 +738,8 @@ namespace Fenvario.Imaging
                 // retried into the same slot.
                 iXferNumber = (MAX_IMAGES + iXferNumber + 1) % MAX_IMAGES;
             }
+            else
+                abBusyXfer[iXferNumber] = false;
         }
         private void ReceiveA_RFData(uint bytesToRead, ref int index, ref bool success)
         {
@@ -800,10 +801,8 @@ namespace Fenvario.Imaging
                                 iXferNumber = (MAX_IMAGES + iXferNumber + 1) % MAX_IMAGES;
 
                             iSlideNumber = (MAX_IMAGES + iXferNumber - 2) % MAX_IMAGES;
-
-
-                            abBusyXfer[index] = false;
                         }
+                        abBusyXfer[index] = false;
 
                     }
                 }
