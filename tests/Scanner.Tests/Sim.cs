@@ -21,7 +21,7 @@ namespace Scanner.Tests
         public static HWControls SelectProbe()
         {
             // The transfers that an earlier scan left pending end first.
-            Thread.Sleep(300);
+            Thread.Sleep(500);
             var hw = new HWControls();
             var names = new StringCollection();
             hw.FindAllProbes(ref names);
