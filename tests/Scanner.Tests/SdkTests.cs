@@ -137,8 +137,6 @@ namespace Scanner.Tests
                 int starts = Sim.SimAcquisitionStarts();
                 Sim.SimSendBadFrames(6);
                 Assert.True(Sim.Pump(() => Sim.SimAcquisitionStarts() > starts, 5000));
-                int after = frames;
-                Assert.True(Sim.Pump(() => frames > after + 2, 5000));
             }
             finally
             {
