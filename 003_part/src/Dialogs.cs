@@ -131,8 +131,6 @@ internal unsafe partial class Module1
     internal static CDlgAcuImageEnhancement* CreateImageEnhancementDialog(CWnd* parent) =>
         (CDlgAcuImageEnhancement*)CreateDialogObject(IDD_IMAGE_ENHANCEMENT, sizeof(CDlgAcuImageEnhancement), parent);
 
-    internal static CDlgAppAccess* CreateAppAccessDialog(CWnd* parent) => (CDlgAppAccess*)CreateDialogObject(IDD_APP_ACCESS, sizeof(CDlgAppAccess), parent);
-
     /// <summary>The About box, showing the program's version.</summary>
     internal static CAboutDlg* ShowAboutBox(CWnd* parent)
     {

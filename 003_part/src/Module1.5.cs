@@ -54,18 +54,10 @@ internal unsafe partial class Module1
     internal static tagPARAMSINDICES ParamsIndices;
     internal static byte* ProbeLUT;
 
-    // The purchased package: no file of the program sets one.
-    private static tagPACKAGETYPE tPackageType = tagPACKAGETYPE.PACKAGE_NONE;
-
+    /// <summary>The purchased package: no file of the program sets one.</summary>
     internal static tagPACKAGETYPE GetPackageType()
     {
-        return tPackageType;
-    }
-
-    /// <summary>For tests only: nothing in the program calls it.</summary>
-    internal static void SetPackageType(tagPACKAGETYPE type)
-    {
-        tPackageType = type;
+        return tagPACKAGETYPE.PACKAGE_NONE;
     }
 
     internal static void* dnx(uint size)

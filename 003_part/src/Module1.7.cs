@@ -238,22 +238,14 @@ internal unsafe partial class Module1
         UpdateDialogData((CWnd*)pUiWindow, 0);
         // The cine slider is also the control that shows the cine position.
         pUiWindow->m_wndCineProgressCtrl.m_hWnd = pUiWindow->m_wndCineSlider.m_hWnd;
-        RegisterWindow(DialogChildOf(uiPanel, IDC_VIEW_TAB), &pUiWindow->m_wndViewControlTab);
+        RegisterWindow(DialogChild(uiPanel, IDC_VIEW_TAB), &pUiWindow->m_wndViewControlTab);
 
         usImage.InitializeDisplay(viewPanel.Handle, viewPanel.ClientSize.Width, viewPanel.ClientSize.Height);
         InitializePerProbeSelection();
-        ((TrackBar)DialogChildOf(uiPanel, IDC_CINE_SLIDER)).Maximum = Math.Max(1, GetCineFrames() - 1);
+        ((TrackBar)DialogChild(uiPanel, IDC_CINE_SLIDER)).Maximum = Math.Max(1, GetCineFrames() - 1);
         SetApplicationInitialized(true);
         RegisterDialogTemplates();
         return form;
-    }
-
-    private static Control DialogChildOf(Control parent, int id)
-    {
-        foreach (Control c in parent.Controls)
-            if (c.Tag is int t && t == id)
-                return c;
-        return null;
     }
 
     /// <summary>

@@ -137,7 +137,7 @@ unsafe internal partial class Module1
 
     static int OnUi(Control c, Func<int> f) => c.InvokeRequired ? (int)c.Invoke(f) : f();
 
-    static Control DialogChild(Control dialog, int id)
+    internal static Control DialogChild(Control dialog, int id)
     {
         if (dialog != null)
             foreach (Control c in dialog.Controls)
@@ -720,12 +720,6 @@ unsafe internal partial class Module1
             afxGdiObjects[afxNextGdiHandle] = o;
             return afxNextGdiHandle++;
         }
-    }
-
-    internal static IDisposable GdiObject(int h)
-    {
-        lock (afxGdiObjects)
-            return afxGdiObjects.TryGetValue(h, out IDisposable o) ? o : null;
     }
 
     static bool DeleteGdiObject(int h)

@@ -80,18 +80,7 @@ namespace Scanner.Tests
             Ui(() => ((Button)Module1.ControlOf(Module1.HandleOf(FindById(Form, id)))).PerformClick());
         }
 
-        public static Control FindById(Control parent, int id)
-        {
-            foreach (Control c in parent.Controls)
-            {
-                if (c.Tag is int t && t == id)
-                    return c;
-                Control d = FindById(c, id);
-                if (d != null)
-                    return d;
-            }
-            return null;
-        }
+        public static Control FindById(Control parent, int id) => Module1.DialogChild(parent, id);
     }
 
     [CollectionDefinition("Program")]
