@@ -48,6 +48,7 @@ internal unsafe partial class Module1
             tabs.TabPages.Add("Automatic");
             tabs.TabPages.Add("Advanced");
             tabs.TabPages.Add("Exam");
+            tabs.TabPages.Add("Enhancement");
             return tabs;
         }, GetTabPagesMessageMap(null));
     }
@@ -142,7 +143,8 @@ internal unsafe partial class Module1
         return null;
     }
 
-    /// <summary>The tab pages: the automatic, advanced and exam dialogs, one on each page.</summary>
+    /// <summary>The tab pages: the automatic, advanced, exam and image-enhancement dialogs, one on
+    /// each page; the first page is shown.</summary>
     internal static CTabCntrlUIPages* CreateTabPages(CWnd* parent, int showTabPanes)
     {
         CTabCntrlUIPages* pages = (CTabCntrlUIPages*)calloc(1u, (uint)sizeof(CTabCntrlUIPages));
@@ -157,6 +159,8 @@ internal unsafe partial class Module1
         CreateAutoScanDialog(Page(0));
         CreateAdvancedDialog(Page(1));
         CreateFarmDialog(Page(2));
+        CreateImageEnhancementDialog(Page(3));
+        ShowTabPage(pages, 0);
         return pages;
     }
 

@@ -146,11 +146,16 @@ internal unsafe partial class Module1
         WndShowWindow((CWnd*)splash, 0);
     }
 
+    /// <summary>Selects a page and shows its dialog; the other pages' dialogs are hidden.</summary>
     internal static void ShowTabPage(CTabCntrlUIPages* pages, int page)
     {
         TabControl tabs = ControlOf(*(int*)((byte*)pages + 32)) as TabControl;
-        if (tabs != null && page >= 0 && page < tabs.TabCount)
-            tabs.SelectedIndex = page;
+        if (tabs == null || page < 0 || page >= tabs.TabCount)
+            return;
+        tabs.SelectedIndex = page;
+        for (int i = 0; i < tabs.TabCount; i++)
+            foreach (Control dialog in tabs.TabPages[i].Controls)
+                dialog.Visible = i == page;
     }
 
     internal static void UpdateAdvancedDialogDisplay(CDlgAdvanced* dialog)
@@ -221,9 +226,9 @@ internal unsafe partial class Module1
 
         CMainFrame* frame = (CMainFrame*)calloc(1u, (uint)sizeof(CMainFrame));
         SetWindowFrame(frame);
-        Form form = new Form { Text = "Ultrasound scanner", ClientSize = new Size(860, 520), KeyPreview = true };
+        Form form = new Form { Text = "Ultrasound scanner", ClientSize = new Size(1310, 520), KeyPreview = true };
         Panel viewPanel = new Panel { Bounds = new Rectangle(0, 0, 640, 520), BackColor = Color.Black };
-        Panel uiPanel = CreateControlPanel(new Rectangle(640, 0, 220, 520));
+        Panel uiPanel = CreateControlPanel(new Rectangle(640, 0, 670, 520));
         form.Controls.Add(viewPanel);
         form.Controls.Add(uiPanel);
         RegisterWindow(form, (CWnd*)frame, GetMainFrameThisMessageMap(frame));
@@ -245,12 +250,16 @@ internal unsafe partial class Module1
         ((TrackBar)DialogChild(uiPanel, IDC_CINE_SLIDER)).Maximum = Math.Max(1, GetCineFrames() - 1);
         SetApplicationInitialized(true);
         RegisterDialogTemplates();
+        // The control panel hosts the dialogs on its tab pages.
+        CTabCntrlUIPages* pages = CreateTabPages((CWnd*)pUiWindow, 1);
+        if (pages != null)
+            ControlOf(HandleOf((CWnd*)pages)).Location = new Point(220, 10);
         return form;
     }
 
     /// <summary>
     /// The control panel: Freeze, screen capture, the cine slider with its step buttons, the TGC
-    /// values and the tabs of the view controls.
+    /// values and the tabs of the view controls; the dialogs' tab pages go beside them.
     /// </summary>
     private static Panel CreateControlPanel(Rectangle bounds)
     {

@@ -14,6 +14,9 @@ namespace Scanner.Tests
         static int Handle(Control c) => Module1.HandleOf(c);
         static void Command(void* w, int id) => Module1.SendMessageW(Handle(Window(w)), 0x111, (uint)id, Handle(Item(w, id)));
         static void Close(void* w) => Window(w).Dispose();
+        // The program's tab pages and the dialog on each: automatic, advanced, exam, enhancement.
+        static TabControl Tabs => (TabControl)ProgramFixture.FindById(ProgramFixture.Form, Module1.IDC_TAB_PAGES);
+        static byte* Page(int i) => (byte*)Module1.CWndFromHandle(Handle(Tabs.TabPages[i].Controls[0]));
 
         delegate AFX_MSGMAP* FrameMap(CMainFrame* frame);
 
@@ -24,17 +27,18 @@ namespace Scanner.Tests
         {
             Frozen();
             // create, stored intensity, contrast and high voltage, intensity slider, saved slider position
-            var dialogs = new (Func<IntPtr> create, int intensity, int contrast, int voltage, int slider, int saved)[]
+            // page, stored intensity, contrast and high voltage, intensity slider, saved slider position
+            var dialogs = new (int page, int intensity, int contrast, int voltage, int slider, int saved)[]
             {
-                (() => (IntPtr)Module1.CreateAdvancedDialog(null), 300, 296, 304, 1058, 552),
-                (() => (IntPtr)Module1.CreateAutoScanDialog(null), 360, 356, 364, 1038, 284),
-                (() => (IntPtr)Module1.CreateFarmDialog(null), 228, 224, 232, 1115, 256),
+                (1, 300, 296, 304, 1058, 552),
+                (0, 360, 356, 364, 1038, 284),
+                (2, 228, 224, 232, 1115, 256),
             };
-            tagTABTYPE tab = ProgramFixture.Ui(() => Module1.GetCurrentTab());
             foreach (var d in dialogs)
                 ProgramFixture.Ui(() =>
                 {
-                    byte* e = (byte*)d.create();
+                    byte* e = Page(d.page);
+                    Tabs.SelectedIndex = d.page;
                     try
                     {
                         *(int*)(e + d.intensity) = 30;
@@ -53,7 +57,7 @@ namespace Scanner.Tests
                     }
                     finally
                     {
-                        Close(e);
+                        Tabs.SelectedIndex = 0;
                         Module1.SetProbeIntensity(0);
                         Module1.SetProbeContrast(0);
                     }
@@ -63,8 +67,6 @@ namespace Scanner.Tests
                 Assert.True(Module1.GetAdvChange() && Module1.GetAutoChange());
                 Module1.SetAdvChange(false);
                 Module1.SetAutoChange(false);
-                Module1.SetInAutoScanDialog(false);
-                Module1.SetCurrentTab(tab);
             });
         }
 
@@ -75,7 +77,8 @@ namespace Scanner.Tests
             ProgramFixture.Ui(() =>
             {
                 int fieldSize = Module1.iFieldSize;
-                byte* e = (byte*)Module1.CreateImageEnhancementDialog(null);
+                byte* e = Page(3);
+                Tabs.SelectedIndex = 3;
                 try
                 {
                     Item(e, 1228).Text = "12.9";
@@ -94,7 +97,7 @@ namespace Scanner.Tests
                 }
                 finally
                 {
-                    Close(e);
+                    Tabs.SelectedIndex = 0;
                     Module1.iFieldSize = fieldSize;
                 }
             });
@@ -109,8 +112,8 @@ namespace Scanner.Tests
                 int Width(void* w, int id) => ((PictureBox)Item(w, id)).Image.Width;
                 int File(byte* w, int offset) => Image.FromFile(ATL.RawData.Get(w + offset)).Width;
 
-                byte* a = (byte*)Module1.CreateAutoScanDialog(null);
-                byte* f = (byte*)Module1.CreateFarmDialog(null);
+                byte* a = Page(0), f = Page(2);
+                Tabs.SelectedIndex = 2; // the exam page shows its controls
                 bool exam = Module1.GetStartExam(), calculations = Module1.GetEnableCalculations();
                 try
                 {
@@ -151,37 +154,36 @@ namespace Scanner.Tests
                     Module1.usImage.SetImageAScan(false);
                     Module1.SetStartExam(exam);
                     Module1.SetEnableCalculations(calculations);
-                    Module1.SetInAutoScanDialog(false);
-                    Close(a);
-                    Close(f);
+                    Tabs.SelectedIndex = 0;
                 }
             });
         }
 
         [Fact]
-        public void ATabSelectionShowsItsPage()
+        public void ATabSelectionShowsItsPageAndPageTwoOnlyWithTabPanes()
         {
-            Frozen();
-            tagTABTYPE tab = ProgramFixture.Ui(() => Module1.GetCurrentTab());
             ProgramFixture.Ui(() =>
             {
-                Form host = new Form();
-                host.Show();
+                TabControl tabs = Tabs;
+                CTabCntrlUIPages* pages = (CTabCntrlUIPages*)Module1.CWndFromHandle(Handle(tabs));
+                Control advanced = tabs.TabPages[1].Controls[0], exam = tabs.TabPages[2].Controls[0];
                 try
                 {
-                    CTabCntrlUIPages* pages = Module1.CreateTabPages(Module1.CWndFromHandle(Handle(host)), 1);
-                    TabControl tabs = (TabControl)Window(pages);
-                    Control advanced = tabs.TabPages[1].Controls[0];
-                    Assert.False(advanced.Visible);
                     tabs.SelectedIndex = 1;
                     Assert.True(advanced.Visible);
-                    Assert.Equal(1, tabs.SelectedIndex);
+                    Assert.False(tabs.TabPages[0].Controls[0].Visible);
+                    pages->bShowTabPanes = 0;
+                    tabs.SelectedIndex = 2;
+                    Assert.False(exam.Visible);
+                    pages->bShowTabPanes = 1;
+                    tabs.SelectedIndex = 1;
+                    tabs.SelectedIndex = 2;
+                    Assert.True(exam.Visible);
                 }
                 finally
                 {
-                    host.Dispose();
-                    Module1.SetInAutoScanDialog(false);
-                    Module1.SetCurrentTab(tab);
+                    pages->bShowTabPanes = 1;
+                    tabs.SelectedIndex = 0;
                 }
             });
         }
