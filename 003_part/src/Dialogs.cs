@@ -164,9 +164,11 @@ internal unsafe partial class Module1
         return pages;
     }
 
-    /// <summary>The splash window; its timer hides it.</summary>
+    /// <summary>The splash window, while the splash is enabled; its timer hides it.</summary>
     internal static CSplashWnd* ShowSplashScreen()
     {
+        if (boo == 0)
+            return null;
         CSplashWnd* splash = (CSplashWnd*)calloc(1u, (uint)sizeof(CSplashWnd));
         Form form = new Form { FormBorderStyle = FormBorderStyle.None, ClientSize = new Size(320, 120), ShowInTaskbar = false };
         form.Controls.Add(new Label { Text = "Ultrasound scanner", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter });

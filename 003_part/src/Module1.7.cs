@@ -232,6 +232,7 @@ internal unsafe partial class Module1
         form.Controls.Add(viewPanel);
         form.Controls.Add(uiPanel);
         RegisterWindow(form, (CWnd*)frame, GetMainFrameThisMessageMap(frame));
+        form.Menu = new MainMenu(new[] { new MenuItem("&Help", new[] { new MenuItem("&About", (s, e) => ShowAboutBox(null)) }) });
 
         pView = (CSeeMoreGPView*)CreateSeeMoreGPView();
         int viewHandle = RegisterWindow(viewPanel, (CWnd*)pView, GetViewMessageMap(pView));
@@ -281,12 +282,14 @@ internal unsafe partial class Module1
     #endregion
 }
 
-internal static class ScannerProgram
+internal static unsafe class ScannerProgram
 {
     [STAThread]
     private static void Main()
     {
         Application.EnableVisualStyles();
+        Module1.SetSplashEnabled(1);
+        Module1.ShowSplashScreen();
         Form form = Module1.InitializeProgram();
         if (Module1.prbGetNumberAttachedProbes() > 0)
             Module1.StartRunningProbe();

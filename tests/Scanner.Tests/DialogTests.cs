@@ -191,7 +191,8 @@ namespace Scanner.Tests
         [Fact]
         public void TheSplashHidesAfterItsTimerAndTheAboutBoxShowsTheVersion()
         {
-            IntPtr splash = ProgramFixture.Ui(() => (IntPtr)Module1.ShowSplashScreen());
+            Assert.Equal(IntPtr.Zero, ProgramFixture.Ui(() => (IntPtr)Module1.ShowSplashScreen()));
+            IntPtr splash = ProgramFixture.Ui(() => { Module1.SetSplashEnabled(1); return (IntPtr)Module1.ShowSplashScreen(); });
             Control form = ProgramFixture.Ui(() => Window((void*)splash));
             Assert.True(ProgramFixture.Ui(() => form.Visible));
             Assert.True(ProgramFixture.WaitFor(() => !form.Visible, 3000));
@@ -199,9 +200,10 @@ namespace Scanner.Tests
 
             ProgramFixture.Ui(() =>
             {
-                CAboutDlg* about = Module1.ShowAboutBox(null);
-                Assert.Contains(typeof(Module1).Assembly.GetName().Version.ToString(), Item(about, 1232).Text);
-                Close(about);
+                ProgramFixture.Form.Menu.MenuItems[0].MenuItems[0].PerformClick(); // Help, About
+                Form about = Application.OpenForms[Application.OpenForms.Count - 1];
+                Assert.Contains(typeof(Module1).Assembly.GetName().Version.ToString(), ProgramFixture.FindById(about, 1232).Text);
+                about.Dispose();
             });
         }
 
