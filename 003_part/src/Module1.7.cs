@@ -274,7 +274,7 @@ internal unsafe partial class Module1
         panel.Controls.Add(new TextBox { Tag = IDC_TGC_FIXED_BRIGHTNESS, Bounds = new Rectangle(115, 140, 95, 24), Visible = false });
         TabControl tabs = new TabControl { Tag = IDC_VIEW_TAB, Bounds = new Rectangle(10, 175, 200, 120) };
         tabs.TabPages.Add("Image");
-        tabs.TabPages.Add("Measure");
+        tabs.TabPages.Add("TGC");
         panel.Controls.Add(tabs);
         return panel;
     }
