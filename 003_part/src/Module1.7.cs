@@ -227,7 +227,7 @@ internal unsafe partial class Module1
         CMainFrame* frame = (CMainFrame*)calloc(1u, (uint)sizeof(CMainFrame));
         SetWindowFrame(frame);
         Form form = new Form { Text = "Ultrasound scanner", ClientSize = new Size(1310, 520), KeyPreview = true };
-        Panel viewPanel = new Panel { Bounds = new Rectangle(0, 0, 640, 520), BackColor = Color.Black };
+        Panel viewPanel = new ViewWindow { Bounds = new Rectangle(0, 0, 640, 520), BackColor = Color.Black };
         Panel uiPanel = CreateControlPanel(new Rectangle(640, 0, 670, 520));
         form.Controls.Add(viewPanel);
         form.Controls.Add(uiPanel);

@@ -14,7 +14,7 @@
 // Get...ThisMessageMap function and passes it to RegisterWindow. DispatchMessageMap then routes
 // to the map's handlers: SendMessageW and WindowProcBase for any message, timers (WM_TIMER), the
 // window's own mouse, key, size and close input (WM_LBUTTONDOWN ... WM_MOUSEWHEEL, WM_KEYDOWN,
-// WM_SIZE, WM_CLOSE), and the events of its child controls that have an id: a button click or
+// WM_CHAR, WM_SIZE, WM_CLOSE), and the events of its child controls that have an id: a button click or
 // combo box selection as WM_COMMAND (BN_CLICKED, CBN_SELCHANGE; lParam the child's HWND), a
 // trackbar's scroll as WM_HSCROLL/WM_VSCROLL (SB_THUMBTRACK and the position; lParam the child's
 // HWND) and a tab change as WM_NOTIFY (TCN_SELCHANGE). A child's command or notification goes to
@@ -291,6 +291,8 @@ unsafe internal partial class Module1
             DispatchTo(h, 0x20A, (uint)(e.Delta << 16) | MouseKeys(e.Button), p.Y << 16 | p.X & 0xFFFF, out _);
         };
         c.KeyDown += (s, e) => DispatchTo(h, 0x100, (uint)e.KeyValue, 1, out _);
+        if (!(c is Form))
+            c.KeyPress += (s, e) => DispatchTo(h, 0x102, e.KeyChar, 1, out _);
         c.Resize += (s, e) => DispatchTo(h, 5, 0, c.ClientSize.Height << 16 | c.ClientSize.Width & 0xFFFF, out _);
         if (c is Form form)
             form.FormClosing += (s, e) =>
@@ -311,6 +313,18 @@ unsafe internal partial class Module1
         HookControl(c); // its own events, reflected to it when its parent has no entry for them
         foreach (Control child in c.Controls)
             HookTree(child);
+    }
+
+    /// <summary>A view's window: a panel that a click gives the keyboard focus, as a view takes it.</summary>
+    internal sealed class ViewWindow : Panel
+    {
+        public ViewWindow() { SetStyle(ControlStyles.Selectable, true); }
+
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            Focus();
+            base.OnMouseDown(e);
+        }
     }
 
     static void HookTree(Control c)
