@@ -12,7 +12,7 @@ namespace Scanner.Tests
     [Collection("Program")]
     public unsafe class MeasurementTests : IDisposable
     {
-        const uint Down = 0x201, Move = 0x200, Up = 0x202, DblClk = 0x203, Char = 0x102;
+        const uint Down = 0x201, Move = 0x200, Up = 0x202, DblClk = 0x203;
 
         public MeasurementTests()
         {
@@ -231,8 +231,11 @@ namespace Scanner.Tests
         {
             Send(Down, 300, 150);
             Send(Up, 300, 150, 0);
+            // Typed on the view: its key presses come to it as WM_CHAR.
+            var view = Module1.ControlOf((int)((CWnd*)Module1.pView)->m_hWnd);
+            MethodInfo press = typeof(System.Windows.Forms.Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance);
             foreach (char c in "LIVER\b\r!")
-                Send(Char, 0, 0, c);
+                ProgramFixture.Ui(() => press.Invoke(view, new object[] { new System.Windows.Forms.KeyPressEventArgs(c) }));
             Assert.False(ProgramFixture.Ui(() => Module1.GetInAnnotation()));
             Assert.Equal("LIVE", ProgramFixture.Ui(() =>
             {
