@@ -14,8 +14,8 @@
 // Get...ThisMessageMap function and passes it to RegisterWindow. DispatchMessageMap then routes
 // to the map's handlers: SendMessageW and WindowProcBase for any message, timers (WM_TIMER), the
 // window's own mouse, key, size and close input (WM_LBUTTONDOWN ... WM_MOUSEWHEEL, WM_KEYDOWN,
-// WM_CHAR, WM_SIZE, WM_CLOSE), and the events of its child controls that have an id: a button click or
-// combo box selection as WM_COMMAND (BN_CLICKED, CBN_SELCHANGE; lParam the child's HWND), a
+// WM_CHAR, WM_SIZE, WM_CLOSE), and the events of its child controls that have an id: a button
+// click or combo box selection as WM_COMMAND (BN_CLICKED, CBN_SELCHANGE; lParam the child's HWND), a
 // trackbar's scroll as WM_HSCROLL/WM_VSCROLL (SB_THUMBTRACK and the position; lParam the child's
 // HWND) and a tab change as WM_NOTIFY (TCN_SELCHANGE). A child's command or notification goes to
 // the nearest enclosing window with a map, and back to the child's own map (reflection) if that
