@@ -13,7 +13,6 @@ namespace Scanner.Tests
         static Control Item(void* w, int id) => ProgramFixture.FindById(Window(w), id);
         static int Handle(Control c) => Module1.HandleOf(c);
         static void Command(void* w, int id) => Module1.SendMessageW(Handle(Window(w)), 0x111, (uint)id, Handle(Item(w, id)));
-        static void Close(void* w) => Window(w).Dispose();
         // The program's tab pages and the dialog on each: automatic, advanced, exam, enhancement.
         static TabControl Tabs => (TabControl)ProgramFixture.FindById(ProgramFixture.Form, Module1.IDC_TAB_PAGES);
         static byte* Page(int i) => (byte*)Module1.CWndFromHandle(Handle(Tabs.TabPages[i].Controls[0]));
