@@ -158,7 +158,7 @@ internal unsafe partial class Module1
         CWnd* Page(int i) => CWndFromHandle(HandleOf(tabs.TabPages[i]));
         CreateAutoScanDialog(Page(0));
         CreateAdvancedDialog(Page(1));
-        CreateFarmDialog(Page(2));
+        pFarmDialog = CreateFarmDialog(Page(2));
         CreateImageEnhancementDialog(Page(3));
         ShowTabPage(pages, 0);
         return pages;

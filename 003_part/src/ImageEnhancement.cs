@@ -18,8 +18,8 @@ internal unsafe class ImageEnhancement {
     private HashSet<int> enabledProbes = new HashSet<int>();
     private Dictionary<int, int> filterTypes = new Dictionary<int, int>();
     private int iFilterVersion;
-    private int[] iAcuParams = { 1, 32 };
-    private tagMISCFILTERPARAMS miscParams = new tagMISCFILTERPARAMS { iFieldSize = 3, fGain = 1.0f, fThreshold = 4.0f };
+    internal int[] iAcuParams = { 1, 32 };
+    internal tagMISCFILTERPARAMS miscParams = new tagMISCFILTERPARAMS { iFieldSize = 3, fGain = 1.0f, fThreshold = 4.0f };
     private string sParamsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FilterParams.txt");
 
     /// <summary>Whether the filter is on for the selected probe.</summary>
@@ -66,8 +66,8 @@ internal unsafe class ImageEnhancement {
 
     /// <summary>
     /// Reads the parameter file into pars and fltrPrms and uses them: the speckle filter's
-    /// parameters, the misc parameters, and the filter type for the selected probe. False if the
-    /// file is missing, short or not numbers.
+    /// parameters, the misc parameters, and the filter type for the selected probe, on unless it is
+    /// NO_FILTER. False if the file is missing, short or not numbers.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
     public bool ReadAcuFilterParamsFile(int* pars, tagMISCFILTERPARAMS* fltrPrms) {
@@ -91,6 +91,7 @@ internal unsafe class ImageEnhancement {
         for (int i = 0; i < ACU_FILTER_PARAMS; i++) iAcuParams[i] = pars[i] = acu[i];
         *fltrPrms = miscParams = misc;
         SetImageFilterType(Module1.GetProbeIndex(), misc.iFilterType);
+        SetImageFilterEnabled(Module1.GetProbeIndex(), misc.iFilterType != 0);
         return true;
     }
 

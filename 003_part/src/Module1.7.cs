@@ -25,6 +25,7 @@ internal unsafe partial class Module1
 
     internal static CUIWindow* pUiWindow;
     internal static CSeeMoreGPView* pView;
+    internal static CDlgFarm* pFarmDialog;
 
     private static AFX_MSGMAP* uiWindowMap, viewMap, frameMap, baseOnlyMap;
     private static CRuntimeClass* docClass, viewClass, childFrameClass;
@@ -223,6 +224,10 @@ internal unsafe partial class Module1
         usImage = new USImage();
         if (InitializeProbes() > 0)
             SelectProbe(0);
+        // The filter chosen before, from its parameter file.
+        int* filterParams = stackalloc int[ImageEnhancement.ACU_FILTER_PARAMS];
+        tagMISCFILTERPARAMS filter;
+        ReadAcuFilterParamsFile(filterParams, &filter);
 
         CMainFrame* frame = (CMainFrame*)calloc(1u, (uint)sizeof(CMainFrame));
         SetWindowFrame(frame);
@@ -232,7 +237,7 @@ internal unsafe partial class Module1
         form.Controls.Add(viewPanel);
         form.Controls.Add(uiPanel);
         RegisterWindow(form, (CWnd*)frame, GetMainFrameThisMessageMap(frame));
-        form.Menu = new MainMenu(new[] { new MenuItem("&Help", new[] { new MenuItem("&About", (s, e) => ShowAboutBox(null)) }) });
+        form.Menu = CreateMainMenu();
 
         pView = (CSeeMoreGPView*)CreateSeeMoreGPView();
         int viewHandle = RegisterWindow(viewPanel, (CWnd*)pView, GetViewMessageMap(pView));
@@ -256,6 +261,71 @@ internal unsafe partial class Module1
         if (pages != null)
             ControlOf(HandleOf((CWnd*)pages)).Location = new Point(220, 10);
         return form;
+    }
+
+    /// <summary>
+    /// The menus: measuring, the calculations (a type starts them on the exam page, as its reset
+    /// does) and their results, the image filter, and Help.
+    /// </summary>
+    private static MainMenu CreateMainMenu()
+    {
+        MenuItem Measure(string text, tagMEASUREMENT type) => new MenuItem(text, (s, e) =>
+        {
+            SetInMeasurementsDialog(type != tagMEASUREMENT.MEAS_DESELECT);
+            SetMeasurementType(type);
+        });
+        MenuItem Calculation(string text, tagCALCULATIONTYPE type) => new MenuItem(text, (s, e) =>
+        {
+            SetCalculationType(type);
+            if (type == tagCALCULATIONTYPE.CALCULATIONS_NONE)
+                SetPerformingCalculations(false);
+            else
+                FarmResetMeasurements(pFarmDialog);
+        });
+        MenuItem Filter(string text, tagIMAGEFILTERTYPE type) => new MenuItem(text, (s, e) => SelectImageFilter(type));
+        return new MainMenu(new[]
+        {
+            new MenuItem("&Measure", new[]
+            {
+                Measure("&Distance", tagMEASUREMENT.MEAS_DISTANCE), Measure("&Circle", tagMEASUREMENT.MEAS_CIRCLE),
+                Measure("&Angle", tagMEASUREMENT.MEAS_ANGLE), Measure("A&rea", tagMEASUREMENT.MEAS_AREA), Measure("&Off", tagMEASUREMENT.MEAS_DESELECT)
+            }),
+            new MenuItem("&Calculations", new[]
+            {
+                Calculation("&Distance", tagCALCULATIONTYPE.CALCULATIONS_DISTANCE),
+                Calculation("Distance on &calipers", tagCALCULATIONTYPE.CALCULATIONS_DISTANCE_ON_CALIPERS),
+                Calculation("&HC", tagCALCULATIONTYPE.CALCULATIONS_HC), Calculation("&AC", tagCALCULATIONTYPE.CALCULATIONS_AC),
+                Calculation("&Leg length", tagCALCULATIONTYPE.CALCULATIONS_LEG_LENGTH),
+                Calculation("&Thigh length", tagCALCULATIONTYPE.CALCULATIONS_THIGH_LENGTH),
+                Calculation("A&rm length", tagCALCULATIONTYPE.CALCULATIONS_ARM_LENGTH),
+                Calculation("&Bladder volume", tagCALCULATIONTYPE.BLADDER_CALCULATION), Calculation("&None", tagCALCULATIONTYPE.CALCULATIONS_NONE),
+                new MenuItem("-"),
+                new MenuItem("&OB", (s, e) => CalculateOB(GetCalculationType())),
+                new MenuItem("&Urology volume", (s, e) => CalculateUrologyVolumes(GetCalculationType())),
+                new MenuItem("A&FI", (s, e) => CalculateAmnioticFluidIndex())
+            }),
+            new MenuItem("&Filter", new[]
+            {
+                Filter("&None", tagIMAGEFILTERTYPE.NO_FILTER), Filter("&Speckle", tagIMAGEFILTERTYPE.ACUIMAGES_DEFAULT_FILTER),
+                Filter("S&harpen", tagIMAGEFILTERTYPE.SAPHENIA_DEFAULT_FILTER), Filter("&Median", tagIMAGEFILTERTYPE.CUSTOM_FILTER)
+            }),
+            new MenuItem("&Help", new[] { new MenuItem("&About", (s, e) => ShowAboutBox(null)) })
+        });
+    }
+
+    /// <summary>
+    /// Sets the filter of the selected probe (off for NO_FILTER) and writes it to the filter
+    /// parameter file, which the next start reads.
+    /// </summary>
+    private static void SelectImageFilter(tagIMAGEFILTERTYPE type)
+    {
+        ImageEnhancement filters = GetImageEnhancement(prbImgEnhancement);
+        filters.SetImageFilterEnabled(GetProbeIndex(), type != tagIMAGEFILTERTYPE.NO_FILTER);
+        filters.SetImageFilterType(GetProbeIndex(), (int)type);
+        tagMISCFILTERPARAMS parameters = filters.miscParams;
+        parameters.iFilterType = (int)type;
+        fixed (int* pars = filters.iAcuParams)
+            WriteAcuFilterParamsFile(pars, parameters);
     }
 
     /// <summary>

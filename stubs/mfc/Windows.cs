@@ -315,10 +315,19 @@ unsafe internal partial class Module1
             HookTree(child);
     }
 
-    /// <summary>A view's window: a panel that a click gives the keyboard focus, as a view takes it.</summary>
+    /// <summary>A view's window: a panel that a click gives the keyboard focus, as a view takes it,
+    /// and that paints the program's display again where it was covered (by a menu, say).</summary>
     internal sealed class ViewWindow : Panel
     {
         public ViewWindow() { SetStyle(ControlStyles.Selectable, true); }
+
+        protected override void OnPaintBackground(PaintEventArgs e) { }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            if (usImage != null)
+                RefreshTheDisplay();
+        }
 
         protected override void OnMouseDown(MouseEventArgs e)
         {

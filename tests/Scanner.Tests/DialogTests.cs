@@ -197,9 +197,9 @@ namespace Scanner.Tests
             Assert.True(ProgramFixture.WaitFor(() => !form.Visible, 3000));
             ProgramFixture.Ui(() => form.Dispose());
 
+            ProgramFixture.Menu("Help", "About");
             ProgramFixture.Ui(() =>
             {
-                ProgramFixture.Form.Menu.MenuItems[0].MenuItems[0].PerformClick(); // Help, About
                 Form about = Application.OpenForms[Application.OpenForms.Count - 1];
                 Assert.Contains(typeof(Module1).Assembly.GetName().Version.ToString(), ProgramFixture.FindById(about, 1232).Text);
                 about.Dispose();

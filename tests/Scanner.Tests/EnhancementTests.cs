@@ -44,18 +44,15 @@ namespace Scanner.Tests
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "scanner-" + Guid.NewGuid().ToString("N"))).FullName;
             string before = ProgramFixture.Ui(() => Module1.GetCalculationsFolderPath());
             ProgramFixture.ScanThenFreeze(1);
-            ProgramFixture.Ui(() =>
-            {
-                Module1.SetCalculationsFolderPath(folder);
-                Module1.SetCalculationType(tagCALCULATIONTYPE.BLADDER_CALCULATION);
-                Module1.SetPerformingCalculations(true);
-                Module1.StartRunningProbe();
-            });
+            ProgramFixture.Ui(() => Module1.SetCalculationsFolderPath(folder));
+            // Calculations, Bladder volume, then Run; Freeze saves.
+            ProgramFixture.Menu("Calculations", "Bladder volume");
+            ProgramFixture.Click(Module1.IDC_FREEZE);
             try
             {
                 Assert.True(ProgramFixture.WaitFor(() => Module1.GetTotalScans() >= 5));
                 Assert.True(Yellow(ProgramFixture.Shot()) > 50);
-                ProgramFixture.Ui(() => Module1.StopRunningProbe());
+                ProgramFixture.Click(Module1.IDC_FREEZE);
 
                 // Saved at freeze: date, time, the peak volume (the phantom's dark region, about
                 // 42 x 48 mm on the image), its quality and its cine frame.
@@ -81,10 +78,9 @@ namespace Scanner.Tests
                 {
                     if (Module1.GetScanRunning())
                         Module1.StopRunningProbe();
-                    Module1.SetCalculationType(tagCALCULATIONTYPE.CALCULATIONS_NONE);
-                    Module1.SetPerformingCalculations(false);
                     Module1.SetCalculationsFolderPath(before);
                 });
+                ProgramFixture.Menu("Calculations", "None");
                 Directory.Delete(folder, true);
             }
         }
@@ -93,8 +89,8 @@ namespace Scanner.Tests
         public void EachFilterTypeChangesTheFrameAsItShould()
         {
             ProgramFixture.ScanThenFreeze();
-            ImageEnhancement filters = Filters;
-            int probe = ProgramFixture.Ui(() => Module1.GetProbeIndex());
+            string file = Path.GetTempFileName();
+            ProgramFixture.Ui(() => Filters.SetParamsFile(file));
             int samples = ProgramFixture.Ui(() => Module1.usImage.GetSamplesPerVector());
             byte[] frame = new byte[ProgramFixture.Ui(() => Module1.usImage.GetImageBufferSize())];
             Random random = new Random(1);
@@ -103,12 +99,11 @@ namespace Scanner.Tests
             // A lone bright speck, one vector wide.
             for (int i = 400; i < 406; i++)
                 frame[100 * samples + i] = 255;
-            Bitmap Draw(tagIMAGEFILTERTYPE type)
+            Bitmap Draw(string filter)
             {
+                ProgramFixture.Menu("Filter", filter);
                 ProgramFixture.Ui(() =>
                 {
-                    filters.SetImageFilterEnabled(probe, type != tagIMAGEFILTERTYPE.NO_FILTER);
-                    filters.SetImageFilterType(probe, (int)type);
                     fixed (byte* f = frame)
                         Module1.usImage.DrawUSImage(f);
                 });
@@ -116,10 +111,10 @@ namespace Scanner.Tests
             }
             try
             {
-                Bitmap plain = Draw(tagIMAGEFILTERTYPE.NO_FILTER);
-                Bitmap speckle = Draw(tagIMAGEFILTERTYPE.ACUIMAGES_DEFAULT_FILTER);
-                Bitmap sharp = Draw(tagIMAGEFILTERTYPE.SAPHENIA_DEFAULT_FILTER);
-                Bitmap median = Draw(tagIMAGEFILTERTYPE.CUSTOM_FILTER);
+                Bitmap plain = Draw("None");
+                Bitmap speckle = Draw("Speckle");
+                Bitmap sharp = Draw("Sharpen");
+                Bitmap median = Draw("Median");
                 Assert.True(Max(plain) > 200);
                 // Speckle smoothed, the speck kept; sharpened; the speck removed by the median.
                 Assert.True(Std(speckle) < 0.9 * Std(plain) && Max(speckle) > 200);
@@ -128,35 +123,37 @@ namespace Scanner.Tests
             }
             finally
             {
-                ProgramFixture.Ui(() => filters.SetImageFilterEnabled(probe, false));
+                ProgramFixture.Menu("Filter", "None");
+                File.Delete(file);
             }
         }
 
         [Fact]
-        public void FilterParametersRoundTripThroughTheirFile()
+        public void AChosenFilterIsWrittenAndReadBackAtTheNextStart()
         {
             string file = Path.GetTempFileName();
             ImageEnhancement filters = Filters;
             int probe = ProgramFixture.Ui(() => Module1.GetProbeIndex());
-            // The filters' own values, so that the read leaves them as they were.
-            int* pars = stackalloc int[] { 1, 32 };
             int* back = stackalloc int[2];
-            tagMISCFILTERPARAMS misc = new tagMISCFILTERPARAMS
-            {
-                iFilterType = (int)tagIMAGEFILTERTYPE.CUSTOM_FILTER, iFieldSize = 3, fGain = 1.0f, fThreshold = 4.0f
-            }, read;
+            tagMISCFILTERPARAMS* read = stackalloc tagMISCFILTERPARAMS[1];
             try
             {
-                filters.SetParamsFile(file);
-                Assert.True(Module1.WriteAcuFilterParamsFile(pars, misc));
-                Assert.True(Module1.ReadAcuFilterParamsFile(back, &read));
+                ProgramFixture.Ui(() => filters.SetParamsFile(file));
+                ProgramFixture.Menu("Filter", "Median");
+                // A new start has no filter until it reads the file, as InitializeProgram does.
+                ProgramFixture.Ui(() => { filters.SetImageFilterEnabled(probe, false); filters.SetImageFilterType(probe, 0); });
+                Assert.True(ProgramFixture.Ui(() => Module1.ReadAcuFilterParamsFile(back, read)));
                 Assert.Equal(new[] { 1, 32 }, new[] { back[0], back[1] });
-                Assert.Equal(misc, read);
+                Assert.Equal(new tagMISCFILTERPARAMS { iFilterType = 3, iFieldSize = 3, fGain = 1.0f, fThreshold = 4.0f }, *read);
+                Assert.True(ProgramFixture.Ui(() => Module1.GetImageFilterEnabled()));
                 Assert.Equal(tagIMAGEFILTERTYPE.CUSTOM_FILTER, Module1.GetImageFilterType(probe));
+
+                ProgramFixture.Menu("Filter", "None");
+                Assert.True(ProgramFixture.Ui(() => Module1.ReadAcuFilterParamsFile(back, read)));
+                Assert.False(ProgramFixture.Ui(() => Module1.GetImageFilterEnabled()));
             }
             finally
             {
-                filters.SetImageFilterType(probe, 0);
                 File.Delete(file);
             }
         }

@@ -54,10 +54,13 @@ namespace Scanner.Tests
             ProgramFixture.Ui(() => Module1.SendMessageW((int)((CWnd*)Module1.pView)->m_hWnd, message, wParam, y << 16 | x));
         }
 
-        /// <summary>Presses at the first point, moves through the others and releases at the last.</summary>
-        static void Drag(tagMEASUREMENT type, params int[] xy)
+        /// <summary>
+        /// Chooses the measurement in the Measure menu, then presses at the first point, moves through
+        /// the others and releases at the last.
+        /// </summary>
+        static void Drag(string measurement, params int[] xy)
         {
-            ProgramFixture.Ui(() => { Module1.SetInMeasurementsDialog(true); Module1.SetMeasurementType(type); });
+            ProgramFixture.Menu("Measure", measurement);
             Send(Down, xy[0], xy[1]);
             for (int i = 2; i < xy.Length; i += 2)
                 Send(Move, xy[i], xy[i + 1]);
@@ -97,7 +100,7 @@ namespace Scanner.Tests
         [Fact]
         public void ADraggedDistanceIsMeasuredInMillimetres()
         {
-            Drag(tagMEASUREMENT.MEAS_DISTANCE, 220, 150, 260, 180, 320, 150);
+            Drag("Distance", 220, 150, 260, 180, 320, 150);
             // The line of the first move was taken back: one line, one distance, from the press.
             Assert.Equal(1, Entities);
             Assert.Equal(1, Distances);
@@ -114,7 +117,7 @@ namespace Scanner.Tests
         [Fact]
         public void ACircleOnItsDiameterAndAnAngleFromTheCentre()
         {
-            Drag(tagMEASUREMENT.MEAS_CIRCLE, 250, 300, 350, 300);
+            Drag("Circle", 250, 300, 350, 300);
             double d = 10 * MmPerPixel;
             Assert.Equal(string.Format("C: {0:N2} cm  A: {1:N2} cm²", Math.PI * d, Math.PI * d * d / 4), LastLabel());
             Assert.Equal(1, ProgramFixture.Ui(() => Module1.GetNoOfAerialMeasurements()));
@@ -122,7 +125,7 @@ namespace Scanner.Tests
             Assert.True(Yellow(ProgramFixture.Shot(), 290, 245, 310, 255) > 10);
 
             // The centre of the image is (320, 285).
-            Drag(tagMEASUREMENT.MEAS_ANGLE, 420, 285, 320, 185);
+            Drag("Angle", 420, 285, 320, 185);
             Assert.Equal("90.0°", LastLabel());
             Assert.True(Yellow(ProgramFixture.Shot(), 330, 283, 410, 288) > 60);
         }
@@ -130,7 +133,7 @@ namespace Scanner.Tests
         [Fact]
         public void AFreehandAreaIsClosedWithItsAreaAndCircumference()
         {
-            Drag(tagMEASUREMENT.MEAS_AREA, 260, 150, 360, 150, 360, 250, 260, 250);
+            Drag("Area", 260, 150, 360, 150, 360, 250, 260, 250);
             double side = 10 * MmPerPixel;
             Assert.Equal(string.Format("A: {0:N2} cm²  C: {1:N2} cm", side * side, 4 * side), LastLabel());
             Assert.Equal(1, ProgramFixture.Ui(() => Module1.GetNoOfAerialMeasurements()));
@@ -147,7 +150,7 @@ namespace Scanner.Tests
             Assert.True(ProgramFixture.Ui(() => Module1.GetInAnnotation()));
             Assert.True(Yellow(ProgramFixture.Shot(), 302, 152, 318, 168) > 10);
 
-            ProgramFixture.Ui(() => { Module1.SetInMeasurementsDialog(true); Module1.SetMeasurementType(tagMEASUREMENT.MEAS_DISTANCE); });
+            ProgramFixture.Menu("Measure", "Distance");
             Send(Move, 200, 400, 0);
             Assert.True(Yellow(ProgramFixture.Shot(), 193, 393, 208, 408) > 20);
             Send(Move, 250, 400, 0);
@@ -155,6 +158,13 @@ namespace Scanner.Tests
             Assert.Equal(0, Yellow(moved, 193, 393, 208, 408));
             Assert.True(Yellow(moved, 243, 393, 258, 408) > 20);
             Assert.True(Yellow(moved, 302, 152, 318, 168) > 10);
+
+            // Off, a press places a pointer again.
+            ProgramFixture.Menu("Measure", "Off");
+            Send(Down, 200, 300);
+            Send(Up, 200, 300, 0);
+            Assert.Equal(2, Entities);
+            Assert.True(ProgramFixture.Ui(() => Module1.GetInAnnotation()));
         }
 
         [Fact]
@@ -178,14 +188,14 @@ namespace Scanner.Tests
         [Fact]
         public void TheUrologyVolumeOfThreeDistances()
         {
-            Line(150, 100, 250, 100);
-            Line(150, 140, 350, 140);
-            Assert.Equal(0f, ProgramFixture.Ui(() => Module1.CalculateUrologyVolumes(tagCALCULATIONTYPE.CALCULATIONS_DISTANCE)));
-            Line(150, 180, 450, 180);
+            Drag("Distance", 150, 100, 250, 100);
+            Drag("Distance", 150, 140, 350, 140);
+            ProgramFixture.Menu("Calculations", "Urology volume");
+            Assert.Empty(Results());
+            Drag("Distance", 150, 180, 450, 180);
             double d = MmPerPixel * 100;
-            float volume = ProgramFixture.Ui(() => Module1.CalculateUrologyVolumes(tagCALCULATIONTYPE.CALCULATIONS_DISTANCE));
-            Assert.Equal(0.523 * d * 2 * d * 3 * d / 1000, volume, 2);
-            Assert.Equal(new[] { string.Format("V: {0,4:d} ml", (int)(volume + 5) / 10 * 10) }, Results());
+            ProgramFixture.Menu("Calculations", "Urology volume");
+            Assert.Equal(new[] { string.Format("V: {0,4:d} ml", (int)(0.523 * d * 2 * d * 3 * d / 1000 + 5) / 10 * 10) }, Results());
             Bitmap shot = ProgramFixture.Shot();
             Assert.True(Yellow(shot, 40, 75, 100, 95) > 20 && Yellow(shot, 40, 100, 100, 120) > 20);
         }
@@ -194,8 +204,8 @@ namespace Scanner.Tests
         public void TheAfiOfFourDistancesAndTheResultsListedAndCleared()
         {
             for (int i = 1; i <= 4; i++)
-                Line(300, 40 * i, 300 + 50 * i, 40 * i);
-            Assert.Equal(MmPerPixel * 500, ProgramFixture.Ui(() => Module1.CalculateAmnioticFluidIndex()), 3);
+                Drag("Distance", 300, 40 * i, 300 + 50 * i, 40 * i);
+            ProgramFixture.Menu("Calculations", "AFI");
             Assert.Equal(new[] { string.Format("AFI: {0,4:N2} cm", MmPerPixel * 50) }, Results());
 
             ProgramFixture.Ui(() => { Module1.RemoveAllEntities(); Module1.RedrawDisplay(); });
@@ -212,18 +222,24 @@ namespace Scanner.Tests
         public void ObMeasurementsGiveTheGestationalAgeOfTheirTables()
         {
             // The head's diameters, 48.6 and 53.4 mm: a circumference of 160 mm, 18 weeks 6 days.
-            Line(150, 300, 400, 300);
-            Line(150, 340, 425, 340);
-            ProgramFixture.Ui(() => Module1.CalculateOB(tagCALCULATIONTYPE.CALCULATIONS_HC));
+            ProgramFixture.Menu("Calculations", "HC");
+            Assert.True(ProgramFixture.Ui(() => Module1.GetPerformingCalculations()));
+            Drag("Distance", 150, 300, 400, 300);
+            Drag("Distance", 150, 340, 425, 340);
+            ProgramFixture.Menu("Calculations", "OB");
             Assert.EndsWith("GA: 18w6d ±12d", Results()[0]);
-            // A femur of 30 mm; an arm longer than its table has no age.
-            Line(150, 380, 305, 380);
-            ProgramFixture.Ui(() => Module1.CalculateOB(tagCALCULATIONTYPE.CALCULATIONS_THIGH_LENGTH));
-            Assert.Equal(string.Format("THIGH_LENGTH: {0:N2} cm  GA: 19w2d ±12d", MmPerPixel * 15.5), Results()[1]);
-            Line(100, 420, 500, 420);
-            ProgramFixture.Ui(() => Module1.CalculateOB(tagCALCULATIONTYPE.CALCULATIONS_ARM_LENGTH));
-            Assert.DoesNotContain("GA", Results()[2]);
-            Assert.Equal(tagCALCULATIONTYPE.CALCULATIONS_ARM_LENGTH, ProgramFixture.Ui(() => Module1.GetCalculationType()));
+            // A femur of 30 mm; an arm longer than its table has no age. A new type starts anew.
+            ProgramFixture.Menu("Calculations", "Thigh length");
+            Assert.Equal(0, Entities);
+            Drag("Distance", 150, 380, 305, 380);
+            ProgramFixture.Menu("Calculations", "OB");
+            Assert.Equal(new[] { string.Format("THIGH_LENGTH: {0:N2} cm  GA: 19w2d ±12d", MmPerPixel * 15.5) }, Results());
+            ProgramFixture.Menu("Calculations", "Arm length");
+            Drag("Distance", 100, 420, 500, 420);
+            ProgramFixture.Menu("Calculations", "OB");
+            Assert.DoesNotContain("GA", Results()[0]);
+            ProgramFixture.Menu("Calculations", "None");
+            Assert.False(ProgramFixture.Ui(() => Module1.GetPerformingCalculations()));
         }
 
         [Fact]
@@ -298,16 +314,10 @@ namespace Scanner.Tests
         [Fact]
         public void AReleaseDuringCalculationsKeepsTheRequiredDistances()
         {
-            bool Release(tagCALCULATIONTYPE type, int lines, bool finished)
+            bool Release(string calculation, int lines, bool finished)
             {
-                ProgramFixture.Ui(() =>
-                {
-                    Module1.ClearCalculationsMeasurements();
-                    Module1.RemoveAllEntities();
-                    Module1.SetCalculationType(type);
-                    Module1.SetPerformingCalculations(true);
-                    Module1.SetMeasurementsFinished(finished);
-                });
+                ProgramFixture.Menu("Calculations", calculation);
+                ProgramFixture.Ui(() => Module1.SetMeasurementsFinished(finished));
                 for (int i = 0; i < lines; i++)
                     Line(220, 100 + 40 * i, 420, 100 + 40 * i);
                 Send(Up, 300, 150, 0);
@@ -316,22 +326,23 @@ namespace Scanner.Tests
 
             // Finished with the required count, the newest distance and its line are dropped:
             // leg length needs 2, the others 3; only leg length and calipers go on calculating.
-            Assert.True(Release(tagCALCULATIONTYPE.CALCULATIONS_LEG_LENGTH, 2, true));
+            Assert.True(Release("Leg length", 2, true));
             Assert.Equal(1, Distances);
             Assert.Equal(1, Entities);
-            Assert.True(Release(tagCALCULATIONTYPE.CALCULATIONS_DISTANCE_ON_CALIPERS, 3, true));
+            Assert.True(Release("Distance on calipers", 3, true));
             Assert.Equal(2, Entities);
-            Assert.False(Release(tagCALCULATIONTYPE.CALCULATIONS_HC, 3, true));
+            Assert.False(Release("HC", 3, true));
             Assert.Equal(2, Distances);
             // A leg length with one distance is not finished yet, so the line stays.
-            Assert.True(Release(tagCALCULATIONTYPE.CALCULATIONS_LEG_LENGTH, 1, true));
+            Assert.True(Release("Leg length", 1, true));
             Assert.False(ProgramFixture.Ui(() => Module1.GetMeasurementsFinished()));
             Assert.Equal(1, Entities);
             // Below the count with nothing to redraw, calculations are off.
-            Assert.False(Release(tagCALCULATIONTYPE.CALCULATIONS_AC, 0, false));
+            Assert.False(Release("AC", 0, false));
 
             // Without calculations, measurements are off once only one entity is left.
-            ProgramFixture.Ui(() => { Module1.SetPerformingCalculations(false); Module1.SetMeasurements(true); });
+            ProgramFixture.Menu("Calculations", "None");
+            ProgramFixture.Ui(() => Module1.SetMeasurements(true));
             Send(Up, 300, 150, 0);
             Assert.True(ProgramFixture.Ui(() => Module1.GetMeasurements()));
             Line(220, 100, 420, 100);

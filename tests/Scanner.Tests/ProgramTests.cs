@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -81,6 +82,13 @@ namespace Scanner.Tests
         }
 
         public static Control FindById(Control parent, int id) => Module1.DialogChild(parent, id);
+
+        /// <summary>Clicks an item of the main window's menus, each named without its '&'.</summary>
+        public static void Menu(string menu, string item)
+        {
+            MenuItem Named(Menu m, string text) => m.MenuItems.Cast<MenuItem>().First(i => i.Text.Replace("&", "") == text);
+            Ui(() => Named(Named(Form.Menu, menu), item).PerformClick());
+        }
     }
 
     [CollectionDefinition("Program")]
