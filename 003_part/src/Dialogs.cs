@@ -44,7 +44,7 @@ internal unsafe partial class Module1
         RegisterDialogTemplate(IDD_ABOUTBOX, () => BuildDialog("About|L1155 L1232"), GetAboutDialogMessageMap(null), (w, dx) => ExchangeAboutDialogData((CAboutDlg*)w, dx));
         RegisterDialogTemplate(IDD_TAB_PAGES, () =>
         {
-            TabControl tabs = new TabControl { Tag = IDC_TAB_PAGES, Size = new Size(440, 380) };
+            TabControl tabs = new TabControl { Tag = IDC_TAB_PAGES, Size = new Size(400, 380) };
             tabs.TabPages.Add("Automatic");
             tabs.TabPages.Add("Advanced");
             tabs.TabPages.Add("Exam");
@@ -56,7 +56,7 @@ internal unsafe partial class Module1
     private static Control BuildDialog(string layout)
     {
         string[] parts = layout.Split('|');
-        Form form = new Form { Text = parts[0], ClientSize = new Size(420, 360), ShowInTaskbar = false };
+        Form form = new Form { Text = parts[0], ClientSize = new Size(390, 360), ShowInTaskbar = false };
         FlowLayoutPanel flow = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true };
         foreach (string item in parts[1].Split(' '))
             flow.Controls.Add(DialogControl(item[0], int.Parse(item.Substring(1))));
@@ -188,7 +188,7 @@ internal unsafe partial class Module1
                 MsgEntry(WM_COMMAND, 0, IDC_APPLY_SETTINGS, (w, m, wp, lp) => { ApplyProbeSettings((CDlgAdvanced*)w); return 0; }),
                 MsgEntry(WM_COMMAND, 0, 1204, (w, m, wp, lp) => { StepCineProgressBack((CDlgAdvanced*)w); return 0; }),
                 MsgEntry(WM_COMMAND, 0, 1205, (w, m, wp, lp) => { StepCineProgressForward((CDlgAdvanced*)w); return 0; }),
-                MsgEntry(WM_HSCROLL, 0, 0, (w, m, wp, lp) => { InitializeAdvancedControls((CDlgAdvanced*)w); return 0; }));
+                MsgEntry(WM_HSCROLL, 0, 0, (w, m, wp, lp) => { InitializeAdvancedControls((CDlgAdvanced*)w); ApplyParamsIndices(); return 0; }));
         return advancedMap;
     }
 
@@ -200,7 +200,7 @@ internal unsafe partial class Module1
                 MsgEntry(WM_COMMAND, 0, IDC_APPLY_SETTINGS, (w, m, wp, lp) => { AutoScanApplyProbeSettings((CDlgAutoScan*)w); return 0; }),
                 MsgEntry(WM_COMMAND, 0, 1023, (w, m, wp, lp) => { AutoScanStepCineBackward((CDlgAutoScan*)w); return 0; }),
                 MsgEntry(WM_COMMAND, 0, 1207, (w, m, wp, lp) => { AutoScanStepCineForward((CDlgAutoScan*)w); return 0; }),
-                MsgEntry(WM_HSCROLL, 0, 0, (w, m, wp, lp) => { AutoScanSaveParamsIndices((CDlgAutoScan*)w); return 0; }));
+                MsgEntry(WM_HSCROLL, 0, 0, (w, m, wp, lp) => { AutoScanSaveParamsIndices((CDlgAutoScan*)w); ApplyParamsIndices(); return 0; }));
         return autoScanMap;
     }
 
@@ -211,7 +211,7 @@ internal unsafe partial class Module1
                 MsgEntry(WM_COMMAND, 0, IDC_APPLY_SETTINGS, (w, m, wp, lp) => { FarmApplyProbeSettings((CDlgFarm*)w); return 0; }),
                 MsgEntry(WM_COMMAND, 0, 1121, (w, m, wp, lp) => { FarmStepSliderDown((CDlgFarm*)w); return 0; }),
                 MsgEntry(WM_COMMAND, 0, 1122, (w, m, wp, lp) => { FarmStepSliderUp((CDlgFarm*)w); return 0; }),
-                MsgEntry(WM_HSCROLL, 0, 0, (w, m, wp, lp) => { FarmSaveParamsIndices((CDlgFarm*)w); return 0; }));
+                MsgEntry(WM_HSCROLL, 0, 0, (w, m, wp, lp) => { FarmSaveParamsIndices((CDlgFarm*)w); ApplyParamsIndices(); return 0; }));
         return farmMap;
     }
 

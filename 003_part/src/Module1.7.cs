@@ -45,6 +45,7 @@ internal unsafe partial class Module1
         if (uiWindowMap == null)
             uiWindowMap = NewMessageMap(GetBaseMessageMap(),
                 MsgEntry(WM_COMMAND, 0, IDC_FREEZE, (w, m, wp, lp) => { OnFreezeClicked((CUIWindow*)w); return 0; }),
+                MsgEntry(WM_COMMAND, 0, IDC_CAPTURE_SCREEN, (w, m, wp, lp) => { OnCaptureClicked(); return 0; }),
                 MsgEntry(WM_COMMAND, 0, IDC_CINE_FORWARD, (w, m, wp, lp) => { IncrementCineProgress((CUIWindow*)w); return 0; }),
                 MsgEntry(WM_COMMAND, 0, IDC_CINE_BACK, (w, m, wp, lp) => { DecrementCineProgress((CUIWindow*)w); return 0; }),
                 MsgEntry(WM_HSCROLL, 0, 0, (w, m, wp, lp) => { OnCineScroll((CUIWindow*)w, wp & 0xFFFF, wp >> 16, (CScrollBar*)CWndFromHandle(lp)); return 0; }),
@@ -202,6 +203,31 @@ internal unsafe partial class Module1
             button.Text = GetScanRunning() ? "Freeze" : "Run";
     }
 
+    /// <summary>
+    /// Applies the settings that a page published (SetParamsIndices after SetAutoChange or
+    /// SetAdvChange) to the probe and the image, and clears the change flags.
+    /// </summary>
+    internal static void ApplyParamsIndices()
+    {
+        if (!GetAutoChange() && !GetAdvChange())
+            return;
+        tagPARAMSINDICES indices = GetParamsIndices();
+        SetProbeIntensity(indices.iIntensity);
+        SetProbeContrast(indices.iContrast);
+        prbSetHighVoltage((byte)indices.iHighVoltage);
+        SetAutoChange(false);
+        SetAdvChange(false);
+        RedrawDisplay();
+    }
+
+    /// <summary>The Capture button: saves the image on the screen as a file beside the program.</summary>
+    internal static void OnCaptureClicked()
+    {
+        BufferImageForPreview();
+        using (Bitmap shot = Image.FromHbitmap(usImage.GetScreenBitmap()))
+            shot.Save(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Capture " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".png"));
+    }
+
     internal static void CloseProgram()
     {
         if (GetCineRunning())
@@ -231,9 +257,9 @@ internal unsafe partial class Module1
 
         CMainFrame* frame = (CMainFrame*)calloc(1u, (uint)sizeof(CMainFrame));
         SetWindowFrame(frame);
-        Form form = new Form { Text = "Ultrasound scanner", ClientSize = new Size(1310, 520), KeyPreview = true };
+        Form form = new Form { Text = "Ultrasound scanner", ClientSize = new Size(1240, 520), KeyPreview = true };
         Panel viewPanel = new ViewWindow { Bounds = new Rectangle(0, 0, 640, 520), BackColor = Color.Black };
-        Panel uiPanel = CreateControlPanel(new Rectangle(640, 0, 670, 520));
+        Panel uiPanel = CreateControlPanel(new Rectangle(640, 0, 600, 520));
         form.Controls.Add(viewPanel);
         form.Controls.Add(uiPanel);
         RegisterWindow(form, (CWnd*)frame, GetMainFrameThisMessageMap(frame));
@@ -259,13 +285,14 @@ internal unsafe partial class Module1
         // The control panel hosts the dialogs on its tab pages.
         CTabCntrlUIPages* pages = CreateTabPages((CWnd*)pUiWindow, 1);
         if (pages != null)
-            ControlOf(HandleOf((CWnd*)pages)).Location = new Point(220, 10);
+            ControlOf(HandleOf((CWnd*)pages)).Location = new Point(195, 10);
         return form;
     }
 
     /// <summary>
     /// The menus: measuring, the calculations (a type starts them on the exam page, as its reset
-    /// does) and their results, the image filter, and Help.
+    /// does) and their results, the image filter, the image's settings (each turned on and off,
+    /// then the image is drawn again), the cine, and Help.
     /// </summary>
     private static MainMenu CreateMainMenu()
     {
@@ -283,6 +310,13 @@ internal unsafe partial class Module1
                 FarmResetMeasurements(pFarmDialog);
         });
         MenuItem Filter(string text, tagIMAGEFILTERTYPE type) => new MenuItem(text, (s, e) => SelectImageFilter(type));
+        MenuItem Toggle(string text, Action<bool> set) => new MenuItem(text, (s, e) =>
+        {
+            MenuItem item = (MenuItem)s;
+            item.Checked = !item.Checked;
+            set(item.Checked);
+            RedrawDisplay();
+        });
         return new MainMenu(new[]
         {
             new MenuItem("&Measure", new[]
@@ -309,6 +343,38 @@ internal unsafe partial class Module1
                 Filter("&None", tagIMAGEFILTERTYPE.NO_FILTER), Filter("&Speckle", tagIMAGEFILTERTYPE.ACUIMAGES_DEFAULT_FILTER),
                 Filter("S&harpen", tagIMAGEFILTERTYPE.SAPHENIA_DEFAULT_FILTER), Filter("&Median", tagIMAGEFILTERTYPE.CUSTOM_FILTER)
             }),
+            new MenuItem("&Image", new[]
+            {
+                Toggle("&Vertical flip", on => { usImage.SetImageVerticalOrientation(on); RebuildScanConverter(); }),
+                Toggle("&Horizontal flip", on => { usImage.SetImageHorizontalOrientation(on); RebuildScanConverter(); }),
+                Toggle("&Rotate 180°", on => usImage.RotateImage(on ? 180 : 0)),
+                new MenuItem("&Zoom", (s, e) =>
+                {
+                    // A double click on the image takes the zoom back.
+                    if (!GetZoom())
+                    {
+                        SetZoom(true);
+                        usImage.TestZoomImage();
+                        RedrawDisplay();
+                    }
+                }),
+                Toggle("&TGC", on => { if (on) usImage.TurnOnTGC(); else usImage.TurnOffTGC(); }),
+                Toggle("&Averaging", on => { SetAveraging(on); ApplyAveraging(on); }),
+                Toggle("&Grid", on => SetGrid(on ? ConvertPosToGridScale(1) : 0)),
+                Toggle("&Centerline", on => SetCenterline(on)), Toggle("&Biopsy guide", on => SetBiopsyGuide(on)),
+                Toggle("R&F image", on =>
+                {
+                    // The frames change size, so a running scan stops first and runs again in the new mode.
+                    bool running = GetScanRunning();
+                    if (running)
+                        StopRunningProbe();
+                    usImage.SetImageRF(on);
+                    InitializeImageVariables();
+                    if (running)
+                        StartRunningProbe();
+                })
+            }),
+            new MenuItem("&Cine", new[] { new MenuItem("&Play", (s, e) => StartPlayingCine()), new MenuItem("&Stop", (s, e) => StopPlayingCine()) }),
             new MenuItem("&Help", new[] { new MenuItem("&About", (s, e) => ShowAboutBox(null)) })
         });
     }
@@ -335,14 +401,14 @@ internal unsafe partial class Module1
     private static Panel CreateControlPanel(Rectangle bounds)
     {
         Panel panel = new Panel { Bounds = bounds };
-        panel.Controls.Add(new Button { Text = "Freeze", Tag = IDC_FREEZE, Bounds = new Rectangle(10, 10, 95, 30) });
-        panel.Controls.Add(new Button { Text = "Capture", Tag = IDC_CAPTURE_SCREEN, Bounds = new Rectangle(115, 10, 95, 30) });
-        panel.Controls.Add(new TrackBar { Tag = IDC_CINE_SLIDER, Bounds = new Rectangle(10, 50, 200, 45), TickStyle = TickStyle.None });
-        panel.Controls.Add(new Button { Text = "<", Tag = IDC_CINE_BACK, Bounds = new Rectangle(10, 100, 95, 30) });
-        panel.Controls.Add(new Button { Text = ">", Tag = IDC_CINE_FORWARD, Bounds = new Rectangle(115, 100, 95, 30) });
-        panel.Controls.Add(new TextBox { Tag = IDC_TGC_OUT_OF_RANGE, Bounds = new Rectangle(10, 140, 95, 24), Visible = false });
-        panel.Controls.Add(new TextBox { Tag = IDC_TGC_FIXED_BRIGHTNESS, Bounds = new Rectangle(115, 140, 95, 24), Visible = false });
-        TabControl tabs = new TabControl { Tag = IDC_VIEW_TAB, Bounds = new Rectangle(10, 175, 200, 120) };
+        panel.Controls.Add(new Button { Text = "Freeze", Tag = IDC_FREEZE, Bounds = new Rectangle(10, 10, 85, 30) });
+        panel.Controls.Add(new Button { Text = "Capture", Tag = IDC_CAPTURE_SCREEN, Bounds = new Rectangle(100, 10, 85, 30) });
+        panel.Controls.Add(new TrackBar { Tag = IDC_CINE_SLIDER, Bounds = new Rectangle(10, 50, 175, 45), TickStyle = TickStyle.None });
+        panel.Controls.Add(new Button { Text = "<", Tag = IDC_CINE_BACK, Bounds = new Rectangle(10, 100, 85, 30) });
+        panel.Controls.Add(new Button { Text = ">", Tag = IDC_CINE_FORWARD, Bounds = new Rectangle(100, 100, 85, 30) });
+        panel.Controls.Add(new TextBox { Tag = IDC_TGC_OUT_OF_RANGE, Bounds = new Rectangle(10, 140, 85, 24), Visible = false });
+        panel.Controls.Add(new TextBox { Tag = IDC_TGC_FIXED_BRIGHTNESS, Bounds = new Rectangle(100, 140, 85, 24), Visible = false });
+        TabControl tabs = new TabControl { Tag = IDC_VIEW_TAB, Bounds = new Rectangle(10, 175, 175, 120) };
         tabs.TabPages.Add("Image");
         tabs.TabPages.Add("TGC");
         panel.Controls.Add(tabs);

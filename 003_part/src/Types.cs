@@ -59,7 +59,18 @@ internal struct CalibrationEntry { public double dValue; public double dWeeks; p
 
 internal struct tagMISCFILTERPARAMS { public int iFilterType; public int iFieldSize; public float fGain; public float fThreshold; }
 
-internal struct tagPARAMSINDICES { public int iIntensity; public int iContrast; public int iHighVoltage; public int iGrid; }
+/// <summary>
+/// The settings that a page publishes (SetParamsIndices), ten ints as each page fills them: the
+/// selections of the automatic and advanced pages' combo boxes first, the contrast at 4, the
+/// intensity at 5 and the high voltage at 9; the code does not show what the others are.
+/// </summary>
+internal struct tagPARAMSINDICES
+{
+    public int iSelection1, iSelection2, iParam2, iParam3;
+    public int iContrast, iIntensity;
+    public int iParam6, iParam7, iParam8;
+    public int iHighVoltage;
+}
 
 [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct tagDOWNLOADSETTINGS { }
 [StructLayout(LayoutKind.Sequential, Size = 64)] internal struct tagPROBESETTINGS { }

@@ -53,6 +53,9 @@ namespace Scanner.Tests
                         Module1.SendMessageW(Handle(slider), 0x405, 1, 12);
                         Module1.SendMessageW(Handle(Window(e)), 0x114, 5 | 12 << 16, Handle(slider));
                         Assert.Equal(12, *(int*)(e + d.saved));
+                        // The published record reaches the probe and the image, and the change is taken.
+                        Assert.Equal(12, Module1.GetImageIntensity());
+                        Assert.False(Module1.GetAdvChange() || Module1.GetAutoChange());
                     }
                     finally
                     {
@@ -61,12 +64,38 @@ namespace Scanner.Tests
                         Module1.SetProbeContrast(0);
                     }
                 });
-            ProgramFixture.Ui(() =>
+        }
+
+        [Fact]
+        public void ThePagesSlidersChangeTheImageAndTheHighVoltage()
+        {
+            Frozen();
+            double Patch() => ProgramFixture.Mean(ProgramFixture.Shot(), 300, 60, 40);
+            void Slide(int page, int id, int position) => ProgramFixture.Ui(() =>
             {
-                Assert.True(Module1.GetAdvChange() && Module1.GetAutoChange());
-                Module1.SetAdvChange(false);
-                Module1.SetAutoChange(false);
+                Control slider = Item(Page(page), id);
+                Module1.SendMessageW(Handle(slider), 0x405, 1, position);
+                Module1.SendMessageW(Handle(Window(Page(page))), 0x114, 5 | (uint)position << 16, Handle(slider));
             });
+            double plain = Patch();
+            try
+            {
+                // The automatic page's intensity, then its contrast; the advanced page's high voltage.
+                Slide(0, 1038, 60);
+                Assert.True(Patch() > plain + 10);
+                Slide(0, 1038, 0);
+                Slide(0, 1039, -80);
+                Assert.NotEqual(plain, Patch());
+                Slide(0, 1039, 0);
+                Slide(1, 1061, 80);
+                int high = Sim.SimRegister(0x201);
+                Slide(1, 1061, 20);
+                Assert.True(Sim.SimRegister(0x201) < high);
+            }
+            finally
+            {
+                ProgramFixture.Ui(() => { Module1.SetProbeIntensity(0); Module1.SetProbeContrast(0); });
+            }
         }
 
         [Fact]

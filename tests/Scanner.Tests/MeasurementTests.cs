@@ -291,17 +291,23 @@ namespace Scanner.Tests
             Assert.True(White(plain, 530, 25, 640, 42) > 20 && White(plain, 530, 45, 640, 62) > 20);
             Assert.Equal(0, White(plain, 318, 220, 323, 380));
 
-            ProgramFixture.Ui(() => { Module1.SetCenterline(true); Module1.SetBiopsyGuide(true); Module1.RedrawDisplay(); });
+            ProgramFixture.Menu("Image", "Centerline");
+            ProgramFixture.Menu("Image", "Biopsy guide");
             Bitmap lines = ProgramFixture.Shot();
             Assert.True(White(lines, 318, 220, 323, 380) > 40);
             // The guide runs 20 degrees off the centerline: at y 300, about x 420.
             Assert.True(Yellow(lines, 410, 290, 430, 310) > 3);
+            ProgramFixture.Menu("Image", "Centerline");
+            ProgramFixture.Menu("Image", "Biopsy guide");
+            Bitmap off = ProgramFixture.Shot();
+            Assert.Equal(0, White(off, 318, 220, 323, 380));
+            Assert.Equal(0, Yellow(off, 410, 290, 430, 310));
         }
 
         [Fact]
         public void ADoubleClickResetsTheZoomAndRemovesTheEntities()
         {
-            ProgramFixture.Ui(() => { Module1.SetZoom(true); Module1.usImage.TestZoomImage(); });
+            ProgramFixture.Menu("Image", "Zoom");
             Assert.True(ProgramFixture.Ui(() => Module1.GetZoomScale()) > 1f);
             Line(220, 120, 420, 120);
             Send(DblClk, 300, 150);

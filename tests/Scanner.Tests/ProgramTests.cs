@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -111,6 +112,7 @@ namespace Scanner.Tests
             Assert.Equal(0, ProgramFixture.Mean(view, 10, 400));
             Assert.Equal(1, Sim.SimRegister(0x800));
             ProgramFixture.Ui(() => Module1.StopRunningProbe());
+            Assert.True(ProgramFixture.Ui(() => ProgramFixture.Form.Width) <= 1280);
         }
 
         [Fact]
@@ -157,10 +159,10 @@ namespace Scanner.Tests
             });
             Assert.Equal(2, ProgramFixture.Ui(() => Module1.GetCineFrameNumber()));
 
-            ProgramFixture.Ui(() => Module1.StartPlayingCine());
+            ProgramFixture.Menu("Cine", "Play");
             int before = ProgramFixture.Ui(() => Module1.GetCineFrameNumber());
             Assert.True(ProgramFixture.WaitFor(() => Module1.GetCineFrameNumber() != before));
-            ProgramFixture.Ui(() => Module1.StopPlayingCine());
+            ProgramFixture.Menu("Cine", "Stop");
             int stopped = ProgramFixture.Ui(() => Module1.GetCineFrameNumber());
             Thread.Sleep(200);
             Assert.Equal(stopped, ProgramFixture.Ui(() => Module1.GetCineFrameNumber()));
@@ -192,58 +194,64 @@ namespace Scanner.Tests
         }
 
         [Fact]
-        public void IntensityContrastGammaAndTgcChangeTheImage()
+        public void CaptureSavesTheShownImageBesideTheProgram()
+        {
+            ProgramFixture.ScanThenFreeze();
+            string[] before = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "Capture*.png");
+            ProgramFixture.Click(Module1.IDC_CAPTURE_SCREEN);
+            string file = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "Capture*.png").Except(before).Single();
+            try
+            {
+                Bitmap shown = ProgramFixture.Shot();
+                using (Bitmap saved = new Bitmap(file))
+                {
+                    Assert.Equal(shown.Size, saved.Size);
+                    for (int x = 0; x < shown.Width; x += 7)
+                        for (int y = 0; y < shown.Height; y += 7)
+                            Assert.Equal(shown.GetPixel(x, y).ToArgb(), saved.GetPixel(x, y).ToArgb());
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void GammaAndTgcChangeTheImage()
         {
             ProgramFixture.ScanThenFreeze();
             double Patch() => ProgramFixture.Mean(ProgramFixture.Shot(), 300, 60, 40);
             double plain = Patch();
-            ProgramFixture.Ui(() => { Module1.SetProbeIntensity(60); Module1.RedrawDisplay(); });
-            Assert.True(Patch() > plain + 10);
-            ProgramFixture.Ui(() => { Module1.SetProbeIntensity(0); Module1.SetProbeContrast(-80); Module1.RedrawDisplay(); });
-            Assert.NotEqual(plain, Patch());
             tagCORRECTIONPARAMS gamma = new tagCORRECTIONPARAMS { fGamma = 2.0f };
-            ProgramFixture.Ui(() => { Module1.SetProbeContrast(0); Module1.ImageCompensation(gamma); Module1.RedrawDisplay(); });
+            ProgramFixture.Ui(() => { Module1.ImageCompensation(gamma); Module1.RedrawDisplay(); });
             Assert.True(Patch() < plain - 5);
             gamma.fGamma = 1.01f;
-            ProgramFixture.Ui(() => { Module1.ImageCompensation(gamma); Module1.usImage.TurnOnTGC(); Module1.RedrawDisplay(); });
+            ProgramFixture.Ui(() => Module1.ImageCompensation(gamma));
+            ProgramFixture.Menu("Image", "TGC");
             Assert.True(Patch() > plain + 10);
-            ProgramFixture.Ui(() => { Module1.usImage.TurnOffTGC(); Module1.RedrawDisplay(); });
+            ProgramFixture.Menu("Image", "TGC");
             Assert.InRange(Patch(), plain - 3, plain + 3);
         }
 
         [Fact]
-        public void OrientationZoomAndTheDepthScale()
+        public void OrientationRotationAndTheDepthScale()
         {
             ProgramFixture.ScanThenFreeze();
-            ProgramFixture.Ui(() =>
-            {
-                Module1.usImage.SetImageVerticalOrientation(true);
-                Module1.RebuildScanConverter();
-                Module1.RedrawDisplay();
-            });
+            ProgramFixture.Menu("Image", "Vertical flip");
             // Upside down, the apex is at the bottom: the bottom corners of the sector are dark.
             Bitmap flipped = ProgramFixture.Shot();
             Assert.Equal(0, ProgramFixture.Mean(flipped, 250, 480, 10));
             Assert.True(ProgramFixture.Mean(flipped, 310, 460) > 20);
-            ProgramFixture.Ui(() =>
-            {
-                Module1.usImage.SetImageVerticalOrientation(false);
-                Module1.RebuildScanConverter();
-                Module1.usImage.RotateImage(180);
-                Module1.RedrawDisplay();
-            });
+            ProgramFixture.Menu("Image", "Vertical flip");
+            ProgramFixture.Menu("Image", "Rotate 180°");
             Assert.Equal(0, ProgramFixture.Mean(ProgramFixture.Shot(), 250, 480, 10));
-            ProgramFixture.Ui(() => { Module1.usImage.RotateImage(0); Module1.RedrawDisplay(); });
+            ProgramFixture.Menu("Image", "Rotate 180°");
             Assert.True(ProgramFixture.Mean(ProgramFixture.Shot(), 250, 480, 10) > 20);
 
-            ProgramFixture.Ui(() => Module1.usImage.TestZoomImage());
-            Assert.True(ProgramFixture.Ui(() => Module1.GetZoomScale()) > 1f);
-            ProgramFixture.Ui(() => Module1.ResetZoomImage());
-            Assert.Equal(1f, ProgramFixture.Ui(() => Module1.GetZoomScale()));
-
-            ProgramFixture.Ui(() => { Module1.SetGrid(2); Module1.RedrawDisplay(); });
+            ProgramFixture.Menu("Image", "Grid");
             Bitmap scale = ProgramFixture.Shot();
-            ProgramFixture.Ui(() => { Module1.SetGrid(0); Module1.RedrawDisplay(); });
+            ProgramFixture.Menu("Image", "Grid");
             Assert.True(ProgramFixture.Mean(scale, 0, 26, 9) > ProgramFixture.Mean(ProgramFixture.Shot(), 0, 26, 9));
         }
 
