@@ -1,6 +1,8 @@
 /*
  * Stand-in for the Windows USB stack (setupapi.dll, kernel32.dll CreateFile, winusb.dll) with one
  * simulated probe attached. Mono's <dllmap> in App.config points those DLL names here.
+ * The probe is the model whose id (HWControls' ID_ constants, 1 to 11) is in the environment
+ * variable USBSIM_PROBE; without it, the GP 3.5 MHz probe.
  *
  * The probe: a 16 KiB EEPROM behind control request 215, FPGA registers behind 216 (reading
  * address 0 gives the version, writing it selects the acquisition mode), the hardware button
@@ -10,6 +12,7 @@
 #include <math.h>
 #include <pthread.h>
 #include <stdint.h>
+#include <stdlib.h>
 #include <string.h>
 #include <strings.h>
 #include <time.h>
@@ -29,7 +32,29 @@ typedef int BOOL;
 #define EE_PROBE_ID 128
 #define EE_SERIAL 255
 #define EE_PROBE 4096
-#define PROBE_ID 1 /* ID_GP_3_5MHz */
+
+/* the models by id: name, serial number, sector angle (degrees; none for the A probe, a full
+   circle for the ER probes), radius (mm), max depth (mm), Tx frequencies (Hz), high voltage */
+static const struct model {
+    const char *name, *serial;
+    int angle;
+    float radius;
+    int depth, freq[3], voltage;
+} models[] = {
+    {0},
+    {"GP 3.5MHz", "GP350017", 36, 20, 100, {3000000, 3500000, 5000000}, 100},
+    {"VC 7.5MHz", "VC750017", 30, 10, 60, {6000000, 7500000, 10000000}, 80},
+    {"SP 7.5MHz", "SP750017", 30, 10, 40, {6000000, 7500000, 10000000}, 80},
+    {"EC 7.5MHz", "EC750017", 90, 8, 60, {6000000, 7500000, 10000000}, 80},
+    {"MV 12MHz", "MV120017", 30, 8, 40, {10000000, 12000000, 15000000}, 70},
+    {"GV 5MHz", "GV500017", 40, 15, 80, {3500000, 5000000, 6000000}, 90},
+    {"ER 12MHz", "ER120017", 360, 5, 40, {10000000, 12000000, 15000000}, 70},
+    {"SV 7.5MHz", "SV750017", 30, 10, 60, {6000000, 7500000, 10000000}, 80},
+    {"GP 5MHz", "GP500017", 36, 20, 80, {3500000, 5000000, 6000000}, 100},
+    {"A 10MHz", "A1000017", 0, 3, 60, {7500000, 10000000, 12000000}, 60},
+    {"ER 7.5MHz", "ER750017", 360, 5, 60, {6000000, 7500000, 10000000}, 80},
+};
+static int probe = 1; /* ID_GP_3_5MHz */
 
 static uint8_t eeprom[16384];
 static uint8_t fpga[0x1000];
@@ -47,32 +72,42 @@ static void put16(uint8_t *p, int v) { p[0] = (uint8_t)v; p[1] = (uint8_t)(v >> 
 static void put32(uint8_t *p, int32_t v) { put16(p, v & 0xffff); put16(p + 2, (v >> 16) & 0xffff); }
 static void putf(uint8_t *p, float f) { int32_t v; memcpy(&v, &f, 4); put32(p, v); }
 
-static void init(void)
+/* attaches the model of the given id, with its EEPROM (at the start, and from tests) */
+void SimSetProbe(int id)
 {
-    if (initialized)
-        return;
-    initialized = 1;
+    const struct model *m = &models[id];
+    probe = id;
     memset(eeprom, 0xff, sizeof eeprom);
-    eeprom[EE_PROBE_ID] = PROBE_ID;
+    eeprom[EE_PROBE_ID] = (uint8_t)id;
     eeprom[EE_PROBE_ID + 1] = 0;
-    eeprom[EE_SERIAL] = 8;
-    memcpy(eeprom + EE_SERIAL + 1, "GP350017", 8);
+    eeprom[EE_SERIAL] = (uint8_t)strlen(m->serial);
+    memcpy(eeprom + EE_SERIAL + 1, m->serial, strlen(m->serial));
     /* record: 'P', id, name (16 bytes), angle, radius (floats), max depth (16 bits),
        three Tx frequencies (32 bits), three band-pass groups, high voltage, Rx high frequency */
     uint8_t *r = eeprom + EE_PROBE;
     memset(r, 0, 64);
     r[0] = 'P';
-    r[1] = PROBE_ID;
-    memcpy(r + 2, "GP 3.5MHz", 9);
-    putf(r + 18, 36.0f * 3.14159265f / 180.0f);
-    putf(r + 22, 20.0f);
-    put16(r + 26, 100);
-    put32(r + 28, 3000000);
-    put32(r + 32, 3500000);
-    put32(r + 36, 5000000);
-    r[40] = 0; r[41] = 0; r[42] = 1;
-    r[43] = 100;
-    r[44] = 0;
+    r[1] = (uint8_t)id;
+    memcpy(r + 2, m->name, strlen(m->name));
+    /* a full circle is exactly 2 * (float)PI, as the scan converter recognizes it */
+    putf(r + 18, m->angle == 360 ? 2 * (float)M_PI : m->angle * 3.14159265f / 180.0f);
+    putf(r + 22, m->radius);
+    put16(r + 26, m->depth);
+    for (int i = 0; i < 3; i++) {
+        put32(r + 28 + 4 * i, m->freq[i]);
+        r[40 + i] = m->freq[i] < 4000000 ? 0 : m->freq[i] < 6000000 ? 1 : m->freq[i] < 9000000 ? 2 : 3;
+    }
+    r[43] = (uint8_t)m->voltage;
+    r[44] = m->freq[1] >= 10000000;
+}
+
+static void init(void)
+{
+    if (initialized)
+        return;
+    initialized = 1;
+    const char *id = getenv("USBSIM_PROBE");
+    SimSetProbe(id && atoi(id) >= 1 && atoi(id) <= 11 ? atoi(id) : 1);
     fpga[1] = 0x12; fpga[2] = 0x34; fpga[3] = 0x51;
 }
 
@@ -85,17 +120,24 @@ static uint8_t noise(unsigned a, unsigned b)
 
 /* Echo amplitude (0..255) of the phantom at a line and depth sample: speckle that fades with
    depth, a dark round cyst (anechoic, the bladder) and a bright reflector that moves each frame.
-   The sector's cyst is placed from the apex (the probe's 20 mm radius over its 100 mm depth), so
-   that echoes surround it inside the sector. */
+   The sector (the probe's angle) has its cyst placed from the apex (the probe's radius over its
+   depth), so that echoes surround it inside the sector. */
 static int phantom(int line, int lines, int sample, int samples, unsigned frame)
 {
-    double full = lines > 241 ? 2 * M_PI : 0.63;
+    double full = lines > 241 ? 2 * M_PI : models[probe].angle * M_PI / 180;
     double angle = ((double)line / (lines - 1) - 0.5) * full;
     double r = (double)sample / samples;
     double sn = sin(angle), cs = cos(angle), x = r * sn, y = r * cs;
-    double a = lines > 241 ? 0.0 : 0.2, cx = 0.0, cy = lines > 241 ? 0.45 : 0.75, rad = 0.2;
+    double a = lines > 241 ? 0.0 : models[probe].radius / models[probe].depth;
+    double cx = 0.0, cy = lines > 241 ? 0.3 : 0.75, rad = 0.2;
     double ux = (r + a) * sn, uy = (r + a) * cs;
     double tx = 0.15 * sin(frame * 0.2), ty = 0.25;
+    /* around a 360 degree probe nothing echoes beyond its depth: a sample lies (sampler increment
+       at 0x600) * 1540 m/s / (60 MHz * 32) deep, twice that without the high frequency receive
+       filter (0x300) */
+    double mm = sample * 1540.0 * fpga[0x600] / (60e6 * 32) * 1000 * (fpga[0x300] & 1 ? 1 : 2);
+    if (lines > 241 && mm > models[probe].depth - models[probe].radius)
+        return 0;
     if ((ux - cx) * (ux - cx) + (uy - cy) * (uy - cy) < rad * rad)
         return noise(line, sample + frame) % 8;
     int v = 40 + noise(line * 7 + frame % 3, sample) % 120;
@@ -129,7 +171,7 @@ static uint32_t build_frame(uint8_t *buf, uint32_t len, int mode, unsigned frame
         int beam = lines == 1 ? 120 : l;
         for (int s = 0; s < 2048; s++) {
             double env = phantom(beam, 241, s / 2, 1024, frame) * 100.0;
-            int wave = (int)(env * sin(s * 2 * M_PI * 3.5 / 60.0 * 2));
+            int wave = (int)(env * sin(s * 2 * M_PI * models[probe].freq[1] / 60e6 * 2));
             put16(p + 2 * s, lines == 1 ? wave & 0xffff : 32768 + wave);
         }
         put16(p, 0x8000);
