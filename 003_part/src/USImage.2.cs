@@ -62,6 +62,8 @@ partial class USImage
         m_bProbeConnected = Module1.prbGetNumberAttachedProbes() > 0;
 
         Module1.InitializeDisplayOverlay(gDisplayGraphics, *dsViewSize, size, iXOffset, 0);
+        // Set up again for another probe, the display keeps one handler of the frames.
+        scan2D.NewImageTick -= ImageRefresh;
         scan2D.NewImageTick += new Scan2DClass.NewImageHandler(ImageRefresh);
     }
 

@@ -383,7 +383,8 @@ partial class USImage : IDisposable {
 
     public void DrawAScanImageGraphics()
     {
-        Color clr = Color.Transparent;
+        // Black: the buffer is drawn over the view, where a transparent clear keeps old curves.
+        Color clr = Color.Black;
         if (m_bProbeConnected)
         {
             m_bUseOverlay = true;

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
+using Fenvario.Controls;
 using Xunit;
 
 namespace Scanner.Tests
@@ -240,39 +241,31 @@ namespace Scanner.Tests
         }
 
         [Fact]
-        public unsafe void AScanDrawsTheWaveformAndRfIsCompressedIntoTheImage()
+        public void AScanDrawsTheWaveformAndRfIsCompressedIntoTheImage()
         {
-            ProgramFixture.ScanThenFreeze();
-            try
+            int Green(Bitmap b)
             {
-                ProgramFixture.Ui(() =>
-                {
-                    Module1.usImage.SetImageAScan(true);
-                    Module1.InitializeImageVariables();
-                });
-                ProgramFixture.ScanThenFreeze(3);
-                Bitmap ascan = ProgramFixture.Ui(() =>
-                {
-                    ushort* line = (ushort*)Module1.dnx(4096);
-                    for (int i = 0; i < 2048; i++)
-                        line[i] = (ushort)(short)(20000 * Math.Sin(i / 20.0));
-                    Module1.usImage.SetScanRunning(true);
-                    Module1.usImage.DrawAScanImage(line);
-                    Module1.usImage.SetScanRunning(false);
-                    Module1.dnt(line);
-                    Module1.BufferImageForPreview();
-                    return Image.FromHbitmap(Module1.usImage.GetScreenBitmap());
-                });
                 int green = 0;
                 for (int x = 0; x < 640; x += 2)
                     for (int y = 0; y < 520; y += 2)
-                        if (ascan.GetPixel(x, y).G > 150 && ascan.GetPixel(x, y).R < 150)
+                        if (b.GetPixel(x, y).G > 150 && b.GetPixel(x, y).R < 150)
                             green++;
-                Assert.True(green > 50);
+                return green;
+            }
+            try
+            {
+                // The A probe (no sector angle) scans in A-RF mode, and Freeze holds its waveform.
+                Sim.StartWithProbe(HWControls.ID_A_PROBE);
+                Assert.True(ProgramFixture.Ui(() => Module1.GetImageAScan()));
+                ProgramFixture.ScanThenFreeze(3);
+                int waveform = Green(ProgramFixture.Shot());
+                Assert.True(waveform > 50);
+                Thread.Sleep(200);
+                Assert.Equal(waveform, Green(ProgramFixture.Shot()));
 
+                Sim.StartWithProbe(HWControls.ID_GP_3_5MHz);
                 ProgramFixture.Ui(() =>
                 {
-                    Module1.usImage.SetImageAScan(false);
                     Module1.usImage.SetImageRF(true);
                     Module1.InitializeImageVariables();
                 });
@@ -281,12 +274,8 @@ namespace Scanner.Tests
             }
             finally
             {
-                ProgramFixture.Ui(() =>
-                {
-                    Module1.usImage.SetImageRF(false);
-                    Module1.usImage.SetImageAScan(false);
-                    Module1.InitializeImageVariables();
-                });
+                ProgramFixture.Ui(() => Module1.usImage.SetImageRF(false));
+                Sim.StartWithProbe(HWControls.ID_GP_3_5MHz);
             }
         }
     }

@@ -16,6 +16,7 @@ namespace Scanner.Tests
         [DllImport("libusbsim.so")] public static extern void SimSendBadFrames(int count);
         [DllImport("libusbsim.so")] public static extern int SimAcquisitionStarts();
         [DllImport("libusbsim.so")] public static extern int SimRegister(int addr);
+        [DllImport("libusbsim.so")] public static extern void SimSetProbe(int id);
 
         /// <summary>Finds the probes and selects the first, as the program does.</summary>
         public static HWControls SelectProbe()
@@ -27,6 +28,23 @@ namespace Scanner.Tests
             hw.FindAllProbes(ref names);
             hw.FindMyProbe(0);
             return hw;
+        }
+
+        /// <summary>Attaches the probe model of the id and sets the program up for it as its start does.</summary>
+        public static void StartWithProbe(int id)
+        {
+            ProgramFixture.Ui(() => { if (Module1.GetScanRunning()) Module1.StopRunningProbe(); });
+            // The transfers that the scan left pending end first.
+            Thread.Sleep(500);
+            SimSetProbe(id);
+            ProgramFixture.Ui(() =>
+            {
+                if (Module1.InitializeProbes() > 0)
+                    Module1.SelectProbe(0);
+                Control view = ProgramFixture.Form.Controls[0];
+                Module1.usImage.InitializeDisplay(view.Handle, view.ClientSize.Width, view.ClientSize.Height);
+                Module1.InitializePerProbeSelection();
+            });
         }
 
         /// <summary>Runs the message loop until the condition holds or the time is up.</summary>
