@@ -796,6 +796,10 @@ partial class USImage : IDisposable {
 
         bool ascan = scan2D.A_RFData;
         bool rfdata = scan2D.RFData;
+        // The frame buffers are sized for the mode (360 degrees or not), which clears the RF modes.
+        scan2D.InitScan2D();
+        scan2D.A_RFData = ascan;
+        scan2D.RFData = rfdata;
 
         if (scan2D.A_RFData || scan2D.RFData)
         {

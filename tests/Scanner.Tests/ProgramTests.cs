@@ -278,5 +278,29 @@ namespace Scanner.Tests
                 Sim.StartWithProbe(HWControls.ID_GP_3_5MHz);
             }
         }
+
+        [Fact]
+        public void AnErProbeShowsTheRound360ImageAndItsDepth()
+        {
+            try
+            {
+                Sim.StartWithProbe(HWControls.ID_ER_12_MHz);
+                Assert.True(ProgramFixture.Ui(() => Module1.usImage.GetProbe360()));
+                Assert.Equal(40, ProgramFixture.Ui(() => Module1.prbGetDepth()));
+                ProgramFixture.ScanThenFreeze(3);
+                // The square image (x 60 to 580): the probe at its centre and the corners are
+                // dark, echoes lie around the probe on all four sides.
+                Bitmap view = ProgramFixture.Shot();
+                Assert.Equal(0, ProgramFixture.Mean(view, 310, 250));
+                Assert.Equal(0, ProgramFixture.Mean(view, 62, 2, 10));
+                Assert.Equal(0, ProgramFixture.Mean(view, 568, 508, 10));
+                foreach (var p in new[] { new Point(110, 250), new Point(510, 250), new Point(310, 50), new Point(310, 450) })
+                    Assert.True(ProgramFixture.Mean(view, p.X, p.Y) > 20);
+            }
+            finally
+            {
+                Sim.StartWithProbe(HWControls.ID_GP_3_5MHz);
+            }
+        }
     }
 }
