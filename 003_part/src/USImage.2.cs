@@ -213,7 +213,8 @@ partial class USImage
     {
         lock (drawLock)
             BuildAScanRFData(data, ptRFImage);
-        OnViewThread(() => { lock (drawLock) DrawAScanImageGraphics(); });
+        // A frame whose turn on the view's thread comes after Freeze would clear the waveform.
+        OnViewThread(() => { lock (drawLock) if (m_bImageScanOn) DrawAScanImageGraphics(); });
     }
 
     private void OnViewThread(MethodInvoker draw)
