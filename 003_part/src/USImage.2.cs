@@ -62,6 +62,8 @@ partial class USImage
         m_bProbeConnected = Module1.prbGetNumberAttachedProbes() > 0;
 
         Module1.InitializeDisplayOverlay(gDisplayGraphics, *dsViewSize, size, iXOffset, 0);
+        // Set up again for another probe, the display keeps one handler of the frames.
+        scan2D.NewImageTick -= ImageRefresh;
         scan2D.NewImageTick += new Scan2DClass.NewImageHandler(ImageRefresh);
     }
 
@@ -211,7 +213,8 @@ partial class USImage
     {
         lock (drawLock)
             BuildAScanRFData(data, ptRFImage);
-        OnViewThread(() => { lock (drawLock) DrawAScanImageGraphics(); });
+        // A frame whose turn on the view's thread comes after Freeze would clear the waveform.
+        OnViewThread(() => { lock (drawLock) if (m_bImageScanOn) DrawAScanImageGraphics(); });
     }
 
     private void OnViewThread(MethodInvoker draw)

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using Fenvario.Controls;
 using Xunit;
 
 namespace Scanner.Tests
@@ -256,39 +257,31 @@ namespace Scanner.Tests
         }
 
         [Fact]
-        public unsafe void AScanDrawsTheWaveformAndRfIsCompressedIntoTheImage()
+        public void AScanDrawsTheWaveformAndRfIsCompressedIntoTheImage()
         {
-            ProgramFixture.ScanThenFreeze();
-            try
+            int Green(Bitmap b)
             {
-                ProgramFixture.Ui(() =>
-                {
-                    Module1.usImage.SetImageAScan(true);
-                    Module1.InitializeImageVariables();
-                });
-                ProgramFixture.ScanThenFreeze(3);
-                Bitmap ascan = ProgramFixture.Ui(() =>
-                {
-                    ushort* line = (ushort*)Module1.dnx(4096);
-                    for (int i = 0; i < 2048; i++)
-                        line[i] = (ushort)(short)(20000 * Math.Sin(i / 20.0));
-                    Module1.usImage.SetScanRunning(true);
-                    Module1.usImage.DrawAScanImage(line);
-                    Module1.usImage.SetScanRunning(false);
-                    Module1.dnt(line);
-                    Module1.BufferImageForPreview();
-                    return Image.FromHbitmap(Module1.usImage.GetScreenBitmap());
-                });
                 int green = 0;
                 for (int x = 0; x < 640; x += 2)
                     for (int y = 0; y < 520; y += 2)
-                        if (ascan.GetPixel(x, y).G > 150 && ascan.GetPixel(x, y).R < 150)
+                        if (b.GetPixel(x, y).G > 150 && b.GetPixel(x, y).R < 150)
                             green++;
-                Assert.True(green > 50);
+                return green;
+            }
+            try
+            {
+                // The A probe (no sector angle) scans in A-RF mode, and Freeze holds its waveform.
+                Sim.StartWithProbe(HWControls.ID_A_PROBE);
+                Assert.True(ProgramFixture.Ui(() => Module1.GetImageAScan()));
+                ProgramFixture.ScanThenFreeze(3);
+                int waveform = Green(ProgramFixture.Shot());
+                Assert.True(waveform > 50);
+                Thread.Sleep(200);
+                Assert.Equal(waveform, Green(ProgramFixture.Shot()));
 
+                Sim.StartWithProbe(HWControls.ID_GP_3_5MHz);
                 ProgramFixture.Ui(() =>
                 {
-                    Module1.usImage.SetImageAScan(false);
                     Module1.usImage.SetImageRF(true);
                     Module1.InitializeImageVariables();
                 });
@@ -297,12 +290,32 @@ namespace Scanner.Tests
             }
             finally
             {
-                ProgramFixture.Ui(() =>
-                {
-                    Module1.usImage.SetImageRF(false);
-                    Module1.usImage.SetImageAScan(false);
-                    Module1.InitializeImageVariables();
-                });
+                ProgramFixture.Ui(() => Module1.usImage.SetImageRF(false));
+                Sim.StartWithProbe(HWControls.ID_GP_3_5MHz);
+            }
+        }
+
+        [Fact]
+        public void AnErProbeShowsTheRound360ImageAndItsDepth()
+        {
+            try
+            {
+                Sim.StartWithProbe(HWControls.ID_ER_12_MHz);
+                Assert.True(ProgramFixture.Ui(() => Module1.usImage.GetProbe360()));
+                Assert.Equal(40, ProgramFixture.Ui(() => Module1.prbGetDepth()));
+                ProgramFixture.ScanThenFreeze(3);
+                // The square image (x 60 to 580): the probe at its centre and the corners are
+                // dark, echoes lie around the probe on all four sides.
+                Bitmap view = ProgramFixture.Shot();
+                Assert.Equal(0, ProgramFixture.Mean(view, 310, 250));
+                Assert.Equal(0, ProgramFixture.Mean(view, 62, 2, 10));
+                Assert.Equal(0, ProgramFixture.Mean(view, 568, 508, 10));
+                foreach (var p in new[] { new Point(110, 250), new Point(510, 250), new Point(310, 50), new Point(310, 450) })
+                    Assert.True(ProgramFixture.Mean(view, p.X, p.Y) > 20);
+            }
+            finally
+            {
+                Sim.StartWithProbe(HWControls.ID_GP_3_5MHz);
             }
         }
     }
