@@ -217,7 +217,8 @@ internal unsafe partial class Module1
         prbSetHighVoltage((byte)indices.iHighVoltage);
         SetAutoChange(false);
         SetAdvChange(false);
-        RedrawDisplay();
+        if (!GetImageAScan())
+            RedrawDisplay();
     }
 
     /// <summary>The Capture button: saves the image on the screen as a file beside the program.</summary>
@@ -310,6 +311,13 @@ internal unsafe partial class Module1
                 FarmResetMeasurements(pFarmDialog);
         });
         MenuItem Filter(string text, tagIMAGEFILTERTYPE type) => new MenuItem(text, (s, e) => SelectImageFilter(type));
+        // An A-scan has no image to measure, change or play: these menus' items are off for it.
+        MenuItem ImageMenu(string text, MenuItem[] items)
+        {
+            MenuItem menu = new MenuItem(text, items);
+            menu.Popup += (s, e) => Array.ForEach(items, item => item.Enabled = !GetImageAScan());
+            return menu;
+        }
         MenuItem Toggle(string text, Action<bool> set) => new MenuItem(text, (s, e) =>
         {
             MenuItem item = (MenuItem)s;
@@ -319,12 +327,12 @@ internal unsafe partial class Module1
         });
         return new MainMenu(new[]
         {
-            new MenuItem("&Measure", new[]
+            ImageMenu("&Measure", new[]
             {
                 Measure("&Distance", tagMEASUREMENT.MEAS_DISTANCE), Measure("&Circle", tagMEASUREMENT.MEAS_CIRCLE),
                 Measure("&Angle", tagMEASUREMENT.MEAS_ANGLE), Measure("A&rea", tagMEASUREMENT.MEAS_AREA), Measure("&Off", tagMEASUREMENT.MEAS_DESELECT)
             }),
-            new MenuItem("&Calculations", new[]
+            ImageMenu("&Calculations", new[]
             {
                 Calculation("&Distance", tagCALCULATIONTYPE.CALCULATIONS_DISTANCE),
                 Calculation("Distance on &calipers", tagCALCULATIONTYPE.CALCULATIONS_DISTANCE_ON_CALIPERS),
@@ -343,7 +351,7 @@ internal unsafe partial class Module1
                 Filter("&None", tagIMAGEFILTERTYPE.NO_FILTER), Filter("&Speckle", tagIMAGEFILTERTYPE.ACUIMAGES_DEFAULT_FILTER),
                 Filter("S&harpen", tagIMAGEFILTERTYPE.SAPHENIA_DEFAULT_FILTER), Filter("&Median", tagIMAGEFILTERTYPE.CUSTOM_FILTER)
             }),
-            new MenuItem("&Image", new[]
+            ImageMenu("&Image", new[]
             {
                 Toggle("&Vertical flip", on => { usImage.SetImageVerticalOrientation(on); RebuildScanConverter(); }),
                 Toggle("&Horizontal flip", on => { usImage.SetImageHorizontalOrientation(on); RebuildScanConverter(); }),
@@ -374,7 +382,7 @@ internal unsafe partial class Module1
                         StartRunningProbe();
                 })
             }),
-            new MenuItem("&Cine", new[] { new MenuItem("&Play", (s, e) => StartPlayingCine()), new MenuItem("&Stop", (s, e) => StopPlayingCine()) }),
+            ImageMenu("&Cine", new[] { new MenuItem("&Play", (s, e) => StartPlayingCine()), new MenuItem("&Stop", (s, e) => StopPlayingCine()) }),
             new MenuItem("&Help", new[] { new MenuItem("&About", (s, e) => ShowAboutBox(null)) })
         });
     }

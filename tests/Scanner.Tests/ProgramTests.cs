@@ -280,13 +280,12 @@ namespace Scanner.Tests
                 Assert.Equal(waveform, Green(ProgramFixture.Shot()));
 
                 Sim.StartWithProbe(HWControls.ID_GP_3_5MHz);
-                ProgramFixture.Ui(() =>
-                {
-                    Module1.usImage.SetImageRF(true);
-                    Module1.InitializeImageVariables();
-                });
+                ProgramFixture.Menu("Image", "RF image");
+                Assert.True(Fenvario.Imaging.Scan2DClass.bRFData);
                 ProgramFixture.ScanThenFreeze(3);
                 Assert.True(ProgramFixture.Mean(ProgramFixture.Shot(), 310, 50) > 20);
+                ProgramFixture.Menu("Image", "RF image");
+                Assert.False(Fenvario.Imaging.Scan2DClass.bRFData);
             }
             finally
             {
