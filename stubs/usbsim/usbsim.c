@@ -382,4 +382,3 @@ void SimSetFpgaVersion(int value) { version = (uint8_t)value; }
 void SimSendBadFrames(int count) { pthread_mutex_lock(&lock); bad_frames = count; pthread_mutex_unlock(&lock); }
 int SimAcquisitionStarts(void) { return acquisition_starts; }
 int SimRegister(int addr) { init(); return addr >= 0 && addr < (int)sizeof fpga ? fpga[addr] : -1; }
-int SimEeprom(int addr) { init(); return addr >= 0 && addr < (int)sizeof eeprom ? eeprom[addr] : -1; }
