@@ -344,7 +344,7 @@ internal unsafe partial class Module1
                 new MenuItem("-"),
                 new MenuItem("&OB", (s, e) => CalculateOB(GetCalculationType())),
                 new MenuItem("&Urology volume", (s, e) => CalculateUrologyVolumes(GetCalculationType())),
-                new MenuItem("A&FI", (s, e) => CalculateAmnioticFluidIndex())
+                new MenuItem("A&FI", (s, e) => { if (GetNoOfDistanceMeasurements() >= 4) CalculateAmnioticFluidIndex(); })
             }),
             new MenuItem("&Filter", new[]
             {

@@ -204,7 +204,14 @@ namespace Scanner.Tests
         public void TheAfiOfFourDistancesAndTheResultsListedAndCleared()
         {
             for (int i = 1; i <= 4; i++)
+            {
                 Drag("Distance", 300, 40 * i, 300 + 50 * i, 40 * i);
+                if (i == 2)
+                {
+                    ProgramFixture.Menu("Calculations", "AFI");
+                    Assert.Empty(Results());
+                }
+            }
             ProgramFixture.Menu("Calculations", "AFI");
             Assert.Equal(new[] { string.Format("AFI: {0,4:N2} cm", MmPerPixel * 50) }, Results());
 
