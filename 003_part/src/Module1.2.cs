@@ -516,8 +516,8 @@ internal static unsafe partial class Module1 {
             if (GetEnableCalculations()) {
                 WndShowWindow(WndGetDlgItem((CWnd*)e, 1152), 5);
                 WndShowWindow(WndGetDlgItem((CWnd*)e, 1153), 5);
-                // When disabling, 1152 is greyed but 1153 keeps its previous enabled state.
                 WndEnableWindow(WndGetDlgItem((CWnd*)e, 1152), 0);
+                WndEnableWindow(WndGetDlgItem((CWnd*)e, 1153), 0);
             }
             FarmEnableCineButtons(e, false);
         } else {

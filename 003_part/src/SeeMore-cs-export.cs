@@ -100,9 +100,7 @@ internal partial class USImageGraphics : System.IDisposable {
         (fDistanceMeasurement as System.IDisposable)?.Dispose();
         (sMeasurementResult as System.IDisposable)?.Dispose();
         screenShotBmp?.Dispose();
-        // Unlike the other members, this call has no null check, so it fails if no bitmap was ever
-        // pushed.
-        gScreenShotGraphics.Dispose();
+        gScreenShotGraphics?.Dispose();
     }
 
     public System.Drawing.Graphics GetOverlayGraphics() {
@@ -372,12 +370,14 @@ internal partial class USImageGraphics : System.IDisposable {
 
         // Keeps a 24-bit RGB copy of the whole bitmap. This means GetImagePixel and SetPixel work
         // on the copy and never touch the caller's bitmap.
+        System.Drawing.Bitmap previousBmp = screenShotBmp;
         screenShotBmp = map.Clone(region, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
         // The old Graphics is disposed before it is replaced, because it was drawing into the
-        // previous copy. The previous screenShotBmp itself is not disposed here.
+        // previous copy, and then that copy.
         tempGraphics = gScreenShotGraphics;
         tempGraphics?.Dispose();
+        previousBmp?.Dispose();
         gScreenShotGraphics = System.Drawing.Graphics.FromImage(screenShotBmp);
     }
 

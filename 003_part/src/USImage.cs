@@ -62,7 +62,7 @@ partial class USImage : IDisposable {
     private Graphics gScreenGraphics;
     private IntPtr hdcOverlay;
     private IntPtr hOverlayBitmap;
-    private static unsafe tagDISPLAYSIZE* dsViewSize;
+    private unsafe tagDISPLAYSIZE* dsViewSize;
 
     private byte[,] ucRawImage;
     private ushort[,] usRawRFData;
@@ -188,8 +188,8 @@ partial class USImage : IDisposable {
     {
         m_bUseOverlay = use;
 
-        // Cleanup to the overlay graphics.
-        if (gOverlayGraphics != null)
+        // Cleanup to the overlay graphics, unless it is the display graphics itself.
+        if (gOverlayGraphics != null && gOverlayGraphics != gDisplayGraphics)
             gOverlayGraphics.Dispose();
 
         // Override the display graphics instance with the overlay graphics.
@@ -215,6 +215,8 @@ partial class USImage : IDisposable {
         Graphics graphics = Graphics.FromHwnd(hwnd);
                  Color clr = Color.Transparent;
         graphics.Clear(clr);
+        graphics.Dispose();
+        blueBrush.Dispose();
 
     }
 
@@ -931,10 +933,14 @@ partial class USImage : IDisposable {
             *(userTGC + sample) = sample;
 
         // Precomp native 8-bit gray scale.
+        if (PrecompLUT != null)
+            Module1.dnt(PrecompLUT);
         PrecompLUT = (byte*)Module1.dnx(256);
         for (sample = 0; sample < 256; sample++)
             *(PrecompLUT + sample) = (byte)sample;
 
+        if (CompLUT != null)
+            Module1.dnt(CompLUT);
         CompLUT = (byte*)Module1.dnx(256);
         for (sample = 0; sample < 256; sample++)
             *(CompLUT + sample) = (byte)sample;
@@ -945,8 +951,9 @@ partial class USImage : IDisposable {
 
     public unsafe void CleanUSImage()
     {
-        // Frees the static display size, which is shared by all instances.
+        // Frees this instance's display size once.
         Module1.delete(dsViewSize);
+        dsViewSize = null;
 
 
         if (usRFDataVector != null)
@@ -954,6 +961,9 @@ partial class USImage : IDisposable {
 
         if (byImageBuffer != null)
             Module1.dnt(byImageBuffer);
+
+        if (byImageBufferOut != null)
+            Module1.dnt(byImageBufferOut);
 
         if (userTGC != null)
             Module1.dnt(userTGC);
@@ -1505,7 +1515,7 @@ partial class USImage : IDisposable {
 
         // When the list is at capacity, the oldest entry is dropped first so it holds at most
         // Capacity frames.
-        ImageList.Add(ucRawImage);
+        ImageList.Add(frame);
 
     }
     // ===========================================================
@@ -1643,7 +1653,7 @@ partial class USImage : IDisposable {
             {
                 // RF samples are centred on 32767. The code takes the magnitude about that centre,
                 // divides it by 128, and inverts it. Example: 40000 gives 7233, then 56, stored as
-                // 200. A sample exactly at centre gives 256, which wraps to 0 as a byte.
+                // 200. Samples within 127 of the centre give 256, kept at 255.
                 scaledamp = RFimage[vect, sample] - 32767;
                 if (scaledamp < 0)
                     scaledamp = -scaledamp;
@@ -1651,7 +1661,7 @@ partial class USImage : IDisposable {
                 scaledamp >>= 7;
 
 
-                image[vect, sample] = (byte)(256 - scaledamp);
+                image[vect, sample] = (byte)Math.Min(255, 256 - scaledamp);
             }
         }
     }
@@ -1777,9 +1787,11 @@ partial class USImage : IDisposable {
 
 
         // If act as a toggle for measurement scale since the scale
-        // should always be black.
+        // should always be black. The pair not drawn with is released.
         if (scale == 0)
         {
+            pen.Dispose();
+            brush.Dispose();
             pen = blackPen;
             brush = blackBrush;
             scale = iLastGrid;
@@ -1787,6 +1799,8 @@ partial class USImage : IDisposable {
         }
         else
         {
+            blackPen.Dispose();
+            blackBrush.Dispose();
             iLastGrid = scale;
             iLastDepth = depth;
         }

@@ -112,6 +112,8 @@ namespace Scanner.Tests
             // Released, a move only shows the cursor.
             Send(Move, 400, 400, 0);
             Assert.Equal(1, Entities);
+            // A graphics object that never got an image is released too.
+            new USImageGraphics().Dispose();
         }
 
         [Fact]

@@ -132,6 +132,9 @@ namespace Scanner.Tests
             Bitmap second = ProgramFixture.Shot();
             Assert.True(ProgramFixture.Mean(first, 310, 50) > 20);
             Assert.Equal(ProgramFixture.Mean(first, 300, 60, 60), ProgramFixture.Mean(second, 300, 60, 60));
+            // The overlay chosen again is still the display's graphics, which goes on drawing.
+            ProgramFixture.Ui(() => { Module1.usImage.UseOverlay(true); Module1.RedrawDisplay(); });
+            Assert.True(ProgramFixture.Mean(ProgramFixture.Shot(), 310, 50) > 20);
 
             ProgramFixture.Ui(() =>
             {

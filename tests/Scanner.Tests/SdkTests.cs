@@ -88,6 +88,9 @@ namespace Scanner.Tests
                 Assert.True(HWControls.SetFrequency(2, 3500000));
                 Assert.Equal(17, Sim.SimRegister(0x100));
                 Assert.Equal(1, Sim.SimRegister(0x400));
+                // 1.9 MHz lies between the last two entries: the last slot.
+                HWControls.SetFrequency(2, 1900000);
+                Assert.Equal(31, Sim.SimRegister(0x100));
                 Sim.SimSetFpgaVersion(0x14);
                 HWControls.SetFrequency(0, 3500000);
                 Assert.Equal(15, Sim.SimRegister(0x100));
@@ -137,6 +140,8 @@ namespace Scanner.Tests
                 int starts = Sim.SimAcquisitionStarts();
                 Sim.SimSendBadFrames(6);
                 Assert.True(Sim.Pump(() => Sim.SimAcquisitionStarts() > starts, 5000));
+                scan.DisposeScan();
+                Assert.False(scan.ScanOn);
             }
             finally
             {
@@ -222,6 +227,12 @@ namespace Scanner.Tests
             Assert.Equal(200, image.GetPixel(256, 240).R);
             Assert.Equal(0, image.GetPixel(0, 0).R);
             Assert.Equal(0, image.GetPixel(511, 20).R);
+            // The marker lines are numbered as the image's lines, from the left.
+            int x0 = 0, y0 = 0, x1 = 0, y1 = 0;
+            ScanConverterClass.GetBLine(0, ref x0, ref y0, ref x1, ref y1);
+            Assert.True(x1 < 256 && y1 > 400);
+            ScanConverterClass.GetBLine(240, ref x0, ref y0, ref x1, ref y1);
+            Assert.True(x1 > 256);
 
             // Upside down, the apex is at the bottom.
             converter.HardInitScanConverter(100, true, false, 512, 480);

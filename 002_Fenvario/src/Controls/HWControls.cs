@@ -1546,7 +1546,7 @@ namespace Fenvario.Controls
 			{
 				
 				{
-					for (byte bytIndex = 1; bytIndex < MAX_ACTUALFREQ - 1; bytIndex++)
+					for (byte bytIndex = 1; bytIndex < MAX_ACTUALFREQ; bytIndex++)
 					{
                         // Each slot i covers frequencies from aiRealFrequency[i] up to, but not
                         // including, aiRealFrequency[i - 1]. A request therefore rounds down to

@@ -221,7 +221,7 @@ namespace Fenvario.Imaging
         /// <param name="none"></param>
         public void DisposeScan()
         {
-            if (trdScanShow != null)
+            if (bScanOn)
                 StopReadScan();
            
         }
@@ -335,12 +335,14 @@ namespace Fenvario.Imaging
             if (A_RFData)                                                /// This is for 5720 multiline A_RF data
             {
                 A_RFsuccess = false;
+                abBusyXfer[iXferNumber] = true;
                 arA_RF = MyA_RFReadFromDeviceDelegate.BeginInvoke(
                                         bytesA_RFToRead, ref iXferNumber, ref A_RFsuccess, A_RFCallback,
                                         MyA_RFReadFromDeviceDelegate);
 
                 A_RFsuccess = false;
                 iXferNumber = (MAX_IMAGES + iXferNumber + 1) % MAX_IMAGES;
+                abBusyXfer[iXferNumber] = true;
                 arA_RF = MyA_RFReadFromDeviceDelegate.BeginInvoke(
                                         bytesA_RFToRead, ref iXferNumber, ref A_RFsuccess, A_RFCallback,
                                         MyA_RFReadFromDeviceDelegate);
@@ -361,6 +363,7 @@ namespace Fenvario.Imaging
                 iMaxWidth = ScanConverter.HeightAcq;
             }
             success = false;
+            abBusyXfer[iXferNumber] = true;
             ar = MyReadFromDeviceDelegate.BeginInvoke(
                                             bytesToRead, ref iXferNumber, ref success, Callback,
                                             MyReadFromDeviceDelegate);
@@ -368,6 +371,7 @@ namespace Fenvario.Imaging
             success = false;
 
             iXferNumber = (MAX_IMAGES + iXferNumber + 1) % MAX_IMAGES;
+            abBusyXfer[iXferNumber] = true;
             ar = MyReadFromDeviceDelegate.BeginInvoke(
                                             bytesToRead, ref iXferNumber, ref success, Callback,
                                             MyReadFromDeviceDelegate);
@@ -398,6 +402,7 @@ namespace Fenvario.Imaging
                     if (!abBusyXfer[iXferNumber])
                     {
                         RFsuccess = false;
+                        abBusyXfer[iXferNumber] = true;
                         arRF = MyRFReadFromDeviceDelegate.BeginInvoke(
                                                bytesRFToRead, ref RFsuccess, RFCallback,
                                                MyRFReadFromDeviceDelegate);
@@ -492,6 +497,7 @@ namespace Fenvario.Imaging
         {
             lock (objBuild)
             {
+                int iBuiltSlide = iSlideNumber;
                 if (RFData)
                 {
                     if (!OrganizeRFData(iSlideNumber))
@@ -533,8 +539,8 @@ namespace Fenvario.Imaging
                 // The event fires only while scanning, and it fires before the slot is released.
                 if (bScanOn && NewImageTick != null)
                     NewImageTick(this, eventImage);
-                // The slot is marked consumed so the same data is not built twice.
-                abValidXfer[iSlideNumber] = false;
+                // The built slot is marked consumed so the same data is not built twice.
+                abValidXfer[iBuiltSlide] = false;
             }
             return true;
         }
@@ -848,7 +854,6 @@ namespace Fenvario.Imaging
             
             Bitmap bmp1;
             Rectangle r = new Rectangle(0, 0, bmp.Size.Width, bmp.Size.Height);
-            bmp1 = new Bitmap(bmp.Size.Width, bmp.Size.Height, PixelFormat.Format8bppIndexed);
             bmp1 = (Bitmap)bmp.Clone();
             BitmapData bd = bmp.LockBits(r, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format8bppIndexed); //getting the Bitmapdata
             BitmapData bd1 = bmp1.LockBits(r, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format8bppIndexed); //bd1= the result image
@@ -892,6 +897,7 @@ namespace Fenvario.Imaging
 
             bmp.UnlockBits(bd);
             bmp1.UnlockBits(bd1);
+            bmp1.Dispose();
             return bmp;
         }
     }

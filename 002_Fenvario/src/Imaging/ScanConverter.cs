@@ -246,8 +246,7 @@ namespace Fenvario.Imaging
             int i;
 
             pGraphicsContext = parent.CreateGraphics();
-            Bitmap MyBmp = new Bitmap(512, 512 + 1, PixelFormat.Format8bppIndexed);
-            MyBmp = (Bitmap)bmpDest.Clone();
+            Bitmap MyBmp = (Bitmap)bmpDest.Clone();
 
             Bitmap MyBlank = new Bitmap(MyBmp);
             // Lines go onto a copy, so bmpDest stays unchanged.

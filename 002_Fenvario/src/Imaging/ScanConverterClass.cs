@@ -409,16 +409,17 @@ namespace Fenvario.Imaging
                 {
                     dblTemp = Math.Abs(dblSinT / dblCosT);
                     dblU -= (dblTempX - dblX0) / dblTemp;
-                    dblR = -dblX0;
+                    dblR = dblX0;
                 }
 
-                iX0[iTempNum] = (int)(dblX - dblCX + 0.5);
+                // Line indices grow from left to right, as in the image tables.
+                iX0[iTempNum] = (int)(dblX + dblCX + 0.5);
                 // The line start is clamped to row 0 or below so that it never begins above the
                 // image top.
                 if ((dblYOff + dblCY) < 0)
                     dblCY = -dblYOff;
                 iY0[iTempNum] = (int)(Math.Ceiling(dblYOff + dblCY));
-                iX1[iTempNum] = (int)(dblX - dblR + 0.5);
+                iX1[iTempNum] = (int)(dblX + dblR + 0.5);
                 iY1[iTempNum] = (int)(dblYOff + dblU + 0.5);
                 iSample[iTempNum] = 0;
 
@@ -428,11 +429,10 @@ namespace Fenvario.Imaging
                 iInitStep[iTempNum] = (int)((Math.Ceiling(dblYOff + dblCY) - dblYOff - dblCY) * dblV);
 
 
-                //正右侧
-
-                iX0[iTempNum1] = (int)(dblX0 + dblCX + 0.5);
+                // The mirror line on the left.
+                iX0[iTempNum1] = (int)(dblX0 - dblCX + 0.5);
                 iY0[iTempNum1] = iY0[iTempNum];
-                iX1[iTempNum1] = (int)(dblX0 + dblR + 0.5);
+                iX1[iTempNum1] = (int)(dblX0 - dblR + 0.5);
                 iY1[iTempNum1] = iY1[iTempNum];
                 iSample[iTempNum1] = 0;
 
@@ -466,13 +466,13 @@ namespace Fenvario.Imaging
         {
             if (bmpDest == null) return;
 
-            // The Graphics object is not disposed here; only the pen is released.
             Graphics g = Graphics.FromImage(bmpDest);
             Pen pen = new Pen(color);
             int iX = 0, iY = 0, iX1 = 0, iY1 = 0;
             ScanConverterClass.GetBLine(iLinePosition, ref iX, ref iY, ref iX1, ref iY1);
             g.DrawLine(pen, iX, iY, iX1, iY1);
             pen.Dispose();
+            g.Dispose();
         }
 
         internal static void ScanConverterTable360(

@@ -148,8 +148,10 @@ namespace Fenvario.UsbAccess
             }
             catch (Exception ex)
             {
-                // Enumeration errors are shown but not rethrown; the finally block still tries to
-                // reopen the previous device.
+                // Enumeration errors are shown but not rethrown, the candidate being examined is
+                // closed, and the finally block still tries to reopen the previous device.
+                if (myWinUsbDevice.myDevInfo.deviceHandle != null)
+                    myWinUsbDevice.CloseDeviceHandle();
                 MessageBox.Show(ex.Message);
             }
             finally
@@ -214,6 +216,7 @@ namespace Fenvario.UsbAccess
 	        else
 	        {
 		        myWinUsbDevice.CloseDeviceHandle();
+		        myCurrentDevicePathName = null;
 		        return;
 	        }
 	
@@ -332,11 +335,10 @@ namespace Fenvario.UsbAccess
                             // Drops the final character of the Dependent reference so the fragment
                             // can be matched inside the device path.
                             strFragment = strFragment.Remove(iLength - 1, 1);
-                            // Needs a probe already opened by FindMyProbe, because
-                            // myCurrentDevicePathName is dereferenced here. The fragment is tried
-                            // as-is and in lower case because the device path may hold it in
-                            // either case.
-                            if (myCurrentDevicePathName.Contains(strFragment) || myCurrentDevicePathName.Contains(strFragment.ToLower()))
+                            // With no probe opened by FindMyProbe there is no current path to
+                            // match. The fragment is tried as-is and in lower case because the
+                            // device path may hold it in either case.
+                            if (myCurrentDevicePathName != null && (myCurrentDevicePathName.Contains(strFragment) || myCurrentDevicePathName.Contains(strFragment.ToLower())))
                                 return true;
                         }
                     }
