@@ -1,4 +1,4 @@
-// Stand-in for the ATL classes that 003_part uses by pointer (CSimpleArray, CString, the safe
+// Stand-in for the ATL classes that the program uses by pointer (CSimpleArray, CString, the safe
 // alloca buffer, CImage and its GDI+ helpers), with their 32-bit layouts: an element block's
 // address is kept in an int field, so it comes from the native heap (Module1.calloc).
 using System.Runtime.InteropServices;

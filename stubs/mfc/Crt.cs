@@ -1,7 +1,7 @@
 // Stand-in for the C runtime, C++ and MFC memory functions (malloc, calloc, _recalloc, free,
 // operator new/delete, AfxAllocZeroMem, memcpy_s, memmove_s), _vsnwprintf, exit/_atexit_m,
 // RaiseException, the ATL and MFC exception throwers, and the Win32 interlocked and
-// critical-section functions that 003_part calls.
+// critical-section functions that the program calls.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

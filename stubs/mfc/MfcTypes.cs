@@ -1,4 +1,4 @@
-// Stand-in for the MFC, Win32 and GDI+ structures that 003_part keeps by pointer. Each keeps the
+// Stand-in for the MFC, Win32 and GDI+ structures that the program keeps by pointer. Each keeps the
 // byte offsets that the code reads (its original 32-bit layout); handles are 32-bit values.
 using System.Runtime.InteropServices;
 

@@ -1,5 +1,5 @@
 // Stand-in for the Win32 user and GDI functions, the GDI+ flat API and the MFC window, dialog,
-// data-exchange and message-map machinery that 003_part calls, on Windows Forms.
+// data-exchange and message-map machinery that the program calls, on Windows Forms.
 //
 // Windows. An HWND is a small integer key to a Windows Forms control. A window of the program
 // gets its HWND from RegisterWindow(control, window object, message map, DoDataExchange), which

@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// Module1, sixth part: the element helpers of the program's native records and arrays. A
+/// Module1: the element helpers of the program's native records and arrays. A
 /// RawData is a string field laid out as ATL.RawData.
 /// </summary>
 internal unsafe partial class Module1

@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Module1, fifth part: the program's globals, the prb* functions over its USBProbe, the
+/// Module1: the program's globals, the prb* functions over its USBProbe, the
 /// wrappers over its USImage and the per-probe set-up of the imaging path.
 /// </summary>
 internal unsafe partial class Module1

@@ -26,7 +26,7 @@ internal struct CSeeMoreGPView
     public int bMeasurementMode;
     public int bDragging;
     public int nMeasureEntityCount;
-    // The press and move handlers (Module1.8): where the dragged measurement started, its last
+    // The press and move handlers (Module1.ViewInput): where the dragged measurement started, its last
     // point and the length of a freehand outline so far (mm), and where the cursor is shown.
     public tagPOINT ptAnchor;
     public tagPOINT ptLast;

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 /// <summary>
-/// Module1, seventh part: the program's windows (main frame, view and control panel) with their
+/// Module1: the program's windows (main frame, view and control panel) with their
 /// message maps, the objects its framework code creates, and the start and close of the program.
 /// </summary>
 internal unsafe partial class Module1

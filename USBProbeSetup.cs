@@ -3,7 +3,7 @@ using System.Collections.Specialized;
 using Fenvario.Controls;
 
 /// <summary>
-/// USBProbe, second part: finding and selecting the probe through HWControls, and the members
+/// USBProbe: finding and selecting the probe through HWControls, and the members
 /// that the program's prb* functions call besides those of the first part.
 /// </summary>
 partial class USBProbe

@@ -5,7 +5,7 @@ using System.Drawing.Imaging;
 namespace Fenvario.Imaging
 {
     /// <summary>
-    /// Scan2DClass, second part: the raw frame put in line order, and the scan conversion of a
+    /// Scan2DClass: the raw frame put in line order, and the scan conversion of a
     /// frame into the 8-bit image through the tables that ScanConverterClass builds.
     /// </summary>
     public partial class Scan2DClass

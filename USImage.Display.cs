@@ -8,7 +8,7 @@ using System.Windows.Forms;
 using Fenvario.Imaging;
 
 /// <summary>
-/// USImage, second part: the set-up of the display and the cine buffer, and the drawing of a
+/// USImage: the set-up of the display and the cine buffer, and the drawing of a
 /// frame: TGC and LUTs, scan conversion, orientation, zoom, overlay and rendering into the view.
 /// </summary>
 partial class USImage

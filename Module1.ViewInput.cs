@@ -1,5 +1,5 @@
 /// <summary>
-/// Module1, eighth part: the view's press, move and typing handlers. They place and drag the
+/// Module1: the view's press, move and typing handlers. They place and drag the
 /// measurements that HandleLeftButtonUp then finishes, and type the annotations.
 /// </summary>
 internal unsafe partial class Module1
