@@ -48,15 +48,13 @@ partial class USBProbe : IDisposable
     /// </summary>
     public int GetNumberAttachedProbes()
     {
-        int iNumberAttachedProbes = this.iNumberAttachedProbes;
-        return iNumberAttachedProbes;
+        return this.iNumberAttachedProbes;
     }
 
     public int GetProbeMinDepth(int index)
     {
         // The same minimum depth is returned for every index.
-        int iDepthMin = 0x14;
-        return iDepthMin;
+        return 0x14;
     }
 
     public void SetDepth(int depth)
@@ -66,8 +64,7 @@ partial class USBProbe : IDisposable
 
     public int GetDepth()
     {
-        int depth = this.m_iDepth;
-        return depth;
+        return this.m_iDepth;
     }
 
     public void SetAPRF(int index)
@@ -78,130 +75,123 @@ partial class USBProbe : IDisposable
 
     public unsafe float* GetAPRF()
     {
-        float* dthresholdout;
+        float* pfPrf;
         // Each call allocates a new 4-byte block holding the PRF that SetAPRF selected.
-        dthresholdout = (float *)NativeModule.Allocate(4u);
-        *dthresholdout = HWControls.GetAPrf()[this.iAPrfIndex];
-        float* derivativeArray = dthresholdout;
-        return derivativeArray;
+        pfPrf = (float *)NativeModule.Allocate(4u);
+        *pfPrf = HWControls.GetAPrf()[this.iAPrfIndex];
+        return pfPrf;
     }
 
     public int GetNumberOfProbeFrequencies(int index)
     {
-        int probefreqs;
+        int iFrequencies;
         if (this.iNumberAttachedProbes > 0)
         {
             // Every attached probe reports three frequencies. The index is not consulted.
-            probefreqs = 3;
+            iFrequencies = 3;
         }
         else
         {
-            probefreqs = 0;
+            iFrequencies = 0;
         }
-        return probefreqs;
+        return iFrequencies;
     }
 
     public float GetProbeCurrentFrequency()
     {
-        float probecurrfreq;
+        float fFrequency;
         if (this.iNumberAttachedProbes > 0)
         {
-            probecurrfreq = this.m_fProbeFrequency;
+            fFrequency = this.m_fProbeFrequency;
         }
         else
         {
-            probecurrfreq = 0.0f;
+            fFrequency = 0.0f;
         }
-        return probecurrfreq;
+        return fFrequency;
     }
 
     public int GetHighVoltageMin()
     {
-        int MinHV = 0x14;
-        return MinHV;
+        return 0x14;
     }
 
     public int GetHighVoltageMax()
     {
-        int MaxHV = 70;
-        return MaxHV;
+        return 70;
     }
 
     public float GetScanRadius()
     {
-        float ro;
+        float fRadius;
         if (this.iNumberAttachedProbes > 0)
         {
-            ro = HWControls.GetScanRadius();
+            fRadius = HWControls.GetScanRadius();
         }
         else
         {
-            ro = 0.0f;
+            fRadius = 0.0f;
         }
-        return ro;
+        return fRadius;
     }
 
     public float GetScanAngle()
     {
-        float isDebuggerAttached;
+        float fAngle;
         if (this.iNumberAttachedProbes > 0)
         {
-            isDebuggerAttached = HWControls.GetScanAngle();
+            fAngle = HWControls.GetScanAngle();
         }
         else
         {
-            isDebuggerAttached = 0.0f;
+            fAngle = 0.0f;
         }
-        return isDebuggerAttached;
+        return fAngle;
     }
 
     public byte GetHighVoltage()
     {
-        byte cmpstrlocal = ucVoltageLevel;
-        return cmpstrlocal;
+        return ucVoltageLevel;
     }
 
     public short GetProbeFrameRate(int depth)
     {
-        short cmpstrlocal3;
+        short shFrameRate;
         if (this.iNumberAttachedProbes > 0)
         {
-            cmpstrlocal3 = HWControls.GetProbeFrameRate(depth);
+            shFrameRate = HWControls.GetProbeFrameRate(depth);
         }
         else
         {
             // With no probe attached, a fixed rate of 12 is reported, whatever the depth.
-            cmpstrlocal3 = 12;
+            shFrameRate = 12;
         }
-        return cmpstrlocal3;
+        return shFrameRate;
     }
 
     public byte GetDynamicFilter()
     {
-        byte DynamicFilter = USBProbe.byDynamicFilter;
-        return DynamicFilter;
+        return USBProbe.byDynamicFilter;
     }
 
     public int GetMinGain()
     {
-        int MinGain = -127;
-        return MinGain;
+        return HWControls.DIG_GAIN_MIN;
     }
 
     public int GetMaxGain()
     {
-        int MaxGain = 127;
-        return MaxGain;
+        return HWControls.DIG_GAIN_MAX;
     }
 
     public void SetOverallGainRange(int min, int max)
     {
-        int newMaximum;
-        byte newMinimum = 0xFE;
-        newMaximum = max - min;
+        int range;
+        byte gainSpan = 0xFE;
+        range = max - min;
         // 254 is the width of the signed gain range -127..127. With min=0, max=100: factor 2.54,
         // offset (int)(0 + 127) = 127. The range must not be empty (max must differ from min).
-        this.fOverallGainScaleFactor = (float)((double)newMinimum / newMaximum);
+        this.fOverallGainScaleFactor = (float)((double)gainSpan / range);
         this.iOverallGainScaleOffset = (int)((double)this.fOverallGainScaleFactor * min - -127.0);
     }
 
@@ -216,12 +206,12 @@ partial class USBProbe : IDisposable
 
     public void SetGainsRange(int min, int max)
     {
-        int newMaximum;
-        byte newMinimum = 0xFE;
-        newMaximum = max - min;
+        int range;
+        byte gainSpan = 0xFE;
+        range = max - min;
         // Same mapping as the overall gain: the caller range is stretched onto -127..127, so
         // 0..100 gives factor 2.54 and offset 127.
-        this.fGainsScaleFactor = (float)((double)newMinimum / newMaximum);
+        this.fGainsScaleFactor = (float)((double)gainSpan / range);
         this.iGainsScaleOffset = (int)((double)this.fGainsScaleFactor * min - -127.0);
     }
 
@@ -272,8 +262,7 @@ partial class USBProbe : IDisposable
         // Slot 0 always takes iTGC1. The scaled value is the starting point for the step
         // differences computed below.
         this.scTGCValue[0] = (sbyte)iTGC1;
-        ref sbyte local1 = ref this.scTGCValue[0];
-        local1 = (sbyte)(((double)this.fGainsScaleFactor * this.scTGCValue[0]) - this.iGainsScaleOffset + 0.5);
+        this.scTGCValue[0] = (sbyte)(((double)this.fGainsScaleFactor * this.scTGCValue[0]) - this.iGainsScaleOffset + 0.5);
         int laststep = this.scTGCValue[0];
         HWControls.SetRxTgcInc(this.scTGCValue[0], HWControls.TgcStart);
         // scTGCValue must hold at least nine entries. Slots after s3 are not rewritten and keep
@@ -306,156 +295,154 @@ partial class USBProbe : IDisposable
     {
         // This short pause runs before every scan start, whether or not a probe is attached.
         Thread.Sleep(2);
-        bool returnvalue;
+        bool bStarted;
         if (this.iNumberAttachedProbes > 0)
         {
             if (!HWControls.StartBmode())
             {
-                returnvalue = false;
+                bStarted = false;
             }
             else
             {
-                returnvalue = true;
+                bStarted = true;
             }
         }
         else
         {
-            returnvalue = false;
+            bStarted = false;
         }
-        return returnvalue;
+        return bStarted;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     public bool StartAModeScan()
     {
         Thread.Sleep(2);
-        bool flag2;
+        bool bStarted;
         if (this.iNumberAttachedProbes > 0)
         {
             if (!HWControls.StartA_RFmode())
             {
-                flag2 = false;
+                bStarted = false;
             }
             else
             {
-                flag2 = true;
+                bStarted = true;
             }
         }
         else
         {
-            flag2 = false;
+            bStarted = false;
         }
-        return flag2;
+        return bStarted;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     public bool StartRFModeScan()
     {
         Thread.Sleep(2);
-        bool finished;
+        bool bStarted;
         if (this.iNumberAttachedProbes > 0)
         {
             if (!HWControls.StartRFmode())
             {
-                finished = false;
+                bStarted = false;
             }
             else
             {
-                finished = true;
+                bStarted = true;
             }
         }
         else
         {
-            finished = false;
+            bStarted = false;
         }
-        return finished;
+        return bStarted;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     public bool StopScan()
     {
-        bool completioncheck;
+        bool bStopped;
         if (this.iNumberAttachedProbes > 0)
         {
             if (!HWControls.StopAcquisition())
             {
-                completioncheck = false;
+                bStopped = false;
             }
             else
             {
-                completioncheck = true;
+                bStopped = true;
             }
         }
         else
         {
-            completioncheck = false;
+            bStopped = false;
         }
-        return completioncheck;
+        return bStopped;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     public bool StartProbe()
     {
-        bool finished;
+        bool bStarted;
         if (this.iNumberAttachedProbes > 0)
         {
             // High voltage is enabled before the motor starts. If enabling fails, the motor is
             // never started.
             if (!HWControls.EnableHighVoltage())
             {
-                finished = false;
+                bStarted = false;
             }
             else if (!HWControls.StartMotor())
             {
-                finished = false;
+                bStarted = false;
             }
             else
             {
-                finished = true;
+                bStarted = true;
             }
         }
         else
         {
-            finished = false;
+            bStarted = false;
         }
-        return finished;
+        return bStarted;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     public bool StopProbe()
     {
-        bool finished;
+        bool bStopped;
         if (this.iNumberAttachedProbes > 0)
         {
             // High voltage is disabled before the motor stops. If disabling fails, StopMotor is
             // not attempted and false is returned.
             if (!HWControls.DisableHighVoltage())
             {
-                finished = false;
+                bStopped = false;
             }
             else if (!HWControls.StopMotor())
             {
-                finished = false;
+                bStopped = false;
             }
             else
             {
-                finished = true;
+                bStopped = true;
             }
         }
         else
         {
-            finished = false;
+            bStopped = false;
         }
-        return finished;
+        return bStopped;
     }
 
     public unsafe void SetProbeSerialNumber(sbyte* serialnum)
     {
-        string numstring = null;
         // The pointer must reference a null-terminated byte string. It is decoded with the system
         // default code page.
-        numstring = new string(serialnum);
-        this.strSerialNum = numstring;
+        this.strSerialNum = new string(serialnum);
     }
 
     /// <summary>

@@ -4,7 +4,7 @@ using Fenvario.Controls;
 
 /// <summary>
 /// USBProbe: finding and selecting the probe through HWControls, and the members
-/// that the program's prb* functions call besides those of the first part.
+/// that the program's prb* functions call besides those in USBProbe.cs.
 /// </summary>
 partial class USBProbe
 {
