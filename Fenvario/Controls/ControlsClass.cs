@@ -10,30 +10,30 @@ namespace Fenvario.Controls
     internal static class ControlsClass
     {
         /// <summary>
-        /// Reads Length bytes of the request's space at address Value.
+        /// Reads wLength bytes of the request's space at address wValue.
         /// </summary>
-        internal static bool DoControlReadTransfer(byte bRequest, ref byte[] dataStage, ushort Value, ushort Index, ushort Length)
+        internal static bool DoControlReadTransfer(byte bRequest, ref byte[] dataStage, ushort wValue, ushort wIndex, ushort wLength)
         {
             WinUsbDevice.WINUSB_SETUP_PACKET setupPacket;
             setupPacket.RequestType = UsbAccessApi.DIR_DEVICE_TO_HOST + UsbAccessApi.TYPE_VENDOR + UsbAccessApi.RECIPIENT_DEVICE;
             setupPacket.Request = bRequest;
-            setupPacket.Value = Value;
-            setupPacket.Index = Index;
-            setupPacket.Length = Length;
+            setupPacket.Value = wValue;
+            setupPacket.Index = wIndex;
+            setupPacket.Length = wLength;
             return DoControlTransfer(ref setupPacket, ref dataStage);
         }
 
         /// <summary>
-        /// Writes Length bytes to the request's space at address Value.
+        /// Writes wLength bytes to the request's space at address wValue.
         /// </summary>
-        internal static bool DoControlWriteTransfer(byte bRequest, byte[] dataStage, ushort Value, ushort Index, ushort Length)
+        internal static bool DoControlWriteTransfer(byte bRequest, byte[] dataStage, ushort wValue, ushort wIndex, ushort wLength)
         {
             WinUsbDevice.WINUSB_SETUP_PACKET setupPacket;
             setupPacket.RequestType = UsbAccessApi.DIR_HOST_TO_DEVICE + UsbAccessApi.TYPE_VENDOR + UsbAccessApi.RECIPIENT_DEVICE;
             setupPacket.Request = bRequest;
-            setupPacket.Value = Value;
-            setupPacket.Index = Index;
-            setupPacket.Length = Length;
+            setupPacket.Value = wValue;
+            setupPacket.Index = wIndex;
+            setupPacket.Length = wLength;
             return DoControlTransfer(ref setupPacket, ref dataStage);
         }
 
