@@ -346,9 +346,7 @@ namespace Fenvario.Controls
         }
         private bool RegisterForDeviceNotifications(IntPtr Handle)
         {
-            bool bSuccess;
-            bSuccess = UsbAccessApi.RegisterForDEviceNotifications(Handle);
-            return bSuccess;
+            return UsbAccessApi.RegisterForDEviceNotifications(Handle);
         }
         private void StopReceivingDeviceNotifications(IntPtr Handle)
         {
@@ -361,9 +359,7 @@ namespace Fenvario.Controls
         /// <returns></returns>
         private static bool ProbesConnected()
 		{
-			bool bConnected;
-			bConnected = UsbAccessApi.GetProbeDevices();
-			return bConnected;
+			return UsbAccessApi.GetProbeDevices();
 		}
 	    #endregion
 
@@ -393,13 +389,11 @@ namespace Fenvario.Controls
 
 		public int[] GetFrequency()
 		{
-			int[] aiFrequency;
 			if (myProbe == null)
 			{
 				// This fallback list is used while no probe is found and has exactly MAX_FREQ
 				// entries.
-				aiFrequency = new int[MAX_FREQ] { 7500000, 6000000, 5000000 };
-				return aiFrequency;
+				return new int[MAX_FREQ] { 7500000, 6000000, 5000000 };
 			}
 			else
 			{
@@ -463,7 +457,6 @@ namespace Fenvario.Controls
         {
             // Every EEPROM access in this class uses request 215. The device address is Offset +
             // Addr, so Addr is relative to the start of the region.
-            bool bResult;
 
             // This clamps the transfer so that Addr + Length never runs past Space. For the serial
             // number region (Space 16), Addr 1 with Length 20 reads 15 bytes. Addr must not exceed
@@ -478,9 +471,7 @@ namespace Fenvario.Controls
                 Length = (ushort)(abytDataStage.Length);
 
             //Do the API read command
-            bResult = ControlsClass.DoControlReadTransfer(215, ref abytDataStage, (ushort)(Offset + Addr), 0, Length);
-
-            return bResult;
+            return ControlsClass.DoControlReadTransfer(215, ref abytDataStage, (ushort)(Offset + Addr), 0, Length);
         }
 
         /// <summary>
@@ -497,8 +488,6 @@ namespace Fenvario.Controls
         /// </returns>
         private static bool DoWriteEEprom(ref byte[] abytDataStage,  ushort Addr, ushort Length, ushort Space, ushort Offset)
         {
-            bool bResult;
-
             // This uses the same two clamps as DoReadEEprom, first to the region end and then to
             // the buffer. An oversized Length therefore never reaches past the region's Space.
             if ((Addr + Length) > Space)
@@ -507,8 +496,7 @@ namespace Fenvario.Controls
                 Length = (ushort)(abytDataStage.Length);
             
             //Do the API write command
-            bResult = ControlsClass.DoControlWriteTransfer(215, abytDataStage,(ushort)(Offset + Addr), 0, Length);	
-            return bResult;
+            return ControlsClass.DoControlWriteTransfer(215, abytDataStage,(ushort)(Offset + Addr), 0, Length);
         }
 
         /// <summary>
@@ -523,9 +511,7 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool DoReadEEBoot(ref byte[] abytDataStage, ushort Addr, ushort Length)
         {
-            bool bResult;
-            bResult = HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, EEBootSpace, EEBootOffset);
-            return bResult; 
+            return HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, EEBootSpace, EEBootOffset);
         }
         /// <summary>
         /// Write the EE Boot part
@@ -539,9 +525,7 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool DoWriteEEBoot(ref byte[] abytDataStage,  ushort Addr, ushort Length)
         {
-            bool bResult;
-            bResult = HWControls.DoWriteEEprom(ref abytDataStage, Addr, Length, EEBootSpace, EEBootOffset);
-            return (bResult);
+            return HWControls.DoWriteEEprom(ref abytDataStage, Addr, Length, EEBootSpace, EEBootOffset);
         }
 
         /// <summary>
@@ -596,9 +580,7 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool DoReadEEProbeId(ref byte[] abytDataStage, ushort Addr, ushort Length)
         {
-            bool bResult;
-            bResult = HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, EEProbeIdSpace, EEProbeIdOffset);
-            return bResult;
+            return HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, EEProbeIdSpace, EEProbeIdOffset);
         }
 
         /// <summary>
@@ -613,9 +595,7 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool DoWriteEEProbeId(ref byte[] abytDataStage,  ushort Addr, ushort Length)
         {
-            bool bResult;
-            bResult = DoWriteEEprom(ref abytDataStage, Addr, Length, EEProbeIdSpace, EEProbeIdOffset);
-            return bResult;
+            return DoWriteEEprom(ref abytDataStage, Addr, Length, EEProbeIdSpace, EEProbeIdOffset);
         }
         /// <summary>
         /// Read the Probe Serial Number part of the SPI EEprom
@@ -629,9 +609,7 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool DoReadProbeSerialNumber(ref byte[] abytDataStage, ushort Addr, ushort Length)
         {
-            bool bResult;
-            bResult = HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, HWControls.EEProbeSerialNumberSpace, HWControls.EEProbeSerialNumberOffset);
-            return bResult;
+            return HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, HWControls.EEProbeSerialNumberSpace, HWControls.EEProbeSerialNumberOffset);
         }
 
         /// <summary>
@@ -646,9 +624,7 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool DoWriteProbeSerialNumber(ref byte[] abytDataStage,  ushort Addr, ushort Length)
         {
-            bool bResult;
-            bResult = DoWriteEEprom(ref abytDataStage, Addr, Length, HWControls.EEProbeSerialNumberSpace, HWControls.EEProbeSerialNumberOffset);   //len = 16 bytes
-            return bResult;
+            return DoWriteEEprom(ref abytDataStage, Addr, Length, HWControls.EEProbeSerialNumberSpace, HWControls.EEProbeSerialNumberOffset);   //len = 16 bytes
 
         }
 
@@ -662,13 +638,9 @@ namespace Fenvario.Controls
         {
             // The serial number is stored as one length byte followed by its ASCII characters.
             UInt16 strLen = HWControls.MaxAlphaNumId;
-            byte[] abytDataLength;
-
-            {
-                byte[] abytLength = new byte[1];
-                abytLength[0] = (byte)strLen;
-                abytDataLength = abytLength;
-            }	//need to know the serial number length
+            //need to know the serial number length
+            byte[] abytDataLength = new byte[1];
+            abytDataLength[0] = (byte)strLen;
 
             DoReadProbeSerialNumber(ref abytDataLength, EEProbeSerialNumberSizeAddr, 1);
 
@@ -691,9 +663,7 @@ namespace Fenvario.Controls
                 // Characters start at EEProbeSerialNumberAddr (1), right after the length byte.
                 // Only strLen bytes are read and decoded.
                 DoReadProbeSerialNumber(ref abytDataStr, EEProbeSerialNumberAddr, strLen);
-                string strData = Encoding.ASCII.GetString(abytDataStr);
-
-                return strData;
+                return Encoding.ASCII.GetString(abytDataStr);
             }
 
             return string.Empty;
@@ -727,22 +697,17 @@ namespace Fenvario.Controls
                 strLen = (UInt16)str.Length;
             }
 
-            byte[] abytDataLength;
-
-            {
-                byte[] abytLength = new byte[1];
-                abytLength[0] = (byte)strLen;
-                abytDataLength = abytLength;
-            }	//need to know the serial number length
+            //need to know the serial number length
+            byte[] abytDataLength = new byte[1];
+            abytDataLength[0] = (byte)strLen;
 
             // The length byte is written first and the characters second. The second write runs
             // even if the first fails, and the result is true only if both succeed.
             bResult = DoWriteProbeSerialNumber(ref abytDataLength, EEProbeSerialNumberSizeAddr, 1);
 
-            byte[] abytDataStr = new byte[strLen];
             // GetBytes encodes the whole string, but only the first strLen bytes are sent, because
             // strLen is the Length passed to the write.
-            abytDataStr = Encoding.ASCII.GetBytes(str);
+            byte[] abytDataStr = Encoding.ASCII.GetBytes(str);
 
             bResultTemp = DoWriteProbeSerialNumber(ref abytDataStr, EEProbeSerialNumberAddr, strLen);
 
@@ -761,9 +726,7 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool DoReadEEOEMId(ref byte[] abytDataStage, ushort Addr, ushort Length)
         {
-            bool bResult;
-            bResult = HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, HWControls.EEOEMIdSpace, HWControls.EEOEMIdOffset);
-            return bResult;
+            return HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, HWControls.EEOEMIdSpace, HWControls.EEOEMIdOffset);
         }
         
         /// <summary>
@@ -778,9 +741,7 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool DoWriteEEOEMId(ref byte[] abytDataStage, ushort Addr, ushort Length)
         {
-            bool bResult;
-            bResult = DoWriteEEprom(ref abytDataStage, Addr, Length, HWControls.EEOEMIdSpace, HWControls.EEOEMIdOffset);         
-            return bResult;
+            return DoWriteEEprom(ref abytDataStage, Addr, Length, HWControls.EEOEMIdSpace, HWControls.EEOEMIdOffset);
         }
 
 
@@ -792,12 +753,9 @@ namespace Fenvario.Controls
         {
             UInt16 strLen = HWControls.MaxAlphaNumId;
             
-            byte[] abytDataLength;
-            {
-                byte[] abytLength = new byte[1];
-                abytLength[0] = (byte)strLen;
-                abytDataLength = abytLength;
-            }	//need to know the OEM id length
+            //need to know the OEM id length
+            byte[] abytDataLength = new byte[1];
+            abytDataLength[0] = (byte)strLen;
 
 			DoReadEEOEMId(ref abytDataLength, EEOEMIdSizeAddr, 1);
 
@@ -817,9 +775,7 @@ namespace Fenvario.Controls
                 byte[] abytDataStr = new byte[strLen];
                 
                 DoReadEEOEMId(ref abytDataStr, EEOEMIdAddr, strLen);
-                string strData = Encoding.ASCII.GetString(abytDataStr);
-				
-				return strData;
+                return Encoding.ASCII.GetString(abytDataStr);
 			}
 
 			return string.Empty;
@@ -848,19 +804,15 @@ namespace Fenvario.Controls
                 strLen = (UInt16)str.Length;
             }
 
-            byte[] abytDataLength;
-            {
-                byte[] abytLength = new byte[1];
-                abytLength[0] = (byte)strLen;
-                abytDataLength = abytLength;
-            }	//need to know the OEM id length
+            //need to know the OEM id length
+            byte[] abytDataLength = new byte[1];
+            abytDataLength[0] = (byte)strLen;
 
 			// The length byte is written first, then at most 9 characters. The result is true only
 			// if both writes succeed.
 			bResult = DoWriteEEOEMId(ref abytDataLength, EEOEMIdSizeAddr, 1);
 
-			byte[] abytDataStr = new byte[strLen];
-            abytDataStr = Encoding.ASCII.GetBytes(str);
+			byte[] abytDataStr = Encoding.ASCII.GetBytes(str);
 
 			bResultTemp = DoWriteEEOEMId(ref abytDataStr, EEOEMIdAddr, strLen);
 
@@ -881,9 +833,7 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool DoReadEEFilterId(ref byte[] abytDataStage, ushort Addr, ushort Length)
         {
-            bool bResult;
-            bResult = HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, HWControls.EEFilterIdSpace, HWControls.EEFilterIdOffset);
-            return bResult;
+            return HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, HWControls.EEFilterIdSpace, HWControls.EEFilterIdOffset);
         }
 
         /// <summary>
@@ -898,9 +848,7 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool DoWriteEEFilterId(ref byte[] abytDataStage,  ushort Addr, ushort Length)
         {
-            bool bResult;
-            bResult = DoWriteEEprom(ref abytDataStage, Addr, Length, HWControls.EEFilterIdSpace, HWControls.EEFilterIdOffset);
-            return bResult;
+            return DoWriteEEprom(ref abytDataStage, Addr, Length, HWControls.EEFilterIdSpace, HWControls.EEFilterIdOffset);
         }
 
         /// <summary>
@@ -911,13 +859,9 @@ namespace Fenvario.Controls
         {
             UInt16 strLen = HWControls.MaxAlphaNumFilterId;
 
-            byte[] abytDataLength;
-
-            {
-                byte[] abytLength = new byte[1];
-                abytLength[0] = (byte)strLen;
-                abytDataLength = abytLength;
-            }	//need to know the filter id length
+            //need to know the filter id length
+            byte[] abytDataLength = new byte[1];
+            abytDataLength[0] = (byte)strLen;
 
             DoReadEEFilterId(ref abytDataLength, EEFilterIdSizeAddr, 1);
 
@@ -937,9 +881,7 @@ namespace Fenvario.Controls
                 byte[] abytDataStr = new byte[strLen];
 
                 DoReadEEFilterId(ref abytDataStr, EEFilterIdAddr, strLen);
-                string strData = Encoding.ASCII.GetString(abytDataStr);
-
-                return strData;
+                return Encoding.ASCII.GetString(abytDataStr);
             }
 
             return string.Empty;
@@ -968,20 +910,15 @@ namespace Fenvario.Controls
                 strLen = (UInt16)str.Length;
             }
 
-            byte[] abytDataLength;
-
-            {
-                byte[] abytLength = new byte[1];
-                abytLength[0] = (byte)strLen;
-                abytDataLength = abytLength;
-            }	//need to know the filter id length
+            //need to know the filter id length
+            byte[] abytDataLength = new byte[1];
+            abytDataLength[0] = (byte)strLen;
 
             // The order is the same as in SetProbeSerialNumber, with the text cut to 32
             // characters.
             bResult = DoWriteEEFilterId(ref abytDataLength, EEFilterIdSizeAddr, 1);
 
-            byte[] abytDataStr = new byte[strLen];
-            abytDataStr = Encoding.ASCII.GetBytes(str);
+            byte[] abytDataStr = Encoding.ASCII.GetBytes(str);
 
             bResultTemp = DoWriteEEFilterId(ref abytDataStr, EEFilterIdAddr, strLen);
 
@@ -1001,11 +938,7 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool DoReadEE3DId(ref byte[] abytDataStage, ushort Addr, ushort Length)
         {
-            bool bResult;
-
-            bResult = HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, HWControls.EE3DIdSpace, HWControls.EE3DIdOffset);
-
-            return (bResult);
+            return HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, HWControls.EE3DIdSpace, HWControls.EE3DIdOffset);
         }
 
         /// <summary>
@@ -1020,11 +953,7 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool DoWriteEE3DId(ref byte[] abytDataStage, ushort Addr, ushort Length)
         {
-            bool bResult;
-
-            bResult = DoWriteEEprom(ref abytDataStage, Addr, Length, HWControls.EE3DIdSpace, HWControls.EE3DIdOffset);
-
-            return (bResult);
+            return DoWriteEEprom(ref abytDataStage, Addr, Length, HWControls.EE3DIdSpace, HWControls.EE3DIdOffset);
         }
 
         /// <summary>
@@ -1035,13 +964,9 @@ namespace Fenvario.Controls
         {
             UInt16 strLen = HWControls.MaxAlphaNum3DId;
 
-            byte[] abytDataLength;
-
-            {
-                byte[] abytLength = new byte[1];
-                abytLength[0] = (byte)strLen;
-                abytDataLength = abytLength;
-            }	//need to know the 3D id length
+            //need to know the 3D id length
+            byte[] abytDataLength = new byte[1];
+            abytDataLength[0] = (byte)strLen;
 
             DoReadEE3DId(ref abytDataLength, EE3DIdSizeAddr, 1);
 
@@ -1060,9 +985,7 @@ namespace Fenvario.Controls
                 byte[] abytDataStr = new byte[strLen];
 
                 DoReadEE3DId(ref abytDataStr, EE3DIdAddr, strLen);
-                string strData = Encoding.ASCII.GetString(abytDataStr);
-
-                return strData;
+                return Encoding.ASCII.GetString(abytDataStr);
             }
 
             return string.Empty;
@@ -1092,20 +1015,15 @@ namespace Fenvario.Controls
             }
 
 
-            byte[] abytDataLength;
-
-            {
-                byte[] abytLength = new byte[1];
-                abytLength[0] = (byte)strLen;
-                abytDataLength = abytLength;
-            }	//need to know the 3D id length
+            //need to know the 3D id length
+            byte[] abytDataLength = new byte[1];
+            abytDataLength[0] = (byte)strLen;
 
             // The length byte is written before the characters, with the text cut to 32
             // characters. Both writes always run.
             bResult = DoWriteEE3DId(ref abytDataLength, EE3DIdSizeAddr, 1);
 
-            byte[] abytDataStr = new byte[strLen];
-            abytDataStr = Encoding.ASCII.GetBytes(str);
+            byte[] abytDataStr = Encoding.ASCII.GetBytes(str);
 
             bResultTemp = DoWriteEE3DId(ref abytDataStr, EE3DIdAddr, strLen);
 
@@ -1124,11 +1042,7 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool DoReadEEPROBE(ref byte[] abytDataStage, ushort Addr, ushort Length)
         {
-            bool bResult;
-
-            bResult = HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, HWControls.EEProbeSpace, HWControls.EEProbeOffset);
-
-            return (bResult);
+            return HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, HWControls.EEProbeSpace, HWControls.EEProbeOffset);
         }
 
         /// <summary>
@@ -1143,11 +1057,7 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool DoWriteEEPROBE(ref byte[] abytDataStage, ushort Addr, ushort Length)
         {
-            bool bResult;
-
-            bResult = DoWriteEEprom(ref abytDataStage, Addr, Length, HWControls.EEProbeSpace, HWControls.EEProbeOffset);
-
-            return (bResult);
+            return DoWriteEEprom(ref abytDataStage, Addr, Length, HWControls.EEProbeSpace, HWControls.EEProbeOffset);
         }
 
         
@@ -1163,11 +1073,7 @@ namespace Fenvario.Controls
 		/// </returns>
 		public static bool DoReadOEMEEPROM(ref byte[] abytDataStage, ushort Addr, ushort Length)
 		{
-            bool bResult;
-
-            bResult = HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, HWControls.EEOEMSpace, HWControls.EEOEMOffset);
-
-            return (bResult);
+            return HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, HWControls.EEOEMSpace, HWControls.EEOEMOffset);
         }
         
 		/// <summary>
@@ -1182,11 +1088,7 @@ namespace Fenvario.Controls
 		/// </returns>
 		public static bool DoWriteOEMEEPROM(ref byte[] abytDataStage,  ushort Addr, ushort Length)
 		{
-            bool bResult;
-
-            bResult = DoWriteEEprom(ref abytDataStage, Addr, Length, HWControls.EEOEMSpace, HWControls.EEOEMOffset);
-
-            return (bResult);
+            return DoWriteEEprom(ref abytDataStage, Addr, Length, HWControls.EEOEMSpace, HWControls.EEOEMOffset);
         }
 
 
@@ -1208,12 +1110,9 @@ namespace Fenvario.Controls
 		{
 			// Unlike the EEPROM helpers, this passes Length through unclamped, so it must not
 			// exceed the buffer. Every FPGA register access in this class uses request 216.
-			bool bResult = false;
 
             //Do the API read command
-            bResult = ControlsClass.DoControlReadTransfer(216, ref abytDataStage, Addr, 0, Length);
-     		
-            return (bResult);
+            return ControlsClass.DoControlReadTransfer(216, ref abytDataStage, Addr, 0, Length);
 		}
 
         /// <summary>
@@ -1228,12 +1127,8 @@ namespace Fenvario.Controls
 		/// </returns>
 		private static bool DoWriteToFPGA(ref byte[] abytDataStage, ushort Addr, ushort Length)
 		{
-			bool bResult = false;
-
             //Do the API write command
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, Addr, 0, Length);
-     
-            return (bResult);
+            return ControlsClass.DoControlWriteTransfer(216, abytDataStage, Addr, 0, Length);
 		}
 
 
@@ -1278,8 +1173,7 @@ namespace Fenvario.Controls
            	byte bytLow = (byte)(abytDataStage[0] & Mask15);
            	byte bytHigh = (byte)((abytDataStage[0] & 0xF0)>>4);
 
-            string strVersion = bytHigh.ToString() + "." + bytLow.ToString();
-            return (strVersion);
+            return bytHigh.ToString() + "." + bytLow.ToString();
         }
 
         /// <summary>
@@ -1311,19 +1205,19 @@ namespace Fenvario.Controls
             byte bytHigh2 = (byte)((abytVersion1Add2[0] & 0xF0) >> 4);
             byte bytLow1 = (byte)(abytVersion1Add1[0] & Mask15);
             byte bytHigh1 = (byte)((abytVersion1Add1[0] & 0xF0) >> 4);
-            byte bytTemp = (byte)(abytPulsePol[0] & Mask15);
-            byte bytPolarity = (byte)((abytPulsePol[0] & 0xF0) >> 4);
+            byte bytPulseLow = (byte)(abytPulsePol[0] & Mask15);
+            byte bytPulseHigh = (byte)((abytPulsePol[0] & 0xF0) >> 4);
 
             // Any nonzero low nibble of the pulse polarity register reports negative polarity.
-            string strVersion = "P";
-            if (bytTemp > 0) strVersion = "N";
+            string strPolarity = "P";
+            if (bytPulseLow > 0) strPolarity = "N";
 
             // Each nibble is printed in decimal without padding. Registers reading 0x12, 0x34 and
             // 0x51 give 5.12.34.N.
-            string strPulseFPGAVersion = bytPolarity.ToString() + "."
+            string strPulseFPGAVersion = bytPulseHigh.ToString() + "."
                 + bytHigh1.ToString() + bytLow1.ToString() + "."
                 + bytHigh2.ToString() + bytLow2.ToString()
-                + "." + strVersion;
+                + "." + strPolarity;
 
             return strPulseFPGAVersion;
         }
@@ -1372,10 +1266,7 @@ namespace Fenvario.Controls
 			// stops acquisition.
 			byte[] abytDataStage = new byte[1] {(byte)(Mode & Mask3)};
 
-            bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqAcqModeAddr, 0, 1);
-			
-            return (bResult);
+            return ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqAcqModeAddr, 0, 1);
 		}
         /// <summary>
         /// Stop the Acquisition
@@ -1383,12 +1274,9 @@ namespace Fenvario.Controls
         /// <returns> true => Correct Stop</returns>
         public static bool StopAcquisition()
 		{
-			byte[] abytDataStage = new byte[1] {(byte)StopAcqMode};
+			byte[] abytDataStage = new byte[1] {StopAcqMode};
 
-            bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqAcqModeAddr, 0, 1);
-
-            return bResult;
+            return ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqAcqModeAddr, 0, 1);
 
         }
 		#endregion
@@ -1407,10 +1295,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {(byte)(bytRxDelay & Mask255)};
 
-            bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqRxDelayAddr, 0, 1);
-			
-			return bResult;
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqRxDelayAddr, 0, 1);
 		}
 
 		#endregion
@@ -1425,10 +1310,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {(byte)(bytMotorDelay & Mask255)};
 
-            bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqMotorIndexDelayAddr, 0, 1);
-			
-			return bResult;
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqMotorIndexDelayAddr, 0, 1);
 		}
 
 		#region Enable RF-Rx Embedded Filter
@@ -1439,9 +1321,7 @@ namespace Fenvario.Controls
         public static bool EnableRFDecimator()
         {
             byte[] abytDataStage = new byte[1] { SeqRfDecEnable };
-            bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqRfDecEnAddr, 0, 1);
-            return bResult;
+            return ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqRfDecEnAddr, 0, 1);
         }
 
         /// <summary>
@@ -1451,9 +1331,7 @@ namespace Fenvario.Controls
         public static bool DisableRFDecimator()
         {
             byte[] abytDataStage = new byte[1] { SeqRfDecDisable };
-            bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqRfDecEnAddr, 0, 1);
-            return bResult;
+            return ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqRfDecEnAddr, 0, 1);
         }
         #endregion
         #region Full Scan
@@ -1463,10 +1341,9 @@ namespace Fenvario.Controls
         /// <returns> true => Correct Stop</returns>
         internal static bool EnableFullScan()
         {
-            byte[] abytDataStage = new byte[1] { (byte)SeqFullScanEnable };
+            byte[] abytDataStage = new byte[1] { SeqFullScanEnable };
 
-            bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqFullScanEnAddr, 0, 1);
+            bool bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqFullScanEnAddr, 0, 1);
             // Scan2DClass.b360Acq changes only after a successful write, so it follows what the
             // register holds.
             if (bResult)
@@ -1482,10 +1359,9 @@ namespace Fenvario.Controls
         /// <returns>true => Correct Stop</returns>
         internal static bool DisableFullScan()
         {
-            byte[] abytDataStage = new byte[1] { (byte)SeqFullScanDisable };
+            byte[] abytDataStage = new byte[1] { SeqFullScanDisable };
 
-            bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqFullScanEnAddr, 0, 1);
+            bool bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqFullScanEnAddr, 0, 1);
             if (bResult)
                 Scan2DClass.b360Acq = false;
             return bResult;
@@ -1566,10 +1442,7 @@ namespace Fenvario.Controls
 			// five-bit mask allows.
 			byte[] abytDataStage = new byte[1] {(byte)(bytLimit & Mask31)};
             
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, TxFrequencyAddr, 0, 1);
-			
-			return bResult;
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, TxFrequencyAddr, 0, 1);
 		}
 
         /// <summary>
@@ -1614,9 +1487,7 @@ namespace Fenvario.Controls
             // 33 becomes 1.
             byte[] abytDataStage = new byte[1] {(byte)(bytLength & Mask31)};
 
-            bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, TxBurstLengthAddr, 0, 1);
-            return bResult;
+            return ControlsClass.DoControlWriteTransfer(216, abytDataStage, TxBurstLengthAddr, 0, 1);
         }
 		#endregion
 
@@ -1628,8 +1499,7 @@ namespace Fenvario.Controls
         /// <returns>List of available PRF</returns>
         public static float[] GetAPrf()
 		{
-			float[] aPRF = new float[MAX_APRF] { PRF0, PRF1, PRF2, PRF3 };
-			return aPRF;
+			return new float[MAX_APRF] { PRF0, PRF1, PRF2, PRF3 };
 		}
 
         /// <summary>
@@ -1653,10 +1523,7 @@ namespace Fenvario.Controls
             // GetAPrf returns them, and nothing here limits the argument to 3.
             byte[] abytDataStage = new byte[1] {(byte)(bytPrf & Mask255)};
 
-            bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqPrfAddr, 0, 1);
-            
-            return bResult;
+            return ControlsClass.DoControlWriteTransfer(216, abytDataStage, SeqPrfAddr, 0, 1);
         }
         /// <summary>
         /// Start the High Voltage
@@ -1667,10 +1534,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {StartHighVoltage};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, TxDsModEnAddr, 0, 1);
-			
-			return bResult;
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, TxDsModEnAddr, 0, 1);
 		}
         /// <summary>
         /// Stop the High Voltage
@@ -1681,10 +1545,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {StopHighVoltage};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, TxDsModEnAddr, 0, 1);
-			
-			return bResult;
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, TxDsModEnAddr, 0, 1);
 		}
          /// <summary>
         /// Adjust the High Voltage. 
@@ -1700,10 +1561,7 @@ namespace Fenvario.Controls
         {
             byte[] abytDataStage = new byte[1] {(byte)(bytHighVolt & Mask255)};
             
-            bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, TxDsModDataAddr, 0, 1);
-            
-            return bResult;
+            return ControlsClass.DoControlWriteTransfer(216, abytDataStage, TxDsModDataAddr, 0, 1);
         }
 
         /// <summary>
@@ -1747,7 +1605,6 @@ namespace Fenvario.Controls
         /// </returns>
         private static bool SetDynamic(byte bytDyn0, byte bytDyn1)
         {
-            bool bResult = false;
             byte[] abytDataStage = new byte[1];
             bool bResult1,bResult2;
 
@@ -1759,8 +1616,7 @@ namespace Fenvario.Controls
             abytDataStage[0] = (byte)(bytDyn1 & Mask255);
             bResult2 = ControlsClass.DoControlWriteTransfer(216, abytDataStage, TxLog1CstAddr, 0, 1);
             
-            bResult = bResult1 & bResult2;
-            return bResult;
+            return bResult1 & bResult2;
         }
 
         /// <summary>
@@ -1859,10 +1715,7 @@ namespace Fenvario.Controls
 			// Only bit 0 is sent, so any odd value selects the high-frequency filter.
 			byte[] abytDataStage = new byte[1] {(byte)(bytRxFreq & Mask1)};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, RxFreqHighAddr, 0, 1);
-			
-			return bResult;
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, RxFreqHighAddr, 0, 1);
 		}
 
         /// <summary>
@@ -1884,10 +1737,7 @@ namespace Fenvario.Controls
 			// The two-bit mask allows groups 0 to 3; 4 wraps to group 0.
 			byte[] abytDataStage = new byte[1] {(byte)(bytGroup & Mask3)};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, RxBpfCoefGrpAddr, 0, 1);
-			
-			return bResult;
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, RxBpfCoefGrpAddr, 0, 1);
 		}
 
 		#endregion
@@ -1910,10 +1760,7 @@ namespace Fenvario.Controls
 			// The sbyte is sent in two's complement: -1 becomes 0xFF and -127 becomes 0x81.
 			byte[] abytDataStage = new byte[1] {(byte)(bytGain & Mask255)};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, RxTgcd0StartAddr, 0, 1);	
-			
-			return bResult;
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, RxTgcd0StartAddr, 0, 1);
 		}
 
         /// <summary>
@@ -1975,10 +1822,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {(byte)(bytStep & Mask255)};
 			
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, RxSamplerIncAddr, 0, 1);
-			
-			return bResult;
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, RxSamplerIncAddr, 0, 1);
 		}
 
         /// <summary>
@@ -2018,10 +1862,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {(byte)(bytStart & Mask255)};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, RxTgcaStartAddr, 0, 1);
-			
-			return bResult;
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, RxTgcaStartAddr, 0, 1);
 		}
 
         /// <summary>
@@ -2041,10 +1882,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {(byte)(bytEnd & Mask255)};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, RxTgcaEndAddr, 0, 1);
-			
-			return bResult;
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, RxTgcaEndAddr, 0, 1);
 		}
 
         /// <summary>
@@ -2064,10 +1902,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {(byte)(bytInc & Mask255)};
 			
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, RxTgcaIncAddr, 0, 1);
-			
-			return bResult;
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, RxTgcaIncAddr, 0, 1);
 		}
 
 		#endregion
@@ -2086,9 +1921,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {MPidStart};
 
-			bool bResult = false;
-			bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidEnAddr, 0, 1); //MPidEn
-			return bResult;
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidEnAddr, 0, 1); //MPidEn
 		}
 
         /// <summary>
@@ -2101,9 +1934,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {MPidStop};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidEnAddr, 0, 1);
-			return bResult;
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidEnAddr, 0, 1);
 			
 		}
 
@@ -2123,9 +1954,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {bytSpeed};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidDelSpeedAddr, 0, 1);
-            return bResult;
+            return ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidDelSpeedAddr, 0, 1);
 		}
 
         /// <summary>
@@ -2144,10 +1973,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {bytGain};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidProGainAddr, 0, 1);
-
-            return (bResult);
+            return ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidProGainAddr, 0, 1);
 		}
 
         /// <summary>
@@ -2167,10 +1993,7 @@ namespace Fenvario.Controls
 			// 1.
 			byte[] abytDataStage = new byte[1] {(byte)(bytCoef & Mask3)};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidDifCoefAddr, 0, 1);
-			
-			return (bResult);
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidDifCoefAddr, 0, 1);
 		}
 
         /// <summary>
@@ -2189,10 +2012,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {bytGain};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidDifGainAddr, 0, 1);
-			
-			return (bResult);
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidDifGainAddr, 0, 1);
 		}
 
         /// <summary>
@@ -2212,9 +2032,7 @@ namespace Fenvario.Controls
 			// The sbyte is sent in two's complement, so -1 is written as 0xFF.
 			byte[] abytDataStage = new byte[1] {(byte)sbytDiv};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidDifDivInitAddr, 0, 1);
-			return (bResult);
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidDifDivInitAddr, 0, 1);
 		}
 
         /// <summary>
@@ -2233,9 +2051,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {(byte)sbytInt};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidIntInitAddr, 0, 1);
-			return (bResult);
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidIntInitAddr, 0, 1);
 		}
 
         /// <summary>
@@ -2248,12 +2064,9 @@ namespace Fenvario.Controls
         /// </returns>
         internal static bool SetMPidData(byte bytData)
 		{
-			byte[] abytDataStage = new byte[1] {(byte)bytData};
+			byte[] abytDataStage = new byte[1] {bytData};
 
-			bool bResult = false;
-            bResult = ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidDatatInitAddr, 0, 1);
-			
-			return (bResult);
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidDatatInitAddr, 0, 1);
 		}
 
 		#endregion
@@ -2327,8 +2140,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1];
 			DoReadHardwareButton(ref abytDataStage);
-			byte bytHardBut = abytDataStage[0];
-			return (bytHardBut);
+			return abytDataStage[0];
 		}
         #endregion
 
