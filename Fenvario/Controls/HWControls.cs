@@ -275,7 +275,7 @@ namespace Fenvario.Controls
 		private const ushort	MPidDifGainAddr	 = 0x804;
 		private const ushort	MPidDifDivInitAddr	 = 0x805;
 		private const ushort	MPidIntInitAddr	 = 0x806;
-		private const ushort	MPidDatatInitAddr	 = 0x807;
+		private const ushort	MPidDataInitAddr	 = 0x807;
 
 		private const ushort	TxLog0CstAddr	= 0x900;
 		private const ushort	TxLog1CstAddr	= 0x901;
@@ -2066,7 +2066,7 @@ namespace Fenvario.Controls
 		{
 			byte[] abytDataStage = new byte[1] {bytData};
 
-			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidDatatInitAddr, 0, 1);
+			return ControlsClass.DoControlWriteTransfer(216, abytDataStage, MPidDataInitAddr, 0, 1);
 		}
 
 		#endregion
