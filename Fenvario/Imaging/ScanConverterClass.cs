@@ -158,7 +158,7 @@ namespace Fenvario.Imaging
 
             int iWidth = 2 * iSwing;
             int iSizeTemp;
-            int tagX;
+            int iXShifted;
             int ii = 120;
             double dblAngle = Math.Tan(fltHalfOfAngle);
             short[,] shRawX = new short[iWidthScan, iHeightScan];
@@ -178,7 +178,7 @@ namespace Fenvario.Imaging
             iShiftSample[0] = iYOff * iShiftTanTheta[0] + iXFP;
             for (s = 1; s <= 120; s++)
             {
-                iShiftSample[s] = (int)(iYOff * iShiftTanTheta[s] + iXFP);
+                iShiftSample[s] = iYOff * iShiftTanTheta[s] + iXFP;
                 iShiftRange[s - 1] = iShiftSample[s] - iShiftSample[s - 1];
             }
 
@@ -204,16 +204,16 @@ namespace Fenvario.Imaging
                 while (j < iXOff)
                 {
                     // x * FLT_SHIFTVALUE
-                    tagX = j << FLT_SHIFT;
+                    iXShifted = j << FLT_SHIFT;
                     // The s cursor only moves forward along a row because x grows left to right
                     // and iShiftSample is increasing; it is reset to 0 at the start of each row.
-                    for (; tagX >= iShiftSample[s + 1]; s++)
+                    for (; iXShifted >= iShiftSample[s + 1]; s++)
                         ;
 
                     // Fraction of the way from scan line s to s+1 in 8-bit fixed point (0..256);
                     // shRawX holds the lower line index and the renderer blends s and s+1 by this
                     // weight.
-                    shRawFP[j, I] = (short)(((tagX - iShiftSample[s]) * SHIFT_FP_VALUE) / iShiftRange[s]);
+                    shRawFP[j, I] = (short)(((iXShifted - iShiftSample[s]) * SHIFT_FP_VALUE) / iShiftRange[s]);
                     shRawX[j, I] = s;
 
                     // The right half mirrors the left: the weight is complemented and the line
@@ -245,15 +245,15 @@ namespace Fenvario.Imaging
             // source and destination never overlap.
             if (bUpDown)
             {
-                int k123 = iYEnd - 1;
+                int iSourceRow = iYEnd - 1;
                 for (I = iYStart; I < iYEnd; I++)
                 {
                     for (j = 0; j < iWidthScan; j++)
                     {
-                        shTmpRawX[j, I] = shRawX[j, k123];
-                        shTmpFP[j, I] = shRawFP[j, k123];
+                        shTmpRawX[j, I] = shRawX[j, iSourceRow];
+                        shTmpFP[j, I] = shRawFP[j, iSourceRow];
                     }
-                    k123--;
+                    iSourceRow--;
                 }
 
                 for (I = iYStart; I < iYEnd; I++)
@@ -270,18 +270,18 @@ namespace Fenvario.Imaging
             // iXEnd) of every row.
             if (bLeftRight)
             {
-                int k345 = iXEnd;
+                int iSourceColumn = iXEnd;
                 for (I = iYStart; I < iYEnd; I++)
                 {
                     j = iXStart;
-                    k345 = iXEnd - 1;
+                    iSourceColumn = iXEnd - 1;
                     while (j < iXEnd)
                     {
-                        shTmpRawX[j, I] = shRawX[k345, I];
-                        shTmpFP[j, I] = shRawFP[k345, I];
+                        shTmpRawX[j, I] = shRawX[iSourceColumn, I];
+                        shTmpFP[j, I] = shRawFP[iSourceColumn, I];
 
                         j++;
-                        k345--;
+                        iSourceColumn--;
                     }
                 }
 
@@ -312,7 +312,7 @@ namespace Fenvario.Imaging
         {
             double dblX, dblY, dblMmPerPixel;
             int I;
-            int[] iSample = new int[241];
+            int[] iSample = new int[ScanConverter.MAX_VECTORS];
 
             bool bFMRx = false;
             if (myProbe.iRxHighFrequency == 1)
@@ -325,24 +325,24 @@ namespace Fenvario.Imaging
 
             dblX = (iWidthScan - 1) / 2.0;
             dblY = (iWidthScan - 1) / 2.0;
-            int iVaildLength = iHeightScan;
+            int iValidLength = iHeightScan;
 
             double dblTheta, dblRadiusOffset;
             dblTheta = (myProbe.fltAngle / 2.0f);
             dblRadiusOffset = myProbe.fltPiezoRadius * Math.Cos(dblTheta);
-            dblMmPerPixel = ((double)iDepth + myProbe.fltPiezoRadius - dblRadiusOffset) / iVaildLength;
+            dblMmPerPixel = ((double)iDepth + myProbe.fltPiezoRadius - dblRadiusOffset) / iValidLength;
 
-            int iSampleNumber = 241;
+            int iSampleNumber = ScanConverter.MAX_VECTORS;
 
             double dblT, dblSinT, dblCosT, dblCX, dblCY, dblR, dblU;
 
             byte bIntStep;
             double dblWidth, dblTemp;
-            double fltRateOfCos = 0.0000513333333333333;
+            double dblRateOfCos = 0.0000513333333333333;
             // Receive step derived from depth: depth in metres divided by the metres covered per
             // step unit (rate * 16). The result is halved unless high-frequency receive is used,
             // and it is rounded.
-            dblU = ((double)iDepth * MM_TO_M) / (fltRateOfCos * 16.0);
+            dblU = ((double)iDepth * MM_TO_M) / (dblRateOfCos * 16.0);
             if (!bFMRx)
                 dblU /= 2.0f;
             // The byte cast wraps values above 255 before the lower clamp is applied, so only the
@@ -354,7 +354,7 @@ namespace Fenvario.Imaging
 
             // Depth that the hardware actually covers with the rounded step, which may differ from
             // the requested iDepth.
-            dblTrueDepth = bIntStep * fltRateOfCos * 16.0f;
+            dblTrueDepth = bIntStep * dblRateOfCos * 16.0f;
             if (!bFMRx)
                 dblTrueDepth *= 2.0f;
 
@@ -366,12 +366,12 @@ namespace Fenvario.Imaging
 
             // Metres of sound travel per sample at this step: 1540 * step / (60 MHz * 32), doubled
             // for normal receive in the same way the step was halved.
-            fltRateOfCos = SPEED_OF_SOUND * bIntStep / (ACQ_FREQ * 32.0f);
+            dblRateOfCos = SPEED_OF_SOUND * bIntStep / (ACQ_FREQ * 32.0f);
             if (!bFMRx)
-                fltRateOfCos *= 2.0f;
+                dblRateOfCos *= 2.0f;
 
             dblWidth = dblMmPerPixel * MM_TO_M;
-            dblWidth /= fltRateOfCos;
+            dblWidth /= dblRateOfCos;
             // Sample advance per pixel along the centre line, scaled by 8192 (CONV_SHIFT 13);
             // dividing by cos then stretches it for slanted lines.
             dblWidth *= CONV_VALUE;
@@ -382,8 +382,8 @@ namespace Fenvario.Imaging
 
             double dblTanTheta = Math.Tan(dblTheta);
 
-            int iTempNum = 120;
-            int iTempNum1 = iTempNum;
+            int iLine = 120;
+            int iMirrorLine = iLine;
 
             for (I = 0; I <= iSampleNumber / 2; I++)
             {
@@ -413,39 +413,39 @@ namespace Fenvario.Imaging
                 }
 
                 // Line indices grow from left to right, as in the image tables.
-                iX0[iTempNum] = (int)(dblX + dblCX + 0.5);
+                iX0[iLine] = (int)(dblX + dblCX + 0.5);
                 // The line start is clamped to row 0 or below so that it never begins above the
                 // image top.
                 if ((dblYOff + dblCY) < 0)
                     dblCY = -dblYOff;
-                iY0[iTempNum] = (int)(Math.Ceiling(dblYOff + dblCY));
-                iX1[iTempNum] = (int)(dblX + dblR + 0.5);
-                iY1[iTempNum] = (int)(dblYOff + dblU + 0.5);
-                iSample[iTempNum] = 0;
+                iY0[iLine] = (int)(Math.Ceiling(dblYOff + dblCY));
+                iX1[iLine] = (int)(dblX + dblR + 0.5);
+                iY1[iLine] = (int)(dblYOff + dblU + 0.5);
+                iSample[iLine] = 0;
 
-                iIntStep[iTempNum] = (int)(dblV + 0.5);
+                iIntStep[iLine] = (int)(dblV + 0.5);
                 // The fractional part of a row that was skipped by rounding the start up,
                 // multiplied by the per-row step, gives the offset into the first sample.
-                iInitStep[iTempNum] = (int)((Math.Ceiling(dblYOff + dblCY) - dblYOff - dblCY) * dblV);
+                iInitStep[iLine] = (int)((Math.Ceiling(dblYOff + dblCY) - dblYOff - dblCY) * dblV);
 
 
                 // The mirror line on the left.
-                iX0[iTempNum1] = (int)(dblX0 - dblCX + 0.5);
-                iY0[iTempNum1] = iY0[iTempNum];
-                iX1[iTempNum1] = (int)(dblX0 - dblR + 0.5);
-                iY1[iTempNum1] = iY1[iTempNum];
-                iSample[iTempNum1] = 0;
+                iX0[iMirrorLine] = (int)(dblX0 - dblCX + 0.5);
+                iY0[iMirrorLine] = iY0[iLine];
+                iX1[iMirrorLine] = (int)(dblX0 - dblR + 0.5);
+                iY1[iMirrorLine] = iY1[iLine];
+                iSample[iMirrorLine] = 0;
 
-                iIntStep[iTempNum1] = iIntStep[iTempNum];
-                iInitStep[iTempNum1] = iInitStep[iTempNum];
+                iIntStep[iMirrorLine] = iIntStep[iLine];
+                iInitStep[iMirrorLine] = iInitStep[iLine];
 
                 // Records the first line index, counting inward from the outside, whose start lies
                 // inside the image; the end index is set symmetric to it.
-                if (iX0[iTempNum1] <= 0 && iStartLinePosition == 0)
-                    iStartLinePosition = iTempNum1 + 1;
+                if (iX0[iMirrorLine] <= 0 && iStartLinePosition == 0)
+                    iStartLinePosition = iMirrorLine + 1;
 
-                iTempNum++;
-                iTempNum1--;
+                iLine++;
+                iMirrorLine--;
             }
 
             iEndLinePosition = (iSampleNumber - 1) - iStartLinePosition;
@@ -455,12 +455,12 @@ namespace Fenvario.Imaging
         /// Returns the endpoints of one scan line; iLinePosition must be within 0..240 or the
         /// arrays throw an exception.
         /// </summary>
-        internal static void GetBLine(int iLinePosition, ref int iX00, ref int iY00, ref int iX10, ref int iY10)
+        internal static void GetBLine(int iLinePosition, ref int iXFrom, ref int iYFrom, ref int iXTo, ref int iYTo)
         {
-            iX00 = iX0[iLinePosition];
-            iY00 = iY0[iLinePosition];
-            iX10 = iX1[iLinePosition];
-            iY10 = iY1[iLinePosition];
+            iXFrom = iX0[iLinePosition];
+            iYFrom = iY0[iLinePosition];
+            iXTo = iX1[iLinePosition];
+            iYTo = iY1[iLinePosition];
         }
         internal static void DrawMModeLine(ref Bitmap bmpDest, int iLinePosition, Color color)
         {
@@ -468,9 +468,9 @@ namespace Fenvario.Imaging
 
             Graphics g = Graphics.FromImage(bmpDest);
             Pen pen = new Pen(color);
-            int iX = 0, iY = 0, iX1 = 0, iY1 = 0;
-            ScanConverterClass.GetBLine(iLinePosition, ref iX, ref iY, ref iX1, ref iY1);
-            g.DrawLine(pen, iX, iY, iX1, iY1);
+            int iXFrom = 0, iYFrom = 0, iXTo = 0, iYTo = 0;
+            ScanConverterClass.GetBLine(iLinePosition, ref iXFrom, ref iYFrom, ref iXTo, ref iYTo);
+            g.DrawLine(pen, iXFrom, iYFrom, iXTo, iYTo);
             pen.Dispose();
             g.Dispose();
         }
@@ -580,7 +580,7 @@ namespace Fenvario.Imaging
             int iWidth = 2 * iSwing;
             int iSizeTemp;
             int ik = VECTORS_PER_QUARTER / 2;
-            int iTempj = 0;
+            int iXShifted = 0;
             short[,] shRawX = new short[iWidthScan, iHeightImage];
             short[,] shRawFP = new short[iWidthScan, iHeightImage];
 
@@ -597,7 +597,7 @@ namespace Fenvario.Imaging
             iShiftSample[0] = iYOff * iShiftTanTheta[0] + iXFP;
             for (s = 1; s < VECTORS_PER_QUARTER; s++)
             {
-                iShiftSample[s] = (int)(iYOff * iShiftTanTheta[s] + iXFP);
+                iShiftSample[s] = iYOff * iShiftTanTheta[s] + iXFP;
                 iShiftRange[s - 1] = iShiftSample[s] - iShiftSample[s - 1];
             }
             // The last range entry is filled so that the lookup's s < 128 bound can still divide
@@ -624,12 +624,12 @@ namespace Fenvario.Imaging
                 for (; j < iXMax - 1; j++)
                 {
                     // x * FLT_SHIFTVALUE
-                    iTempj = j << FLT_SHIFT;
-                    for (; s < 128 && iTempj >= iShiftSample[s + 1]; s++)
+                    iXShifted = j << FLT_SHIFT;
+                    for (; s < 128 && iXShifted >= iShiftSample[s + 1]; s++)
                         ;
 
 
-                    shRawFP[j, I] = (short)(((iTempj - iShiftSample[s]) * SHIFT_FP_VALUE) / iShiftRange[s]);
+                    shRawFP[j, I] = (short)(((iXShifted - iShiftSample[s]) * SHIFT_FP_VALUE) / iShiftRange[s]);
                     // Columns already marked as outside keep the dummy, while their weight is
                     // still overwritten.
                     if (shRawX[j, I] != shRawXDummy360)
@@ -663,18 +663,18 @@ namespace Fenvario.Imaging
             }
 
             int iIndex = iHeightImage - 1;
-            int iTempJ = iXEnd;
+            int iSourceColumn = iXEnd;
             // The up/down quadrant table is the base table rotated by 180°, with both rows and
             // columns reversed.
             for (I = iYStart; I < iHeightImage; I++)
             {
                 j = iXStart;
-                iTempJ = iXEnd - 1;
+                iSourceColumn = iXEnd - 1;
                 while (j < iXEnd)
                 {
-                    x1UD[j, I] = (Byte)shRawX[iTempJ, iIndex];
-                    fpUD[j, I] = (Byte)shRawFP[iTempJ, iIndex];
-                    j++; iTempJ--;
+                    x1UD[j, I] = (Byte)shRawX[iSourceColumn, iIndex];
+                    fpUD[j, I] = (Byte)shRawFP[iSourceColumn, iIndex];
+                    j++; iSourceColumn--;
                 }
                 iIndex--;
             }
@@ -702,13 +702,13 @@ namespace Fenvario.Imaging
             // rather than in the centre.
             dblX = (iWidthScan);
             dblY = (iWidthScan);
-            int iVaildLength = iHeightScan / 2;
+            int iValidLength = iHeightScan / 2;
 
             double dblTheta, dblRadiusOffset;
             dblTheta = (myProbe.fltAngle / 8.0f);
             dblRadiusOffset = myProbe.fltPiezoRadius * Math.Cos(dblTheta);
 
-            dblMmPerPixel = ((double)iDepth + myProbe.fltPiezoRadius - dblRadiusOffset) / iVaildLength;
+            dblMmPerPixel = ((double)iDepth + myProbe.fltPiezoRadius - dblRadiusOffset) / iValidLength;
 
             int iSampleNumber = (VECTORS_PER_QUARTER - 1) * 1 + 1;
 
@@ -716,8 +716,8 @@ namespace Fenvario.Imaging
 
             byte bIntStep;
             double dblWidth, dblTemp;
-            double fltRateOfCos = 0.0000513333333333333;
-            dblU = ((double)iDepth * MM_TO_M) / (fltRateOfCos * 16.0);
+            double dblRateOfCos = 0.0000513333333333333;
+            dblU = ((double)iDepth * MM_TO_M) / (dblRateOfCos * 16.0);
             if (!bFMRx)
                 dblU /= 2.0f;
             bIntStep = (byte)(dblU + 0.5f);
@@ -725,7 +725,7 @@ namespace Fenvario.Imaging
             if (bIntStep < 64)
                 bIntStep = 64;
 
-            dblTrueDepth = bIntStep * fltRateOfCos * 16.0f;
+            dblTrueDepth = bIntStep * dblRateOfCos * 16.0f;
             if (!bFMRx)
                 dblTrueDepth *= 2.0f;
 
@@ -733,20 +733,20 @@ namespace Fenvario.Imaging
                 HWControls.SetRxIntStep(bIntStep);
 
 
-            fltRateOfCos = SPEED_OF_SOUND * bIntStep / (ACQ_FREQ * 32.0f);
+            dblRateOfCos = SPEED_OF_SOUND * bIntStep / (ACQ_FREQ * 32.0f);
             if (!bFMRx)
-                fltRateOfCos *= 2.0f;
+                dblRateOfCos *= 2.0f;
 
             dblWidth = dblMmPerPixel * MM_TO_M;
-            dblWidth /= fltRateOfCos;
+            dblWidth /= dblRateOfCos;
             dblWidth *= CONV_VALUE;
             double dblX0 = dblY;
             double dblYOff = -dblRadiusOffset / dblMmPerPixel;
             double dblRadius = myProbe.fltPiezoRadius / dblMmPerPixel;
             double dblDepth = iDepth / dblMmPerPixel;
 
-            int iTempNum = VECTORS_PER_QUARTER / 2;
-            int iTempNum1 = iTempNum;
+            int iLine = VECTORS_PER_QUARTER / 2;
+            int iMirrorLine = iLine;
             for (I = 0; I <= iSampleNumber / 2; I++)
             {
                 dblT = I * MOTOR_INC* (-1.0);
@@ -770,65 +770,65 @@ namespace Fenvario.Imaging
                     dblR = -dblX0;
                 }
 
-                iX0[iTempNum] = (int)(dblX - dblCX + 0.5);
+                iX0[iLine] = (int)(dblX - dblCX + 0.5);
                 if ((dblYOff + dblCY) < 0)
                     dblCY = -dblYOff;
-                iY0[iTempNum] = (int)(Math.Ceiling(dblYOff + dblCY));
-                iX1[iTempNum] = (int)(dblX - dblR + 0.5);
-                iY1[iTempNum] = (int)(dblYOff + dblU + 0.5);
-                iSample[iTempNum] = 0;
+                iY0[iLine] = (int)(Math.Ceiling(dblYOff + dblCY));
+                iX1[iLine] = (int)(dblX - dblR + 0.5);
+                iY1[iLine] = (int)(dblYOff + dblU + 0.5);
+                iSample[iLine] = 0;
 
-                iIntStep[iTempNum] = (int)(dblV + 0.5);
-                iInitStep[iTempNum] = (int)((Math.Ceiling(dblYOff + dblCY) - dblYOff - dblCY) * dblV);
+                iIntStep[iLine] = (int)(dblV + 0.5);
+                iInitStep[iLine] = (int)((Math.Ceiling(dblYOff + dblCY) - dblYOff - dblCY) * dblV);
 
                 // The mirror index drops below zero after 65 passes, so the guard keeps writes to
                 // the left half within 0..64.
-                if (iTempNum1 >= 0)
+                if (iMirrorLine >= 0)
                 {
-                    iX0[iTempNum1] = (int)(dblX0 + dblCX + 0.5);
-                    iY0[iTempNum1] = iY0[iTempNum];
-                    iX1[iTempNum1] = (int)(dblX0 + dblR + 0.5);
-                    iY1[iTempNum1] = iY1[iTempNum];
-                    iSample[iTempNum1] = 0;
-                    iIntStep[iTempNum1] = iIntStep[iTempNum];
-                    iInitStep[iTempNum1] = iInitStep[iTempNum];
-                    if (iX0[iTempNum1] <= 0 && iStartLinePosition == 0)
-                        iStartLinePosition = iTempNum1 + 1;
+                    iX0[iMirrorLine] = (int)(dblX0 + dblCX + 0.5);
+                    iY0[iMirrorLine] = iY0[iLine];
+                    iX1[iMirrorLine] = (int)(dblX0 + dblR + 0.5);
+                    iY1[iMirrorLine] = iY1[iLine];
+                    iSample[iMirrorLine] = 0;
+                    iIntStep[iMirrorLine] = iIntStep[iLine];
+                    iInitStep[iMirrorLine] = iInitStep[iLine];
+                    if (iX0[iMirrorLine] <= 0 && iStartLinePosition == 0)
+                        iStartLinePosition = iMirrorLine + 1;
                 }
 
-                iTempNum++;
-                iTempNum1--;
+                iLine++;
+                iMirrorLine--;
             }
 
             iEndLinePosition = (VECTORS_PER_QUARTER - 1) - iStartLinePosition;
         }
 
 
-        private static int[] iX0 = new int[241];
-        internal static int[] iY0 = new int[241];
-        private static int[] iX1 = new int[241];
-        private static int[] iY1 = new int[241];
-        internal static int[] iIntStep = new int[241];
-        internal static int[] iInitStep = new int[241];
+        private static int[] iX0 = new int[ScanConverter.MAX_VECTORS];
+        internal static int[] iY0 = new int[ScanConverter.MAX_VECTORS];
+        private static int[] iX1 = new int[ScanConverter.MAX_VECTORS];
+        private static int[] iY1 = new int[ScanConverter.MAX_VECTORS];
+        internal static int[] iIntStep = new int[ScanConverter.MAX_VECTORS];
+        internal static int[] iInitStep = new int[ScanConverter.MAX_VECTORS];
 
         internal static double dblTrueDepth = 0;
         private static int iStartLinePosition = 0;
         private static int iEndLinePosition = 240;
 
         // focus arc
-        private static float[] fltSample = new float[241];
-        private static int[] iShiftSample = new int[241];
+        private static float[] fltSample = new float[ScanConverter.MAX_VECTORS];
+        private static int[] iShiftSample = new int[ScanConverter.MAX_VECTORS];
 
-        private static float[] fltRange = new float[241];
-        private static int[] iShiftRange = new int[241];
+        private static float[] fltRange = new float[ScanConverter.MAX_VECTORS];
+        private static int[] iShiftRange = new int[ScanConverter.MAX_VECTORS];
 
         // Horizontal probe
-        private static float[] fltTanTheta = new float[241];
-        private static int[] iShiftTanTheta = new int[241];
+        private static float[] fltTanTheta = new float[ScanConverter.MAX_VECTORS];
+        private static int[] iShiftTanTheta = new int[ScanConverter.MAX_VECTORS];
 
-        private static float[] fltThetaSector = new float[241];
+        private static float[] fltThetaSector = new float[ScanConverter.MAX_VECTORS];
 
-        private static short shRawXDummy = 241;
+        private static short shRawXDummy = ScanConverter.MAX_VECTORS;
         private static short shRawXDummy360 = VECTORS_PER_QUARTER;
         internal static byte[,] x1 = null;
         internal static byte[,] fp = null;
