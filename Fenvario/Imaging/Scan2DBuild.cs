@@ -10,7 +10,7 @@ namespace Fenvario.Imaging
     /// </summary>
     public partial class Scan2DClass
     {
-        private const int DummyLine = 241;
+        private const int DummyLine = ScanConverter.MAX_VECTORS;
         private const int DummyLine360 = ScanConverterClass.VECTORS_PER_QUARTER;
         private byte[,] abytLastFrame;
 
@@ -19,10 +19,10 @@ namespace Fenvario.Imaging
         /// An odd first byte means the lines came in reverse order. With frame averaging each
         /// sample is the mean of this frame and the previous one.
         /// </summary>
-        private bool OrganizeData(int Image)
+        private bool OrganizeData(int iSlide)
         {
-            byte[] abytRaw = abytDataToRead[Image];
-            byte[,] abytLines = abytJaggedTest[Image];
+            byte[] abytRaw = abytDataToRead[iSlide];
+            byte[,] abytLines = abytSlotLines[iSlide];
             int iLines = iMaxWidth;
             if (abytRaw.Length < iLines * iMaxDepth || abytLines.GetLength(0) < iLines)
                 return false;

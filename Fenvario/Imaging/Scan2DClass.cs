@@ -15,9 +15,9 @@ namespace Fenvario.Imaging
         private const int iFirstVectorNb2 = 128;
         private const int iLastVectorNb = 128;
         
-        private static int iMaxWidth = (241);
+        private static int iMaxWidth = ScanConverter.MAX_VECTORS;
 
-        private static int iMaxDepth = 1024;
+        private static int iMaxDepth = ScanConverter.MAX_SAMPLES;
 
         private Bitmap bmpShow;
         private Thread trdScanShow;
@@ -52,8 +52,8 @@ namespace Fenvario.Imaging
         private static bool bIsBuilding = false;
   
 
-        private byte[][,] abytJaggedTest = new byte[MAX_IMAGES][,];
-        private ushort[][,] aushJaggedTest = new ushort[MAX_IMAGES][,];
+        private byte[][,] abytSlotLines = new byte[MAX_IMAGES][,];
+        private ushort[][,] aushSlotLines = new ushort[MAX_IMAGES][,];
         private byte[][] abytDataToRead = new byte[MAX_IMAGES][];
         private byte[][] abytRFDataToRead = new byte[MAX_IMAGES][];
         private bool[] abValidXfer = new bool[MAX_IMAGES];
@@ -62,14 +62,14 @@ namespace Fenvario.Imaging
        // for 3.0 high frequency, acquisitions are up to 241 lines. The first raw image
        // that comes back only has 128 lines. Subsequent raw images have all 241 lines.
 
-        private byte[,] ReadBuffer = new Byte[241, 1024];
-        private byte[,] ReadBuffer360 = new Byte[ScanConverter.HeightAcq, 1024];
-        private ushort[,] aushRFReadBuffer = new ushort[241, 1024 * 2];
+        private byte[,] ReadBuffer = new Byte[ScanConverter.MAX_VECTORS, ScanConverter.MAX_SAMPLES];
+        private byte[,] ReadBuffer360 = new Byte[ScanConverter.HeightAcq, ScanConverter.MAX_SAMPLES];
+        private ushort[,] aushRFReadBuffer = new ushort[ScanConverter.MAX_VECTORS, ScanConverter.MAX_RFSAMPLES];
         
         /// <summary>
         /// 1024 * 241 = 246784 bytes for one B-mode frame.
         /// </summary>
-        private uint bytesBToRead = (uint)(iMaxDepth * 241);
+        private uint bytesBToRead = (uint)(iMaxDepth * ScanConverter.MAX_VECTORS);
         private uint bytesB360ToRead = (uint)(iMaxDepth * ScanConverter.HeightAcq);
         /// <summary>
         /// 241 lines * 2048 samples * 2 bytes = 987136.
@@ -114,23 +114,23 @@ namespace Fenvario.Imaging
             RFData = false;
             A_RFData = false;
            
-           for (int i = 0; i < 4; i++)
+           for (int i = 0; i < MAX_IMAGES; i++)
             {
                 if (!b360Acq)
                 {
                     // One spare row beyond the 241 lines. 246784 = 241 lines * 1024 samples.
-                    abytJaggedTest[i] = new byte[241 + 1, iMaxDepth];
+                    abytSlotLines[i] = new byte[ScanConverter.MAX_VECTORS + 1, iMaxDepth];
                     abytDataToRead[i] = new byte[246784];
                 }
                 else
                 {
-                    abytJaggedTest[i] = new byte[ScanConverter.HeightAcq +1, iMaxDepth];
+                    abytSlotLines[i] = new byte[ScanConverter.HeightAcq +1, iMaxDepth];
                     // HeightAcq lines of 1024 samples each.
                     abytDataToRead[i] = new byte[ScanConverter.HeightAcq * iMaxDepth];   // 524288
                 }
                
                 // RF frames hold 2048 samples per line, and 987136 = 241 * 2048 samples * 2 bytes.
-                aushJaggedTest[i] = new ushort[241 + 1, iMaxDepth * 2];
+                aushSlotLines[i] = new ushort[ScanConverter.MAX_VECTORS + 1, iMaxDepth * 2];
                     abytRFDataToRead[i] =   new byte[987136];    
             }
       
@@ -151,12 +151,12 @@ namespace Fenvario.Imaging
             get
             {
                 if (b360Acq)
-                    return 512;
+                    return ScanConverter.HeightAcq;
                 else
                  if (bA_RFData)
                     return 1;
                 else
-                    return 241;
+                    return ScanConverter.MAX_VECTORS;
             }
         }
 
@@ -166,9 +166,9 @@ namespace Fenvario.Imaging
             {
                 // RF modes sample twice as deep as B mode.
                 if ((bRFData)|| (bA_RFData))
-                    return 2048;
+                    return ScanConverter.MAX_RFSAMPLES;
                 else
-                    return 1024;
+                    return ScanConverter.MAX_SAMPLES;
             }
         }
         
@@ -243,8 +243,8 @@ namespace Fenvario.Imaging
             if (bScanOn) return;
             // The ring state is reset so each scan starts with slot 0 filling and every slot
             // marked free and invalid.
-            abValidXfer = new bool[4];
-            abBusyXfer = new bool[4];
+            abValidXfer = new bool[MAX_IMAGES];
+            abBusyXfer = new bool[MAX_IMAGES];
             iSlideNumber = iInitSlide;
             iXferNumber = iInitXfer;
             bScanOn = true;
@@ -355,7 +355,7 @@ namespace Fenvario.Imaging
                 // The read length and line count are set here for both the read and the later copy
                 // in Build.
                 bytesToRead = bytesBToRead;
-                iMaxWidth = 241;
+                iMaxWidth = ScanConverter.MAX_VECTORS;
             }
             else
             {
@@ -453,22 +453,22 @@ namespace Fenvario.Imaging
             {
                 if (!Acq360)
                 {
-                    abytJaggedTest[i] = new byte[241 + 1, iMaxDepth];
+                    abytSlotLines[i] = new byte[ScanConverter.MAX_VECTORS + 1, iMaxDepth];
                     abytDataToRead[i] = new byte[bytesBToRead]; 
                 }
                 else
                 {
-                    abytJaggedTest[i] = new byte[ScanConverter.HeightAcq +1, iMaxDepth];
+                    abytSlotLines[i] = new byte[ScanConverter.HeightAcq +1, iMaxDepth];
                     abytDataToRead[i] = new byte[bytesB360ToRead];
                 }
                 if (RFData)
                 {
-                    aushJaggedTest[i] = new ushort[241 + 1, iMaxDepth * 2];
+                    aushSlotLines[i] = new ushort[ScanConverter.MAX_VECTORS + 1, iMaxDepth * 2];
                     abytRFDataToRead[i] = new byte[bytesRFToRead];
                 }
                 if(A_RFData)
                 {
-                    aushJaggedTest[i] = new ushort[241 + 1, iMaxDepth * 2];
+                    aushSlotLines[i] = new ushort[ScanConverter.MAX_VECTORS + 1, iMaxDepth * 2];
                     abytRFDataToRead[i] = new byte[bytesRFToRead];
                 }
                 
@@ -504,7 +504,7 @@ namespace Fenvario.Imaging
                         return false;
                     // 493568 = 241 lines * 2048 samples, so exactly the acquired lines are copied
                     // and the spare row 241 is left out.
-                    Array.Copy(aushJaggedTest[iSlideNumber], aushRFReadBuffer, 493568);
+                    Array.Copy(aushSlotLines[iSlideNumber], aushRFReadBuffer, 493568);
                     iSlideNumber = (MAX_IMAGES + iSlideNumber + 1) % MAX_IMAGES;
                 }
                 else if (A_RFData)
@@ -512,7 +512,7 @@ namespace Fenvario.Imaging
                     if (!OrganizeA_RFData(iSlideNumber))
                         return false;
                     // Row 0 holds the line's 2048 samples.
-                    Array.Copy(aushJaggedTest[iSlideNumber], aushRFReadBuffer, iMaxDepth * 2);
+                    Array.Copy(aushSlotLines[iSlideNumber], aushRFReadBuffer, iMaxDepth * 2);
                 }
                 else
                 {
@@ -523,7 +523,7 @@ namespace Fenvario.Imaging
                         // With no target bitmap the frame is treated as handled, and no event is
                         // raised.
                         if (bmpShow == null) return true;
-                        Build2D(ref bmpShow, abytJaggedTest[iSlideNumber],
+                        Build2D(ref bmpShow, abytSlotLines[iSlideNumber],
                            ScanConverterClass.stScanConverter.iXStart, ScanConverterClass.stScanConverter.iXEnd,
                            ScanConverterClass.stScanConverter.iYStart, ScanConverterClass.stScanConverter.iYEnd);
                     
@@ -532,7 +532,7 @@ namespace Fenvario.Imaging
                     {
                         // iMaxWidth is set in ArmThePump to 241 or HeightAcq, so the copy length
                         // follows the current mode: 1024 * 241 = 246784 bytes in B mode.
-                        Array.Copy(abytJaggedTest[iSlideNumber], ReadBuffer, iMaxDepth * iMaxWidth);
+                        Array.Copy(abytSlotLines[iSlideNumber], ReadBuffer, iMaxDepth * iMaxWidth);
                     }
                 }
 
@@ -544,58 +544,58 @@ namespace Fenvario.Imaging
             }
             return true;
         }
-        private bool OrganizeRFData(int Image)
+        private bool OrganizeRFData(int iSlide)
         {
-            int i, g, ggg;
+            int i, iByte, iSample;
             int first, second;
             
-            first = abytRFDataToRead[Image][0];
+            first = abytRFDataToRead[iSlide][0];
             // This is the first byte of line 240 in the RF buffer: 240 * 2048 samples * 2 bytes =
             // 983040. It must equal byte 0, or the frame is rejected and Build returns false.
-            second = abytRFDataToRead[Image][240 * 2048 * 2];
+            second = abytRFDataToRead[iSlide][240 * 2048 * 2];
                 
             if (first != second) 
                 return false; 
 
             // The parity of the first byte selects the line order. When it is odd, the 241 lines
             // are stored reversed, so input line 0 lands in row 240.
-            if (abytRFDataToRead[Image][0] % 2 == 0)
+            if (abytRFDataToRead[iSlide][0] % 2 == 0)
             {
-                for (i = 0; i < 241; i++)
+                for (i = 0; i < ScanConverter.MAX_VECTORS; i++)
                 {
-                    for (g = 0, ggg = 0; g < iMaxDepth*4; g += 2, ggg++)
+                    for (iByte = 0, iSample = 0; iByte < iMaxDepth*4; iByte += 2, iSample++)
                     {
                         // Each sample is two little-endian bytes, so 4096 bytes per line give 2048
                         // ushort samples.
-                        aushJaggedTest[Image][i, ggg] =
-                        (ushort)((abytRFDataToRead[Image][i * iMaxDepth * 2 * 2 + g] & 0xFF) |
-                                (abytRFDataToRead[Image][i * iMaxDepth * 2 * 2 + g + 1] << 8));
+                        aushSlotLines[iSlide][i, iSample] =
+                        (ushort)((abytRFDataToRead[iSlide][i * iMaxDepth * 2 * 2 + iByte] & 0xFF) |
+                                (abytRFDataToRead[iSlide][i * iMaxDepth * 2 * 2 + iByte + 1] << 8));
                     }
                 }
             }
             else
             {
                 int ii = 240;
-                for (i = 0; i < 241; i++, ii--)
+                for (i = 0; i < ScanConverter.MAX_VECTORS; i++, ii--)
                 {
-                    for (g = 0, ggg = 0; g < iMaxDepth * 4; g += 2, ggg++)
+                    for (iByte = 0, iSample = 0; iByte < iMaxDepth * 4; iByte += 2, iSample++)
                     {
-                        aushJaggedTest[Image][ii, ggg] =
-                        (ushort)((abytRFDataToRead[Image][i * iMaxDepth * 2 * 2 + g] & 0xFF) |
-                                (abytRFDataToRead[Image][i * iMaxDepth * 2 * 2 + g + 1] << 8));
+                        aushSlotLines[iSlide][ii, iSample] =
+                        (ushort)((abytRFDataToRead[iSlide][i * iMaxDepth * 2 * 2 + iByte] & 0xFF) |
+                                (abytRFDataToRead[iSlide][i * iMaxDepth * 2 * 2 + iByte + 1] << 8));
                     }
                 }
             }
             return true;
         }
-        private bool OrganizeA_RFData(int Image)
+        private bool OrganizeA_RFData(int iSlide)
         {
             int i, ii;
             for (i = 0, ii = 0; i < (iMaxDepth * 2) * 2; i += 2, ii++)
             { 
                 // A single line is decoded: 4096 bytes become 2048 ushort samples in row 0. No
                 // integrity check is done here; it is done in GetReceivedA_RFData.
-                aushJaggedTest[Image][0, ii] = (ushort)((abytRFDataToRead[Image][i] & 0xFF) | (abytRFDataToRead[Image][i + 1] << 8));
+                aushSlotLines[iSlide][0, ii] = (ushort)((abytRFDataToRead[iSlide][i] & 0xFF) | (abytRFDataToRead[iSlide][i + 1] << 8));
             }      
             return true;
         }
@@ -617,7 +617,7 @@ namespace Fenvario.Imaging
         }
         private void GetReceivedData(IAsyncResult ar)
         {
-            bool RFsuccess = false;
+            bool readSuccess = false;
             bool Loopsuccess = false;
             // EndInvoke overwrites this value with the slot index passed to BeginInvoke.
             int index = 20;  
@@ -625,7 +625,7 @@ namespace Fenvario.Imaging
 
             ReadFromDeviceDelegate del = ar.AsyncState as ReadFromDeviceDelegate;
 
-            del.EndInvoke(ref index, ref RFsuccess, ar);
+            del.EndInvoke(ref index, ref readSuccess, ar);
             
 
             if (bScanOn)
@@ -634,9 +634,9 @@ namespace Fenvario.Imaging
                 {
                     lock (objGet)
                     {
-                        if (RFsuccess == true)
+                        if (readSuccess == true)
                         {
-                            RFsuccess = false;
+                            readSuccess = false;
                             
                            int first = abytDataToRead[index][0];
                            int second = 0;
@@ -729,15 +729,15 @@ namespace Fenvario.Imaging
 
         private void GetReceivedRFData(IAsyncResult ar)
         {
-            bool RFsuccess = false;
+            bool readSuccess = false;
             if (ar == null) throw new ArgumentNullException("ar");
 
             RFReadFromDeviceDelegate del = ar.AsyncState as RFReadFromDeviceDelegate;
 
-            del.EndInvoke(ref RFsuccess, ar);
-            if (RFsuccess == true && bScanOn)
+            del.EndInvoke(ref readSuccess, ar);
+            if (readSuccess == true && bScanOn)
             {
-                RFsuccess = false;
+                readSuccess = false;
                 abValidXfer[iXferNumber] = true;
                 abBusyXfer[iXferNumber] = false;
                 // The transfer index advances only after a successful read, so a failed read is
@@ -759,14 +759,14 @@ namespace Fenvario.Imaging
         }
         private void GetReceivedA_RFData(IAsyncResult ar)
         {
-            bool RFsuccess = false;
+            bool readSuccess = false;
             bool Loopsuccess = false;
             int index = 0;  
             if (ar == null) throw new ArgumentNullException("ar");
 
             A_RFReadFromDeviceDelegate del = ar.AsyncState as A_RFReadFromDeviceDelegate;
 
-            del.EndInvoke(ref index, ref RFsuccess, ar);
+            del.EndInvoke(ref index, ref readSuccess, ar);
             
             Byte first, second, first1, second1;
 
@@ -776,9 +776,9 @@ namespace Fenvario.Imaging
                 {
                     lock (objGet)
                     {
-                        if (RFsuccess == true)
+                        if (readSuccess == true)
                         {
-                            RFsuccess = false;
+                            readSuccess = false;
 
                             first = abytRFDataToRead[index][0];
                             second = abytRFDataToRead[index][1];
@@ -852,52 +852,52 @@ namespace Fenvario.Imaging
         static unsafe Bitmap Filter(Bitmap bmp)
         {
             
-            Bitmap bmp1;
+            Bitmap bmpCopy;
             Rectangle r = new Rectangle(0, 0, bmp.Size.Width, bmp.Size.Height);
-            bmp1 = (Bitmap)bmp.Clone();
+            bmpCopy = (Bitmap)bmp.Clone();
             BitmapData bd = bmp.LockBits(r, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format8bppIndexed); //getting the Bitmapdata
-            BitmapData bd1 = bmp1.LockBits(r, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format8bppIndexed); //bd1= the result image
+            BitmapData bdCopy = bmpCopy.LockBits(r, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format8bppIndexed); //bdCopy = the values the window reads
             int stride = bd.Stride;
             // offset is two rows, the bottom row of the window.
             int offset = stride * 2;
             byte* p;
-            byte* p1;
-            p = (byte*)(void*)bd.Scan0; //getting the pointer to the first pixel of the image in memory
-            p1 = (byte*)(void*)bd1.Scan0;
+            byte* pCopy;
+            p = (byte*)bd.Scan0; //getting the pointer to the first pixel of the image in memory
+            pCopy = (byte*)bdCopy.Scan0;
 
             int columns = bmp.Width - 2;
             int rows = bmp.Height - 2;
             List<byte> SortList = new List<byte>();
-            byte[] T = new byte[9];
+            byte[] abytWindow = new byte[9];
 
             // Applying median filter
             for (int i = 0; i < rows; i++)
             {
                 // The row pointers are recomputed from Scan0 for each row, because stride can
                 // exceed the width.
-                p = (byte*)(void*)bd.Scan0;
-                p1 = (byte*)(void*)bd1.Scan0;
+                p = (byte*)bd.Scan0;
+                pCopy = (byte*)bdCopy.Scan0;
                 p = p + i * stride; //setting the pointer to the first pixel of row i in memory
-                p1 = p1 + i * stride;
+                pCopy = pCopy + i * stride;
 
                 for (int j = 0; j < columns; j++)
                 {
-                    T[0] = *(p1); T[1] = *(p1+stride); T[2] = *(p1 + offset);
-                    T[3] = *(p1+1); T[4] = *(p1 + 1 + stride); T[5] = *(p1 + 1 + offset);
-                    T[6] = *(p1+2); T[7] = *(p1 + 2 + stride); T[8] = *(p1 + 2 + offset);
+                    abytWindow[0] = *(pCopy); abytWindow[1] = *(pCopy+stride); abytWindow[2] = *(pCopy + offset);
+                    abytWindow[3] = *(pCopy+1); abytWindow[4] = *(pCopy + 1 + stride); abytWindow[5] = *(pCopy + 1 + offset);
+                    abytWindow[6] = *(pCopy+2); abytWindow[7] = *(pCopy + 2 + stride); abytWindow[8] = *(pCopy + 2 + offset);
 
                     // Sorting the nine values puts the median at index 4.
-                    Array.Sort(T);
-                    *(p + stride + 1) = T[4];//Middle value
+                    Array.Sort(abytWindow);
+                    *(p + stride + 1) = abytWindow[4];//Middle value
                     p = p + 1;
-                    p1 = p1 + 1;
+                    pCopy = pCopy + 1;
 
                 }
             }
 
             bmp.UnlockBits(bd);
-            bmp1.UnlockBits(bd1);
-            bmp1.Dispose();
+            bmpCopy.UnlockBits(bdCopy);
+            bmpCopy.Dispose();
             return bmp;
         }
     }
