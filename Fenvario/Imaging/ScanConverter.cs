@@ -324,14 +324,14 @@ namespace Fenvario.Imaging
         {
             // Limits apply to the area, not to each side. 1000 x 800 = 800000 passes, 1001 x 800
             // is over, and 10 x 9 = 90 is under.
-            int mm_iSize = iWidth * iHeight;
-            if (mm_iSize > MAX_SCANCONV_SIZE)
+            int iArea = iWidth * iHeight;
+            if (iArea > MAX_SCANCONV_SIZE)
             {
                 iHeightScanConv = HEIGHT_SCAN;
                 iWidthScanConv = WIDTH_SCAN;
                 return ScanConverterError.OVER_LIMITS;
             }
-            else if (mm_iSize < MIN_SCANCONV_SIZE)
+            else if (iArea < MIN_SCANCONV_SIZE)
             {
                 iHeightScanConv = HEIGHT_SCAN;
                 iWidthScanConv = WIDTH_SCAN;
