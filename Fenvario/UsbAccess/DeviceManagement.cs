@@ -112,7 +112,7 @@ namespace Fenvario.UsbAccess
 
                     // Treats the first 32 bytes as fixed fields and the rest as two-byte
                     // characters, so a dbch_size of 112 gives a 40-character name.
-                    iDeviceNameLength = Convert.ToInt32((devBroadcastDeviceHeader.dbch_size - 32)/2);
+                    iDeviceNameLength = (devBroadcastDeviceHeader.dbch_size - 32)/2;
                     oDeviceNameStructure.dbcc_name = new char[iDeviceNameLength + 1];
                     // The second read fills the name array. The path is then compared with
                     // mydevicePathName ignoring case.
@@ -217,8 +217,8 @@ namespace Fenvario.UsbAccess
                             IntPtr.Zero);
 
                         // The device path starts right after the four-byte cbSize field.
-                        var tmpdevicePath = new IntPtr(databuffer.ToInt64() + 4) ;
-                        sNewPath = Marshal.PtrToStringAuto(tmpdevicePath); 
+                        var devicePathPointer = new IntPtr(databuffer.ToInt64() + 4) ;
+                        sNewPath = Marshal.PtrToStringAuto(devicePathPointer); 
 
                         Marshal.FreeHGlobal(databuffer);
                         // Zeroing the pointer keeps the finally block from freeing it a second

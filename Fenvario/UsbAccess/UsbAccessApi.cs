@@ -69,10 +69,10 @@ namespace Fenvario.UsbAccess
             try
             {
             OperatingSystem os = Environment.OSVersion;                                 // Get OS information
-            Version vs = new Version(5, 1);                                             // Create object for Windows XP
+            Version xpVersion = new Version(5, 1);                                      // Create object for Windows XP
 
                 // Version 5.1 or higher counts as Windows XP or later.
-                if (os.Version >= vs)                                                   // Determine if OS is Windows XP or greater
+                if (os.Version >= xpVersion)                                            // Determine if OS is Windows XP or greater
                 {
                     return true;
                 }
@@ -91,7 +91,7 @@ namespace Fenvario.UsbAccess
         /// <param name="mycolProbesName">Stores the names of all the Probes found</param>
         internal static void FindAllProbes(ref StringCollection mycolProbesName)
         {
-            WinUsbDevice myWinUsbdummy = new WinUsbDevice();
+            WinUsbDevice myPreviousWinUsbDevice = new WinUsbDevice();
 
 // if we already have a device selected then remember it, because its path will be
 // lost during querystring - close the current device handle if it is already open and then reopen
@@ -100,7 +100,7 @@ namespace Fenvario.UsbAccess
             // myWinUsbDevice with a fresh instance for every path found.
             if (myWinUsbDevice.myDevInfo.deviceHandle != null)
             {
-                myWinUsbdummy = myWinUsbDevice;
+                myPreviousWinUsbDevice = myWinUsbDevice;
                 myWinUsbDevice.CloseDeviceHandle();
                 bReopenPreviousDevice = true;
             }
@@ -116,7 +116,7 @@ namespace Fenvario.UsbAccess
                     // A new instance per path keeps the saved previous device from being
                     // overwritten while candidates are opened and closed.
                     myWinUsbDevice = new WinUsbDevice();
-                    string str1 = "Fenvario USB2";
+                    string strName = "Fenvario USB2";
                     String strPath = mycolDevicePathName[i];
 
 // this confirm that this is an IIM device
@@ -130,8 +130,8 @@ namespace Fenvario.UsbAccess
                         // GetDeviceHandle must come first.
                         byte bProbeID = Controls.HWControls.GetProbeID();
                             Controls.ProbesClass dummyProbe = new Controls.ProbesClass(bProbeID,false);
-                            str1 = dummyProbe.strName;
-                            mycolProbesName.Add(str1);
+                            strName = dummyProbe.strName;
+                            mycolProbesName.Add(strName);
                             // Names and paths are added together, so an index into the name list
                             // is also valid for mycolProbesPathName in FindMyProbe.
                             mycolProbesPathName.Add(strPath);   // save paths for opening as required
@@ -162,7 +162,7 @@ namespace Fenvario.UsbAccess
                     // Restores the instance saved before enumeration. If it cannot be reopened,
                     // the handles and the current path are cleared so that the next FindMyProbe
                     // call opens it anew instead of returning early.
-                    myWinUsbDevice = myWinUsbdummy;
+                    myWinUsbDevice = myPreviousWinUsbDevice;
                     if(myWinUsbDevice.GetDeviceHandle(myCurrentDevicePathName)==false)
                     {
                         myWinUsbDevice.myDevInfo.deviceHandle = null;
@@ -177,7 +177,7 @@ namespace Fenvario.UsbAccess
 		{
             // ProbeIndex must lie within the list built by FindAllProbes, because the lookup runs
             // before the null and enumeration checks.
-            String strPathName = mycolProbesPathName == null ? null : (String)mycolProbesPathName[ProbeIndex];
+            String strPathName = mycolProbesPathName == null ? null : mycolProbesPathName[ProbeIndex];
             bool success;
             
 
@@ -247,9 +247,9 @@ namespace Fenvario.UsbAccess
 
                     // Only the pipes of interface 0 are read here, even when EnumeratePipe has run
                     // for every interface.
-                    int j = 0;  // EnumeratePipe enumerates on USB Interfaces. There is only one interface in this application
+                    int iInterface = 0;  // EnumeratePipe enumerates on USB Interfaces. There is only one interface in this application
 
-                    success = myWinUsbDevice.QueryUsbPipeInformation(j, ref iPipe);
+                    success = myWinUsbDevice.QueryUsbPipeInformation(iInterface, ref iPipe);
                     if (!success)
                     {
                         return;
@@ -298,12 +298,11 @@ namespace Fenvario.UsbAccess
 	        }
         }
 
-        internal static Boolean RegisterForDEviceNotifications(IntPtr Handle)
+        internal static Boolean RegisterForDEviceNotifications(IntPtr formHandle)
         {
             // The notification handle is kept in a static field for the lifetime of the
             // registration.
-            bool bRegistered = myDeviceManagement.RegisterForDeviceNotifications(Handle, winUsbIIMGuid, ref deviceNotificationHandle);
-            return bRegistered;
+            return myDeviceManagement.RegisterForDeviceNotifications(formHandle, winUsbIIMGuid, ref deviceNotificationHandle);
         }
 
         internal static void StopReceivingDevicenotifications(IntPtr Handle)
@@ -313,9 +312,9 @@ namespace Fenvario.UsbAccess
 
         internal static bool ProbeDeviceConnected(string pid, string vid)
         {
-            using (ManagementObjectSearcher object1 = new ManagementObjectSearcher("Select * From Win32_USBControllerDevice"))
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_USBControllerDevice"))
             {
-                using (ManagementObjectCollection manObjCollection = object1.Get())
+                using (ManagementObjectCollection manObjCollection = searcher.Get())
                 {
                     foreach (ManagementBaseObject manObj in manObjCollection)
                     {
@@ -366,12 +365,12 @@ namespace Fenvario.UsbAccess
                 setupPacket.RequestType = DIR_DEVICE_TO_HOST + TYPE_VENDOR + RECIPIENT_ENDPOINT; // 194
 		        setupPacket.Request = bRequest;
 		        setupPacket.Index = 0x00;			// contains interface or endpoint number required
-                setupPacket.Length = Convert.ToUInt16(Length);	// size of control data
+                setupPacket.Length = Length;	// size of control data
 		        setupPacket.Value = 0x0000;		// in control the value passed 
 
 		        // The caller's buffer must hold at least Length bytes, because the same Length is
 		        // given to the setup packet and to the transfer.
-		        success = myWinUsbDevice.DoControlTransfer(ref setupPacket, ref dataStage, Convert.ToUInt16(Length), ref lengthTransferred, IntPtr.Zero);
+		        success = myWinUsbDevice.DoControlTransfer(ref setupPacket, ref dataStage, Length, ref lengthTransferred, IntPtr.Zero);
 
                 return success;
 	        }
@@ -400,10 +399,10 @@ namespace Fenvario.UsbAccess
                 setupPacket.RequestType = DIR_HOST_TO_DEVICE + TYPE_STANDARD + RECIPIENT_DEVICE; //  = 0
 		        setupPacket.Request = bRequest;
 		        setupPacket.Index = Index;			// contains interface or endpoint number required
-		        setupPacket.Length = Convert.ToUInt16(Length);	// size of control data
+		        setupPacket.Length = Length;	// size of control data
 		        setupPacket.Value = Value;		// in control the value passed 
 
-		        success = myWinUsbDevice.DoControlTransfer(ref setupPacket, ref dataStage,Convert.ToUInt16(Length),ref lengthTransferred,IntPtr.Zero);
+		        success = myWinUsbDevice.DoControlTransfer(ref setupPacket, ref dataStage,Length,ref lengthTransferred,IntPtr.Zero);
 
                 return success;
 	        }
