@@ -768,7 +768,7 @@ namespace Fenvario.Imaging
 
             del.EndInvoke(ref index, ref readSuccess, ar);
             
-            Byte first, second, first1, second1;
+            Byte first, second, firstOfLast, secondOfLast;
 
             if (bScanOn)
             {
@@ -782,13 +782,13 @@ namespace Fenvario.Imaging
 
                             first = abytRFDataToRead[index][0];
                             second = abytRFDataToRead[index][1];
-                            first1 = abytRFDataToRead[index][(iMaxDepth * 2) * 2 - 2];
-                            second1 = abytRFDataToRead[index][(iMaxDepth * 2) * 2 - 1];
+                            firstOfLast = abytRFDataToRead[index][(iMaxDepth * 2) * 2 - 2];
+                            secondOfLast = abytRFDataToRead[index][(iMaxDepth * 2) * 2 - 1];
                             
                             // An A-RF block is accepted only when its first and last sample pairs
                             // are the bytes 0 and 128. Any other value counts toward the same
                             // restart threshold as in B mode.
-                            if ((first != 0) || (second != 128) || (first1 != 0) || second1 != 128)
+                            if ((first != 0) || (second != 128) || (firstOfLast != 0) || secondOfLast != 128)
                             {
                                 iErrorCounter++;
                                 if (iErrorCounter > 5)

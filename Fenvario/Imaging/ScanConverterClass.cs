@@ -157,7 +157,7 @@ namespace Fenvario.Imaging
             int iXFP = (int)(fltXOffset * FLT_SHIFTVALUE);		// 偏移量
 
             int iWidth = 2 * iSwing;
-            int iSizeTemp;
+            int iMirrorColumn;
             int iXShifted;
             int ii = 120;
             double dblAngle = Math.Tan(fltHalfOfAngle);
@@ -184,7 +184,7 @@ namespace Fenvario.Imaging
 
             for (I = iYStart; I < iYEnd; I++)
             {
-                iSizeTemp = iXStart + iWidth - 1;
+                iMirrorColumn = iXStart + iWidth - 1;
                 j = iXStart;
 
                 // Columns left of the outermost scan line on this row fall outside the sector;
@@ -193,11 +193,11 @@ namespace Fenvario.Imaging
                 {
                     shRawFP[j, I] = 0;
                     shRawX[j, I] = shRawXDummy;
-                    shRawFP[iSizeTemp, I] = 0;
-                    shRawX[iSizeTemp, I] = shRawXDummy;
+                    shRawFP[iMirrorColumn, I] = 0;
+                    shRawX[iMirrorColumn, I] = shRawXDummy;
 
                     ++j;
-                    --iSizeTemp;
+                    --iMirrorColumn;
                 }
 
                 s = 0;
@@ -217,13 +217,13 @@ namespace Fenvario.Imaging
                     shRawX[j, I] = s;
 
                     // The right half mirrors the left: the weight is complemented and the line
-                    // index reflected about k = 239, so column iSizeTemp uses lines (239 - s) and
+                    // index reflected about k = 239, so column iMirrorColumn uses lines (239 - s) and
                     // its neighbour.
-                    shRawFP[iSizeTemp, I] = (short)(SHIFT_FP_VALUE - shRawFP[j, I]);
-                    shRawX[iSizeTemp, I] = (short)(-s + k);
+                    shRawFP[iMirrorColumn, I] = (short)(SHIFT_FP_VALUE - shRawFP[j, I]);
+                    shRawX[iMirrorColumn, I] = (short)(-s + k);
 
                     ++j;
-                    --iSizeTemp;
+                    --iMirrorColumn;
                 }
 
                 // Every boundary x moves by its tangent per row, so the positions stay in fixed
@@ -578,7 +578,7 @@ namespace Fenvario.Imaging
             int iXFP = (int)(fltXOffset * FLT_SHIFTVALUE);		// 偏移量
 
             int iWidth = 2 * iSwing;
-            int iSizeTemp;
+            int iMirrorColumn;
             int ik = VECTORS_PER_QUARTER / 2;
             int iXShifted = 0;
             short[,] shRawX = new short[iWidthScan, iHeightImage];
@@ -609,16 +609,16 @@ namespace Fenvario.Imaging
             for (I = iYStart; I < iHeightImage - iYOff; I++)
             {
                 j = 0;
-                iSizeTemp = -iXStart + iWidth;
+                iMirrorColumn = -iXStart + iWidth;
                 while ((j << FLT_SHIFT) < iShiftSample[0] && j < iXMax + 1)
                 {
                     shRawFP[j, I] = 0;
                     shRawX[j, I] = shRawXDummy360;
 
-                    shRawFP[iSizeTemp, I] = 0;
-                    shRawX[iSizeTemp, I] = shRawXDummy360;
+                    shRawFP[iMirrorColumn, I] = 0;
+                    shRawX[iMirrorColumn, I] = shRawXDummy360;
 
-                    ++j; --iSizeTemp;
+                    ++j; --iMirrorColumn;
                 }
                 s = 0;
                 for (; j < iXMax - 1; j++)
