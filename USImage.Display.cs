@@ -91,8 +91,8 @@ partial class USImage
             return;
         scanConverter.HardInitScanConverter(depth, GetImageVerticalOrientation(), GetImageHorizontalOrientation(),
             SC_IMAGE_WIDTH, SC_IMAGE_HEIGHT);
-        fCorrecetedmmPerPixel = scanConverter.MmPerPixel;
-        Module1.SetMetricToPixel(fCorrecetedmmPerPixel);
+        fCorrectedMmPerPixel = scanConverter.MmPerPixel;
+        Module1.SetMetricToPixel(fCorrectedMmPerPixel);
         Module1.SetImageZero(scanConverter.ZeroOfYScale);
     }
 
@@ -165,7 +165,7 @@ partial class USImage
                     int quality;
                     Module1.InitializeAutoBladderBitmap(bmpUSImage, iXOffset, 0);
                     if (Module1.AutomaticBladderVolumeCalculation(bmpUSImage, m_iFrameCounter, scanConverter.ZeroOfYScale,
-                            fCorrecetedmmPerPixel, m_bVolumeDisplayed, &quality) > 0)
+                            fCorrectedMmPerPixel, m_bVolumeDisplayed, &quality) > 0)
                     {
                         iQualityPackets++;
                         m_bVolumeDisplayed = true;

@@ -51,7 +51,7 @@ partial class USImage : IDisposable {
     private Brush fontWhiteBrush;
     private Brush fontBlackBrush;
 
-    private float fCorrecetedmmPerPixel;
+    private float fCorrectedMmPerPixel;
     private float fZoomScale;
     private float fImageScanRadius;
     private Rectangle ImageRect;
@@ -781,7 +781,7 @@ partial class USImage : IDisposable {
 
     public float GetMMPerPixelScale()
     {
-        return fCorrecetedmmPerPixel;
+        return fCorrectedMmPerPixel;
     }
 
     public int GetZeroOfYScale()
@@ -1809,7 +1809,7 @@ partial class USImage : IDisposable {
         // interval is the depth in pixels, and vspace is the pixel spacing per major mark times
         // max with zoom applied. Example: depth 100 mm at 0.5 mm/pixel gives interval 200, and
         // with max 10 and zoom 1 vspace is 20.
-        interval = (int)(valr / fCorrecetedmmPerPixel + 0.5);
+        interval = (int)(valr / fCorrectedMmPerPixel + 0.5);
 
         location = scanConverter.ZeroOfYScale + 25;
 
