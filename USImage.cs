@@ -213,8 +213,7 @@ partial class USImage : IDisposable {
         SolidBrush blueBrush = new SolidBrush(Color.Aqua);
 
         Graphics graphics = Graphics.FromHwnd(hwnd);
-                 Color clr = Color.Transparent;
-        graphics.Clear(clr);
+        graphics.Clear(Color.Transparent);
         graphics.Dispose();
         blueBrush.Dispose();
 
@@ -385,21 +384,18 @@ partial class USImage : IDisposable {
 
     public void DrawAScanImageGraphics()
     {
-        // Black: the buffer is drawn over the view, where a transparent clear keeps old curves.
-        Color clr = Color.Black;
         if (m_bProbeConnected)
         {
             m_bUseOverlay = true;
-            Point[] buffer;
-            gDisplayGraphics.Clear(clr);
+            // Black: the buffer is drawn over the view, where a transparent clear keeps old curves.
+            gDisplayGraphics.Clear(Color.Black);
 
             if (m_bImageScanOn)
             {
                 // The end points are copied from their neighbours, which keeps the two end samples
                 // from bending the drawn curve.
                 ptRFImage[0] = ptRFImage[1];
-                buffer = ptRFImage;
-                buffer[MAX_SAMPLES - 1] = buffer[MAX_SAMPLES - 2];
+                ptRFImage[MAX_SAMPLES - 1] = ptRFImage[MAX_SAMPLES - 2];
                 
                 // Draw the A-Scan rf image data.
                 gDisplayGraphics.DrawCurve(GreenPen, ptRFImage);
@@ -440,39 +436,37 @@ partial class USImage : IDisposable {
 
     public unsafe void BuildAScanRFData(ushort* imagebuffer, Point[] buffer)
     {
-        int vector;
         int sample;
+        int scaledX;
         int scaledValue;
         int center;
         int width;
         int height;
-        Point p;
         height = bmpUSImage.Size.Height;
         width = bmpUSImage.Size.Width;
 
 
 
-        vector = 0;
+        sample = 0;
         // Get rf image (short) from RF buffer
         if (0 < MAX_SAMPLES)
         {
             center = height / 2;
-            sample = 0;
+            scaledX = 0;
             do
             {
                 // Each sample is read as signed, scaled to the bitmap height, and folded around
                 // the vertical centre. x advances by width / MAX_SAMPLES per sample, starting at
                 // iAscanXOffset.
-                scaledValue = ((short)*(imagebuffer + vector) * height) / 65535;
+                scaledValue = ((short)*(imagebuffer + sample) * height) / 65535;
 
-                p = new Point((int)(((double)sample / MAX_SAMPLES) + iAscanXOffset), Math.Abs(scaledValue - center));
-                buffer[vector] = p;
+                buffer[sample] = new Point((int)(((double)scaledX / MAX_SAMPLES) + iAscanXOffset), Math.Abs(scaledValue - center));
 
 
-                vector++;
-                sample += width;
+                sample++;
+                scaledX += width;
 
-            } while (vector < MAX_SAMPLES);
+            } while (sample < MAX_SAMPLES);
         }
     }
 
@@ -513,15 +507,15 @@ partial class USImage : IDisposable {
         ZoomRect.Width = 196;
         ZoomRect.Height = 196;
 
-        float xScale, yScale;
+        float zoomScale, heightRatio;
 
         // Zoom grows by the ratio of the image height to the 196-pixel zoom box and is capped at
         // GetMaxZoomScale. Example: a height of 392 at scale 1 gives 2.
-        yScale = (float)ImageRect.Height / ZoomRect.Height;
-        xScale = (float)(fZoomScale * yScale);
-        fZoomScale = xScale;
+        heightRatio = (float)ImageRect.Height / ZoomRect.Height;
+        zoomScale = (float)(fZoomScale * heightRatio);
+        fZoomScale = zoomScale;
 
-        if (xScale > GetMaxZoomScale())
+        if (zoomScale > GetMaxZoomScale())
             fZoomScale = GetMaxZoomScale();
 
         Module1.SetZoomScale(fZoomScale);
@@ -726,13 +720,13 @@ partial class USImage : IDisposable {
         m_bUseTGC = true;
     }
 
-    public unsafe void SetTGC(int* userTGC)
+    public unsafe void SetTGC(int* tgc)
     {
         uint loop;
 
         for (loop = 0; loop < MAX_SAMPLES; loop++)
         {
-            *(this.userTGC + loop) = *(userTGC + loop);
+            *(userTGC + loop) = *(tgc + loop);
         }
 
     }
@@ -874,10 +868,9 @@ partial class USImage : IDisposable {
         //Get new image sizes
         if (scan2D.A_RFData || scan2D.RFData)
         {
-            int iMAXSAMPLES = MAX_SAMPLES;
             //Allocate memory for the rf data vector
-            ptRFImage = new Point[iMAXSAMPLES];
-            usRawRFData = new ushort[MAX_VECTORS, iMAXSAMPLES];
+            ptRFImage = new Point[MAX_SAMPLES];
+            usRawRFData = new ushort[MAX_VECTORS, MAX_SAMPLES];
 
             for (vector = 0; vector < MAX_VECTORS; vector++)
             {
@@ -979,11 +972,9 @@ partial class USImage : IDisposable {
         if (bmpImageOut != null)
             bmpImageOut.Dispose();
 
-        byte* b = ulCineBuffer;
-
         // Clean up cine buffer.
-        if (b != null)
-            Module1.free(b);
+        if (ulCineBuffer != null)
+            Module1.free(ulCineBuffer);
 
         ImageList.Clear();
 
@@ -1326,7 +1317,7 @@ partial class USImage : IDisposable {
             {
                 // Each raw intensity is used as an index into the 256-entry PrecompLUT. The result
                 // goes into a new array and the input is left unchanged.
-                lut[vector, sample] = (byte)*(rawdata[vector, sample] + PrecompLUT);
+                lut[vector, sample] = *(rawdata[vector, sample] + PrecompLUT);
             }
         }
 
@@ -1419,7 +1410,6 @@ partial class USImage : IDisposable {
         int tot, frame;
         int img, columnloc;
         byte* imgbuffer;
-        byte* buffer;
 
         // Rebuilds the cine buffer after a wrap so the oldest frame sits at index 0. The counter
         // is the index of the newest frame; frames 0..counter are copied aside, the rest shifted
@@ -1440,8 +1430,7 @@ partial class USImage : IDisposable {
             {
                 for (columnloc = 0; columnloc < IMAGE_BUFFER_SIZE; columnloc++)
                 {
-                    int iWidth = IMAGE_BUFFER_SIZE;
-                    *(imgbuffer + (iWidth * img + columnloc)) = *(ulCineBuffer + (iWidth * img + columnloc));
+                    *(imgbuffer + (IMAGE_BUFFER_SIZE * img + columnloc)) = *(ulCineBuffer + (IMAGE_BUFFER_SIZE * img + columnloc));
                 }
             }
 
@@ -1449,10 +1438,7 @@ partial class USImage : IDisposable {
             {
                 for (columnloc = 0; columnloc < IMAGE_BUFFER_SIZE; columnloc++)
                 {
-                  int iWidth = IMAGE_BUFFER_SIZE;
-
-                  buffer = ulCineBuffer;
-                  *(buffer + (IMAGE_BUFFER_SIZE * img + columnloc)) = *(ulCineBuffer + ((frame + img) * iWidth + columnloc));
+                  *(ulCineBuffer + (IMAGE_BUFFER_SIZE * img + columnloc)) = *(ulCineBuffer + ((frame + img) * IMAGE_BUFFER_SIZE + columnloc));
                 }
             }
 
@@ -1479,7 +1465,6 @@ partial class USImage : IDisposable {
 
     private unsafe void SaveCineFrameToBuffer(byte* frame)
     {
-        int tot = 0;
         int loop;
 
         // Increment cine counter.  If beyond our settings then
@@ -1490,11 +1475,9 @@ partial class USImage : IDisposable {
             m_bCineBufferRollover = true;
         }
 
-        tot = IMAGE_BUFFER_SIZE;
-
         for (loop = 0; loop < IMAGE_BUFFER_SIZE; loop++)
         {
-            *(ulCineBuffer + ((uint)(m_iFrameCounter * tot) + loop)) = *(frame + loop);
+            *(ulCineBuffer + ((uint)(m_iFrameCounter * IMAGE_BUFFER_SIZE) + loop)) = *(frame + loop);
         }
 
 
@@ -1563,14 +1546,12 @@ partial class USImage : IDisposable {
     private unsafe void GetCineFrame(byte* frame)
     {
         int loop;
-        int tot;
 
         if (m_iFrameCounter >= iTotalCineFrames || m_iFrameCounter < 0)
             m_iFrameCounter = 0;
 
-        tot = IMAGE_BUFFER_SIZE;
         for (loop = 0; loop < IMAGE_BUFFER_SIZE; loop++)
-            *(frame + loop) = *(ulCineBuffer + ((uint)(m_iFrameCounter * tot) + loop));
+            *(frame + loop) = *(ulCineBuffer + ((uint)(m_iFrameCounter * IMAGE_BUFFER_SIZE) + loop));
 
         ucRawImage = GetImageFromBuffer(frame);
     }
@@ -1585,13 +1566,13 @@ partial class USImage : IDisposable {
         if (m_iFrameCounter >= iTotalCineFrames)
             m_iFrameCounter = 0;
 
-        uint tot = (uint)(IMAGE_BUFFER_SIZE * m_iFrameCounter);
+        uint frameOffset = (uint)(IMAGE_BUFFER_SIZE * m_iFrameCounter);
 
         for (vector = 0; vector < MAX_VECTORS; vector++)
         {
             for (sample = 0; sample < MAX_SAMPLES; sample++)
             {
-                image[vector, sample] = (byte)*(ulCineBuffer + (MAX_SAMPLES * (int)vector + (int)sample + (int)tot));
+                image[vector, sample] = *(ulCineBuffer + (MAX_SAMPLES * (int)vector + (int)sample + (int)frameOffset));
             }
         }
 
@@ -1614,16 +1595,16 @@ partial class USImage : IDisposable {
         int y;
 
         BitmapData data = bmpimage.LockBits(rect, ImageLockMode.ReadOnly, bmpimage.PixelFormat);
-        IntPtr Scan0 = data.Scan0;
+        IntPtr scan0 = data.Scan0;
         // The total number of bytes in the locked pixel area, which is the stride times the
         // height.
-        int stride = Math.Abs(data.Stride) * bmpimage.Height;
-        byte[] pixels = new byte[stride];
-        System.Runtime.InteropServices.Marshal.Copy(Scan0, pixels, 0, stride);
-        int bytesOfData = Math.Abs(data.Stride);
+        int byteCount = Math.Abs(data.Stride) * bmpimage.Height;
+        byte[] pixels = new byte[byteCount];
+        System.Runtime.InteropServices.Marshal.Copy(scan0, pixels, 0, byteCount);
+        int stride = Math.Abs(data.Stride);
         // This is the padding per row: the stride minus the width in pixels. It equals the padding
         // bytes only for one-byte-per-pixel formats, and it is skipped after each copied row.
-        int hardToreD = stride / (bmpimage.Height) - bmpimage.Width;
+        int rowPadding = byteCount / (bmpimage.Height) - bmpimage.Width;
         offset = 0;
         from = 0;
 
@@ -1636,7 +1617,7 @@ partial class USImage : IDisposable {
                 from++;
             }
 
-            from += hardToreD;
+            from += rowPadding;
         }
 
         bmpimage.UnlockBits(data);
@@ -1728,16 +1709,16 @@ partial class USImage : IDisposable {
 
     private unsafe void DrawThickLine(IntPtr hwnd)
     {
-        Pen blackPen;
+        Pen yellowPen;
 
         Graphics dispGraph = Graphics.FromHwnd(hwnd);
-        blackPen = new Pen(Brushes.Yellow);
-        blackPen.Width = 8;
+        yellowPen = new Pen(Brushes.Yellow);
+        yellowPen.Width = 8;
         Point p1 = new Point(20, 200);
         Point p2 = new Point(500, 200);
 
-        dispGraph.DrawLine(blackPen, p1, p2);
-        blackPen.Dispose();
+        dispGraph.DrawLine(yellowPen, p1, p2);
+        yellowPen.Dispose();
 
     }
 
@@ -1753,7 +1734,7 @@ partial class USImage : IDisposable {
 
     private void LinearScale(int scale, int depth)
     {
-        int y, x;
+        int y;
 
         Brush brush;
         Pen pen;
@@ -1765,7 +1746,6 @@ partial class USImage : IDisposable {
         int interval;
         int max;
         String s;
-        int val;
         int len;
         double valr;
         PointF drawPoint;
@@ -1813,7 +1793,7 @@ partial class USImage : IDisposable {
 
         location = scanConverter.ZeroOfYScale + 25;
 
-        vspace = (int)((double)(fZoomScale * interval / valr)
+        vspace = (int)((fZoomScale * interval / valr)
                * max + 0.5);
         // space between each mark
         lspace = (int)(((double)vspace / max) * scale + 0.5);
@@ -1841,12 +1821,11 @@ partial class USImage : IDisposable {
                 // scale must be non-zero here, or the integer division max / scale throws.
                 for (int l = 0; l <= (max / scale) - 1; l++)
                 {
-                    y = location;
-                    x = l * lspace + y;
+                    y = l * lspace + location;
                     pt1.X = 0;
-                    pt1.Y = x;
+                    pt1.Y = y;
                     pt2.X = 3;
-                    pt2.Y = x;
+                    pt2.Y = y;
                     gOverlayGraphics.DrawLine(pen, pt1, pt2);
                 }
             }
@@ -1867,8 +1846,7 @@ partial class USImage : IDisposable {
                 gOverlayGraphics.DrawString(s, drawFont, brush, drawPoint);
             }
 
-            val = vspace;
-            location = val + location;
+            location = vspace + location;
 
 
         }
@@ -1967,7 +1945,7 @@ partial class USImage : IDisposable {
 
     private void LinearStreamScale(Graphics gGraph, int scale, int depth)
     {
-        int y, x;
+        int y;
 
         Brush brush;
         Pen pen;
@@ -1978,7 +1956,6 @@ partial class USImage : IDisposable {
         int vspace;
         int interval;
         String s;
-        int val;
         int len;
         double valr;
         PointF drawPoint;
@@ -2021,11 +1998,11 @@ partial class USImage : IDisposable {
         interval = (int)((valr / mmPerPix) + 0.5);
 
         // Get the offset for drawing the depth scale.
-        double ZoomRatio = scanConverter.ZeroOfYScale;
-        location = (int)(Module1.GetProbeImageAspectRatio() * ZoomRatio + 0.5);
+        double zeroOfYScale = scanConverter.ZeroOfYScale;
+        location = (int)(Module1.GetProbeImageAspectRatio() * zeroOfYScale + 0.5);
 
         // vspace = space interval in pixels.
-        vspace = (int)((double)(fZoomScale * interval / (valr)) * 10 + 0.5);
+        vspace = (int)((fZoomScale * interval / (valr)) * 10 + 0.5);
         lspace = (int)(((double)vspace / 10) * scale + 0.5);
 
 
@@ -2050,13 +2027,12 @@ partial class USImage : IDisposable {
             {
                 for (int l = 0; l <= (10 / scale) - 1; l++)
                 {
-                    y = location;
-                    x = l * lspace + y;
+                    y = l * lspace + location;
 
                     pt1.X = 0;
-                    pt1.Y = x;
+                    pt1.Y = y;
                     pt2.X = 3;
-                    pt2.Y = x;
+                    pt2.Y = y;
                     gGraph.DrawLine(pen, pt1, pt2);
 
                     // Stop past the bottom of the depth scale.
@@ -2080,9 +2056,7 @@ partial class USImage : IDisposable {
             if (pt2.Y > interval + 25)
                 break;
 
-            val = vspace;
-
-            location = val + location;
+            location = vspace + location;
 
 
         }
