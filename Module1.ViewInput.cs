@@ -10,7 +10,7 @@ internal unsafe partial class Module1
     /// the annotation typed next is written.
     /// </summary>
     internal static void HandleLeftButtonDown(
-        CSeeMoreGPView *_this,
+        CSeeMoreGPView *view,
         uint nFlags,
         CPoint point)
     {
@@ -19,13 +19,13 @@ internal unsafe partial class Module1
         {
             if (GetMeasurementType() != tagMEASUREMENT.MEAS_DESELECT)
             {
-                _this->bMeasurementMode = 1;
-                _this->bDragging = 1;
-                _this->bUndoDrag = 0;
-                _this->bCursorShown = 0;
-                _this->ptAnchor = pt;
-                _this->ptLast = pt;
-                _this->fOutlineLength = 0;
+                view->bMeasurementMode = 1;
+                view->bDragging = 1;
+                view->bUndoDrag = 0;
+                view->bCursorShown = 0;
+                view->ptAnchor = pt;
+                view->ptLast = pt;
+                view->fOutlineLength = 0;
                 CrossPoint(pt, 0x00FFFFu);
             }
         }
@@ -35,7 +35,7 @@ internal unsafe partial class Module1
             SetInAnnotation(true);
         }
 
-        CallDefault((CWnd*)_this);
+        CallDefault((CWnd*)view);
     }
 
     /// <summary>
@@ -44,41 +44,41 @@ internal unsafe partial class Module1
     /// nothing is dragged and measurements are enabled, the cursor follows the mouse.
     /// </summary>
     internal static void HandleMouseMove(
-        CSeeMoreGPView *_this,
+        CSeeMoreGPView *view,
         uint nFlags,
         CPoint point)
     {
         tagPOINT pt = PointOf(point);
         tagMEASUREMENT type = GetMeasurementType();
-        if (_this->bDragging == 0)
+        if (view->bDragging == 0)
         {
             if (EnableMeasurements())
             {
-                if (_this->bCursorShown != 0)
+                if (view->bCursorShown != 0)
                 {
-                    Cursor(_this->ptCursor, false);
+                    Cursor(view->ptCursor, false);
                 }
 
                 Cursor(pt, true);
-                _this->ptCursor = pt;
-                _this->bCursorShown = 1;
+                view->ptCursor = pt;
+                view->bCursorShown = 1;
             }
         }
         else if (type == tagMEASUREMENT.MEAS_AREA)
         {
             if (!GetDrawLineAndArea())
             {
-                StoreDataPoint(_this->ptAnchor);
+                StoreDataPoint(view->ptAnchor);
             }
 
-            DrawFreehandAreaLine(_this->ptLast, pt, true);
+            DrawFreehandAreaLine(view->ptLast, pt, true);
             StoreDataPoint(pt);
-            _this->fOutlineLength += CalculateDistance(_this->ptLast, pt);
-            _this->ptLast = pt;
+            view->fOutlineLength += CalculateDistance(view->ptLast, pt);
+            view->ptLast = pt;
         }
         else
         {
-            if (_this->bUndoDrag != 0)
+            if (view->bUndoDrag != 0)
             {
                 if (type == tagMEASUREMENT.MEAS_DISTANCE)
                 {
@@ -90,12 +90,12 @@ internal unsafe partial class Module1
                 RedrawAllEntities();
             }
 
-            _this->bUndoDrag = (type == tagMEASUREMENT.MEAS_DISTANCE ? DrawDistanceEntity(_this->ptAnchor, pt) :
-                type == tagMEASUREMENT.MEAS_CIRCLE ? DrawCircleEntity(_this->ptAnchor, pt) :
-                DrawAngleFromCenterEntity(_this->ptAnchor, pt)) ? 1 : 0;
+            view->bUndoDrag = (type == tagMEASUREMENT.MEAS_DISTANCE ? DrawDistanceEntity(view->ptAnchor, pt) :
+                type == tagMEASUREMENT.MEAS_CIRCLE ? DrawCircleEntity(view->ptAnchor, pt) :
+                DrawAngleFromCenterEntity(view->ptAnchor, pt)) ? 1 : 0;
         }
 
-        CallDefault((CWnd*)_this);
+        CallDefault((CWnd*)view);
     }
 
     /// <summary>
@@ -103,17 +103,17 @@ internal unsafe partial class Module1
     /// circumference; HandleLeftButtonUp then finishes the measurement.
     /// </summary>
     internal static void HandleLeftButtonRelease(
-        CSeeMoreGPView *_this,
+        CSeeMoreGPView *view,
         uint nFlags,
         CPoint point)
     {
-        if (_this->bDragging != 0 && GetDrawLineAndArea())
+        if (view->bDragging != 0 && GetDrawLineAndArea())
         {
-            DrawFreehandAreaLine(_this->ptLast, _this->ptAnchor, false);
-            AnnotateAerialCircumference(PointOf(point), _this->fOutlineLength + CalculateDistance(_this->ptLast, _this->ptAnchor));
+            DrawFreehandAreaLine(view->ptLast, view->ptAnchor, false);
+            AnnotateAerialCircumference(PointOf(point), view->fOutlineLength + CalculateDistance(view->ptLast, view->ptAnchor));
         }
 
-        HandleLeftButtonUp(_this, nFlags, point);
+        HandleLeftButtonUp(view, nFlags, point);
     }
 
     /// <summary>
@@ -121,7 +121,7 @@ internal unsafe partial class Module1
     /// writes the annotation on the image.
     /// </summary>
     internal static void HandleChar(
-        CSeeMoreGPView *_this,
+        CSeeMoreGPView *view,
         uint nChar)
     {
         if (GetInAnnotation())
@@ -147,7 +147,7 @@ internal unsafe partial class Module1
             DisplayAnnotation();
         }
 
-        CallDefault((CWnd*)_this);
+        CallDefault((CWnd*)view);
     }
 
     private static tagPOINT PointOf(CPoint point)

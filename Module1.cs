@@ -13,19 +13,19 @@ internal partial class Module1
 	/// returns a valid empty array.
 	/// </summary>
 	[SpecialName]
-	internal static unsafe PointerList* CopyArray(PointerList* e, PointerList* src)
+	internal static unsafe PointerList* CopyArray(PointerList* list, PointerList* src)
 	{
-		*(int*)e = 0;
-		*(int*)((byte*)e + 4) = 0;
-		*(int*)((byte*)e + 8) = 0;
+		*(int*)list = 0;
+		*(int*)((byte*)list + 4) = 0;
+		*(int*)((byte*)list + 8) = 0;
 		int num = *(int*)((byte*)src + 4);
 		if (num != 0)
 		{
 			void* ptr = calloc((uint)num, 4u);
-			*(int*)e = (int)ptr;
+			*(int*)list = (int)ptr;
 			if (ptr != null)
 			{
-				*(int*)((byte*)e + 8) = *(int*)((byte*)src + 4);
+				*(int*)((byte*)list + 8) = *(int*)((byte*)src + 4);
 				int num2 = 0;
 				num = *(int*)((byte*)src + 4);
 				if (0 < num)
@@ -39,7 +39,7 @@ internal partial class Module1
 							RaiseException(3221225612u, 1u, 0u, 0);
 							break;
 						}
-						AddElement(e, (RawData*)(num2 * 4 + *(int*)src));
+						AddElement(list, (RawData*)(num2 * 4 + *(int*)src));
 						num2++;
 						// The source count is reread on every pass, so the loop and the bounds
 						// check follow its current length.
@@ -49,16 +49,16 @@ internal partial class Module1
 				}
 			}
 		}
-		return e;
+		return list;
 	}
 
-	internal unsafe static int AddElement(PointerList* e, RawData* t)
+	internal unsafe static int AddElement(PointerList* list, RawData* t)
 	{
-		byte* ptr = (byte*)e + 8;
-		byte* valindirect = (byte*)e + 4;
+		byte* ptr = (byte*)list + 8;
+		byte* valindirect = (byte*)list + 4;
 		if (*(int*)valindirect == *(int*)ptr)
 		{
-			uint num2 = *(uint*)e;
+			uint num2 = *(uint*)list;
 			// If t points into the current buffer, the add is refused with an HRESULT throw,
 			// because reallocating would move the buffer and leave t pointing at freed memory.
 			if ((uint)t >= num2 && (uint)t < (uint)((int)num2 + *(int*)ptr * 4))
@@ -89,10 +89,10 @@ internal partial class Module1
 				return 0;
 			}
 			*(int*)ptr = num;
-			*(int*)e = (int)ptr2;
+			*(int*)list = (int)ptr2;
 		}
 		int num4 = *(int*)valindirect;
-		RawData* ptr3 = (RawData*)(num4 * 4 + *(int*)e);
+		RawData* ptr3 = (RawData*)(num4 * 4 + *(int*)list);
 		// The count is raised only after the element is constructed, so an element whose
 		// construction throws is never counted.
 		bool flag = false;
@@ -108,61 +108,61 @@ internal partial class Module1
 		{
 			if (!flag)
 			{
-				CleanupFailedAdd(ptr3, (RawData*)(*(int*)e + num4 * 4));
+				CleanupFailedAdd(ptr3, (RawData*)(*(int*)list + num4 * 4));
 			}
 		}
 		*(int*)valindirect = *(int*)valindirect + 1;
 		return 1;
 	}
 
-	internal unsafe static void ReleaseArray(PointerList* e)
+	internal unsafe static void ReleaseArray(PointerList* list)
 	{
-		DestroyArray(e);
+		DestroyArray(list);
 	}
 
-	internal unsafe static void ReleaseBuffer(PointArray* e)
+	internal unsafe static void ReleaseBuffer(PointArray* array)
 	{
-		FreeBuffer(e);
+		FreeBuffer(array);
 	}
 
-	internal unsafe static void CleanupFailedAdd(void* A_0, RawData* A_1)
+	internal unsafe static void CleanupFailedAdd(void* memory, RawData* place)
 	{
 	}
 
-	internal unsafe static void DestroyArray(PointerList* e)
+	internal unsafe static void DestroyArray(PointerList* list)
 	{
 		// With no buffer, only count and capacity are reset. Otherwise each counted element is
 		// destroyed before the buffer is freed.
-		if (*(int*)e != 0)
+		if (*(int*)list != 0)
 		{
 			int num = 0;
-			if (0 < *(int*)((byte*)e + 4))
+			if (0 < *(int*)((byte*)list + 4))
 			{
 				do
 				{
-					DestroyRawData((RawData*)(num * 4 + *(int*)e));
+					DestroyRawData((RawData*)(num * 4 + *(int*)list));
 					num++;
 				}
-				while (num < *(int*)((byte*)e + 4));
+				while (num < *(int*)((byte*)list + 4));
 			}
-			free(*(int*)e);
-			*(int*)e = 0;
+			free(*(int*)list);
+			*(int*)list = 0;
 		}
-		*(int*)((byte*)e + 4) = 0;
-		*(int*)((byte*)e + 8) = 0;
+		*(int*)((byte*)list + 4) = 0;
+		*(int*)((byte*)list + 8) = 0;
 	}
 
-	internal unsafe static void FreeBuffer(PointArray* e)
+	internal unsafe static void FreeBuffer(PointArray* array)
 	{
 		// Frees the buffer without destroying any elements.
-		uint num = (uint)(*(int*)e);
+		uint num = (uint)(*(int*)array);
 		if (num != 0)
 		{
 			free(num);
-			*(int*)e = 0;
+			*(int*)array = 0;
 		}
-		*(int*)((byte*)e + 4) = 0;
-		*(int*)((byte*)e + 8) = 0;
+		*(int*)((byte*)array + 4) = 0;
+		*(int*)((byte*)array + 8) = 0;
 	}
 
 	internal static void ThrowForHResult(int hr)
@@ -268,10 +268,10 @@ internal partial class Module1
 	}
 
 	[SecuritySafeCritical]
-	internal unsafe static AutoBladderVol GetAutoBladderVolume(VolumeHandle* e)
+	internal unsafe static AutoBladderVol GetAutoBladderVolume(VolumeHandle* holder)
 	{
 		// The int at offset 0 is the GCHandle value written by CreateAutoBladderVolume.
-		GCHandle handle = GCHandle.FromIntPtr(new IntPtr(*(int*)e));
+		GCHandle handle = GCHandle.FromIntPtr(new IntPtr(*(int*)holder));
 		return (AutoBladderVol)handle.Target;
 	}
 
@@ -308,30 +308,30 @@ internal partial class Module1
 		return GetChildFrameThisClass();
 	}
 
-	internal unsafe static AFX_MSGMAP* GetChildFrameMessageMap(CChildFrame* e)
+	internal unsafe static AFX_MSGMAP* GetChildFrameMessageMap(CChildFrame* frame)
 	{
 		return GetChildFrameThisMessageMap();
 	}
 
-	internal unsafe static void ReleaseChildFrame(CMDIChildWnd* e)
+	internal unsafe static void ReleaseChildFrame(CMDIChildWnd* frame)
 	{
-		DestructFrameWindow((CFrameWnd*)e);
+		DestructFrameWindow((CFrameWnd*)frame);
 	}
 
-	internal unsafe static int OnChildFrameCreate(CChildFrame* e, tagCREATESTRUCTW* cs)
+	internal unsafe static int OnChildFrameCreate(CChildFrame* frame, tagCREATESTRUCTW* cs)
 	{
 		// Any nonzero result is normalised to 1.
-		return PreCreateMdiChildWindow((CMDIChildWnd*)e, cs) != 0 ? 1 : 0;
+		return PreCreateMdiChildWindow((CMDIChildWnd*)frame, cs) != 0 ? 1 : 0;
 	}
 
-	internal unsafe static void ActivateChildFrame(CChildFrame* e, int nCmdShow)
+	internal unsafe static void ActivateChildFrame(CChildFrame* frame, int nCmdShow)
 	{
-		ActivateMdiChildFrame((CMDIChildWnd*)e, nCmdShow);
+		ActivateMdiChildFrame((CMDIChildWnd*)frame, nCmdShow);
 	}
 
-	internal unsafe static void OnChildFrameSize(CChildFrame* e, uint nType, int cx, int cy)
+	internal unsafe static void OnChildFrameSize(CChildFrame* frame, uint nType, int cx, int cy)
 	{
-		OnMdiChildSize((CMDIChildWnd*)e, nType, cx, cy);
+		OnMdiChildSize((CMDIChildWnd*)frame, nType, cx, cy);
 	}
 
 	/// <summary>
@@ -339,34 +339,34 @@ internal partial class Module1
 	/// broadcast counts, whatever the event, and the one that brings it to 2 ends the process with
 	/// exit code 0.
 	/// </summary>
-	internal unsafe static uint OnPowerBroadcast(CChildFrame* e, uint nPowerEvent, uint nEventData)
+	internal unsafe static uint OnPowerBroadcast(CChildFrame* frame, uint nPowerEvent, uint nEventData)
 	{
-		*(int*)((byte*)e + 280) = *(int*)((byte*)e + 280) + 1;
-		if (*(int*)((byte*)e + 280) == 2)
+		*(int*)((byte*)frame + 280) = *(int*)((byte*)frame + 280) + 1;
+		if (*(int*)((byte*)frame + 280) == 2)
 		{
 			exit(0);
 		}
-		return (uint)CallDefaultWindowProc((CWnd*)e);
+		return (uint)CallDefaultWindowProc((CWnd*)frame);
 	}
 
-	internal unsafe static int QueryChildFrameState(CMDIChildWnd* e)
+	internal unsafe static int QueryChildFrameState(CMDIChildWnd* frame)
 	{
 		return 0;
 	}
 
-	internal unsafe static void ExchangeEmptyData(CWnd* e, CDataExchange* pDX)
+	internal unsafe static void ExchangeEmptyData(CWnd* wnd, CDataExchange* pDX)
 	{
 	}
 
-	internal unsafe static void DumpStateNone(CObject* e, CDumpContext* dc)
+	internal unsafe static void DumpStateNone(CObject* obj, CDumpContext* dc)
 	{
 	}
 
-	internal unsafe static void ValidateNothing(CObject* e)
+	internal unsafe static void ValidateNothing(CObject* obj)
 	{
 	}
 
-	internal unsafe static void SerializeNothing(CObject* e, CArchive* ar)
+	internal unsafe static void SerializeNothing(CObject* obj, CArchive* ar)
 	{
 	}
 
@@ -384,68 +384,68 @@ internal partial class Module1
 	/// Offsets must match the native dialog layout. Control members sit 116 bytes apart, and text
 	/// and check members are 4 bytes each.
 	/// </summary>
-	internal unsafe static void ExchangeImageEnhancementFields(CDlgAcuImageEnhancement* e, CDataExchange* pDX)
+	internal unsafe static void ExchangeImageEnhancementFields(CDlgAcuImageEnhancement* dialog, CDataExchange* pDX)
 	{
-		DDX_Check(pDX, 1179, (int*)((byte*)e + 148));
-		DDX_Text(pDX, 1180, (int*)((byte*)e + 152));
-		DDX_Control(pDX, 1170, (CWnd*)((byte*)e + 156));
-		DDX_Control(pDX, 1173, (CWnd*)((byte*)e + 272));
-		DDX_Control(pDX, 1172, (CWnd*)((byte*)e + 388));
-		DDX_Control(pDX, 1171, (CWnd*)((byte*)e + 504));
-		DDX_Control(pDX, 1174, (CWnd*)((byte*)e + 620));
-		DDX_Control(pDX, 1175, (CWnd*)((byte*)e + 736));
-		DDX_Control(pDX, 1176, (CWnd*)((byte*)e + 852));
-		DDX_Control(pDX, 1177, (CWnd*)((byte*)e + 968));
-		DDX_Control(pDX, 1178, (CWnd*)((byte*)e + 1084));
-		DDX_Control(pDX, 1182, (CWnd*)((byte*)e + 1200));
-		DDX_Control(pDX, 1183, (CWnd*)((byte*)e + 1316));
-		DDX_Control(pDX, 1184, (CWnd*)((byte*)e + 1432));
-		DDX_Control(pDX, 1185, (CWnd*)((byte*)e + 1548));
-		DDX_Control(pDX, 1186, (CWnd*)((byte*)e + 1664));
-		DDX_Text(pDX, 1187, (RawData*)((byte*)e + 2004));
-		DDX_Text(pDX, 1188, (RawData*)((byte*)e + 2008));
-		DDX_Text(pDX, 1189, (RawData*)((byte*)e + 2012));
-		DDX_Text(pDX, 1190, (RawData*)((byte*)e + 2016));
-		DDX_Text(pDX, 1191, (RawData*)((byte*)e + 2020));
-		DDX_Text(pDX, 1192, (RawData*)((byte*)e + 2024));
-		DDX_Text(pDX, 1193, (RawData*)((byte*)e + 2028));
-		DDX_Text(pDX, 1194, (RawData*)((byte*)e + 2032));
-		DDX_Text(pDX, 1195, (RawData*)((byte*)e + 2036));
-		DDX_Text(pDX, 1196, (RawData*)((byte*)e + 2040));
-		DDX_Text(pDX, 1200, (RawData*)((byte*)e + 2044));
-		DDX_Control(pDX, 1215, (CWnd*)((byte*)e + 2048));
-		DDX_Control(pDX, 1216, (CWnd*)((byte*)e + 2164));
-		DDX_Control(pDX, 1217, (CWnd*)((byte*)e + 2280));
-		DDX_Control(pDX, 1218, (CWnd*)((byte*)e + 2396));
-		DDX_Control(pDX, 1219, (CWnd*)((byte*)e + 2512));
-		DDX_Text(pDX, 1221, (RawData*)((byte*)e + 2628));
-		DDX_Control(pDX, 1222, (CWnd*)((byte*)e + 2632));
-		DDX_Check(pDX, 1224, (int*)((byte*)e + 2748));
-		DDX_Control(pDX, 1225, (CWnd*)((byte*)e + 2752));
-		DDX_Text(pDX, 1226, (float*)((byte*)e + 2868));
-		DDX_Text(pDX, 1228, (float*)((byte*)e + 2872));
-		DDX_Text(pDX, 1214, (float*)((byte*)e + 2900));
-		DDX_Text(pDX, 1227, (float*)((byte*)e + 2904));
+		DDX_Check(pDX, 1179, (int*)((byte*)dialog + 148));
+		DDX_Text(pDX, 1180, (int*)((byte*)dialog + 152));
+		DDX_Control(pDX, 1170, (CWnd*)((byte*)dialog + 156));
+		DDX_Control(pDX, 1173, (CWnd*)((byte*)dialog + 272));
+		DDX_Control(pDX, 1172, (CWnd*)((byte*)dialog + 388));
+		DDX_Control(pDX, 1171, (CWnd*)((byte*)dialog + 504));
+		DDX_Control(pDX, 1174, (CWnd*)((byte*)dialog + 620));
+		DDX_Control(pDX, 1175, (CWnd*)((byte*)dialog + 736));
+		DDX_Control(pDX, 1176, (CWnd*)((byte*)dialog + 852));
+		DDX_Control(pDX, 1177, (CWnd*)((byte*)dialog + 968));
+		DDX_Control(pDX, 1178, (CWnd*)((byte*)dialog + 1084));
+		DDX_Control(pDX, 1182, (CWnd*)((byte*)dialog + 1200));
+		DDX_Control(pDX, 1183, (CWnd*)((byte*)dialog + 1316));
+		DDX_Control(pDX, 1184, (CWnd*)((byte*)dialog + 1432));
+		DDX_Control(pDX, 1185, (CWnd*)((byte*)dialog + 1548));
+		DDX_Control(pDX, 1186, (CWnd*)((byte*)dialog + 1664));
+		DDX_Text(pDX, 1187, (RawData*)((byte*)dialog + 2004));
+		DDX_Text(pDX, 1188, (RawData*)((byte*)dialog + 2008));
+		DDX_Text(pDX, 1189, (RawData*)((byte*)dialog + 2012));
+		DDX_Text(pDX, 1190, (RawData*)((byte*)dialog + 2016));
+		DDX_Text(pDX, 1191, (RawData*)((byte*)dialog + 2020));
+		DDX_Text(pDX, 1192, (RawData*)((byte*)dialog + 2024));
+		DDX_Text(pDX, 1193, (RawData*)((byte*)dialog + 2028));
+		DDX_Text(pDX, 1194, (RawData*)((byte*)dialog + 2032));
+		DDX_Text(pDX, 1195, (RawData*)((byte*)dialog + 2036));
+		DDX_Text(pDX, 1196, (RawData*)((byte*)dialog + 2040));
+		DDX_Text(pDX, 1200, (RawData*)((byte*)dialog + 2044));
+		DDX_Control(pDX, 1215, (CWnd*)((byte*)dialog + 2048));
+		DDX_Control(pDX, 1216, (CWnd*)((byte*)dialog + 2164));
+		DDX_Control(pDX, 1217, (CWnd*)((byte*)dialog + 2280));
+		DDX_Control(pDX, 1218, (CWnd*)((byte*)dialog + 2396));
+		DDX_Control(pDX, 1219, (CWnd*)((byte*)dialog + 2512));
+		DDX_Text(pDX, 1221, (RawData*)((byte*)dialog + 2628));
+		DDX_Control(pDX, 1222, (CWnd*)((byte*)dialog + 2632));
+		DDX_Check(pDX, 1224, (int*)((byte*)dialog + 2748));
+		DDX_Control(pDX, 1225, (CWnd*)((byte*)dialog + 2752));
+		DDX_Text(pDX, 1226, (float*)((byte*)dialog + 2868));
+		DDX_Text(pDX, 1228, (float*)((byte*)dialog + 2872));
+		DDX_Text(pDX, 1214, (float*)((byte*)dialog + 2900));
+		DDX_Text(pDX, 1227, (float*)((byte*)dialog + 2904));
 	}
 
-	internal unsafe static AFX_MSGMAP* GetImageEnhancementMessageMap(CDlgAcuImageEnhancement* e)
+	internal unsafe static AFX_MSGMAP* GetImageEnhancementMessageMap(CDlgAcuImageEnhancement* dialog)
 	{
 		return GetImageEnhancementThisMessageMap();
 	}
 
-	internal unsafe static void ApplyImageEnhancement(CDlgAcuImageEnhancement* e)
+	internal unsafe static void ApplyImageEnhancement(CDlgAcuImageEnhancement* dialog)
 	{
 		// Pulls control values into the members first, so the reads below see what the user
 		// entered.
-		UpdateDialogData((CWnd*)e, 1);
+		UpdateDialogData((CWnd*)dialog, 1);
 		// The field size is truncated toward zero, so 12.9 becomes 12.
-		SetFieldSize((int)(double)(*(float*)((byte*)e + 2872)));
-		*(float*)((byte*)e + 2892) = *(float*)((byte*)e + 2900);
+		SetFieldSize((int)(double)(*(float*)((byte*)dialog + 2872)));
+		*(float*)((byte*)dialog + 2892) = *(float*)((byte*)dialog + 2900);
 		// Offsets 2888, 2892 and 2896 form the correction parameters passed by value below. They
 		// are filled from the members bound to controls 1227, 1214 and 1226.
-		CDlgAcuImageEnhancement* ptr = (CDlgAcuImageEnhancement*)((byte*)e + 2888);
-		*(float*)ptr = *(float*)((byte*)e + 2904);
-		*(float*)((byte*)e + 2896) = *(float*)((byte*)e + 2868);
+		CDlgAcuImageEnhancement* ptr = (CDlgAcuImageEnhancement*)((byte*)dialog + 2888);
+		*(float*)ptr = *(float*)((byte*)dialog + 2904);
+		*(float*)((byte*)dialog + 2896) = *(float*)((byte*)dialog + 2868);
 		ImageCompensation(*(tagCORRECTIONPARAMS*)ptr);
 		// The still image is redrawn here only when neither a scan nor cine playback is running.
 		if (!GetScanRunning() && !GetCineRunning())
@@ -458,26 +458,26 @@ internal partial class Module1
 	/// Flips the compensation check box member without exchanging dialog data, so turning it on
 	/// reuses the last exchanged values.
 	/// </summary>
-	internal unsafe static void ToggleImageCompensation(CDlgAcuImageEnhancement* e)
+	internal unsafe static void ToggleImageCompensation(CDlgAcuImageEnhancement* dialog)
 	{
-		bool flag = *(int*)((byte*)e + 2748) == 0;
-		*(int*)((byte*)e + 2748) = flag ? 1 : 0;
+		bool flag = *(int*)((byte*)dialog + 2748) == 0;
+		*(int*)((byte*)dialog + 2748) = flag ? 1 : 0;
 		SetImageCompensation(flag);
 		// When turned off, the parameters become 0, 0 and 1.01 instead of the user's values.
-		if (*(int*)((byte*)e + 2748) == 0)
+		if (*(int*)((byte*)dialog + 2748) == 0)
 		{
-			*(float*)((byte*)e + 2892) = 0f;
-			CDlgAcuImageEnhancement* ptr = (CDlgAcuImageEnhancement*)((byte*)e + 2888);
+			*(float*)((byte*)dialog + 2892) = 0f;
+			CDlgAcuImageEnhancement* ptr = (CDlgAcuImageEnhancement*)((byte*)dialog + 2888);
 			*(float*)ptr = 0f;
-			*(float*)((byte*)e + 2896) = 1.01f;
+			*(float*)((byte*)dialog + 2896) = 1.01f;
 			ImageCompensation(*(tagCORRECTIONPARAMS*)ptr);
 		}
 		else
 		{
-			*(float*)((byte*)e + 2892) = *(float*)((byte*)e + 2900);
-			CDlgAcuImageEnhancement* ptr = (CDlgAcuImageEnhancement*)((byte*)e + 2888);
-			*(float*)ptr = *(float*)((byte*)e + 2904);
-			*(float*)((byte*)e + 2896) = *(float*)((byte*)e + 2868);
+			*(float*)((byte*)dialog + 2892) = *(float*)((byte*)dialog + 2900);
+			CDlgAcuImageEnhancement* ptr = (CDlgAcuImageEnhancement*)((byte*)dialog + 2888);
+			*(float*)ptr = *(float*)((byte*)dialog + 2904);
+			*(float*)((byte*)dialog + 2896) = *(float*)((byte*)dialog + 2868);
 			ImageCompensation(*(tagCORRECTIONPARAMS*)ptr);
 		}
 		if (!GetScanRunning() && !GetCineRunning())
@@ -486,61 +486,61 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static int CreateDialogByResourceId(CDialog* e, uint nIDTemplate, CWnd* pParentWnd)
+	internal unsafe static int CreateDialogByResourceId(CDialog* dialog, uint nIDTemplate, CWnd* pParentWnd)
 	{
 		// The resource ID is cut to 16 bits, so IDs above 65535 wrap.
-		return CreateDialogFromTemplateName(e, (ushort)nIDTemplate, pParentWnd);
+		return CreateDialogFromTemplateName(dialog, (ushort)nIDTemplate, pParentWnd);
 	}
 
-	internal unsafe static void DisableWindowControl(CWnd* e)
+	internal unsafe static void DisableWindowControl(CWnd* wnd)
 	{
 		// The window handle is read from offset 32 of the CWnd.
-		EnableWindow(*(int*)((byte*)e + 32), 0);
+		EnableWindow(*(int*)((byte*)wnd + 32), 0);
 	}
 
-	internal unsafe static void EnableWindowControl(CWnd* e)
+	internal unsafe static void EnableWindowControl(CWnd* wnd)
 	{
-		EnableWindow(*(int*)((byte*)e + 32), 1);
+		EnableWindow(*(int*)((byte*)wnd + 32), 1);
 	}
 
-	internal unsafe static void ExchangeAdvancedDialogFields(CDlgAdvanced* e, CDataExchange* pDX)
+	internal unsafe static void ExchangeAdvancedDialogFields(CDlgAdvanced* dialog, CDataExchange* pDX)
 	{
-		DDX_Control(pDX, 1050, (CWnd*)((byte*)e + 760));
-		DDX_Control(pDX, 1051, (CWnd*)((byte*)e + 876));
-		DDX_Control(pDX, 1052, (CWnd*)((byte*)e + 992));
-		DDX_Control(pDX, 1058, (CWnd*)((byte*)e + 1108));
-		DDX_Control(pDX, 1060, (CWnd*)((byte*)e + 1224));
-		DDX_Control(pDX, 1061, (CWnd*)((byte*)e + 1340));
-		DDX_Control(pDX, 1004, (CWnd*)((byte*)e + 1456));
-		DDX_Control(pDX, 1034, (CWnd*)((byte*)e + 608));
+		DDX_Control(pDX, 1050, (CWnd*)((byte*)dialog + 760));
+		DDX_Control(pDX, 1051, (CWnd*)((byte*)dialog + 876));
+		DDX_Control(pDX, 1052, (CWnd*)((byte*)dialog + 992));
+		DDX_Control(pDX, 1058, (CWnd*)((byte*)dialog + 1108));
+		DDX_Control(pDX, 1060, (CWnd*)((byte*)dialog + 1224));
+		DDX_Control(pDX, 1061, (CWnd*)((byte*)dialog + 1340));
+		DDX_Control(pDX, 1004, (CWnd*)((byte*)dialog + 1456));
+		DDX_Control(pDX, 1034, (CWnd*)((byte*)dialog + 608));
 		// Control 1034 is bound twice: as a control wrapper at 608 and as its selected string at
 		// 604.
-		DDX_CBString(pDX, 1034, (RawData*)((byte*)e + 604));
-		DDX_Control(pDX, 1110, (CWnd*)((byte*)e + 1572));
-		DDX_Control(pDX, 1111, (CWnd*)((byte*)e + 1700));
-		DDX_Control(pDX, 1204, (CWnd*)((byte*)e + 1944));
-		DDX_Control(pDX, 1205, (CWnd*)((byte*)e + 2072));
-		DDX_Control(pDX, 1209, (CWnd*)((byte*)e + 2200));
-		DDX_Control(pDX, 1210, (CWnd*)((byte*)e + 2328));
-		DDX_Text(pDX, 1211, (RawData*)((byte*)e + 2456));
-		DDX_Text(pDX, 1206, (RawData*)((byte*)e + 2460));
-		DDX_Text(pDX, 1046, (RawData*)((byte*)e + 2464));
-		DDX_Text(pDX, 1047, (RawData*)((byte*)e + 2468));
-		DDX_Text(pDX, 1048, (RawData*)((byte*)e + 2472));
-		DDX_Text(pDX, 1055, (RawData*)((byte*)e + 2476));
-		DDX_Text(pDX, 1059, (RawData*)((byte*)e + 2480));
-		DDX_Text(pDX, 1056, (RawData*)((byte*)e + 2484));
-		DDX_Text(pDX, 1032, (RawData*)((byte*)e + 2488));
-		DDX_Text(pDX, 1033, (RawData*)((byte*)e + 2492));
-		DDX_Text(pDX, 1038, (RawData*)((byte*)e + 2496));
-		DDX_Text(pDX, 1057, (RawData*)((byte*)e + 2500));
-		DDX_Text(pDX, 1063, (RawData*)((byte*)e + 2504));
-		DDX_Text(pDX, 1064, (RawData*)((byte*)e + 2508));
-		DDX_Control(pDX, 1113, (CWnd*)((byte*)e + 2524));
-		DDX_Control(pDX, 1112, (CWnd*)((byte*)e + 2652));
+		DDX_CBString(pDX, 1034, (RawData*)((byte*)dialog + 604));
+		DDX_Control(pDX, 1110, (CWnd*)((byte*)dialog + 1572));
+		DDX_Control(pDX, 1111, (CWnd*)((byte*)dialog + 1700));
+		DDX_Control(pDX, 1204, (CWnd*)((byte*)dialog + 1944));
+		DDX_Control(pDX, 1205, (CWnd*)((byte*)dialog + 2072));
+		DDX_Control(pDX, 1209, (CWnd*)((byte*)dialog + 2200));
+		DDX_Control(pDX, 1210, (CWnd*)((byte*)dialog + 2328));
+		DDX_Text(pDX, 1211, (RawData*)((byte*)dialog + 2456));
+		DDX_Text(pDX, 1206, (RawData*)((byte*)dialog + 2460));
+		DDX_Text(pDX, 1046, (RawData*)((byte*)dialog + 2464));
+		DDX_Text(pDX, 1047, (RawData*)((byte*)dialog + 2468));
+		DDX_Text(pDX, 1048, (RawData*)((byte*)dialog + 2472));
+		DDX_Text(pDX, 1055, (RawData*)((byte*)dialog + 2476));
+		DDX_Text(pDX, 1059, (RawData*)((byte*)dialog + 2480));
+		DDX_Text(pDX, 1056, (RawData*)((byte*)dialog + 2484));
+		DDX_Text(pDX, 1032, (RawData*)((byte*)dialog + 2488));
+		DDX_Text(pDX, 1033, (RawData*)((byte*)dialog + 2492));
+		DDX_Text(pDX, 1038, (RawData*)((byte*)dialog + 2496));
+		DDX_Text(pDX, 1057, (RawData*)((byte*)dialog + 2500));
+		DDX_Text(pDX, 1063, (RawData*)((byte*)dialog + 2504));
+		DDX_Text(pDX, 1064, (RawData*)((byte*)dialog + 2508));
+		DDX_Control(pDX, 1113, (CWnd*)((byte*)dialog + 2524));
+		DDX_Control(pDX, 1112, (CWnd*)((byte*)dialog + 2652));
 	}
 
-	internal unsafe static AFX_MSGMAP* GetAdvancedMessageMap(CDlgAdvanced* e)
+	internal unsafe static AFX_MSGMAP* GetAdvancedMessageMap(CDlgAdvanced* dialog)
 	{
 		return GetAdvancedThisMessageMap();
 	}
@@ -549,104 +549,104 @@ internal partial class Module1
 	/// Member-wise copy. Arrays and RawData fields go through their assign helpers, and every other
 	/// field is copied as raw bytes. Offsets not named here are not copied.
 	/// </summary>
-	internal unsafe static tagPREFERENCES* CopyPreferences(tagPREFERENCES* e, tagPREFERENCES* A_0)
+	internal unsafe static tagPREFERENCES* CopyPreferences(tagPREFERENCES* preferences, tagPREFERENCES* source)
 	{
-		AssignNativeArray((PointerList*)e, (PointerList*)A_0);
-		*(int*)((byte*)e + 12) = *(int*)((byte*)A_0 + 12);
-		AssignNativeArray((PointerList*)((byte*)e + 16), (PointerList*)((byte*)A_0 + 16));
-		*(int*)((byte*)e + 28) = *(int*)((byte*)A_0 + 28);
-		*(int*)((byte*)e + 32) = *(int*)((byte*)A_0 + 32);
-		AssignRawData((RawData*)((byte*)e + 36), (RawData*)((byte*)A_0 + 36));
-		*(int*)((byte*)e + 40) = *(int*)((byte*)A_0 + 40);
-		*(int*)((byte*)e + 44) = *(int*)((byte*)A_0 + 44);
-		*(int*)((byte*)e + 48) = *(int*)((byte*)A_0 + 48);
-		*(int*)((byte*)e + 52) = *(int*)((byte*)A_0 + 52);
-		*((byte*)e + 56) = *((byte*)A_0 + 56);
-		*((byte*)e + 57) = *((byte*)A_0 + 57);
-		*((byte*)e + 58) = *((byte*)A_0 + 58);
-		*((byte*)e + 59) = *((byte*)A_0 + 59);
-		*((byte*)e + 60) = *((byte*)A_0 + 60);
-		*((byte*)e + 61) = *((byte*)A_0 + 61);
-		AssignRawData((RawData*)((byte*)e + 64), (RawData*)((byte*)A_0 + 64));
-		AssignRawData((RawData*)((byte*)e + 68), (RawData*)((byte*)A_0 + 68));
-		AssignRawData((RawData*)((byte*)e + 72), (RawData*)((byte*)A_0 + 72));
-		AssignRawData((RawData*)((byte*)e + 76), (RawData*)((byte*)A_0 + 76));
-		AssignRawData((RawData*)((byte*)e + 80), (RawData*)((byte*)A_0 + 80));
-		AssignRawData((RawData*)((byte*)e + 84), (RawData*)((byte*)A_0 + 84));
-		*(int*)((byte*)e + 88) = *(int*)((byte*)A_0 + 88);
-		*((byte*)e + 92) = *((byte*)A_0 + 92);
-		*((byte*)e + 93) = *((byte*)A_0 + 93);
-		*((byte*)e + 94) = *((byte*)A_0 + 94);
-		AssignRawData((RawData*)((byte*)e + 96), (RawData*)((byte*)A_0 + 96));
-		*((byte*)e + 100) = *((byte*)A_0 + 100);
-		*(int*)((byte*)e + 104) = *(int*)((byte*)A_0 + 104);
-		*(int*)((byte*)e + 108) = *(int*)((byte*)A_0 + 108);
-		*(int*)((byte*)e + 112) = *(int*)((byte*)A_0 + 112);
-		AssignRawData((RawData*)((byte*)e + 116), (RawData*)((byte*)A_0 + 116));
-		AssignRawData((RawData*)((byte*)e + 120), (RawData*)((byte*)A_0 + 120));
-		*(float*)((byte*)e + 124) = *(float*)((byte*)A_0 + 124);
-		AssignRawData((RawData*)((byte*)e + 128), (RawData*)((byte*)A_0 + 128));
-		*((byte*)e + 132) = *((byte*)A_0 + 132);
-		*((byte*)e + 133) = *((byte*)A_0 + 133);
-		AssignRawData((RawData*)((byte*)e + 136), (RawData*)((byte*)A_0 + 136));
-		*(int*)((byte*)e + 140) = *(int*)((byte*)A_0 + 140);
-		*((byte*)e + 144) = *((byte*)A_0 + 144);
-		*((byte*)e + 145) = *((byte*)A_0 + 145);
-		AssignRawData((RawData*)((byte*)e + 148), (RawData*)((byte*)A_0 + 148));
-		*((byte*)e + 152) = *((byte*)A_0 + 152);
-		*((byte*)e + 153) = *((byte*)A_0 + 153);
-		AssignRawData((RawData*)((byte*)e + 156), (RawData*)((byte*)A_0 + 156));
-		*((byte*)e + 160) = *((byte*)A_0 + 160);
-		AssignRawData((RawData*)((byte*)e + 164), (RawData*)((byte*)A_0 + 164));
-		AssignRawData((RawData*)((byte*)e + 168), (RawData*)((byte*)A_0 + 168));
-		AssignRawData((RawData*)((byte*)e + 172), (RawData*)((byte*)A_0 + 172));
-		*(int*)((byte*)e + 176) = *(int*)((byte*)A_0 + 176);
-		*(int*)((byte*)e + 180) = *(int*)((byte*)A_0 + 180);
-		*(int*)((byte*)e + 184) = *(int*)((byte*)A_0 + 184);
-		*(int*)((byte*)e + 188) = *(int*)((byte*)A_0 + 188);
-		*(int*)((byte*)e + 192) = *(int*)((byte*)A_0 + 192);
-		*(int*)((byte*)e + 196) = *(int*)((byte*)A_0 + 196);
-		*(int*)((byte*)e + 200) = *(int*)((byte*)A_0 + 200);
-		*(int*)((byte*)e + 204) = *(int*)((byte*)A_0 + 204);
-		*(int*)((byte*)e + 208) = *(int*)((byte*)A_0 + 208);
-		return e;
+		AssignNativeArray((PointerList*)preferences, (PointerList*)source);
+		*(int*)((byte*)preferences + 12) = *(int*)((byte*)source + 12);
+		AssignNativeArray((PointerList*)((byte*)preferences + 16), (PointerList*)((byte*)source + 16));
+		*(int*)((byte*)preferences + 28) = *(int*)((byte*)source + 28);
+		*(int*)((byte*)preferences + 32) = *(int*)((byte*)source + 32);
+		AssignRawData((RawData*)((byte*)preferences + 36), (RawData*)((byte*)source + 36));
+		*(int*)((byte*)preferences + 40) = *(int*)((byte*)source + 40);
+		*(int*)((byte*)preferences + 44) = *(int*)((byte*)source + 44);
+		*(int*)((byte*)preferences + 48) = *(int*)((byte*)source + 48);
+		*(int*)((byte*)preferences + 52) = *(int*)((byte*)source + 52);
+		*((byte*)preferences + 56) = *((byte*)source + 56);
+		*((byte*)preferences + 57) = *((byte*)source + 57);
+		*((byte*)preferences + 58) = *((byte*)source + 58);
+		*((byte*)preferences + 59) = *((byte*)source + 59);
+		*((byte*)preferences + 60) = *((byte*)source + 60);
+		*((byte*)preferences + 61) = *((byte*)source + 61);
+		AssignRawData((RawData*)((byte*)preferences + 64), (RawData*)((byte*)source + 64));
+		AssignRawData((RawData*)((byte*)preferences + 68), (RawData*)((byte*)source + 68));
+		AssignRawData((RawData*)((byte*)preferences + 72), (RawData*)((byte*)source + 72));
+		AssignRawData((RawData*)((byte*)preferences + 76), (RawData*)((byte*)source + 76));
+		AssignRawData((RawData*)((byte*)preferences + 80), (RawData*)((byte*)source + 80));
+		AssignRawData((RawData*)((byte*)preferences + 84), (RawData*)((byte*)source + 84));
+		*(int*)((byte*)preferences + 88) = *(int*)((byte*)source + 88);
+		*((byte*)preferences + 92) = *((byte*)source + 92);
+		*((byte*)preferences + 93) = *((byte*)source + 93);
+		*((byte*)preferences + 94) = *((byte*)source + 94);
+		AssignRawData((RawData*)((byte*)preferences + 96), (RawData*)((byte*)source + 96));
+		*((byte*)preferences + 100) = *((byte*)source + 100);
+		*(int*)((byte*)preferences + 104) = *(int*)((byte*)source + 104);
+		*(int*)((byte*)preferences + 108) = *(int*)((byte*)source + 108);
+		*(int*)((byte*)preferences + 112) = *(int*)((byte*)source + 112);
+		AssignRawData((RawData*)((byte*)preferences + 116), (RawData*)((byte*)source + 116));
+		AssignRawData((RawData*)((byte*)preferences + 120), (RawData*)((byte*)source + 120));
+		*(float*)((byte*)preferences + 124) = *(float*)((byte*)source + 124);
+		AssignRawData((RawData*)((byte*)preferences + 128), (RawData*)((byte*)source + 128));
+		*((byte*)preferences + 132) = *((byte*)source + 132);
+		*((byte*)preferences + 133) = *((byte*)source + 133);
+		AssignRawData((RawData*)((byte*)preferences + 136), (RawData*)((byte*)source + 136));
+		*(int*)((byte*)preferences + 140) = *(int*)((byte*)source + 140);
+		*((byte*)preferences + 144) = *((byte*)source + 144);
+		*((byte*)preferences + 145) = *((byte*)source + 145);
+		AssignRawData((RawData*)((byte*)preferences + 148), (RawData*)((byte*)source + 148));
+		*((byte*)preferences + 152) = *((byte*)source + 152);
+		*((byte*)preferences + 153) = *((byte*)source + 153);
+		AssignRawData((RawData*)((byte*)preferences + 156), (RawData*)((byte*)source + 156));
+		*((byte*)preferences + 160) = *((byte*)source + 160);
+		AssignRawData((RawData*)((byte*)preferences + 164), (RawData*)((byte*)source + 164));
+		AssignRawData((RawData*)((byte*)preferences + 168), (RawData*)((byte*)source + 168));
+		AssignRawData((RawData*)((byte*)preferences + 172), (RawData*)((byte*)source + 172));
+		*(int*)((byte*)preferences + 176) = *(int*)((byte*)source + 176);
+		*(int*)((byte*)preferences + 180) = *(int*)((byte*)source + 180);
+		*(int*)((byte*)preferences + 184) = *(int*)((byte*)source + 184);
+		*(int*)((byte*)preferences + 188) = *(int*)((byte*)source + 188);
+		*(int*)((byte*)preferences + 192) = *(int*)((byte*)source + 192);
+		*(int*)((byte*)preferences + 196) = *(int*)((byte*)source + 196);
+		*(int*)((byte*)preferences + 200) = *(int*)((byte*)source + 200);
+		*(int*)((byte*)preferences + 204) = *(int*)((byte*)source + 204);
+		*(int*)((byte*)preferences + 208) = *(int*)((byte*)source + 208);
+		return preferences;
 	}
 
 	/// <summary>
 	/// Stopped, playing and paused map to the paths at 572, 580 and 576. Any other mode leaves the
 	/// picture unchanged.
 	/// </summary>
-	internal unsafe static void ShowPlayerPicture(CDlgAdvanced* e, tagPLAYER mode)
+	internal unsafe static void ShowPlayerPicture(CDlgAdvanced* dialog, tagPLAYER mode)
 	{
 		switch (mode)
 		{
 		case tagPLAYER.Stopped:
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 1572), (RawData*)((byte*)e + 572));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 1572), (RawData*)((byte*)dialog + 572));
 			break;
 		case tagPLAYER.Playing:
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 1572), (RawData*)((byte*)e + 580));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 1572), (RawData*)((byte*)dialog + 580));
 			break;
 		case tagPLAYER.Paused:
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 1572), (RawData*)((byte*)e + 576));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 1572), (RawData*)((byte*)dialog + 576));
 			break;
 		}
 	}
 
-	internal unsafe static void ShowPlayerPictures(CDlgAdvanced* e, tagPLAYER mode)
+	internal unsafe static void ShowPlayerPictures(CDlgAdvanced* dialog, tagPLAYER mode)
 	{
 		switch (mode)
 		{
 		case tagPLAYER.Stopped:
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 1700), (RawData*)((byte*)e + 572));
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 2652), (RawData*)((byte*)e + 572));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 1700), (RawData*)((byte*)dialog + 572));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 2652), (RawData*)((byte*)dialog + 572));
 			break;
 		case tagPLAYER.Playing:
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 1700), (RawData*)((byte*)e + 580));
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 2652), (RawData*)((byte*)e + 580));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 1700), (RawData*)((byte*)dialog + 580));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 2652), (RawData*)((byte*)dialog + 580));
 			break;
 		case tagPLAYER.Paused:
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 1700), (RawData*)((byte*)e + 576));
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 2652), (RawData*)((byte*)e + 576));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 1700), (RawData*)((byte*)dialog + 576));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 2652), (RawData*)((byte*)dialog + 576));
 			break;
 		}
 	}
@@ -655,82 +655,82 @@ internal partial class Module1
 	/// With set, the pictures at 2200 and 2328 use paths 588 and 592, and 1944 and 2072 follow them
 	/// unless A-scan imaging is on. Without set, all four use 596 and 600.
 	/// </summary>
-	internal unsafe static void UpdatePictureLayout(CDlgAdvanced* e, [MarshalAs(UnmanagedType.U1)] bool @set)
+	internal unsafe static void UpdatePictureLayout(CDlgAdvanced* dialog, [MarshalAs(UnmanagedType.U1)] bool @set)
 	{
 		if (@set)
 		{
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 2200), (RawData*)((byte*)e + 588));
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 2328), (RawData*)((byte*)e + 592));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 2200), (RawData*)((byte*)dialog + 588));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 2328), (RawData*)((byte*)dialog + 592));
 			if (GetImageAScan())
 			{
-				LoadPictureFromFile((CPictureCtrl*)((byte*)e + 1944), (RawData*)((byte*)e + 596));
-				LoadPictureFromFile((CPictureCtrl*)((byte*)e + 2072), (RawData*)((byte*)e + 600));
+				LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 1944), (RawData*)((byte*)dialog + 596));
+				LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 2072), (RawData*)((byte*)dialog + 600));
 			}
 			else
 			{
-				LoadPictureFromFile((CPictureCtrl*)((byte*)e + 1944), (RawData*)((byte*)e + 588));
-				LoadPictureFromFile((CPictureCtrl*)((byte*)e + 2072), (RawData*)((byte*)e + 592));
+				LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 1944), (RawData*)((byte*)dialog + 588));
+				LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 2072), (RawData*)((byte*)dialog + 592));
 			}
 		}
 		else
 		{
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 2200), (RawData*)((byte*)e + 596));
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 2328), (RawData*)((byte*)e + 600));
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 1944), (RawData*)((byte*)e + 596));
-			LoadPictureFromFile((CPictureCtrl*)((byte*)e + 2072), (RawData*)((byte*)e + 600));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 2200), (RawData*)((byte*)dialog + 596));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 2328), (RawData*)((byte*)dialog + 600));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 1944), (RawData*)((byte*)dialog + 596));
+			LoadPictureFromFile((CPictureCtrl*)((byte*)dialog + 2072), (RawData*)((byte*)dialog + 600));
 		}
-		SetControlState(GetDialogItem((CWnd*)e, 1211), @set ? 1 : 0);
-		SetControlState(GetDialogItem((CWnd*)e, 1206), @set ? 1 : 0);
+		SetControlState(GetDialogItem((CWnd*)dialog, 1211), @set ? 1 : 0);
+		SetControlState(GetDialogItem((CWnd*)dialog, 1206), @set ? 1 : 0);
 	}
 
-	internal unsafe static void ApplyProbeSettings(CDlgAdvanced* e)
+	internal unsafe static void ApplyProbeSettings(CDlgAdvanced* dialog)
 	{
 		// Each setting is copied from its stored value into the current member and pushed to its
 		// control with wParam 1. The probe is then set from that current member.
-		int num = *(int*)((byte*)e + 300);
-		*(int*)((byte*)e + 204) = num;
-		SendMessageW(*(int*)((byte*)e + 1140), 1029u, 1u, num);
-		SetProbeIntensity(*(int*)((byte*)e + 204));
-		int num2 = *(int*)((byte*)e + 296);
-		*(int*)((byte*)e + 208) = num2;
-		SendMessageW(*(int*)((byte*)e + 1256), 1029u, 1u, num2);
-		SetProbeContrast(*(int*)((byte*)e + 208));
-		int num3 = (int)(double)(*(float*)((byte*)e + 304));
-		*(int*)((byte*)e + 212) = num3;
-		SendMessageW(*(int*)((byte*)e + 1372), 1029u, 1u, num3);
+		int num = *(int*)((byte*)dialog + 300);
+		*(int*)((byte*)dialog + 204) = num;
+		SendMessageW(*(int*)((byte*)dialog + 1140), 1029u, 1u, num);
+		SetProbeIntensity(*(int*)((byte*)dialog + 204));
+		int num2 = *(int*)((byte*)dialog + 296);
+		*(int*)((byte*)dialog + 208) = num2;
+		SendMessageW(*(int*)((byte*)dialog + 1256), 1029u, 1u, num2);
+		SetProbeContrast(*(int*)((byte*)dialog + 208));
+		int num3 = (int)(double)(*(float*)((byte*)dialog + 304));
+		*(int*)((byte*)dialog + 212) = num3;
+		SendMessageW(*(int*)((byte*)dialog + 1372), 1029u, 1u, num3);
 		// The voltage is truncated to an int and then to a byte, so values outside 0..255 wrap;
 		// 300 becomes 44.
-		prbSetHighVoltage((byte)(*(int*)((byte*)e + 212)));
+		prbSetHighVoltage((byte)(*(int*)((byte*)dialog + 212)));
 	}
 
 	/// <summary>
 	/// Fills the block from offset 532 to 571 with control positions and stored values, then passes
 	/// it by value as one structure. The offsets must stay contiguous and in this order.
 	/// </summary>
-	internal unsafe static void InitializeAdvancedControls(CDlgAdvanced* e)
+	internal unsafe static void InitializeAdvancedControls(CDlgAdvanced* dialog)
 	{
-		*(int*)((byte*)e + 532) = SendMessageW(*(int*)((byte*)e + 640), 327u, 0u, 0);
-		*(int*)((byte*)e + 540) = *(int*)((byte*)e + 236);
-		*(int*)((byte*)e + 544) = *(int*)((byte*)e + 200);
-		*(int*)((byte*)e + 536) = SendMessageW(*(int*)((byte*)e + 1488), 327u, 0u, 0);
-		*(int*)((byte*)e + 552) = SendMessageW(*(int*)((byte*)e + 1140), 1024u, 0u, 0);
-		*(int*)((byte*)e + 548) = SendMessageW(*(int*)((byte*)e + 1256), 1024u, 0u, 0);
-		*(int*)((byte*)e + 556) = SendMessageW(*(int*)((byte*)e + 792), 1024u, 0u, 0);
-		*(int*)((byte*)e + 560) = SendMessageW(*(int*)((byte*)e + 908), 1024u, 0u, 0);
-		*(int*)((byte*)e + 564) = SendMessageW(*(int*)((byte*)e + 1024), 1024u, 0u, 0);
-		*(int*)((byte*)e + 568) = SendMessageW(*(int*)((byte*)e + 1372), 1024u, 0u, 0);
+		*(int*)((byte*)dialog + 532) = SendMessageW(*(int*)((byte*)dialog + 640), 327u, 0u, 0);
+		*(int*)((byte*)dialog + 540) = *(int*)((byte*)dialog + 236);
+		*(int*)((byte*)dialog + 544) = *(int*)((byte*)dialog + 200);
+		*(int*)((byte*)dialog + 536) = SendMessageW(*(int*)((byte*)dialog + 1488), 327u, 0u, 0);
+		*(int*)((byte*)dialog + 552) = SendMessageW(*(int*)((byte*)dialog + 1140), 1024u, 0u, 0);
+		*(int*)((byte*)dialog + 548) = SendMessageW(*(int*)((byte*)dialog + 1256), 1024u, 0u, 0);
+		*(int*)((byte*)dialog + 556) = SendMessageW(*(int*)((byte*)dialog + 792), 1024u, 0u, 0);
+		*(int*)((byte*)dialog + 560) = SendMessageW(*(int*)((byte*)dialog + 908), 1024u, 0u, 0);
+		*(int*)((byte*)dialog + 564) = SendMessageW(*(int*)((byte*)dialog + 1024), 1024u, 0u, 0);
+		*(int*)((byte*)dialog + 568) = SendMessageW(*(int*)((byte*)dialog + 1372), 1024u, 0u, 0);
 		SetAdvChange(true);
-		SetParamsIndices(*(tagPARAMSINDICES*)((byte*)e + 532));
+		SetParamsIndices(*(tagPARAMSINDICES*)((byte*)dialog + 532));
 	}
 
-	internal unsafe static void SetAdvancedControlsEnabledState(CDlgAdvanced* e, [MarshalAs(UnmanagedType.U1)] bool disable)
+	internal unsafe static void SetAdvancedControlsEnabledState(CDlgAdvanced* dialog, [MarshalAs(UnmanagedType.U1)] bool disable)
 	{
-		SetControlState(GetDialogItem((CWnd*)e, 1050), disable ? 1 : 0);
-		SetControlState(GetDialogItem((CWnd*)e, 1051), disable ? 1 : 0);
-		SetControlState(GetDialogItem((CWnd*)e, 1052), disable ? 1 : 0);
+		SetControlState(GetDialogItem((CWnd*)dialog, 1050), disable ? 1 : 0);
+		SetControlState(GetDialogItem((CWnd*)dialog, 1051), disable ? 1 : 0);
+		SetControlState(GetDialogItem((CWnd*)dialog, 1052), disable ? 1 : 0);
 	}
 
-	internal unsafe static void StepCineProgressBack(CDlgAdvanced* e)
+	internal unsafe static void StepCineProgressBack(CDlgAdvanced* dialog)
 	{
 		// Stepping does nothing until a cine buffer is loaded.
 		if (GetCineBufferLoaded())
@@ -739,7 +739,7 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void StepCineProgressForward(CDlgAdvanced* e)
+	internal unsafe static void StepCineProgressForward(CDlgAdvanced* dialog)
 	{
 		if (GetCineBufferLoaded())
 		{
@@ -747,7 +747,7 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void ResetAdvancedDialogState(CDlgAdvanced* e)
+	internal unsafe static void ResetAdvancedDialogState(CDlgAdvanced* dialog)
 	{
 		SetCurrentTab(tagTABTYPE.Advanced);
 		SetMeasurements(false);
@@ -757,22 +757,22 @@ internal partial class Module1
 		SetInVBAutoScanDialog(false);
 	}
 
-	internal unsafe static void OnAdvancedDialogActivate(CDlgAdvanced* e)
+	internal unsafe static void OnAdvancedDialogActivate(CDlgAdvanced* dialog)
 	{
 	}
 
-	internal unsafe static void OnAdvancedDialogDeactivate(CDlgAdvanced* e)
+	internal unsafe static void OnAdvancedDialogDeactivate(CDlgAdvanced* dialog)
 	{
 	}
 
-	internal unsafe static void EnableSpaceBarWriting(CDlgAdvanced* e)
+	internal unsafe static void EnableSpaceBarWriting(CDlgAdvanced* dialog)
 	{
 		SetUsingSpaceBarForWriting(true);
 	}
 
-	internal unsafe static void RefreshAdvancedDialog(CDlgAdvanced* e)
+	internal unsafe static void RefreshAdvancedDialog(CDlgAdvanced* dialog)
 	{
-		UpdateAdvancedDialogDisplay(e);
+		UpdateAdvancedDialogDisplay(dialog);
 	}
 
 	/// <summary>
@@ -780,19 +780,19 @@ internal partial class Module1
 	/// When they are equal, elements are removed from last to first, and the buffer and capacity
 	/// are kept. Either way the source elements are then appended.
 	/// </summary>
-	internal unsafe static PointerList* AssignNativeArray(PointerList* e, PointerList* src)
+	internal unsafe static PointerList* AssignNativeArray(PointerList* list, PointerList* src)
 	{
-		int num = *(int*)((byte*)e + 4);
+		int num = *(int*)((byte*)list + 4);
 		void* ptr;
 		if (num != *(int*)((byte*)src + 4))
 		{
-			DestroyArray(e);
+			DestroyArray(list);
 			ptr = calloc((uint)(*(int*)((byte*)src + 4)), 4u);
-			*(int*)e = (int)ptr;
+			*(int*)list = (int)ptr;
 			// If calloc fails, capacity stays 0 and the first AddElement grows the array from 1.
 			if (ptr != null)
 			{
-				*(int*)((byte*)e + 8) = *(int*)((byte*)src + 4);
+				*(int*)((byte*)list + 8) = *(int*)((byte*)src + 4);
 			}
 		}
 		else
@@ -804,7 +804,7 @@ internal partial class Module1
 				do
 				{
 					num3 = num2 - 1;
-					RemoveElementAt(e, num3);
+					RemoveElementAt(list, num3);
 					num2 = num3;
 				}
 				while (num2 > 0);
@@ -821,12 +821,12 @@ internal partial class Module1
 					RaiseException(3221225612u, 1u, 0u, 0);
 					break;
 				}
-				AddElement(e, (RawData*)(num4 * 4 + *(int*)src));
+				AddElement(list, (RawData*)(num4 * 4 + *(int*)src));
 				num4++;
 				num5 = *(int*)((byte*)src + 4);
 			}
 			while (num4 < num5);
 		}
-		return e;
+		return list;
 	}
 }
