@@ -18,100 +18,100 @@ internal partial class Module1
 		*(int*)list = 0;
 		*(int*)((byte*)list + 4) = 0;
 		*(int*)((byte*)list + 8) = 0;
-		int num = *(int*)((byte*)src + 4);
-		if (num != 0)
+		int count = *(int*)((byte*)src + 4);
+		if (count != 0)
 		{
-			void* ptr = calloc((uint)num, 4u);
-			*(int*)list = (int)ptr;
-			if (ptr != null)
+			void* buffer = calloc((uint)count, 4u);
+			*(int*)list = (int)buffer;
+			if (buffer != null)
 			{
 				*(int*)((byte*)list + 8) = *(int*)((byte*)src + 4);
-				int num2 = 0;
-				num = *(int*)((byte*)src + 4);
-				if (0 < num)
+				int index = 0;
+				count = *(int*)((byte*)src + 4);
+				if (0 < count)
 				{
 					do
 					{
 						// An out-of-range index raises a structured exception and ends the copy,
 						// and elements already added stay.
-						if (num2 < 0 || num2 >= num)
+						if (index < 0 || index >= count)
 						{
 							RaiseException(3221225612u, 1u, 0u, 0);
 							break;
 						}
-						AddElement(list, (RawData*)(num2 * 4 + *(int*)src));
-						num2++;
+						AddElement(list, (RawData*)(index * 4 + *(int*)src));
+						index++;
 						// The source count is reread on every pass, so the loop and the bounds
 						// check follow its current length.
-						num = *(int*)((byte*)src + 4);
+						count = *(int*)((byte*)src + 4);
 					}
-					while (num2 < num);
+					while (index < count);
 				}
 			}
 		}
 		return list;
 	}
 
-	internal unsafe static int AddElement(PointerList* list, RawData* t)
+	internal unsafe static int AddElement(PointerList* list, RawData* element)
 	{
-		byte* ptr = (byte*)list + 8;
-		byte* valindirect = (byte*)list + 4;
-		if (*(int*)valindirect == *(int*)ptr)
+		byte* capacityField = (byte*)list + 8;
+		byte* countField = (byte*)list + 4;
+		if (*(int*)countField == *(int*)capacityField)
 		{
-			uint num2 = *(uint*)list;
-			// If t points into the current buffer, the add is refused with an HRESULT throw,
-			// because reallocating would move the buffer and leave t pointing at freed memory.
-			if ((uint)t >= num2 && (uint)t < (uint)((int)num2 + *(int*)ptr * 4))
+			uint oldBuffer = *(uint*)list;
+			// If element points into the current buffer, the add is refused with an HRESULT throw,
+			// because reallocating would move the buffer and leave element pointing at freed memory.
+			if ((uint)element >= oldBuffer && (uint)element < (uint)((int)oldBuffer + *(int*)capacityField * 4))
 			{
 				ThrowForHResult(-2147467259);
 			}
-			int num;
-			if (*(int*)ptr == 0)
+			int newCapacity;
+			if (*(int*)capacityField == 0)
 			{
-				num = 1;
+				newCapacity = 1;
 			}
 			else
 			{
 				// Capacity doubles from the current count (4 becomes 8) and starts at 1 when
 				// empty. The cap of 536870911 keeps capacity * 4 within 32 bits. On overflow this
 				// returns 0 and leaves the array unchanged.
-				num = *(int*)valindirect << 1;
-				if (num < 0 || (uint)num > 536870911u)
+				newCapacity = *(int*)countField << 1;
+				if (newCapacity < 0 || (uint)newCapacity > 536870911u)
 				{
 					return 0;
 				}
 			}
 			// Capacity and data pointer are written only after _recalloc succeeds, so a failed
 			// growth returns 0 and leaves the old buffer and count valid.
-			void* ptr2 = _recalloc(num2, (uint)num, 4u);
-			if (ptr2 == null)
+			void* newBuffer = _recalloc(oldBuffer, (uint)newCapacity, 4u);
+			if (newBuffer == null)
 			{
 				return 0;
 			}
-			*(int*)ptr = num;
-			*(int*)list = (int)ptr2;
+			*(int*)capacityField = newCapacity;
+			*(int*)list = (int)newBuffer;
 		}
-		int num4 = *(int*)valindirect;
-		RawData* ptr3 = (RawData*)(num4 * 4 + *(int*)list);
+		int index = *(int*)countField;
+		RawData* slot = (RawData*)(index * 4 + *(int*)list);
 		// The count is raised only after the element is constructed, so an element whose
 		// construction throws is never counted.
-		bool flag = false;
+		bool constructed = false;
 		try
 		{
-			if (ptr3 != null)
+			if (slot != null)
 			{
-				ConstructRawDataCopy(ptr3, t);
+				ConstructRawDataCopy(slot, element);
 			}
-			flag = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				CleanupFailedAdd(ptr3, (RawData*)(*(int*)list + num4 * 4));
+				CleanupFailedAdd(slot, (RawData*)(*(int*)list + index * 4));
 			}
 		}
-		*(int*)valindirect = *(int*)valindirect + 1;
+		*(int*)countField = *(int*)countField + 1;
 		return 1;
 	}
 
@@ -135,15 +135,15 @@ internal partial class Module1
 		// destroyed before the buffer is freed.
 		if (*(int*)list != 0)
 		{
-			int num = 0;
+			int index = 0;
 			if (0 < *(int*)((byte*)list + 4))
 			{
 				do
 				{
-					DestroyRawData((RawData*)(num * 4 + *(int*)list));
-					num++;
+					DestroyRawData((RawData*)(index * 4 + *(int*)list));
+					index++;
 				}
-				while (num < *(int*)((byte*)list + 4));
+				while (index < *(int*)((byte*)list + 4));
 			}
 			free(*(int*)list);
 			*(int*)list = 0;
@@ -155,10 +155,10 @@ internal partial class Module1
 	internal unsafe static void FreeBuffer(PointArray* array)
 	{
 		// Frees the buffer without destroying any elements.
-		uint num = (uint)(*(int*)array);
-		if (num != 0)
+		uint buffer = (uint)(*(int*)array);
+		if (buffer != 0)
 		{
-			free(num);
+			free(buffer);
 			*(int*)array = 0;
 		}
 		*(int*)((byte*)array + 4) = 0;
@@ -181,28 +181,28 @@ internal partial class Module1
 		// keeps the AutoBladderVol alive and is not freed here. If the constructor throws, the
 		// holder is deleted and autoBladderVolume keeps its previous value. If @new returns null,
 		// autoBladderVolume becomes null.
-		AutoBladderVolIntf* valindirect2 = (AutoBladderVolIntf*)@new(4u);
+		AutoBladderVolIntf* holder = (AutoBladderVolIntf*)@new(4u);
 		AutoBladderVolIntf* value;
-		bool flag = false;
+		bool constructed = false;
 		try
 		{
-			if (valindirect2 != null)
+			if (holder != null)
 			{
 				IntPtr handle = GCHandle.ToIntPtr(GCHandle.Alloc(new AutoBladderVol()));
-				*(int*)valindirect2 = (int)handle.ToPointer();
-				value = valindirect2;
+				*(int*)holder = (int)handle.ToPointer();
+				value = holder;
 			}
 			else
 			{
 				value = null;
 			}
-			flag = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				delete(valindirect2);
+				delete(holder);
 			}
 		}
 		autoBladderVolume = value;
@@ -278,29 +278,29 @@ internal partial class Module1
 	internal unsafe static CObject* CreateChildFrame()
 	{
 		// 284 bytes for the native frame, including the power-broadcast counter at offset 280.
-		CChildFrame* valindirect = (CChildFrame*)@new(284u);
-		CChildFrame* valindirect2;
-		bool flag = false;
+		CChildFrame* memory = (CChildFrame*)@new(284u);
+		CChildFrame* frame;
+		bool constructed = false;
 		try
 		{
-			if (valindirect != null)
+			if (memory != null)
 			{
-				valindirect2 = ConstructChildFrame(valindirect);
+				frame = ConstructChildFrame(memory);
 			}
 			else
 			{
-				valindirect2 = null;
+				frame = null;
 			}
-			flag = true;
+			constructed = true;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				DeleteNativeObject(valindirect);
+				DeleteNativeObject(memory);
 			}
 		}
-		return (CObject*)valindirect2;
+		return (CObject*)frame;
 	}
 
 	internal unsafe static CRuntimeClass* GetChildFrameRuntimeClass()
@@ -439,14 +439,14 @@ internal partial class Module1
 		// entered.
 		UpdateDialogData((CWnd*)dialog, 1);
 		// The field size is truncated toward zero, so 12.9 becomes 12.
-		SetFieldSize((int)(double)(*(float*)((byte*)dialog + 2872)));
+		SetFieldSize((int)*(float*)((byte*)dialog + 2872));
 		*(float*)((byte*)dialog + 2892) = *(float*)((byte*)dialog + 2900);
 		// Offsets 2888, 2892 and 2896 form the correction parameters passed by value below. They
 		// are filled from the members bound to controls 1227, 1214 and 1226.
-		CDlgAcuImageEnhancement* ptr = (CDlgAcuImageEnhancement*)((byte*)dialog + 2888);
-		*(float*)ptr = *(float*)((byte*)dialog + 2904);
+		CDlgAcuImageEnhancement* correction = (CDlgAcuImageEnhancement*)((byte*)dialog + 2888);
+		*(float*)correction = *(float*)((byte*)dialog + 2904);
 		*(float*)((byte*)dialog + 2896) = *(float*)((byte*)dialog + 2868);
-		ImageCompensation(*(tagCORRECTIONPARAMS*)ptr);
+		ImageCompensation(*(tagCORRECTIONPARAMS*)correction);
 		// The still image is redrawn here only when neither a scan nor cine playback is running.
 		if (!GetScanRunning() && !GetCineRunning())
 		{
@@ -460,25 +460,25 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void ToggleImageCompensation(CDlgAcuImageEnhancement* dialog)
 	{
-		bool flag = *(int*)((byte*)dialog + 2748) == 0;
-		*(int*)((byte*)dialog + 2748) = flag ? 1 : 0;
-		SetImageCompensation(flag);
+		bool enable = *(int*)((byte*)dialog + 2748) == 0;
+		*(int*)((byte*)dialog + 2748) = enable ? 1 : 0;
+		SetImageCompensation(enable);
 		// When turned off, the parameters become 0, 0 and 1.01 instead of the user's values.
 		if (*(int*)((byte*)dialog + 2748) == 0)
 		{
 			*(float*)((byte*)dialog + 2892) = 0f;
-			CDlgAcuImageEnhancement* ptr = (CDlgAcuImageEnhancement*)((byte*)dialog + 2888);
-			*(float*)ptr = 0f;
+			CDlgAcuImageEnhancement* correction = (CDlgAcuImageEnhancement*)((byte*)dialog + 2888);
+			*(float*)correction = 0f;
 			*(float*)((byte*)dialog + 2896) = 1.01f;
-			ImageCompensation(*(tagCORRECTIONPARAMS*)ptr);
+			ImageCompensation(*(tagCORRECTIONPARAMS*)correction);
 		}
 		else
 		{
 			*(float*)((byte*)dialog + 2892) = *(float*)((byte*)dialog + 2900);
-			CDlgAcuImageEnhancement* ptr = (CDlgAcuImageEnhancement*)((byte*)dialog + 2888);
-			*(float*)ptr = *(float*)((byte*)dialog + 2904);
+			CDlgAcuImageEnhancement* correction = (CDlgAcuImageEnhancement*)((byte*)dialog + 2888);
+			*(float*)correction = *(float*)((byte*)dialog + 2904);
 			*(float*)((byte*)dialog + 2896) = *(float*)((byte*)dialog + 2868);
-			ImageCompensation(*(tagCORRECTIONPARAMS*)ptr);
+			ImageCompensation(*(tagCORRECTIONPARAMS*)correction);
 		}
 		if (!GetScanRunning() && !GetCineRunning())
 		{
@@ -687,17 +687,17 @@ internal partial class Module1
 	{
 		// Each setting is copied from its stored value into the current member and pushed to its
 		// control with wParam 1. The probe is then set from that current member.
-		int num = *(int*)((byte*)dialog + 300);
-		*(int*)((byte*)dialog + 204) = num;
-		SendMessageW(*(int*)((byte*)dialog + 1140), 1029u, 1u, num);
+		int intensity = *(int*)((byte*)dialog + 300);
+		*(int*)((byte*)dialog + 204) = intensity;
+		SendMessageW(*(int*)((byte*)dialog + 1140), 1029u, 1u, intensity);
 		SetProbeIntensity(*(int*)((byte*)dialog + 204));
-		int num2 = *(int*)((byte*)dialog + 296);
-		*(int*)((byte*)dialog + 208) = num2;
-		SendMessageW(*(int*)((byte*)dialog + 1256), 1029u, 1u, num2);
+		int contrast = *(int*)((byte*)dialog + 296);
+		*(int*)((byte*)dialog + 208) = contrast;
+		SendMessageW(*(int*)((byte*)dialog + 1256), 1029u, 1u, contrast);
 		SetProbeContrast(*(int*)((byte*)dialog + 208));
-		int num3 = (int)(double)(*(float*)((byte*)dialog + 304));
-		*(int*)((byte*)dialog + 212) = num3;
-		SendMessageW(*(int*)((byte*)dialog + 1372), 1029u, 1u, num3);
+		int highVoltage = (int)*(float*)((byte*)dialog + 304);
+		*(int*)((byte*)dialog + 212) = highVoltage;
+		SendMessageW(*(int*)((byte*)dialog + 1372), 1029u, 1u, highVoltage);
 		// The voltage is truncated to an int and then to a byte, so values outside 0..255 wrap;
 		// 300 becomes 44.
 		prbSetHighVoltage((byte)(*(int*)((byte*)dialog + 212)));
@@ -782,50 +782,50 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static PointerList* AssignNativeArray(PointerList* list, PointerList* src)
 	{
-		int num = *(int*)((byte*)list + 4);
-		void* ptr;
-		if (num != *(int*)((byte*)src + 4))
+		int count = *(int*)((byte*)list + 4);
+		void* buffer;
+		if (count != *(int*)((byte*)src + 4))
 		{
 			DestroyArray(list);
-			ptr = calloc((uint)(*(int*)((byte*)src + 4)), 4u);
-			*(int*)list = (int)ptr;
+			buffer = calloc((uint)(*(int*)((byte*)src + 4)), 4u);
+			*(int*)list = (int)buffer;
 			// If calloc fails, capacity stays 0 and the first AddElement grows the array from 1.
-			if (ptr != null)
+			if (buffer != null)
 			{
 				*(int*)((byte*)list + 8) = *(int*)((byte*)src + 4);
 			}
 		}
 		else
 		{
-			int num2;
-			int num3;
-			if ((num2 = num) > 0)
+			int remaining;
+			int last;
+			if ((remaining = count) > 0)
 			{
 				do
 				{
-					num3 = num2 - 1;
-					RemoveElementAt(list, num3);
-					num2 = num3;
+					last = remaining - 1;
+					RemoveElementAt(list, last);
+					remaining = last;
 				}
-				while (num2 > 0);
+				while (remaining > 0);
 			}
 		}
-		int num4 = 0;
-		int num5 = *(int*)((byte*)src + 4);
-		if (0 < num5)
+		int index = 0;
+		int sourceCount = *(int*)((byte*)src + 4);
+		if (0 < sourceCount)
 		{
 			do
 			{
-				if (num4 < 0 || num4 >= num5)
+				if (index < 0 || index >= sourceCount)
 				{
 					RaiseException(3221225612u, 1u, 0u, 0);
 					break;
 				}
-				AddElement(list, (RawData*)(num4 * 4 + *(int*)src));
-				num4++;
-				num5 = *(int*)((byte*)src + 4);
+				AddElement(list, (RawData*)(index * 4 + *(int*)src));
+				index++;
+				sourceCount = *(int*)((byte*)src + 4);
 			}
-			while (num4 < num5);
+			while (index < sourceCount);
 		}
 		return list;
 	}
