@@ -3,25 +3,25 @@ internal static unsafe partial class Module1 {
         // Element pointers are stored in a 4-byte-stride block at offset 0, with the element count
         // at offset 4; an index outside 0..count-1 removes nothing and returns 0.
         if ((nIndex >= 0) && (nIndex < *(int*)((nint)list + 4))) {
-            int o = nIndex * 4;
+            int offset = nIndex * 4;
 
             // The element is destroyed before the slot is overwritten, so the list owns what it
             // points to and the caller must not free it again.
-            RawDataDestroy((RawData*)(o + *(int*)list));
+            RawDataDestroy((RawData*)(offset + *(int*)list));
 
             int count = *(int*)((nint)list + 4);
             if (nIndex != count - 1) {
                 // Bytes from the removed slot to the end of the array. With count 5 and nIndex 1
                 // this is 16, of which 12 are moved down one slot.
-                uint t = (uint)((count - nIndex) * 4);
+                uint bytesToEnd = (uint)((count - nIndex) * 4);
 
-                int h = *(int*)list + o;
-                void* pv = (void*)(h + 4);
-                uint size = t - 4;
+                int slot = *(int*)list + offset;
+                void* next = (void*)(slot + 4);
+                uint size = bytesToEnd - 4;
 
                 // The source is one slot past the destination, so the regions overlap; memmove_s
                 // handles that where a plain copy may not.
-                int result = memmove_s((void*)h, t, pv, size);
+                int result = memmove_s((void*)slot, bytesToEnd, next, size);
 
                 // A result of 12 is turned into an MFC memory exception and any other non-zero
                 // result except 80 into an invalid-argument exception, so a failed shift never
@@ -52,7 +52,7 @@ internal static unsafe partial class Module1 {
         return null;
     }
 
-    internal static unsafe int ProbeSettingsListAdd(ProbeSettingsList* list, tagPROBESETTINGS* t) {
+    internal static unsafe int ProbeSettingsListAdd(ProbeSettingsList* list, tagPROBESETTINGS* element) {
         // The layout is the data block at offset 0, the used count at offset 4 and the allocated
         // capacity at offset 8; each element is 64 bytes.
         int* size = (int*)((nint)list + 4);
@@ -62,10 +62,10 @@ internal static unsafe partial class Module1 {
         // Growth happens only when full. Growing moves the block, so an argument pointing into the
         // current block would be left dangling before the copy.
         if (count == allocated) {
-            uint lpablock = (uint)(*(int*)list);
-            // This throws when t lies inside the current allocation, that is, between the block
+            uint oldBlock = (uint)(*(int*)list);
+            // This throws when element lies inside the current allocation, that is, between the block
             // start and the block start plus allocated times 64.
-            if (!((uint)t < lpablock) && !((uint)t >= (uint)(allocated * 64 + (int)lpablock))) {
+            if (!((uint)element < oldBlock) && !((uint)element >= (uint)(allocated * 64 + (int)oldBlock))) {
                 AtlThrow(unchecked((int)0x80004005));
             }
 
@@ -87,14 +87,14 @@ internal static unsafe partial class Module1 {
 
             // _recalloc keeps the existing elements and zeroes the new tail. On failure it returns
             // null and leaves the old block in place, so the list stays valid.
-            tagPROBESETTINGS* new_block = (tagPROBESETTINGS*)_recalloc(lpablock, (uint)newAllocSize, 64u);
+            tagPROBESETTINGS* newBlock = (tagPROBESETTINGS*)_recalloc(oldBlock, (uint)newAllocSize, 64u);
 
-            if (new_block == null) {
+            if (newBlock == null) {
                 return 0;
             }
 
             *allocSize = newAllocSize;
-            *(int*)list = (int)new_block;
+            *(int*)list = (int)newBlock;
         }
 
         // Count and capacity are only written after a successful reallocation, so an early return
@@ -104,14 +104,14 @@ internal static unsafe partial class Module1 {
         tagPROBESETTINGS* slot = (tagPROBESETTINGS*)(index * 64 + *(int*)list);
         // The count is incremented only after the copy construct succeeds; if it throws, the
         // finally block runs the placement-delete hook and the new element is never counted.
-        bool cy = false;
+        bool constructed = false;
         try {
             if (slot != null) {
-                ProbeSettingsCopyConstruct(slot, t);
+                ProbeSettingsCopyConstruct(slot, element);
             }
-            cy = true;
+            constructed = true;
         } finally {
-            if (!cy) {
+            if (!constructed) {
                 ProbeSettingsPlacementDelete((void*)slot, (tagPROBESETTINGS*)(*(int*)list + index * 64));
             }
         }
@@ -124,24 +124,24 @@ internal static unsafe partial class Module1 {
         // This list holds 36-byte elements inline, so removing one frees nothing; it only shifts
         // the later elements down.
         if (nIndex >= 0) {
-            int cnt = *(int*)((nint)list + 4);
-            if (nIndex < cnt) {
-                if (nIndex != (cnt - 1)) {
+            int count = *(int*)((nint)list + 4);
+            if (nIndex < count) {
+                if (nIndex != (count - 1)) {
                     // Overwrite point
                     int overwrite = *(int*)list + nIndex * 36;
                     // New data end
-                    void* overwrite_src = (void*)(overwrite + 36);
+                    void* overwriteSrc = (void*)(overwrite + 36);
                     // This is the byte span from the removed element to the end. With count 4 and
                     // nIndex 1 it is 108 bytes, of which 72 are moved.
-                    uint bufferSize = (uint)((cnt - nIndex) * 36);
+                    uint bufferSize = (uint)((count - nIndex) * 36);
                     uint size = bufferSize - 36;
 
-                    int memmove_r = memmove_s((void*)overwrite, bufferSize, overwrite_src, size);
+                    int result = memmove_s((void*)overwrite, bufferSize, overwriteSrc, size);
                     // These memmove_s results are mapped to MFC exceptions in the same way as in
                     // PointerListRemoveAt.
-                    if (memmove_r == 12) {
+                    if (result == 12) {
                         AfxThrowMemoryException();
-                    } else if (memmove_r != 0 && memmove_r != 80) {
+                    } else if (result != 0 && result != 80) {
                         AfxThrowInvalidArgException();
                     }
                 }
@@ -174,9 +174,9 @@ internal static unsafe partial class Module1 {
     internal static unsafe void ParamsListRemoveAll(ParamsList* list) {
         // The block is freed and the pointer zeroed, so a second RemoveAll, or a destruct after
         // RemoveAll, does not free it twice.
-        uint lpAddress = (uint)(*(int*)list);
-        if (lpAddress != 0) {
-            free(lpAddress);
+        uint block = (uint)(*(int*)list);
+        if (block != 0) {
+            free(block);
             *(int*)list = 0;
         }
 
@@ -342,13 +342,13 @@ internal static unsafe partial class Module1 {
     internal static unsafe void AutoScanSaveParamsIndices(CDlgAutoScan* dialog) {
         // The current selections of both combo boxes are written into the parameter-indices record
         // at 264, along with the slider positions and the cached values.
-        HWND__* file = *(HWND__**)((nint)dialog + 1164);
-        tagPARAMSINDICES* pi = (tagPARAMSINDICES*)((nint)dialog + 264);
-        *(int*)pi = SendMessageW(file, 0x147u, 0u, 0);
+        HWND__* firstComboBox = *(HWND__**)((nint)dialog + 1164);
+        tagPARAMSINDICES* indices = (tagPARAMSINDICES*)((nint)dialog + 264);
+        *(int*)indices = SendMessageW(firstComboBox, 0x147u, 0u, 0);
         *(int*)((nint)dialog + 272) = *(int*)((nint)dialog + 240);
         *(int*)((nint)dialog + 276) = *(int*)((nint)dialog + 200);
-        HWND__* file2 = *(HWND__**)((nint)dialog + 1048);
-        *(int*)((nint)dialog + 268) = SendMessageW(file2, 0x147u, 0u, 0);
+        HWND__* secondComboBox = *(HWND__**)((nint)dialog + 1048);
+        *(int*)((nint)dialog + 268) = SendMessageW(secondComboBox, 0x147u, 0u, 0);
         HWND__* intensitySlider = *(HWND__**)((nint)dialog + 816);
         *(int*)((nint)dialog + 284) = SendMessageW(intensitySlider, 0x400u, 0u, 0);
         HWND__* contrastSlider = *(HWND__**)((nint)dialog + 932);
@@ -360,7 +360,7 @@ internal static unsafe partial class Module1 {
         // The auto-change flag is set before the indices are published, so whatever reacts to
         // SetParamsIndices sees it already set.
         SetAutoChange(true);
-        SetParamsIndices(*pi);
+        SetParamsIndices(*indices);
     }
 
     internal static unsafe void AutoScanStepCineBackward(CDlgAutoScan* dialog) {
@@ -525,13 +525,13 @@ internal static unsafe partial class Module1 {
         }
     }
 
-    internal static unsafe void FarmEnableReviewButtons(CDlgFarm* dialog, bool enable_former) {
+    internal static unsafe void FarmEnableReviewButtons(CDlgFarm* dialog, bool enableRequested) {
         bool enable;
         // While a JPG is displayed, the review buttons are forced off regardless of the request.
         if (GetDisplayJPG()) {
             enable = false;
         } else {
-            enable = enable_former;
+            enable = enableRequested;
         }
 
         // When the count at 608 is zero, review and save are always disabled.
@@ -612,8 +612,8 @@ internal static unsafe partial class Module1 {
         *(int*)((nint)dialog + 240) = *(int*)((nint)dialog + 640);
         *(int*)((nint)dialog + 248) = *(int*)((nint)dialog + 676);
         *(int*)((nint)dialog + 244) = *(int*)((nint)dialog + 668);
-        HWND__* file = *(HWND__**)((nint)dialog + 720);
-        *(int*)((nint)dialog + 256) = SendMessageW(file, 0x400u, 0u, 0);
+        HWND__* intensitySlider = *(HWND__**)((nint)dialog + 720);
+        *(int*)((nint)dialog + 256) = SendMessageW(intensitySlider, 0x400u, 0u, 0);
         *(int*)((nint)dialog + 252) = *(int*)((nint)dialog + 648);
         *(int*)((nint)dialog + 260) = *(int*)((nint)dialog + 656);
         *(int*)((nint)dialog + 264) = *(int*)((nint)dialog + 660);
@@ -626,15 +626,15 @@ internal static unsafe partial class Module1 {
     }
 
     internal static unsafe void FarmStepSliderDown(CDlgFarm* dialog) {
-        HWND__* file = *(HWND__**)((nint)dialog + 720);
+        HWND__* intensitySlider = *(HWND__**)((nint)dialog + 720);
         // Each step moves the slider position by 2 in either direction; FarmSetSliderPosition
         // receives the raw value, even beyond the ends.
-        FarmSetSliderPosition(dialog, SendMessageW(file, 0x400u, 0u, 0) - 2);
+        FarmSetSliderPosition(dialog, SendMessageW(intensitySlider, 0x400u, 0u, 0) - 2);
     }
 
     internal static unsafe void FarmStepSliderUp(CDlgFarm* dialog) {
-        HWND__* file = *(HWND__**)((nint)dialog + 720);
-        FarmSetSliderPosition(dialog, SendMessageW(file, 0x400u, 0u, 0) + 2);
+        HWND__* intensitySlider = *(HWND__**)((nint)dialog + 720);
+        FarmSetSliderPosition(dialog, SendMessageW(intensitySlider, 0x400u, 0u, 0) + 2);
     }
 
     internal static unsafe tagPATIENTDATA* PatientDataAssign(
