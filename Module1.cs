@@ -443,10 +443,10 @@ internal partial class Module1
 		*(float*)((byte*)dialog + 2892) = *(float*)((byte*)dialog + 2900);
 		// Offsets 2888, 2892 and 2896 form the correction parameters passed by value below. They
 		// are filled from the members bound to controls 1227, 1214 and 1226.
-		CDlgAcuImageEnhancement* correction = (CDlgAcuImageEnhancement*)((byte*)dialog + 2888);
+		tagCORRECTIONPARAMS* correction = (tagCORRECTIONPARAMS*)((byte*)dialog + 2888);
 		*(float*)correction = *(float*)((byte*)dialog + 2904);
 		*(float*)((byte*)dialog + 2896) = *(float*)((byte*)dialog + 2868);
-		ImageCompensation(*(tagCORRECTIONPARAMS*)correction);
+		ImageCompensation(*correction);
 		// The still image is redrawn here only when neither a scan nor cine playback is running.
 		if (!GetScanRunning() && !GetCineRunning())
 		{
@@ -467,18 +467,18 @@ internal partial class Module1
 		if (*(int*)((byte*)dialog + 2748) == 0)
 		{
 			*(float*)((byte*)dialog + 2892) = 0f;
-			CDlgAcuImageEnhancement* correction = (CDlgAcuImageEnhancement*)((byte*)dialog + 2888);
+			tagCORRECTIONPARAMS* correction = (tagCORRECTIONPARAMS*)((byte*)dialog + 2888);
 			*(float*)correction = 0f;
 			*(float*)((byte*)dialog + 2896) = 1.01f;
-			ImageCompensation(*(tagCORRECTIONPARAMS*)correction);
+			ImageCompensation(*correction);
 		}
 		else
 		{
 			*(float*)((byte*)dialog + 2892) = *(float*)((byte*)dialog + 2900);
-			CDlgAcuImageEnhancement* correction = (CDlgAcuImageEnhancement*)((byte*)dialog + 2888);
+			tagCORRECTIONPARAMS* correction = (tagCORRECTIONPARAMS*)((byte*)dialog + 2888);
 			*(float*)correction = *(float*)((byte*)dialog + 2904);
 			*(float*)((byte*)dialog + 2896) = *(float*)((byte*)dialog + 2868);
-			ImageCompensation(*(tagCORRECTIONPARAMS*)correction);
+			ImageCompensation(*correction);
 		}
 		if (!GetScanRunning() && !GetCineRunning())
 		{
