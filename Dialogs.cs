@@ -66,26 +66,26 @@ internal unsafe partial class Module1
 
     private static Control DialogControl(char kind, int id)
     {
-        Control c;
+        Control control;
         switch (kind)
         {
             case 'T':
                 // Intensity and contrast run -100..100; the high voltage slider 0..255.
-                c = new TrackBar { Minimum = id == 1061 ? 0 : -100, Maximum = id == 1061 ? 255 : 100, TickStyle = TickStyle.None, Width = 120 };
+                control = new TrackBar { Minimum = id == 1061 ? 0 : -100, Maximum = id == 1061 ? 255 : 100, TickStyle = TickStyle.None, Width = 120 };
                 break;
-            case 'C': c = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 80 }; break;
+            case 'C': control = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 80 }; break;
             case 'P':
                 // A notifying picture: its click is a command, as a button's.
-                c = new PictureBox { Size = new Size(24, 24) };
-                c.Click += (s, e) => Notify(c, WM_COMMAND, (uint)id, HandleOf(c));
+                control = new PictureBox { Size = new Size(24, 24) };
+                control.Click += (s, e) => Notify(control, WM_COMMAND, (uint)id, HandleOf(control));
                 break;
-            case 'X': c = new CheckBox { Text = id == 1224 ? "Compensation" : "", AutoSize = true }; break;
-            case 'L': c = new Label { AutoSize = true }; break;
-            case 'B': c = new Button { Text = "Apply" }; break;
-            default: c = new TextBox { Width = 60 }; break;
+            case 'X': control = new CheckBox { Text = id == 1224 ? "Compensation" : "", AutoSize = true }; break;
+            case 'L': control = new Label { AutoSize = true }; break;
+            case 'B': control = new Button { Text = "Apply" }; break;
+            default: control = new TextBox { Width = 60 }; break;
         }
-        c.Tag = id;
-        return c;
+        control.Tag = id;
+        return control;
     }
 
     /// <summary>The file of a blank placeholder picture, made on first use; each is one pixel
@@ -109,9 +109,9 @@ internal unsafe partial class Module1
     private static CDialog* CreateDialogObject(uint id, int size, CWnd* parent, string pictures = "")
     {
         byte* dialog = (byte*)calloc(1u, (uint)size);
-        string[] p = pictures.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-        for (int i = 0; i < p.Length; i += 2)
-            ATL.RawData.Set(dialog + int.Parse(p[i]), PicturePath(p[i + 1]));
+        string[] words = pictures.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        for (int i = 0; i < words.Length; i += 2)
+            ATL.RawData.Set(dialog + int.Parse(words[i]), PicturePath(words[i + 1]));
         if (CreateDialogByResourceId((CDialog*)dialog, id, parent) == 0)
         {
             free(dialog);
@@ -172,9 +172,9 @@ internal unsafe partial class Module1
         CSplashWnd* splash = (CSplashWnd*)calloc(1u, (uint)sizeof(CSplashWnd));
         Form form = new Form { FormBorderStyle = FormBorderStyle.None, ClientSize = new Size(320, 120), ShowInTaskbar = false };
         form.Controls.Add(new Label { Text = "Ultrasound scanner", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter });
-        int h = RegisterWindow(form, (CWnd*)splash, GetSplashMessageMap(splash));
+        int splashHandle = RegisterWindow(form, (CWnd*)splash, GetSplashMessageMap(splash));
         form.Show();
-        SendMessageW(h, WM_CREATE, 0u, 0);
+        SendMessageW(splashHandle, WM_CREATE, 0u, 0);
         return splash;
     }
 

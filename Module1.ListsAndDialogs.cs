@@ -334,9 +334,9 @@ internal static unsafe partial class Module1 {
 
         // The float is truncated toward zero, then narrowed to a byte for the probe. With 12.9 the
         // probe receives 12; values outside 0..255 wrap.
-        int hv = (int)*(float*)((nint)dialog + 364);
-        *(int*)((nint)dialog + 216) = hv;
-        prbSetHighVoltage((byte)hv);
+        int highVoltage = (int)*(float*)((nint)dialog + 364);
+        *(int*)((nint)dialog + 216) = highVoltage;
+        prbSetHighVoltage((byte)highVoltage);
     }
 
     internal static unsafe void AutoScanSaveParamsIndices(CDlgAutoScan* dialog) {
@@ -461,9 +461,9 @@ internal static unsafe partial class Module1 {
         *(int*)((nint)dialog + 648) = val;
         SetProbeContrast(val);
 
-        int hv = (int)*(float*)((nint)dialog + 232);
-        *(int*)((nint)dialog + 652) = hv;
-        prbSetHighVoltage((byte)hv);
+        int highVoltage = (int)*(float*)((nint)dialog + 232);
+        *(int*)((nint)dialog + 652) = highVoltage;
+        prbSetHighVoltage((byte)highVoltage);
     }
 
     internal static unsafe void FarmShowCineControls(CDlgFarm* dialog, bool show) {
