@@ -127,16 +127,16 @@ internal static unsafe partial class Module1 {
             int count = *(int*)((nint)list + 4);
             if (nIndex < count) {
                 if (nIndex != (count - 1)) {
-                    // Overwrite point
-                    int overwrite = *(int*)list + nIndex * 36;
-                    // New data end
-                    void* overwriteSrc = (void*)(overwrite + 36);
+                    // The removed element, which the later elements are moved over
+                    int removed = *(int*)list + nIndex * 36;
+                    // The element after it, the start of the bytes moved down
+                    void* next = (void*)(removed + 36);
                     // This is the byte span from the removed element to the end. With count 4 and
                     // nIndex 1 it is 108 bytes, of which 72 are moved.
                     uint bufferSize = (uint)((count - nIndex) * 36);
                     uint size = bufferSize - 36;
 
-                    int result = memmove_s((void*)overwrite, bufferSize, overwriteSrc, size);
+                    int result = memmove_s((void*)removed, bufferSize, next, size);
                     // These memmove_s results are mapped to MFC exceptions in the same way as in
                     // PointerListRemoveAt.
                     if (result == 12) {
