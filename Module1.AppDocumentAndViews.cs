@@ -65,7 +65,7 @@ internal unsafe partial class Module1
     {
         int index;
         byte min;
-        byte tmp;
+        byte value;
 
         int pos = 0;
 
@@ -76,10 +76,10 @@ internal unsafe partial class Module1
         {
             do
             {
-                tmp = vector[index];
-                if (tmp < min)
+                value = vector[index];
+                if (value < min)
                 {
-                    min = tmp;
+                    min = value;
                     pos = index;
                 }
                 ++index;
@@ -139,13 +139,13 @@ internal unsafe partial class Module1
         // reads past size. An odd size leaves one element for the leftover step.
         if (2 <= size)
         {
-            int tmpSize = size - 1;
+            int lastIndex = size - 1;
             do
             {
                 even += vector[index];
                 odd += vector[1 + index];
                 index += 2;
-            } while (index < tmpSize);
+            } while (index < lastIndex);
         }
 
         /* Take care of the last leftover one */
@@ -194,7 +194,7 @@ internal unsafe partial class Module1
     /// Returns 1 if the entity was copied into this collection, else returns 0.
     /// </returns>
     internal static int AddPatientRecord(
-        ATL.PatientDataList *_this,
+        ATL.PatientDataList *list,
         tagPATIENTDATA *pEntity)
     {
         int newSize;
@@ -202,27 +202,27 @@ internal unsafe partial class Module1
 
         // Capacity grows only when the array is full: 0 becomes 1, then it doubles to 2, 4 and so
         // on, each element taking 44 bytes.
-        int nNewAllocSize = _this->m_nAllocSize;
-        if (_this->m_nSize == nNewAllocSize)
+        int nAllocSize = list->m_nAllocSize;
+        if (list->m_nSize == nAllocSize)
         {
-            tagPATIENTDATA *pOldData = _this->m_aT;
+            tagPATIENTDATA *pOldData = list->m_aT;
             // _recalloc may move the block, so an entity inside the old buffer would be read after
             // being freed; such a call fails with E_FAIL instead. The check runs only when a
             // reallocation is about to happen.
             if ((byte *)pEntity >= (byte *)pOldData &&
-                (byte *)pEntity < (byte *)pOldData + nNewAllocSize * 44)
+                (byte *)pEntity < (byte *)pOldData + nAllocSize * 44)
             {
                 /* The entity must not live inside the buffer that is reallocated */
                 ThrowHResult(unchecked((int)0x80004005));
             }
 
-            if (nNewAllocSize == 0)
+            if (nAllocSize == 0)
             {
                 newSize = 1;
             }
             else
             {
-                newSize = nNewAllocSize * 2;
+                newSize = nAllocSize * 2;
                 // Keeps newSize * 44 within int range. On overflow or a failed _recalloc the
                 // method returns 0 and leaves the collection and its old buffer as they were.
                 if (newSize < 0 || newSize > int.MaxValue / 44)
@@ -238,12 +238,12 @@ internal unsafe partial class Module1
             }
 
             /* Reallocation successful */
-            _this->m_nAllocSize = newSize;
-            _this->m_aT = pTNewData;
+            list->m_nAllocSize = newSize;
+            list->m_aT = pTNewData;
         }
 
-        int nCurIndex = _this->m_nSize;
-        tagPATIENTDATA *pCurMemLoc = &_this->m_aT[nCurIndex];
+        int nCurIndex = list->m_nSize;
+        tagPATIENTDATA *pCurMemLoc = &list->m_aT[nCurIndex];
         bool ifCompletedProperly = false;
 
         try
@@ -259,36 +259,36 @@ internal unsafe partial class Module1
         {
             if (!ifCompletedProperly)
             {
-                ReleasePatientRecord(pCurMemLoc, &_this->m_aT[_this->m_nSize]);
+                ReleasePatientRecord(pCurMemLoc, &list->m_aT[list->m_nSize]);
             }
         }
 
         // The count grows only after the new element is constructed, so a throwing constructor
         // leaves m_nSize unchanged while the exception propagates.
-        _this->m_nSize++;
+        list->m_nSize++;
 
         return 1;
     }
 
     internal static void FreeStringBuffer(
-        ATL.StringBuffer *_this)
+        ATL.StringBuffer *buffer)
     {
-        char *pData = _this->m_pszData;
+        char *pData = buffer->m_pszData;
         // The inline buffer 4 bytes into the object is not heap memory, so only a different
         // pointer is passed to free.
-        if (pData != (char *)((byte *)_this + 4))
+        if (pData != (char *)((byte *)buffer + 4))
         {
             free(pData);
         }
     }
 
     internal static void CopyStringBuffer(
-        ATL.StringBuffer *a1,
+        ATL.StringBuffer *buffer,
         char *psz)
     {
         if (psz == null)
         {
-            a1->m_pszData = null;
+            buffer->m_pszData = null;
         }
         else
         {
@@ -303,10 +303,10 @@ internal unsafe partial class Module1
             int cchLength = (int)(pEnd - psz);
             ++cchLength; /* account for null */
 
-            EnsureStringCapacity(&a1->m_pszData, cchLength, (char *)((byte *)a1 + 4), 128);
+            EnsureStringCapacity(&buffer->m_pszData, cchLength, (char *)((byte *)buffer + 4), 128);
             uint bytesCount = (uint)(2 * cchLength);
 
-            int copyResult = memcpy_s((void *)a1->m_pszData, bytesCount, (void *)psz, bytesCount);
+            int copyResult = memcpy_s((void *)buffer->m_pszData, bytesCount, (void *)psz, bytesCount);
             // In the CRT errno set, 12 is ENOMEM and 80 is STRUNCATE. Truncation is not treated as
             // an error; any other nonzero result throws an invalid-argument exception.
             if (copyResult == 12)
@@ -322,8 +322,8 @@ internal unsafe partial class Module1
     }
 
     internal static void ReleasePatientRecord(
-        void *A_0,
-        tagPATIENTDATA *A_1)
+        void *first,
+        tagPATIENTDATA *end)
     {
     }
 
@@ -410,7 +410,7 @@ internal unsafe partial class Module1
     }
 
     internal static void *AllocateSafeBuffer(
-        ATL._ATL_SAFE_ALLOCA_IMPL.SafeAllocaBuffer *_this,
+        ATL._ATL_SAFE_ALLOCA_IMPL.SafeAllocaBuffer *buffer,
         uint nRequestedSize)
     {
         // 8 bytes are added for the node header in front of the caller's data. Through CheckedAdd
@@ -420,8 +420,8 @@ internal unsafe partial class Module1
             (ATL._ATL_SAFE_ALLOCA_IMPL.SafeAllocaBuffer.CAtlSafeAllocBufferNode *)malloc(CheckedAdd(nRequestedSize, 8u));
         if (pNode != null)
         {
-            pNode->pNext = _this->m_pNode;
-            _this->m_pNode = pNode;
+            pNode->pNext = buffer->m_pNode;
+            buffer->m_pNode = pNode;
             return &pNode->data;
         }
 
@@ -429,7 +429,7 @@ internal unsafe partial class Module1
     }
 
     internal static AFX_MSGMAP *GetAppMessageMap(
-        CSeeMoreGPApp *_this)
+        CSeeMoreGPApp *app)
     {
         return GetAppThisMessageMap();
     }
@@ -443,63 +443,63 @@ internal unsafe partial class Module1
     }
     
     internal static AFX_MSGMAP* GetAboutDialogMessageMap(
-        CAboutDlg* _this)
+        CAboutDlg* dialog)
     {
         return GetAboutDialogThisMessageMap();
     }
 
     internal static uint GetDefaultTimeout(
-        CWinApp* _this)
+        CWinApp* app)
     {
         return 5000;
     }
 
     internal static void *GetUnusedAppPointer(
-        CWinApp* _this)
+        CWinApp* app)
     {
         return null;
     }
 
     internal static uint GetAppReservedValue(
-        CWinApp* _this)
+        CWinApp* app)
     {
         return 0;
     }
 
     internal static int GetAppFlagBit32(
-        CWinApp* _this)
+        CWinApp* app)
     {
-        return _this->m_wDocTemplateCloseFrameCount & 0x20;
+        return app->m_wDocTemplateCloseFrameCount & 0x20;
     }
 
     internal static int GetAppFlagBit16(
-        CWinApp* _this)
+        CWinApp* app)
     {
-        return _this->m_wDocTemplateCloseFrameCount & 0x10;
+        return app->m_wDocTemplateCloseFrameCount & 0x10;
     }
 
     internal static int GetAppFlagBit8(
-        CWinApp* _this)
+        CWinApp* app)
     {
-        return _this->m_wDocTemplateCloseFrameCount & 8;
+        return app->m_wDocTemplateCloseFrameCount & 8;
     }
 
     internal static int GetAppFlagBit4(
-        CWinApp* _this)
+        CWinApp* app)
     {
-        return _this->m_wDocTemplateCloseFrameCount & 4;
+        return app->m_wDocTemplateCloseFrameCount & 4;
     }
 
     internal static int GetAppFlagBit2(
-        CWinApp* _this)
+        CWinApp* app)
     {
-        return _this->m_wDocTemplateCloseFrameCount & 2;
+        return app->m_wDocTemplateCloseFrameCount & 2;
     }
 
     internal static int GetAppFlagBit1(
-        CWinApp* _this)
+        CWinApp* app)
     {
-        return _this->m_wDocTemplateCloseFrameCount & 1;
+        return app->m_wDocTemplateCloseFrameCount & 1;
     }
 
     internal static CObject* CreateSeeMoreGPDoc()
@@ -507,14 +507,14 @@ internal unsafe partial class Module1
         bool bCompleted = false;
         // If the constructor throws, bCompleted stays false and only the raw 220 bytes are
         // released. A null allocation yields null without a constructor call.
-        CSeeMoreGPDoc *sp1 = (CSeeMoreGPDoc *)@new(220u);
+        CSeeMoreGPDoc *document = (CSeeMoreGPDoc *)@new(220u);
         CObject *result;
 
         try
         {
-            if (sp1 != null)
+            if (document != null)
             {
-                result = (CObject *)ConstructSeeMoreGPDoc(sp1);
+                result = (CObject *)ConstructSeeMoreGPDoc(document);
             }
             else
             {
@@ -526,7 +526,7 @@ internal unsafe partial class Module1
         {
             if (!bCompleted)
             {
-                FreeAllocation((void *)sp1);
+                FreeAllocation((void *)document);
             }
         }
 
@@ -539,88 +539,88 @@ internal unsafe partial class Module1
     }
 
     internal static AFX_MSGMAP *GetDocMessageMap(
-        CSeeMoreGPDoc *_this)
+        CSeeMoreGPDoc *document)
     {
         return GetDocThisMessageMap();
     }
 
     internal static int HasDocumentChanges(
-        CSeeMoreGPDoc *_this)
+        CSeeMoreGPDoc *document)
     {
-        int v2;
+        int changed;
 
         // Any nonzero modified state is reported as 1.
-        if (IsDocumentModified((CDocument *)_this) != 0)
+        if (IsDocumentModified((CDocument *)document) != 0)
         {
-            v2 = 1;
+            changed = 1;
         }
         else
         {
-            v2 = 0;
+            changed = 0;
         }
 
-        return v2;
+        return changed;
     }
 
     internal static void SerializeDocument(
-        CSeeMoreGPDoc *_this,
+        CSeeMoreGPDoc *document,
         CArchive *ar)
     {
     }
 
     internal static void ResetDocumentState(
-        CDocument *_this)
+        CDocument *document)
     {
     }
 
     internal static void OnDocumentClose(
-        CDocument* _this)
+        CDocument* document)
     {
     }
 
     internal static void OnDocumentOpen(
-        CDocument* _this)
+        CDocument* document)
     {
     }
 
     internal static void OnDocumentSave(
-        CDocument *_this)
+        CDocument *document)
     {
     }
 
     internal static void OnDocumentChanged(
-        CDocument *_this)
+        CDocument *document)
     {
     }
 
     internal static void SetDocumentModified(
-        CDocument* _this,
+        CDocument* document,
         int bModified)
     {
-        _this->m_bModified = bModified;
+        document->m_bModified = bModified;
     }
 
     internal static int GetDocumentModified(
-        CDocument *_this)
+        CDocument *document)
     {
-        return _this->m_bModified;
+        return document->m_bModified;
     }
 
     internal static void OnDocumentUpdate(
-        CDocument *_this)
+        CDocument *document)
     {
     }
 
     internal static void *GetAdapterOwner(
-        CDocument.CDocumentAdapter *_this)
+        CDocument.CDocumentAdapter *adapter)
     {
-        return *(void **)((byte *)_this + 8);
+        return *(void **)((byte *)adapter + 8);
     }
 
     internal static int IncrementDocumentRef(
-        ATL.IDocument *_this)
+        ATL.IDocument *document)
     {
-        return InterlockedIncrement(&_this->RefCount);
+        return InterlockedIncrement(&document->RefCount);
     }
 
     internal static CObject* CreateSeeMoreGPView()
@@ -628,13 +628,13 @@ internal unsafe partial class Module1
         bool bCompleted = false;
         // Same pattern with a 524-byte block; both paths set bCompleted before returning, so the
         // finally block frees nothing on success.
-        CSeeMoreGPView* sp1 = (CSeeMoreGPView*)@new(524u);
+        CSeeMoreGPView* view = (CSeeMoreGPView*)@new(524u);
 
         try
         {
-            if (sp1 != null)
+            if (view != null)
             {
-                CObject* result = (CObject*)ConstructSeeMoreGPView(sp1);
+                CObject* result = (CObject*)ConstructSeeMoreGPView(view);
                 bCompleted = true;
                 return result;
             }
@@ -648,7 +648,7 @@ internal unsafe partial class Module1
         {
             if (!bCompleted)
             {
-                FreeAllocation((void*)sp1);
+                FreeAllocation((void*)view);
             }
         }
     }
@@ -659,7 +659,7 @@ internal unsafe partial class Module1
     }
 
     internal static AFX_MSGMAP *GetViewMessageMap(
-        CSeeMoreGPView *_this)
+        CSeeMoreGPView *view)
     {
         return GetViewThisMessageMap();
     }
@@ -669,36 +669,36 @@ internal unsafe partial class Module1
     /// before the base PreCreateWindow sees the structure.
     /// </summary>
     internal static int PreCreateView(
-        CSeeMoreGPView *_this,
+        CSeeMoreGPView *view,
         tagCREATESTRUCTW *cs)
     {
         *(uint *)&cs->style = *(uint *)&cs->style & 0xFF3FFFFF;
-        _this->bShowTabPanes = 0;
-        return ViewPreCreateWindow((CView *)_this, cs);
+        view->bShowTabPanes = 0;
+        return ViewPreCreateWindow((CView *)view, cs);
     }
 
 
     internal static void OnPrintView(
-        CSeeMoreGPView *_this,
+        CSeeMoreGPView *view,
         CDC *pDC,
         CPrintInfo *pInfo)
     {
     }
 
     internal static void OnEndPrinting(
-        CSeeMoreGPView *_this,
+        CSeeMoreGPView *view,
         CDC *pDC,
         CPrintInfo *pInfo)
     {
     }
 
     internal static int ForwardWindowMessage(
-        CSeeMoreGPView *_this,
+        CSeeMoreGPView *view,
         uint message,
         uint wParam,
         int lParam)
     {
-        return WindowProcBase((CWnd *)_this, message, wParam, lParam);
+        return WindowProcBase((CWnd *)view, message, wParam, lParam);
     }
     
     internal static bool IsMeasurementAllowed(
@@ -758,7 +758,7 @@ internal unsafe partial class Module1
     }
 
     internal static void ResetZoomState(
-        CSeeMoreGPView* _this)
+        CSeeMoreGPView* view)
     {
         // Zoom is reset only while a scan, cine playback, or a loaded image or cine is present;
         // otherwise the zoom state is left alone.
@@ -771,11 +771,11 @@ internal unsafe partial class Module1
             if (GetZoom())
             {
                 SetStatusMessage("");
-                _this->bZoomMessageOnly = 1;
-                _this->timerCount = 0;
+                view->bZoomMessageOnly = 1;
+                view->timerCount = 0;
 
                 SetZoom(false);
-                _this->isZoomInit = 0;
+                view->isZoomInit = 0;
                 ResetZoomImage();
             }
 
@@ -784,7 +784,7 @@ internal unsafe partial class Module1
     }
 
     internal static void HandleLeftButtonUp(
-        CSeeMoreGPView *_this,
+        CSeeMoreGPView *view,
         uint nFlags,
         CPoint point)
     {
@@ -794,12 +794,12 @@ internal unsafe partial class Module1
 
         if (GetInMeasurementsDialog())
         {
-            _this->bDisableUndo = 0;
-            _this->bUndoDrag = 0;
-            _this->bIsImaging = 0;
-            _this->bMeasurementMode = 0;
+            view->bDisableUndo = 0;
+            view->bUndoDrag = 0;
+            view->bIsImaging = 0;
+            view->bMeasurementMode = 0;
             SetInAnnotation(false);
-            _this->bDragging = 0;
+            view->bDragging = 0;
         }
         else
         {
@@ -873,12 +873,12 @@ internal unsafe partial class Module1
             {
                 // One measurement entity is excluded from the count; at 0, measurements are turned
                 // off.
-                _this->nMeasureEntityCount = GetNoOfMeasurementEntities() - 1;
+                view->nMeasureEntityCount = GetNoOfMeasurementEntities() - 1;
 
                 GetZoom();
                 if (GetZoom())
                 {
-                    if (0 < _this->nMeasureEntityCount)
+                    if (0 < view->nMeasureEntityCount)
                     {
                         SetStatusMessage("Double right click to return to full view");
                     }
@@ -888,7 +888,7 @@ internal unsafe partial class Module1
                     }
                 }
 
-                if (0 == _this->nMeasureEntityCount)
+                if (0 == view->nMeasureEntityCount)
                 {
                     SetMeasurements(false);
                 }
@@ -896,59 +896,59 @@ internal unsafe partial class Module1
                 // A zoomed image is reset only when nothing was redrawn.
                 if (RedrawEntities() <= 0 && GetZoomScale() > 1f)
                 {
-                    ResetZoomState(_this);
+                    ResetZoomState(view);
                 }
 
-                _this->bUndoDrag = 0;
-                _this->bIsImaging = 0;
+                view->bUndoDrag = 0;
+                view->bIsImaging = 0;
             }
         }
 
-        CallDefault((CWnd*)_this);
+        CallDefault((CWnd*)view);
         return;
     }
 
     internal static void HandleLeftButtonDblClk(
-        CSeeMoreGPView *_this,
+        CSeeMoreGPView *view,
         uint nFlags,
         CPoint point)
     {
         if (GetZoomScale() > 1f)
         {
-            ResetZoomState(_this);
+            ResetZoomState(view);
         }
         // The display is redrawn only if entities were actually removed.
         if (RemoveAllEntities() > 0)
         {
             RedrawDisplay();
         }
-        CallDefault((CWnd*)_this);
+        CallDefault((CWnd*)view);
     }
 
     internal static void HandleKeyDown(
-        CSeeMoreGPView *_this,
+        CSeeMoreGPView *view,
         uint nChar,
         uint nRepCnt,
         uint nFlags)
     {
-        CallDefault((CWnd*)_this);
+        CallDefault((CWnd*)view);
         return;
     }
 
     internal static void OnViewInitialUpdate(
-        CSeeMoreGPView *_this)
+        CSeeMoreGPView *view)
     {
     }
 
     internal static tagPOINT *GetPointAt(
-        ATL.PointArray* _this,
+        ATL.PointArray* points,
         int nIndex)
     {
         // An index outside 0..m_nSize-1 raises EXCEPTION_ARRAY_BOUNDS_EXCEEDED as noncontinuable,
         // so the null return is not reached normally.
-        if (nIndex >= 0 && nIndex < _this->m_nSize)
+        if (nIndex >= 0 && nIndex < points->m_nSize)
         {
-            return &_this->m_aT[nIndex];
+            return &points->m_aT[nIndex];
         }
 
         RaiseException(0xC000008Cu, 1u, 0, null);
@@ -956,7 +956,7 @@ internal unsafe partial class Module1
         return null;
     }
 
-    internal static AFX_MSGMAP *GetSplashMessageMap(CSplashWnd *_this)
+    internal static AFX_MSGMAP *GetSplashMessageMap(CSplashWnd *splash)
     {
         return GetSplashThisMessageMap();
     }
@@ -967,28 +967,28 @@ internal unsafe partial class Module1
     }
 
     internal static int OnSplashCreate(
-        CSplashWnd *_this,
+        CSplashWnd *splash,
         tagCREATESTRUCTW *lpCreateStruct)
     {
-        if (CallDefault((CWnd *)_this) == -1)
+        if (CallDefault((CWnd *)splash) == -1)
         {
             return -1;
         }
         else
         {
-            CenterWindow((CWnd *)_this, null);
+            CenterWindow((CWnd *)splash, null);
             // Timer id 1 fires after 1000 ms, and OnSplashTimer hides the splash on any timer
             // event.
-            SetTimer(((CWnd *)_this)->m_hWnd, 1u, 1000u, null);
+            SetTimer(((CWnd *)splash)->m_hWnd, 1u, 1000u, null);
             return 0;
         }
     }
 
     internal static void OnSplashTimer(
-        CSplashWnd *_this,
+        CSplashWnd *splash,
         uint nIDEvent)
     {
-        HideSplashScreen(_this);
+        HideSplashScreen(splash);
     }
 
     internal static void RegisterDestroyHandler()
@@ -996,18 +996,18 @@ internal unsafe partial class Module1
         _atexit_m(&OnExitDestroy);
     }
 
-    internal static AFX_MSGMAP *GetTabPagesMessageMap(CTabCntrlUIPages *_this)
+    internal static AFX_MSGMAP *GetTabPagesMessageMap(CTabCntrlUIPages *pages)
     {
         return GetTabPagesThisMessageMap();
     }
 
-    internal static void OnTabSelChange(CTabCntrlUIPages *_this, tagNMHDR *pNMHDR, int *pResult)
+    internal static void OnTabSelChange(CTabCntrlUIPages *pages, tagNMHDR *pNMHDR, int *pResult)
     {
-        int currentSelection = SendMessageW(((CWnd *)_this)->m_hWnd, TCM_GETCURSEL, 0u, 0);
+        int currentSelection = SendMessageW(((CWnd *)pages)->m_hWnd, TCM_GETCURSEL, 0u, 0);
         // Page 2 is shown only while bShowTabPanes is set; other pages are always shown.
-        if (_this->bShowTabPanes != 0 || currentSelection != 2)
+        if (pages->bShowTabPanes != 0 || currentSelection != 2)
         {
-            ShowTabPage(_this, currentSelection);
+            ShowTabPage(pages, currentSelection);
         }
 
         *pResult = 0;
@@ -1062,16 +1062,16 @@ internal unsafe partial class Module1
         return hr;
     }
 
-    internal static void ExchangeUiWindowData(CUIWindow* _this, CDataExchange* pDX)
+    internal static void ExchangeUiWindowData(CUIWindow* ui, CDataExchange* pDX)
     {
-        DDX_Control(pDX, 1000, (CWnd*)&_this->m_FreezeBtn);
-        DDX_Control(pDX, 1003, (CWnd*)&_this->m_CaptureScreenBtn);
-        DDX_Text(pDX, 1019, (ATL.RawData*)&_this->m_nTGC_FIXED_BRIGHTNESS);
-        DDX_Text(pDX, 1018, (ATL.RawData*)&_this->m_nTGC_OUT_OF_RANGE);
-        DDX_Control(pDX, 1231, (CWnd*)&_this->m_wndCineSlider);
+        DDX_Control(pDX, IDC_FREEZE, (CWnd*)&ui->m_FreezeBtn);
+        DDX_Control(pDX, IDC_CAPTURE_SCREEN, (CWnd*)&ui->m_CaptureScreenBtn);
+        DDX_Text(pDX, IDC_TGC_FIXED_BRIGHTNESS, (ATL.RawData*)&ui->m_nTGC_FIXED_BRIGHTNESS);
+        DDX_Text(pDX, IDC_TGC_OUT_OF_RANGE, (ATL.RawData*)&ui->m_nTGC_OUT_OF_RANGE);
+        DDX_Control(pDX, IDC_CINE_SLIDER, (CWnd*)&ui->m_wndCineSlider);
     }
 
-    internal static AFX_MSGMAP *GetUiWindowMessageMap(CUIWindow *_this)
+    internal static AFX_MSGMAP *GetUiWindowMessageMap(CUIWindow *ui)
     {
         return GetUiWindowThisMessageMap();
     }
@@ -1105,14 +1105,14 @@ internal unsafe partial class Module1
     }
 
     internal static void OnCineScroll(
-        CUIWindow *_this,
+        CUIWindow *ui,
         uint nSBCode,
         uint nPos,
         CScrollBar *pScrollBar)
     {
-        BaseHScroll((CWnd*)_this, nSBCode, nPos, pScrollBar);
+        BaseHScroll((CWnd*)ui, nSBCode, nPos, pScrollBar);
 
-        if (pScrollBar == (CScrollBar*)&_this->m_wndCineSlider)
+        if (pScrollBar == (CScrollBar*)&ui->m_wndCineSlider)
         {
             // Measurements belong to the frame being left, so they are cleared; the display is
             // redrawn only if entities were removed.
@@ -1124,21 +1124,21 @@ internal unsafe partial class Module1
 
             // Outside file playback, a position beyond the number of scans is moved back to the
             // total before the frame is drawn.
-            if (SendMessageW(_this->m_wndCineProgressCtrl.m_hWnd, 1024u, 0u, 0) > GetTotalScans() && !GetCineFromFile())
+            if (SendMessageW(ui->m_wndCineProgressCtrl.m_hWnd, 1024u, 0u, 0) > GetTotalScans() && !GetCineFromFile())
             {
                 int totalScans = GetTotalScans();
-                SendMessageW(_this->m_wndCineProgressCtrl.m_hWnd, 1029u, 1u, totalScans);
+                SendMessageW(ui->m_wndCineProgressCtrl.m_hWnd, 1029u, 1u, totalScans);
             }
 
             // The slider-used flag is set only around DrawCineFrame.
             SetCineSliderUsed(true);
-            SendMessageW(_this->m_wndCineProgressCtrl.m_hWnd, 1024u, 0u, 0);
-            DrawCineFrame(SendMessageW(_this->m_wndCineProgressCtrl.m_hWnd, 1024u, 0u, 0));
+            SendMessageW(ui->m_wndCineProgressCtrl.m_hWnd, 1024u, 0u, 0);
+            DrawCineFrame(SendMessageW(ui->m_wndCineProgressCtrl.m_hWnd, 1024u, 0u, 0));
             SetCineSliderUsed(false);
         }
     }
 
-    internal static void IncrementCineProgress(CUIWindow *_this)
+    internal static void IncrementCineProgress(CUIWindow *ui)
     {
         if (GetCineBufferLoaded())
         {
@@ -1146,7 +1146,7 @@ internal unsafe partial class Module1
         }
     }
 
-    internal static void DecrementCineProgress(CUIWindow *_this)
+    internal static void DecrementCineProgress(CUIWindow *ui)
     {
         if (GetCineBufferLoaded())
         {
@@ -1154,17 +1154,17 @@ internal unsafe partial class Module1
         }
     }
 
-    internal static void OnUiWindowInit(CUIWindow *_this)
+    internal static void OnUiWindowInit(CUIWindow *ui)
     {
         return;
     }
 
-    internal static void OnUiWindowResize(CUIWindow *_this)
+    internal static void OnUiWindowResize(CUIWindow *ui)
     {
         return;
     }
 
-    internal static void OnUiWindowDestroy(CUIWindow *_this)
+    internal static void OnUiWindowDestroy(CUIWindow *ui)
     {
         return;
     }
@@ -1189,7 +1189,7 @@ internal unsafe partial class Module1
     }
 
     internal static int OnUiMouseWheel(
-        CUIWindow *_this,
+        CUIWindow *ui,
         uint nFlags,
         short zDelta,
         CPoint pt)
@@ -1200,25 +1200,25 @@ internal unsafe partial class Module1
         if (!GetScanRunning() && !GetCineRunning() && GetCineBufferLoaded())
             SetStepCineProgressCtrl(zDelta / 120);
 
-        return CallDefault((CWnd*)_this);
+        return CallDefault((CWnd*)ui);
     }
 
     internal static void CreateUsbProbeManager()
     {
-        USBProbeControlManager* sp1 = (USBProbeControlManager *)@new(4u);
+        USBProbeControlManager* holder = (USBProbeControlManager *)@new(4u);
 
         bool bCompleted = false;
         USBProbeControlManager* result;
 
         try
         {
-            if (sp1 != null)
+            if (holder != null)
             {
                 // The GCHandle keeps the managed manager alive and lets the 4-byte native holder
                 // reach it; this method never frees the handle.
-                System.IntPtr managerHandle = (System.IntPtr)System.Runtime.InteropServices.GCHandle.Alloc((object)new USBProbeManager());
-                sp1->instanceHandle = managerHandle.ToPointer();
-                result = sp1;
+                System.IntPtr managerHandle = (System.IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(new USBProbeManager());
+                holder->instanceHandle = managerHandle.ToPointer();
+                result = holder;
             }
             else
             {
@@ -1231,7 +1231,7 @@ internal unsafe partial class Module1
             if (!bCompleted)
             {
                 // Only the raw allocation is released; no destructor runs.
-                delete((void*)sp1); /* Deallocate only */
+                delete((void*)holder); /* Deallocate only */
             }
         }
 
@@ -1260,8 +1260,7 @@ internal unsafe partial class Module1
 
     internal static void SetGains(tagTGCGAINS gains)
     {
-        tagTGCGAINS tgcGains = gains;
-        GetUsbProbeManager((UsbProbeHandle *)usbProbeCntrlMgr).SetGains(tgcGains);
+        GetUsbProbeManager((UsbProbeHandle *)usbProbeCntrlMgr).SetGains(gains);
     }
 
     internal static void DownloadProbeSettings(int index, tagDOWNLOADSETTINGS dwnSetting)
@@ -1293,24 +1292,24 @@ internal unsafe partial class Module1
     /// holder. Every probe wrapper depends on CreateUsbProbeManager having set usbProbeCntrlMgr.
     /// </summary>
     [System.Security.SecuritySafeCritical]
-    internal static USBProbeManager GetUsbProbeManager(UsbProbeHandle *pointer)
+    internal static USBProbeManager GetUsbProbeManager(UsbProbeHandle *holder)
     {
-        System.IntPtr ptr = new System.IntPtr(*(int *)pointer);
-        System.Runtime.InteropServices.GCHandle hnd = (System.Runtime.InteropServices.GCHandle)ptr;
-        return (USBProbeManager)(hnd.Target);
+        System.IntPtr address = new System.IntPtr(*(int *)holder);
+        System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)address;
+        return (USBProbeManager)(handle.Target);
     }
 
     /// <summary>
     /// Layout: a 32-bit value at offset 0, a float at 4, raw data at 8 and patient data at 12. The
     /// last two go through their assign routines rather than a bit copy.
     /// </summary>
-    internal static tagDISPLAYDATA* CopyDisplayData(tagDISPLAYDATA *_this, tagDISPLAYDATA *__that)
+    internal static tagDISPLAYDATA* CopyDisplayData(tagDISPLAYDATA *target, tagDISPLAYDATA *source)
     {
-        *(uint *)_this = *(uint *)__that;
-        *((float *)_this + 1) = *((float *)__that + 1);
-        AssignRawData((ATL.RawData *)((byte *)_this + 8), (ATL.RawData *)((byte *)__that + 8));
-        AssignPatientData((tagPATIENTDATA *)((byte *)_this + 12), (tagPATIENTDATA *)((byte *)__that + 12));
-        return _this;
+        *(uint *)target = *(uint *)source;
+        *((float *)target + 1) = *((float *)source + 1);
+        AssignRawData((ATL.RawData *)((byte *)target + 8), (ATL.RawData *)((byte *)source + 8));
+        AssignPatientData((tagPATIENTDATA *)((byte *)target + 12), (tagPATIENTDATA *)((byte *)source + 12));
+        return target;
     }
 
     internal static void RegisterDocumentCleanup()
@@ -1328,62 +1327,62 @@ internal unsafe partial class Module1
         _atexit_m(&OnExitUiCleanup);
     }
 
-    internal static ATL.PointArray* CopyPointArray2(ATL.PointArray* _this, ATL.PointArray* src)
+    internal static ATL.PointArray* CopyPointArray2(ATL.PointArray* points, ATL.PointArray* src)
     {
         int size;
-        int ii;
-        int jj;
-        int size2;
+        int index;
+        int remaining;
+        int srcSize;
         void* newmem;
 
         // Equal sizes keep the allocation and remove points from last to first. Different sizes
         // release everything and allocate room for exactly src->m_nSize zeroed points.
-        size = _this->m_nSize;
+        size = points->m_nSize;
         if (size != src->m_nSize)
         {
-            RemoveAllPoints(_this);
+            RemoveAllPoints(points);
             newmem = calloc((uint)src->m_nSize, 8u);
-            _this->m_aT = (tagPOINT*)newmem;
+            points->m_aT = (tagPOINT*)newmem;
             if (newmem != null)
             {
-                _this->m_nAllocSize = src->m_nSize;
+                points->m_nAllocSize = src->m_nSize;
             }
         }
         else
         {
-            jj = size;
-            if (jj > 0)
+            remaining = size;
+            if (remaining > 0)
             {
                 do
                 {
-                    ii = jj - 1;
-                    RemovePointAt(_this, ii);
-                    jj = ii;
-                } while (jj > 0);
+                    index = remaining - 1;
+                    RemovePointAt(points, index);
+                    remaining = index;
+                } while (remaining > 0);
             }
         }
         
-        ii = 0;
-        size2 = src->m_nSize;
-        if (0 < size2)
+        index = 0;
+        srcSize = src->m_nSize;
+        if (0 < srcSize)
         {
             do
             {
                 // The source size is re-read on each pass, and an index outside it raises the
                 // bounds exception instead of reading.
-                if (ii < 0 || ii >= size2)
+                if (index < 0 || index >= srcSize)
                 {
                     RaiseException(0xC000008Cu, 1u, 0, null);
                     break;
                 }
                 else
                 {
-                    AddPoint(_this, &src->m_aT[ii]);
-                    ++ii;
-                    size2 = src->m_nSize;
+                    AddPoint(points, &src->m_aT[index]);
+                    ++index;
+                    srcSize = src->m_nSize;
                 }
-            } while (ii < size2);
+            } while (index < srcSize);
         }
-        return _this;
+        return points;
     }
 }
