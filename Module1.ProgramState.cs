@@ -511,20 +511,20 @@ internal partial class Module1
         ProbeFoundStatus = found;
     }
 
-    internal static void SetProbeAutoSettingsChanged(bool found)
+    internal static void SetProbeAutoSettingsChanged(bool changed)
     {
-        bProbeChangedAuto = found;
+        bProbeChangedAuto = changed;
     }
-    internal static void SetProbeAdvancedSettingsChanged(bool found)
+    internal static void SetProbeAdvancedSettingsChanged(bool changed)
     {
-        bProbeChangedAdvanced = found;
+        bProbeChangedAdvanced = changed;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool GetProbeSettingsChanged()
     {
         // True when either the auto or the advanced settings flag is set.
-        return ((!bProbeChangedAuto && !bProbeChangedAdvanced) ? 0 : 1) + 0 != 0;
+        return ((!bProbeChangedAuto && !bProbeChangedAdvanced) ? 0 : 1) != 0;
     }
 
     internal static void SetApplicationInitialized(bool initialized)
@@ -549,9 +549,9 @@ internal partial class Module1
         return bProbesInitialized;
     }
 
-    internal static void SetProbesNumber(int num)
+    internal static void SetProbesNumber(int count)
     {
-        iNoProbes = num;
+        iNoProbes = count;
     }
 
     internal static void SetPlayerButton(bool set)
@@ -725,56 +725,55 @@ internal partial class Module1
     /// </summary>
     unsafe internal static void BrightnessContrastFunction(byte* lut, float brightness, float contrast)
     {
-        int x, m, n, o, l;
-        int* m_lut;
-        double a1, b1, j;
-        m_lut = (int*)Marshal.AllocHGlobal(1024);
+        int x, capped, clamped, value;
+        int* cappedLut;
+        double pivotOut, pivotIn, slope;
+        cappedLut = (int*)Marshal.AllocHGlobal(1024);
 
         // The slope is the tangent of an angle between 1 and 89 degrees. contrast 0 gives tan 45 =
         // 1, contrast 1 gives about 57.3 (steep), and contrast -1 gives about 0.0175 (nearly
         // flat). Values of contrast outside -1..1 push the angle toward 90 degrees, where the
         // slope blows up.
-        j = Math.Tan((contrast * 44.0 + 45.0) / 180.0 * Math.PI);
+        slope = Math.Tan((contrast * 44.0 + 45.0) / 180.0 * Math.PI);
 
         x = 0;
         // parameters that are need for affine function coordinates
-        b1 = (1 - brightness) * 127.5;
-        a1 = (1 + brightness) * 127.5;
+        pivotIn = (1 - brightness) * 127.5;
+        pivotOut = (1 + brightness) * 127.5;
 
         do
         {
             // Adding 0.5 before the int cast rounds non-negative results. Negative results are
             // then forced to 0 by the clamp below.
-            l = (int)((lut[x] - b1) * j + a1 + 0.5);
+            value = (int)((lut[x] - pivotIn) * slope + pivotOut + 0.5);
 
-            if (255 >= l)
+            if (255 >= value)
             {
-                m = l;
+                capped = value;
             }
             else
             {
-                m = 255;
+                capped = 255;
             }
 
-            m_lut[x] = m;
+            cappedLut[x] = capped;
 
-            if (0 <= m)
+            if (0 <= capped)
             {
-                n = (int)m;
+                clamped = capped;
             }
             else
             {
-                n = 0;
+                clamped = 0;
             }
 
-            o = n;
-            lut[x] = (byte)o;
+            lut[x] = (byte)clamped;
 
-            x = (int)(x + 1);
+            x = x + 1;
 
         } while (x < 256);
 
-        Marshal.FreeHGlobal((IntPtr)m_lut);
+        Marshal.FreeHGlobal((IntPtr)cappedLut);
     }
 
     /// <summary>
@@ -783,52 +782,52 @@ internal partial class Module1
     /// </summary>
     unsafe internal static void BrightnessContrastControl(byte* lut, float brightness, float contrast)
     {
-        int x, m, n, l;
-        int* m_lut;
-        double a1, b1, j;
-        m_lut = (int*)Marshal.AllocHGlobal(1024);
+        int x, capped, clamped, value;
+        int* cappedLut;
+        double pivotOut, pivotIn, slope;
+        cappedLut = (int*)Marshal.AllocHGlobal(1024);
 
-        j = Math.Tan((contrast * 44.0 + 45.0) / 180.0 * Math.PI);
+        slope = Math.Tan((contrast * 44.0 + 45.0) / 180.0 * Math.PI);
         x = 0;
 
         // parameters that are need for affine function coordinates
-        b1 = (1 - brightness) * 127.5;
-        a1 = (1 + brightness) * 127.5;
+        pivotIn = (1 - brightness) * 127.5;
+        pivotOut = (1 + brightness) * 127.5;
 
         do
         {
-            l = (int)((x - b1) * j + a1 + 0.5);
+            value = (int)((x - pivotIn) * slope + pivotOut + 0.5);
 
-            if (255 >= l)
+            if (255 >= value)
             {
-                m = l;
+                capped = value;
             }
             else
             {
-                m = 255;
+                capped = 255;
             }
 
 
-            m_lut[x] = m;
+            cappedLut[x] = capped;
 
 
 
-            if (0 <= m)
+            if (0 <= capped)
             {
-                n = (int)m;
+                clamped = capped;
             }
             else
             {
-                n = 0;
+                clamped = 0;
             }
 
-            lut[x] = (byte)n;
+            lut[x] = (byte)clamped;
 
-            x = (int)(x + 1);
+            x = x + 1;
 
         } while (x < 256);
 
-        Marshal.FreeHGlobal((IntPtr)m_lut);
+        Marshal.FreeHGlobal((IntPtr)cappedLut);
     }
 
 
