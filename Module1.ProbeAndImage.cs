@@ -167,8 +167,7 @@ internal unsafe partial class Module1
         usImage.SetImageScanRadius(prbGetScanRadius());
         SetProbeIntensity(iImageIntensity);
         SetProbeContrast(iImageContrast);
-        tagTGCGAINS gains = GetImageTGCGains();
-        SetGains(gains);
+        SetGains(GetImageTGCGains());
         InitializeAutoBladderVolume(GetImageGraphics((ImageGraphicsHandle*)measGraphics).GetOverlayGraphics());
     }
 
@@ -215,7 +214,7 @@ internal unsafe partial class Module1
 
     internal static tagIMAGEFILTERTYPE GetImageFilterType(int probeIndex)
     {
-        return (tagIMAGEFILTERTYPE)GetImageEnhancement((ImageEnhancementHandle*)prbImgEnhancement).GetImageFilterType(probeIndex);
+        return (tagIMAGEFILTERTYPE)GetImageEnhancement(prbImgEnhancement).GetImageFilterType(probeIndex);
     }
 
     /// <summary>
