@@ -58,19 +58,19 @@ internal unsafe class ImageEnhancement {
         return true;
     }
 
-    /// <summary>Keeps ACU_FILTER_PARAMS ints of paras and the version.</summary>
-    public void SetAcuFilterParameters(int ver, int* paras) {
-        iFilterVersion = ver;
-        for (int i = 0; i < ACU_FILTER_PARAMS; i++) iAcuParams[i] = paras[i];
+    /// <summary>Keeps ACU_FILTER_PARAMS ints of acuParams and the version.</summary>
+    public void SetAcuFilterParameters(int version, int* acuParams) {
+        iFilterVersion = version;
+        for (int i = 0; i < ACU_FILTER_PARAMS; i++) iAcuParams[i] = acuParams[i];
     }
 
     /// <summary>
-    /// Reads the parameter file into pars and fltrPrms and uses them: the speckle filter's
-    /// parameters, the misc parameters, and the filter type for the selected probe, on unless it is
-    /// NO_FILTER. False if the file is missing, short or not numbers.
+    /// Reads the parameter file into acuParams and filterParams and uses them: the speckle
+    /// filter's parameters, the misc parameters, and the filter type for the selected probe, on
+    /// unless it is NO_FILTER. False if the file is missing, short or not numbers.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    public bool ReadAcuFilterParamsFile(int* pars, tagMISCFILTERPARAMS* fltrPrms) {
+    public bool ReadAcuFilterParamsFile(int* acuParams, tagMISCFILTERPARAMS* filterParams) {
         if (!File.Exists(sParamsFile)) return false;
         string[] lines = File.ReadAllLines(sParamsFile);
         if (lines.Length < ACU_FILTER_PARAMS + 4) return false;
@@ -88,22 +88,22 @@ internal unsafe class ImageEnhancement {
         catch (FormatException) {
             return false;
         }
-        for (int i = 0; i < ACU_FILTER_PARAMS; i++) iAcuParams[i] = pars[i] = acu[i];
-        *fltrPrms = miscParams = misc;
+        for (int i = 0; i < ACU_FILTER_PARAMS; i++) iAcuParams[i] = acuParams[i] = acu[i];
+        *filterParams = miscParams = misc;
         SetImageFilterType(Module1.GetProbeIndex(), misc.iFilterType);
         SetImageFilterEnabled(Module1.GetProbeIndex(), misc.iFilterType != 0);
         return true;
     }
 
-    /// <summary>Writes pars and fltrPrms to the parameter file, one "name=value" a line.</summary>
+    /// <summary>Writes acuParams and filterParams to the parameter file, one "name=value" a line.</summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    public bool WriteAcuFilterParamsFile(int* pars, tagMISCFILTERPARAMS fltrPrms) {
+    public bool WriteAcuFilterParamsFile(int* acuParams, tagMISCFILTERPARAMS filterParams) {
         var lines = new List<string>();
-        for (int i = 0; i < ACU_FILTER_PARAMS; i++) lines.Add("AcuParam" + i + "=" + pars[i]);
-        lines.Add("FilterType=" + fltrPrms.iFilterType);
-        lines.Add("FieldSize=" + fltrPrms.iFieldSize);
-        lines.Add("Gain=" + fltrPrms.fGain.ToString("R", CultureInfo.InvariantCulture));
-        lines.Add("Threshold=" + fltrPrms.fThreshold.ToString("R", CultureInfo.InvariantCulture));
+        for (int i = 0; i < ACU_FILTER_PARAMS; i++) lines.Add("AcuParam" + i + "=" + acuParams[i]);
+        lines.Add("FilterType=" + filterParams.iFilterType);
+        lines.Add("FieldSize=" + filterParams.iFieldSize);
+        lines.Add("Gain=" + filterParams.fGain.ToString("R", CultureInfo.InvariantCulture));
+        lines.Add("Threshold=" + filterParams.fThreshold.ToString("R", CultureInfo.InvariantCulture));
         try {
             File.WriteAllLines(sParamsFile, lines);
             return true;

@@ -13,21 +13,21 @@ unsafe internal partial class Module1 {
         return instance.AcuImagesImageProcessing(data);
     }
 
-    static internal void SetAcuFilterParameters(int ver, int* paras) {
+    static internal void SetAcuFilterParameters(int version, int* acuParams) {
         ImageEnhancement instance = GetImageEnhancement((ImageEnhancementHandle*)prbImgEnhancement);
-        instance.SetAcuFilterParameters(ver, paras);
+        instance.SetAcuFilterParameters(version, acuParams);
     }
 
     [return:MarshalAs(UnmanagedType.U1)]
-    static internal bool ReadAcuFilterParamsFile(int* pars, tagMISCFILTERPARAMS* fltrPrms) { 
+    static internal bool ReadAcuFilterParamsFile(int* acuParams, tagMISCFILTERPARAMS* filterParams) { 
         ImageEnhancement instance = GetImageEnhancement((ImageEnhancementHandle*)prbImgEnhancement);
-        return instance.ReadAcuFilterParamsFile(pars, fltrPrms);
+        return instance.ReadAcuFilterParamsFile(acuParams, filterParams);
     }
 
     [return:MarshalAs(UnmanagedType.U1)]
-    static internal bool WriteAcuFilterParamsFile(int* pars, tagMISCFILTERPARAMS fltrPrms) {
+    static internal bool WriteAcuFilterParamsFile(int* acuParams, tagMISCFILTERPARAMS filterParams) {
         ImageEnhancement instance = GetImageEnhancement((ImageEnhancementHandle*)prbImgEnhancement);
-        return instance.WriteAcuFilterParamsFile(pars, fltrPrms);
+        return instance.WriteAcuFilterParamsFile(acuParams, filterParams);
     }
 
     [return:MarshalAs(UnmanagedType.U1)]
@@ -153,10 +153,7 @@ unsafe internal partial class Module1 {
     }
     
     static internal void InitializeDisplayOverlay(System.Drawing.Graphics gGraphics, tagDISPLAYSIZE dsViewSize, tagDISPLAYSIZE dsImageSize, int iImgXOffset, int iImgYOffset) {
-        tagDISPLAYSIZE viewSize;
-        tagDISPLAYSIZE imageSize = dsImageSize;
-        viewSize = dsViewSize;
-        GetImageGraphics((ImageGraphicsHandle*)measGraphics).InitializeDisplayOverlay(gGraphics, viewSize, imageSize, iImgXOffset , iImgYOffset );
+        GetImageGraphics((ImageGraphicsHandle*)measGraphics).InitializeDisplayOverlay(gGraphics, dsViewSize, dsImageSize, iImgXOffset, iImgYOffset);
     }
 
     static internal void InitializeMeasurements() {
@@ -212,28 +209,20 @@ unsafe internal partial class Module1 {
     }
 
     static internal float CalculateDistance(tagPOINT pt1, tagPOINT pt2) {
-        tagPOINT first;
-        tagPOINT second = pt2;
-        first = pt1;
-        return GetImageGraphics((ImageGraphicsHandle*)measGraphics).CalculateDistance(first, second);
+        return GetImageGraphics((ImageGraphicsHandle*)measGraphics).CalculateDistance(pt1, pt2);
     }
 
     [return:MarshalAs(UnmanagedType.U1)]
     static internal bool DrawDistanceEntity(tagPOINT pt1, tagPOINT pt2) {
-        tagPOINT first;
-        tagPOINT second = pt2;
-        first = pt1;
-        return GetImageGraphics((ImageGraphicsHandle*)measGraphics).DrawDistanceEntity(first, second);
+        return GetImageGraphics((ImageGraphicsHandle*)measGraphics).DrawDistanceEntity(pt1, pt2);
     }
 
     static internal void CrossPoint(tagPOINT pt, uint color) {
-        tagPOINT point = pt;
-        GetImageGraphics((ImageGraphicsHandle*)measGraphics).CrossPoint(point, color);
+        GetImageGraphics((ImageGraphicsHandle*)measGraphics).CrossPoint(pt, color);
     }
 
     static internal void Cursor(tagPOINT pt, [MarshalAs(UnmanagedType.U1)] bool on) {
-        tagPOINT point = pt;
-        GetImageGraphics((ImageGraphicsHandle*)measGraphics).Cursor(point, on);
+        GetImageGraphics((ImageGraphicsHandle*)measGraphics).Cursor(pt, on);
     }
 
     [return:MarshalAs(UnmanagedType.U1)]
@@ -242,27 +231,19 @@ unsafe internal partial class Module1 {
     }
 
     static internal void AnnotateAerialCircumference(tagPOINT pt, float fCircumf) {
-        tagPOINT point = pt;
-        GetImageGraphics((ImageGraphicsHandle*)measGraphics).AnnotateAerialCircumference(point, fCircumf);
+        GetImageGraphics((ImageGraphicsHandle*)measGraphics).AnnotateAerialCircumference(pt, fCircumf);
     }
 
     static internal void AnnotateAerialAreaAndCircumference(tagPOINT pt, tagAERIALDATA data) {
-        tagPOINT point;
-        tagAERIALDATA aerialData = data;
-        point = pt;
-        GetImageGraphics((ImageGraphicsHandle*)measGraphics).AnnotateAerialAreaAndCircumference(point, aerialData);
+        GetImageGraphics((ImageGraphicsHandle*)measGraphics).AnnotateAerialAreaAndCircumference(pt, data);
     }
 
     static internal void DrawFreehandAreaLine(tagPOINT pt1, tagPOINT pt2, [MarshalAs(UnmanagedType.U1)] bool draw) {
-        tagPOINT first;
-        tagPOINT second = pt2;
-        first = pt1;
-        GetImageGraphics((ImageGraphicsHandle*)measGraphics).DrawFreehandAreaLine(first, second, draw);
+        GetImageGraphics((ImageGraphicsHandle*)measGraphics).DrawFreehandAreaLine(pt1, pt2, draw);
     }
 
     static internal void Pointer(tagPOINT pt) {
-        tagPOINT point = pt;
-        GetImageGraphics((ImageGraphicsHandle*)measGraphics).Pointer(point);
+        GetImageGraphics((ImageGraphicsHandle*)measGraphics).Pointer(pt);
     }
 
     static internal void SetCalculationType(tagCALCULATIONTYPE type) {
@@ -368,8 +349,7 @@ unsafe internal partial class Module1 {
     }
 
     static internal void StoreDataPoint(tagPOINT pt) {
-        tagPOINT point = pt;
-        GetImageGraphics((ImageGraphicsHandle*)measGraphics).StoreDataPoint(point);
+        GetImageGraphics((ImageGraphicsHandle*)measGraphics).StoreDataPoint(pt);
     }
 
     static internal int GetTotalPoints() {
@@ -419,10 +399,7 @@ unsafe internal partial class Module1 {
 
     [return:MarshalAs(UnmanagedType.U1)]
     static internal bool DrawCircleEntity(tagPOINT pt1, tagPOINT pt2) {
-        tagPOINT first;
-        tagPOINT second = pt2;
-        first = pt1;
-        return GetImageGraphics((ImageGraphicsHandle*)measGraphics).DrawCircleEntity(first, second);
+        return GetImageGraphics((ImageGraphicsHandle*)measGraphics).DrawCircleEntity(pt1, pt2);
     }
 
     static internal int DecreaseDistanceMeasurement() {
@@ -472,17 +449,14 @@ unsafe internal partial class Module1 {
 
     [return:MarshalAs(UnmanagedType.U1)]
     static internal bool DrawAngleFromCenterEntity(tagPOINT pt1, tagPOINT pt2) {
-        tagPOINT first;
-        tagPOINT second = pt2;
-        first = pt1;
-        return GetImageGraphics((ImageGraphicsHandle*)measGraphics).DrawAngleFromCenterEntity(first, second);
+        return GetImageGraphics((ImageGraphicsHandle*)measGraphics).DrawAngleFromCenterEntity(pt1, pt2);
     }
 
     static internal void DrawCrossHairs() {
         GetImageGraphics((ImageGraphicsHandle*)measGraphics).DrawCrossHairs();
     }
 
-    //Creates a managed object Corresponding to a native object, given lValue as a pointer to the native object
+    //Returns the managed object behind a native object, given handle as a pointer to the native object
     [System.Security.SecuritySafeCritical]
     static internal USImageGraphics GetImageGraphics(ImageGraphicsHandle* handle) { 
       // Same 32-bit handle layout as GetImageEnhancement. This assumes measGraphics was set by
@@ -571,7 +545,7 @@ unsafe internal partial class Module1 {
 
     static internal void FreeEntityDataArray(NativeBlock* This) {
         if (*(int*)This != 0) {
-            int tagENTITYDATA_size = 12;
+            int recordSize = 12;
             int index = 0;
             // Each record's string at offset 4 is cleared before the block is freed. Otherwise the
             // strings' own storage would be lost.
@@ -581,7 +555,7 @@ unsafe internal partial class Module1 {
                     tagENTITYDATA* entity = (tagENTITYDATA*)(offset + *(int *)This);
                     Clear((RawData*)((nint)entity + 4));
                     index = index + 1;
-                    offset = offset + tagENTITYDATA_size;
+                    offset = offset + recordSize;
                 } while (index < *(int*)((nint)This + 4));
             }
             free((void*)*(int *)This);
@@ -591,8 +565,8 @@ unsafe internal partial class Module1 {
         *(int*)((nint)This + 8) = 0;
     }
 
-    static internal void FreeGdiplusMemory(void* in_pVoid) {
-        GdipFree(in_pVoid);
+    static internal void FreeGdiplusMemory(void* memory) {
+        GdipFree(memory);
     }
 
     static internal void DeleteGdiplusGraphics(Gdiplus.Graphics* This) {
@@ -650,32 +624,32 @@ unsafe internal partial class Module1 {
     }
 
     static internal void ShutdownGdiPlus(ATL.CImage.CInitGDIPlus* This) {
-        var m_pCrSection = (_RTL_CRITICAL_SECTION*)((nint)This + 4);
+        var criticalSection = (_RTL_CRITICAL_SECTION*)((nint)This + 4);
         // The token is read and cleared under the lock, so concurrent shutdown calls call
         // GdiplusShutdown at most once.
-        EnterCriticalSection(m_pCrSection);
+        EnterCriticalSection(criticalSection);
 
-        uint _token = (uint)(*(int *)This);
-        if (_token != 0) {
-            GdiplusShutdown(_token);
+        uint token = (uint)(*(int *)This);
+        if (token != 0) {
+            GdiplusShutdown(token);
         }
 
         *(int*)This = 0;
-        LeaveCriticalSection(m_pCrSection);
+        LeaveCriticalSection(criticalSection);
     }
 
     static internal void ReleaseGdiPlusReference(ATL.CImage.CInitGDIPlus* This) {
-        var m_pCrSection = (_RTL_CRITICAL_SECTION*)((nint)This + 4);
-        EnterCriticalSection(m_pCrSection);
+        var criticalSection = (_RTL_CRITICAL_SECTION*)((nint)This + 4);
+        EnterCriticalSection(criticalSection);
 
         // The reference count at offset 28 is decremented under the same lock. GDI+ shuts down
         // only when it reaches zero. Going below zero means a release had no matching add.
         --(*(int *)((nint)This + 28));
-        if ((int)(*(int *)((nint)This + 28)) == 0) {
+        if (*(int *)((nint)This + 28) == 0) {
             ShutdownGdiPlus(This);
         }
 
-        LeaveCriticalSection(m_pCrSection);
+        LeaveCriticalSection(criticalSection);
     }
 
     static internal HDC__* AcquireCachedDc(ATL.CImage.CDCCache* This) {
@@ -685,8 +659,8 @@ unsafe internal partial class Module1 {
         do {
             // Each of the 4 slots is taken atomically by swapping in null, so two threads never
             // get the same DC. When all slots are empty, a new memory DC is created.
-            HDC__* cache_i = (HDC__*)InterlockedExchange((int*)cache, 0);
-            if (cache_i != null) return cache_i;
+            HDC__* dc = (HDC__*)InterlockedExchange((int*)cache, 0);
+            if (dc != null) return dc;
             ++i;
             cache = (ATL.CImage.CDCCache*)((nint)cache + 4);
         } while (i < size);
@@ -697,24 +671,24 @@ unsafe internal partial class Module1 {
         const int size = 4;
         int i = 0;
         ATL.CImage.CDCCache* cache = This;
-        HDC__* cache_i;
+        HDC__* previous;
         do {
             // The DC is stored in the first empty slot. An occupied slot's DC is carried forward
             // to the next slot. If all 4 are full, the DC displaced last is deleted, so the cache
             // never holds more than 4.
-            cache_i = (HDC__*)InterlockedExchange((int*)cache, (int)dc);
-            if (cache_i == null) return;
-            dc = cache_i;
+            previous = (HDC__*)InterlockedExchange((int*)cache, (int)dc);
+            if (previous == null) return;
+            dc = previous;
             ++i;
             cache = (ATL.CImage.CDCCache*)((nint)cache + 4);
         } while (i < size);
-        DeleteDC(cache_i);
+        DeleteDC(previous);
     }
 
     static internal HBITMAP__* DetachBitmapHandle(ATL.CImage* This) {
         // Ownership of the bitmap handle passes to the caller. The object is reset to its empty
         // state: no bitmap, zero size, and -1 for the transparent color and index fields.
-        var m_hBitmap = (HBITMAP__*)(*(int *)((nint)This + 4));
+        var bitmap = (HBITMAP__*)(*(int *)((nint)This + 4));
         *(int*)((nint)This + 4) = 0;
         *(int*)((nint)This + 8) = 0;
         *(int*)((nint)This + 12) = 0;
@@ -725,7 +699,7 @@ unsafe internal partial class Module1 {
         *(int*)((nint)This + 36) = -1;
         *(byte*)((nint)This + 29) = 0;
         *(byte*)((nint)This + 28) = 0;
-        return m_hBitmap;
+        return bitmap;
     }
 
     static internal void ReleasePreferenceString(tagGENERALPREFERENCES* This) {
