@@ -148,7 +148,7 @@ internal partial class USImageGraphics {
     public unsafe void DisplayAnnotation() {
         tagDISPLAYCOMPONENTS components;
         int* position = (int*)ScaleDisplayComponents(&components);
-        string patient = string.Join("  ", new[] { m_sPatient_ID, m_sClincian, m_sFacility, m_sOwnerPet }).Trim();
+        string patient = string.Join("  ", new[] { m_sPatient_ID, m_sClinician, m_sFacility, m_sOwnerPet }).Trim();
         gOverlayGraphics.DrawString(patient, viewFont, fontWhiteBrush, position[0], yHORIS_LINE + (iPatientDataFieldHeight - position[1]) / 2);
         gOverlayGraphics.DrawString(sAnnotation, measurementsFont, fontYellowBrush, ptAnnotationPoint.X + 5, ptAnnotationPoint.Y + 5);
         Module1.RefreshTheDisplay();
@@ -211,11 +211,11 @@ internal partial class USImageGraphics {
     /// <summary>The angle at the image centre between the rays to first and to second.</summary>
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool DrawAngleFromCenterEntity(tagPOINT first, tagPOINT second) {
-        tagPOINT c;
-        Get360ImageCenter(&c);
-        double angle = Math.Abs(Math.Atan2(first.y - c.y, first.x - c.x) - Math.Atan2(second.y - c.y, second.x - c.x)) * 180 / Math.PI;
+        tagPOINT center;
+        Get360ImageCenter(&center);
+        double angle = Math.Abs(Math.Atan2(first.y - center.y, first.x - center.x) - Math.Atan2(second.y - center.y, second.x - center.x)) * 180 / Math.PI;
         if (angle > 180) angle = 360 - angle;
-        AddEntity(2, new[] { Pt(c), Pt(first), Pt(second) }, Pt(second), string.Format("{0:N1}°", angle));
+        AddEntity(2, new[] { Pt(center), Pt(first), Pt(second) }, Pt(second), string.Format("{0:N1}°", angle));
         return true;
     }
 

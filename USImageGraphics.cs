@@ -34,7 +34,7 @@ internal partial class USImageGraphics : System.IDisposable {
     private string sStatusMessage;
     private string sOldStatusMessage;
     private string m_sPatient_ID;
-    private string m_sClincian;
+    private string m_sClinician;
     private string m_sFacility;
     private string m_sOwnerPet;
     private string sCalculationsPath;
@@ -155,14 +155,14 @@ internal partial class USImageGraphics : System.IDisposable {
     }
 
     public void HorizontalLine() {
-        System.Drawing.Point a, b;
-        b = new System.Drawing.Point();
-        a = new System.Drawing.Point();
+        System.Drawing.Point start, end;
+        start = new System.Drawing.Point();
+        end = new System.Drawing.Point();
 
-        b.X = 0; b.Y = yHORIS_LINE;
-        a.X = xDisplaySize; a.Y = yHORIS_LINE;
+        start.X = 0; start.Y = yHORIS_LINE;
+        end.X = xDisplaySize; end.Y = yHORIS_LINE;
 
-        gOverlayGraphics.DrawLine(WhitePen, b, a);
+        gOverlayGraphics.DrawLine(WhitePen, start, end);
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -171,8 +171,7 @@ internal partial class USImageGraphics : System.IDisposable {
     public int GetHorizontalOffset() { return iImgXOffset; }
 
     public void ClearOverlayGraphics() {
-        System.Drawing.Color transparent = System.Drawing.Color.Transparent;
-        gOverlayGraphics.Clear(transparent);
+        gOverlayGraphics.Clear(System.Drawing.Color.Transparent);
     }
 
     public void DisplayZoomScale(float zoomScale) {
@@ -360,8 +359,6 @@ internal partial class USImageGraphics : System.IDisposable {
     public void SetMeasurementsFontSize(int size) { iSetMeasurementsFontSize = size; }
 
     public void PushImageBitmap(System.Drawing.Bitmap map) {
-        System.Drawing.Graphics tempGraphics;
-
         System.Drawing.Rectangle region = new System.Drawing.Rectangle();
         region.X = 0;
         region.Y = 0;
@@ -375,8 +372,7 @@ internal partial class USImageGraphics : System.IDisposable {
 
         // The old Graphics is disposed before it is replaced, because it was drawing into the
         // previous copy, and then that copy.
-        tempGraphics = gScreenShotGraphics;
-        tempGraphics?.Dispose();
+        gScreenShotGraphics?.Dispose();
         previousBmp?.Dispose();
         gScreenShotGraphics = System.Drawing.Graphics.FromImage(screenShotBmp);
     }
@@ -463,7 +459,7 @@ internal partial class USImageGraphics : System.IDisposable {
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     private bool ColorsEqual(System.Drawing.Color clr1, System.Drawing.Color clr2) {
-        if ((int)clr1.A == (int)clr2.A && (int)clr1.R == (int)clr2.R && (int)clr1.G == (int)clr2.G && (int)clr1.B == (int)clr2.B) return true;
+        if (clr1.A == clr2.A && clr1.R == clr2.R && clr1.G == clr2.G && clr1.B == clr2.B) return true;
         return false;
     }
 
@@ -474,13 +470,13 @@ internal partial class USImageGraphics : System.IDisposable {
     /// which truncates to 340.
     /// </summary>
     private unsafe void CalculateReversePoint(float ptx, float pty, int* x, int* y) {
-        float tanX, angle;
+        float xPixels, angle;
         int adjustY = iImageZero + 25;
 
-        tanX = (float)((double)ptx / (double)fmmPerPixel);
-        *x = (int)((double)fZoomScale * (double)tanX + (float)xDisplaySize * 0.5 + 0.5);
+        xPixels = (float)((double)ptx / (double)fmmPerPixel);
+        *x = (int)((double)fZoomScale * (double)xPixels + (float)xDisplaySize * 0.5 + 0.5);
         angle = (float)System.Math.Atan((double)((float)((double)ptx / (double)pty)));
-        *y = (int)(((double)(float)((double)tanX / (double)(float)System.Math.Tan((double)angle)) - (double)(float)adjustY) * fZoomScale + 0.5);
+        *y = (int)(((double)(float)((double)xPixels / (double)(float)System.Math.Tan((double)angle)) - (double)(float)adjustY) * fZoomScale + 0.5);
     }
 
     /// <summary>
@@ -491,14 +487,13 @@ internal partial class USImageGraphics : System.IDisposable {
     private unsafe void CalculatePoint(int x, int y, float* ptx, float* pty) {
         int adjustY = iImageZero + 25;
         float zoom = fZoomScale;
-        float rawX, rawY, mmYpos, angle;
+        float rawX, rawY, mmYpos, angle, tangent;
         // Only at a zoom of exactly 1 is x taken relative to the display centre. At other zooms x
         // is scaled by the probe aspect ratio and the zoom instead.
         if (zoom == 1f) {
             rawX = (float)((double)(float)(x - xDisplaySize / 2) / (double)zoom);
         }
         else {
-            zoom = fZoomScale;
             rawX = (float)((float)x / ((double)Module1.GetProbeImageAspectRatio() * (double)zoom));
         }
 
@@ -506,14 +501,14 @@ internal partial class USImageGraphics : System.IDisposable {
         angle = (float)System.Math.Atan((double)(rawY / rawX));
         mmYpos = (float)((double)fmmPerPixel * (double)rawY);
         *pty = mmYpos;
-        rawY = (float)System.Math.Tan((double)angle);
+        tangent = (float)System.Math.Tan((double)angle);
         // A tangent of 0 would make the division below fail, so the depth is used as ptx in that
         // case.
-        if (rawY == 0f) {
+        if (tangent == 0f) {
             *ptx = mmYpos;
         }
         else {
-            *ptx = (float)((double)mmYpos / (double)rawY);
+            *ptx = (float)((double)mmYpos / (double)tangent);
         }
     }
 
@@ -532,7 +527,7 @@ internal partial class USImageGraphics : System.IDisposable {
         int yPos = 20;
         // When the image is rotated 180 degrees, or when down is requested, the button moves from
         // the top to 50 pixels above the horizontal line.
-        if (Module1.GetImageRotation() == 180 || down) yPos = (int)(yHORIS_LINE - 50);
+        if (Module1.GetImageRotation() == 180 || down) yPos = yHORIS_LINE - 50;
         xPos = xDisplaySize / 2;
         // The button is placed just outside 80% of the image width, centred on the display. On the
         // left it is moved a further 24 pixels, its own width, so its right edge meets that
@@ -552,14 +547,14 @@ internal partial class USImageGraphics : System.IDisposable {
     /// outputs. Rows must be sorted by ascending key. A value below the first key or above the last
     /// leaves all three results at 0.
     /// </summary>
-    private unsafe tagPERIOD* CalculationsLUT(tagPERIOD* period, float measuredValue, CalibrationEntry* vect, int vect_size) {
+    private unsafe tagPERIOD* CalculationsLUT(tagPERIOD* period, float measuredValue, CalibrationEntry* entries, int entryCount) {
         int* result = (int*)period;
-        double* table = (double*)vect;
+        double* table = (double*)entries;
         result[0] = 0;
         result[1] = 0;
         result[2] = 0;
         if (measuredValue >= table[0]) {
-            double* lastEntry = table + (vect_size - 1) * 4;
+            double* lastEntry = table + (entryCount - 1) * 4;
             if (measuredValue <= lastEntry[0]) {
                 // An exact match on the last row is handled here because the loop below compares
                 // against the next row's key, and the last row has no next row.
@@ -570,7 +565,7 @@ internal partial class USImageGraphics : System.IDisposable {
                     return period;
                 }
 
-                for (int idx = 0; idx < vect_size; idx++) {
+                for (int idx = 0; idx < entryCount; idx++) {
                     double* currentEntry = table + idx * 4;
                     if (measuredValue >= currentEntry[0] && measuredValue < currentEntry[4]) {
                         double* nearestEntry = currentEntry + 4;
