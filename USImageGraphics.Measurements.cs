@@ -44,8 +44,8 @@ internal partial class USImageGraphics {
 
     /// <summary>
     /// Keeps the overlay Graphics and the sizes. The first call also creates the colours, pens,
-    /// brushes, images and measurement lists. The band below yHORIS_LINE (two iOffsetY high) holds
-    /// the patient data and the status message.
+    /// brushes, images and measurement lists. The band below yHorizontalLine (two iOffsetY high)
+    /// holds the patient data and the status message.
     /// </summary>
     public void InitializeDisplayOverlay(Graphics graphics, tagDISPLAYSIZE viewSize, tagDISPLAYSIZE imageSize, int imgXOffset, int imgYOffset) {
         gOverlayGraphics = graphics;
@@ -56,7 +56,7 @@ internal partial class USImageGraphics {
         iImgXOffset = imgXOffset;
         iImgYOffset = imgYOffset;
         iOffsetY = Math.Max(20, yDisplaySize / 20);
-        yHORIS_LINE = yDisplaySize - 2 * iOffsetY;
+        yHorizontalLine = yDisplaySize - 2 * iOffsetY;
         yPATIENTDATAFIELD = 60;
         iPatientDataFieldHeight = 2 * iOffsetY;
         xLeftOffset = 40;
@@ -129,7 +129,7 @@ internal partial class USImageGraphics {
         measurementsFont?.Dispose();
         viewFont = new Font("Arial", iViewFontSize);
         messageFont = new Font("Arial", iViewFontSize, FontStyle.Bold);
-        measurementsFont = new Font("Arial", iSetMeasurementsFontSize > 0 ? iSetMeasurementsFontSize : iViewFontSize + 2);
+        measurementsFont = new Font("Arial", iMeasurementsFontSize > 0 ? iMeasurementsFontSize : iViewFontSize + 2);
     }
 
     /// <summary>depth is in mm; it is written in cm at the top right.</summary>
@@ -149,7 +149,7 @@ internal partial class USImageGraphics {
         tagDISPLAYCOMPONENTS components;
         int* position = (int*)ScaleDisplayComponents(&components);
         string patient = string.Join("  ", new[] { m_sPatient_ID, m_sClinician, m_sFacility, m_sOwnerPet }).Trim();
-        gOverlayGraphics.DrawString(patient, viewFont, fontWhiteBrush, position[0], yHORIS_LINE + (iPatientDataFieldHeight - position[1]) / 2);
+        gOverlayGraphics.DrawString(patient, viewFont, fontWhiteBrush, position[0], yHorizontalLine + (iPatientDataFieldHeight - position[1]) / 2);
         gOverlayGraphics.DrawString(sAnnotation, measurementsFont, fontYellowBrush, ptAnnotationPoint.X + 5, ptAnnotationPoint.Y + 5);
         Module1.RefreshTheDisplay();
     }

@@ -53,7 +53,7 @@ internal partial class USImageGraphics : System.IDisposable {
     private int iYOffset;
     private int iImgXOffset;
     private int iImgYOffset;
-    private int yHORIS_LINE;
+    private int yHorizontalLine;
     private int xRightOffset;
     private int xLeftOffset;
     private int iOffsetY;
@@ -72,7 +72,7 @@ internal partial class USImageGraphics : System.IDisposable {
     private int iCalcImageIdx;
     private int iAnnotationIdx;
     private int iAngleMeasurementPoints;
-    private int iSetMeasurementsFontSize;
+    private int iMeasurementsFontSize;
     private int iViewFontSize;
     private int yPATIENTDATAFIELD;
     private int iPatientDataFieldHeight;
@@ -159,8 +159,8 @@ internal partial class USImageGraphics : System.IDisposable {
         start = new System.Drawing.Point();
         end = new System.Drawing.Point();
 
-        start.X = 0; start.Y = yHORIS_LINE;
-        end.X = xDisplaySize; end.Y = yHORIS_LINE;
+        start.X = 0; start.Y = yHorizontalLine;
+        end.X = xDisplaySize; end.Y = yHorizontalLine;
 
         gOverlayGraphics.DrawLine(WhitePen, start, end);
     }
@@ -356,7 +356,7 @@ internal partial class USImageGraphics : System.IDisposable {
         sMeasurementResult.Add(measurementText);
     }
 
-    public void SetMeasurementsFontSize(int size) { iSetMeasurementsFontSize = size; }
+    public void SetMeasurementsFontSize(int size) { iMeasurementsFontSize = size; }
 
     public void PushImageBitmap(System.Drawing.Bitmap map) {
         System.Drawing.Rectangle region = new System.Drawing.Rectangle();
@@ -527,7 +527,7 @@ internal partial class USImageGraphics : System.IDisposable {
         int yPos = 20;
         // When the image is rotated 180 degrees, or when down is requested, the button moves from
         // the top to 50 pixels above the horizontal line.
-        if (Module1.GetImageRotation() == 180 || down) yPos = yHORIS_LINE - 50;
+        if (Module1.GetImageRotation() == 180 || down) yPos = yHorizontalLine - 50;
         xPos = xDisplaySize / 2;
         // The button is placed just outside 80% of the image width, centred on the display. On the
         // left it is moved a further 24 pixels, its own width, so its right edge meets that
