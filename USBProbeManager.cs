@@ -32,18 +32,16 @@ internal partial class USBProbeManager : System.IDisposable {
     /// instead of the probe maximum.
     /// </summary>
     public int GetDepthResolution(int index) {
-        int probeMaxDepthMod, depthOut;
-        int depthResult = 10;
+        int probeMaxDepthMod, depthResult;
         if (Module1.prbGetNumberAttachedProbes() > 0)
             probeMaxDepthMod = Module1.prbGetProbeMaxDepth(index) % 10;
         else
             probeMaxDepthMod = Module1.prbGetDepth() % 10;
 
         if (probeMaxDepthMod == 0)
-            depthOut = depthResult;
+            depthResult = 10;
         else
-            depthOut = probeMaxDepthMod;
-        depthResult = depthOut;
+            depthResult = probeMaxDepthMod;
         return depthResult;
     }
 
