@@ -167,7 +167,7 @@ internal unsafe partial class Module1
     /// <summary>The splash window, while the splash is enabled; its timer hides it.</summary>
     internal static CSplashWnd* ShowSplashScreen()
     {
-        if (boo == 0)
+        if (bSplashEnabled == 0)
             return null;
         CSplashWnd* splash = (CSplashWnd*)calloc(1u, (uint)sizeof(CSplashWnd));
         Form form = new Form { FormBorderStyle = FormBorderStyle.None, ClientSize = new Size(320, 120), ShowInTaskbar = false };

@@ -963,7 +963,7 @@ internal unsafe partial class Module1
 
     internal static void SetSplashEnabled(int bEnable)
     {
-        boo = bEnable;
+        bSplashEnabled = bEnable;
     }
 
     internal static int OnSplashCreate(

@@ -26,7 +26,7 @@ internal unsafe partial class Module1
     internal static int iDialogWidth;
     internal static int iDialogDefaultWidth;
     internal static int iScreenOptimumScale;
-    internal static int boo;
+    internal static int bSplashEnabled;
 
     // State.
     internal static bool b3DImaging, bApplicationInitialized, bAutoBladderVolumeReady, bAutoBladderVolumeValidation;
@@ -58,16 +58,6 @@ internal unsafe partial class Module1
     internal static tagPACKAGETYPE GetPackageType()
     {
         return tagPACKAGETYPE.PACKAGE_NONE;
-    }
-
-    internal static void* dnx(uint size)
-    {
-        return @new(size);
-    }
-
-    internal static void dnt(void* block)
-    {
-        delete(block);
     }
 
     #region The probe
@@ -222,7 +212,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void ProcessMedianFilter(int width, int height, byte* data)
     {
-        byte* source = (byte*)dnx((uint)(width * height));
+        byte* source = (byte*)@new((uint)(width * height));
         byte* window = stackalloc byte[9];
         CopyVector(width * height, data, source);
         for (int y = 1; y < height - 1; y++)
@@ -238,7 +228,7 @@ internal unsafe partial class Module1
         for (int y = 0; y < height; y++)
             for (int x = 1; x < width - 1; x++)
                 data[y * width + x] = GetAverageValue(source + y * width + x - 1, 3);
-        dnt(source);
+        delete(source);
     }
 
     #endregion

@@ -4,35 +4,35 @@ using System.Runtime.InteropServices;
 unsafe internal partial class Module1 {
     [return:MarshalAs(UnmanagedType.U1)]
     static internal bool GetImageFilterEnabled() {
-        ImageEnhancement instance = GetImageEnhancement((ImageEnhancementHandle*)prbImgEnhancement);
+        ImageEnhancement instance = GetImageEnhancement(prbImgEnhancement);
         return instance.GetImageFilterEnabled();
     }
 
     static internal int AcuImagesImageProcessing(byte* data) {
-        ImageEnhancement instance = GetImageEnhancement((ImageEnhancementHandle*)prbImgEnhancement);
+        ImageEnhancement instance = GetImageEnhancement(prbImgEnhancement);
         return instance.AcuImagesImageProcessing(data);
     }
 
     static internal void SetAcuFilterParameters(int version, int* acuParams) {
-        ImageEnhancement instance = GetImageEnhancement((ImageEnhancementHandle*)prbImgEnhancement);
+        ImageEnhancement instance = GetImageEnhancement(prbImgEnhancement);
         instance.SetAcuFilterParameters(version, acuParams);
     }
 
     [return:MarshalAs(UnmanagedType.U1)]
     static internal bool ReadAcuFilterParamsFile(int* acuParams, tagMISCFILTERPARAMS* filterParams) { 
-        ImageEnhancement instance = GetImageEnhancement((ImageEnhancementHandle*)prbImgEnhancement);
+        ImageEnhancement instance = GetImageEnhancement(prbImgEnhancement);
         return instance.ReadAcuFilterParamsFile(acuParams, filterParams);
     }
 
     [return:MarshalAs(UnmanagedType.U1)]
     static internal bool WriteAcuFilterParamsFile(int* acuParams, tagMISCFILTERPARAMS filterParams) {
-        ImageEnhancement instance = GetImageEnhancement((ImageEnhancementHandle*)prbImgEnhancement);
+        ImageEnhancement instance = GetImageEnhancement(prbImgEnhancement);
         return instance.WriteAcuFilterParamsFile(acuParams, filterParams);
     }
 
     [return:MarshalAs(UnmanagedType.U1)]
     static internal bool SapheneiaProcessImage(int iWidth, int  iHeight, byte* dataIn, byte* dataOut) {
-        ImageEnhancement instance = GetImageEnhancement((ImageEnhancementHandle*)prbImgEnhancement);
+        ImageEnhancement instance = GetImageEnhancement(prbImgEnhancement);
         return instance.SapheneiaProcessImage(iWidth, iHeight, dataIn, dataOut);
     }
 

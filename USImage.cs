@@ -563,7 +563,7 @@ partial class USImage : IDisposable {
             byte* buffer;
 
             // Read current frame from cine.
-            buffer = (byte*)Module1.dnx((uint)IMAGE_BUFFER_SIZE);
+            buffer = (byte*)Module1.@new((uint)IMAGE_BUFFER_SIZE);
 
             // The scratch buffer is zeroed first, so the drawing is defined even if the read index
             // is clamped.
@@ -584,7 +584,7 @@ partial class USImage : IDisposable {
             
             m_iFrameCounter = tempCount;
 
-            Module1.dnt(buffer);
+            Module1.delete(buffer);
         }
 
 
@@ -599,12 +599,12 @@ partial class USImage : IDisposable {
 
         m_iCurrentFrameIdx = framenumber;
 
-        byte* buffer = (byte*)Module1.dnx((uint)IMAGE_BUFFER_SIZE);
+        byte* buffer = (byte*)Module1.@new((uint)IMAGE_BUFFER_SIZE);
 
         GetCineFrame(buffer);
         DrawUSImage(buffer);
 
-        Module1.dnt(buffer);
+        Module1.delete(buffer);
 
     }
 
@@ -692,7 +692,7 @@ partial class USImage : IDisposable {
         return pRect;
     }
 
-    public unsafe bool CheckZoomBondaries(tagPOINT* pt1, tagPOINT* pt2, tagPOINT* pt3, tagPOINT* pt4)
+    public unsafe bool CheckZoomBoundaries(tagPOINT* pt1, tagPOINT* pt2, tagPOINT* pt3, tagPOINT* pt4)
     {
         if (CheckBoundaries(pt1) == true && 
             CheckBoundaries(pt2) == true && 
@@ -734,32 +734,32 @@ partial class USImage : IDisposable {
     public unsafe void CreateImagePrecompLUT(byte* Lut)
     {
 
-        int* imagea;
+        int* lutCopy;
         uint loop;
-        imagea = (int*)Module1.dnx((uint)(256 * 4));
+        lutCopy = (int*)Module1.@new((uint)(256 * 4));
         for (loop = 0; loop < 256; loop++)
         {
             *(PrecompLUT + loop) = *(Lut + loop);
-            *(imagea + loop) = *(PrecompLUT + loop);
+            *(lutCopy + loop) = *(PrecompLUT + loop);
         }
 
-        Module1.dnt(imagea);
+        Module1.delete(lutCopy);
     }
 
     public unsafe void CreateImageCompLUT(byte* Lut)
     {
-        int* imagea;
+        int* lutCopy;
         uint loop;
 
-        imagea = (int*)Module1.dnx((uint)(256 * 4));
+        lutCopy = (int*)Module1.@new((uint)(256 * 4));
 
         for (loop = 0; loop < 256; loop++)
         {
             *(CompLUT + loop) = *(Lut + loop);
-            *(imagea + loop) = *(CompLUT + loop);
+            *(lutCopy + loop) = *(CompLUT + loop);
         }
 
-        Module1.dnt(imagea);
+        Module1.delete(lutCopy);
     }
 
 
@@ -799,20 +799,20 @@ partial class USImage : IDisposable {
 
         if (scan2D.A_RFData || scan2D.RFData)
         {
-            uint num;
-            int num2 = IMAGE_BUFFER_SIZE;
+            uint rfByteCount;
+            int elementCount = IMAGE_BUFFER_SIZE;
             // RF data needs 2 bytes per element. A negative size is mapped to uint.MaxValue so the
             // allocation request is out of range rather than wrapped.
-            if (num2 >= 0)
+            if (elementCount >= 0)
             {
-                num = (uint)(num2 * 2);
+                rfByteCount = (uint)(elementCount * 2);
             }
             else
             {
-                num = uint.MaxValue;
+                rfByteCount = uint.MaxValue;
             }
             
-            usRFDataVector = (ushort*)Module1.dnx(num);
+            usRFDataVector = (ushort*)Module1.@new(rfByteCount);
 
 
             for (vector = 0; vector < IMAGE_BUFFER_SIZE; vector++)
@@ -824,44 +824,44 @@ partial class USImage : IDisposable {
 
 
         // Allocate buffers/arrays.
-        byImageBuffer = (byte*)Module1.dnx((uint)IMAGE_BUFFER_SIZE);
+        byImageBuffer = (byte*)Module1.@new((uint)IMAGE_BUFFER_SIZE);
 
         for (vector = 0; vector < IMAGE_BUFFER_SIZE; vector++)
         {
             *(byImageBuffer + vector) = 0;
         }
 
-        byImageBufferOut = (byte*)Module1.dnx((uint)IMAGE_BUFFER_SIZE);
+        byImageBufferOut = (byte*)Module1.@new((uint)IMAGE_BUFFER_SIZE);
 
         for (vector = 0; vector < IMAGE_BUFFER_SIZE; vector++)
         {
             *(byImageBufferOut + vector) = 0;
         }
 
-        uint num3;
+        uint tgcByteCount;
         vectorsize = MAX_SAMPLES;
         // TGC needs 4 bytes per sample. Counts above 0x3fffffff would overflow the multiplication,
         // so they are mapped to uint.MaxValue.
         if (vectorsize >= 0 && vectorsize <= 0x3fffffff)
         {
-            num3 = (uint)(vectorsize * 4);
+            tgcByteCount = (uint)(vectorsize * 4);
         }
         else
         {
-            num3 = uint.MaxValue;
+            tgcByteCount = uint.MaxValue;
         }
-        userTGC = (int*)Module1.dnx(num3);
+        userTGC = (int*)Module1.@new(tgcByteCount);
 
         // The default TGC curve adds the sample index, so gain rises linearly with depth.
         for (sample = 0; sample < MAX_SAMPLES; sample++)
             *(userTGC + sample) = sample;
 
         // Precomp native 8-bit gray scale.
-        PrecompLUT = (byte*)Module1.dnx(256);
+        PrecompLUT = (byte*)Module1.@new(256);
         for (sample = 0; sample < 256; sample++)
             *(PrecompLUT + sample) = (byte)sample;
 
-        CompLUT = (byte*)Module1.dnx(256);
+        CompLUT = (byte*)Module1.@new(256);
         for (sample = 0; sample < 256; sample++)
             *(CompLUT + sample) = (byte)sample;
 
@@ -908,33 +908,33 @@ partial class USImage : IDisposable {
         // Allocate buffers/arrays.
         tgc = userTGC;
         if (tgc != null)
-            Module1.dnt(tgc);
+            Module1.delete(tgc);
 
-        uint num;
+        uint byteCount;
         vectorsize = MAX_SAMPLES;
         if (vectorsize >= 0 && vectorsize <= 0x3fffffff)
         {
-            num = (uint)(vectorsize * 4);
+            byteCount = (uint)(vectorsize * 4);
         }
         else
         {
-            num = uint.MaxValue;
+            byteCount = uint.MaxValue;
         }
-        userTGC = (int*)Module1.dnx(num);
+        userTGC = (int*)Module1.@new(byteCount);
 
         for (sample = 0; sample < MAX_SAMPLES; sample++)
             *(userTGC + sample) = sample;
 
         // Precomp native 8-bit gray scale.
         if (PrecompLUT != null)
-            Module1.dnt(PrecompLUT);
-        PrecompLUT = (byte*)Module1.dnx(256);
+            Module1.delete(PrecompLUT);
+        PrecompLUT = (byte*)Module1.@new(256);
         for (sample = 0; sample < 256; sample++)
             *(PrecompLUT + sample) = (byte)sample;
 
         if (CompLUT != null)
-            Module1.dnt(CompLUT);
-        CompLUT = (byte*)Module1.dnx(256);
+            Module1.delete(CompLUT);
+        CompLUT = (byte*)Module1.@new(256);
         for (sample = 0; sample < 256; sample++)
             *(CompLUT + sample) = (byte)sample;
 
@@ -950,20 +950,20 @@ partial class USImage : IDisposable {
 
 
         if (usRFDataVector != null)
-            Module1.dnt((void*)usRFDataVector);
+            Module1.delete((void*)usRFDataVector);
 
         if (byImageBuffer != null)
-            Module1.dnt(byImageBuffer);
+            Module1.delete(byImageBuffer);
 
         if (byImageBufferOut != null)
-            Module1.dnt(byImageBufferOut);
+            Module1.delete(byImageBufferOut);
 
         if (userTGC != null)
-            Module1.dnt(userTGC);
+            Module1.delete(userTGC);
         if (PrecompLUT != null)
-            Module1.dnt(PrecompLUT);
+            Module1.delete(PrecompLUT);
         if (CompLUT != null)
-            Module1.dnt(CompLUT);
+            Module1.delete(CompLUT);
 
         ucRawImage = null;
         ucDisplayImage = null;
@@ -1203,11 +1203,11 @@ partial class USImage : IDisposable {
         }
 
         // Read next frame from cine.
-        buffer = (byte*)Module1.dnx((uint)IMAGE_BUFFER_SIZE);
+        buffer = (byte*)Module1.@new((uint)IMAGE_BUFFER_SIZE);
         GetCineFrame(buffer);
         DrawUSImage(buffer);
 
-        Module1.dnt(buffer);
+        Module1.delete(buffer);
     }
 
     public void RefreshDisplay()
@@ -1361,7 +1361,7 @@ partial class USImage : IDisposable {
     {
         byte* pByImage;
 
-        pByImage = (byte*)Module1.dnx((uint)IMAGE_BUFFER_SIZE);
+        pByImage = (byte*)Module1.@new((uint)IMAGE_BUFFER_SIZE);
 
         PutImageToBuffer(data, pByImage);
 
@@ -1369,7 +1369,7 @@ partial class USImage : IDisposable {
 
         byte[,] temp = GetImageFromBuffer(pByImage);
 
-        Module1.dnt(pByImage);
+        Module1.delete(pByImage);
 
         return temp;
 
@@ -1407,7 +1407,7 @@ partial class USImage : IDisposable {
     // ================================================
     private unsafe void OrganizeCineBuffer()
     {
-        int tot, frame;
+        int byteCount, frame;
         int img, columnloc;
         byte* imgbuffer;
 
@@ -1415,10 +1415,10 @@ partial class USImage : IDisposable {
         // is the index of the newest frame; frames 0..counter are copied aside, the rest shifted
         // down to the front, then the copied frames appended at the end. Example: 10 frames with
         // counter 2 gives old frames 3..9 at 0..6 and old frames 0..2 at 7..9.
-        tot = IMAGE_BUFFER_SIZE * (m_iFrameCounter + 1);
+        byteCount = IMAGE_BUFFER_SIZE * (m_iFrameCounter + 1);
 
 
-        imgbuffer = (byte*)Module1.dnx((uint)(tot));
+        imgbuffer = (byte*)Module1.@new((uint)byteCount);
 
         frame = m_iFrameCounter + 1;
 
@@ -1458,7 +1458,7 @@ partial class USImage : IDisposable {
             }
         }
 
-        Module1.dnt(imgbuffer);
+        Module1.delete(imgbuffer);
 
     }
 
@@ -1510,7 +1510,7 @@ partial class USImage : IDisposable {
 
         byte* buffer;
 
-        buffer = (byte*)Module1.dnx((uint)IMAGE_BUFFER_SIZE);
+        buffer = (byte*)Module1.@new((uint)IMAGE_BUFFER_SIZE);
 
         // Loop through cine frames while cine loop is active.
         if (m_bCineOn == true)
@@ -1540,7 +1540,7 @@ partial class USImage : IDisposable {
             } while (m_bCineOn == true);
         }
 
-        Module1.dnt(buffer);
+        Module1.delete(buffer);
     }
 
     private unsafe void GetCineFrame(byte* frame)

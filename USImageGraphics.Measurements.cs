@@ -400,8 +400,8 @@ internal partial class USImageGraphics {
     /// the next call.
     /// </summary>
     public unsafe char* GetAnnotations() {
-        if (pAnnotations != null) Module1.dnt(pAnnotations);
-        pAnnotations = (char*)Module1.dnx((uint)(sAnnotationsText.Length + 1) * 2);
+        if (pAnnotations != null) Module1.delete(pAnnotations);
+        pAnnotations = (char*)Module1.@new((uint)(sAnnotationsText.Length + 1) * 2);
         for (int i = 0; i < sAnnotationsText.Length; i++) pAnnotations[i] = sAnnotationsText[i];
         pAnnotations[sAnnotationsText.Length] = '\0';
         return pAnnotations;

@@ -346,11 +346,11 @@ namespace Fenvario.Controls
         }
         private bool RegisterForDeviceNotifications(IntPtr Handle)
         {
-            return UsbAccessApi.RegisterForDEviceNotifications(Handle);
+            return UsbAccessApi.RegisterForDeviceNotifications(Handle);
         }
         private void StopReceivingDeviceNotifications(IntPtr Handle)
         {
-            UsbAccessApi.StopReceivingDevicenotifications(Handle);
+            UsbAccessApi.StopReceivingDeviceNotifications(Handle);
 
         }
         /// <summary>
@@ -1040,7 +1040,7 @@ namespace Fenvario.Controls
         /// true => Correct reading
         /// else false
         /// </returns>
-        internal static bool DoReadEEPROBE(ref byte[] abytDataStage, ushort Addr, ushort Length)
+        internal static bool DoReadEEProbe(ref byte[] abytDataStage, ushort Addr, ushort Length)
         {
             return HWControls.DoReadEEprom(ref abytDataStage, Addr, Length, HWControls.EEProbeSpace, HWControls.EEProbeOffset);
         }
@@ -1055,7 +1055,7 @@ namespace Fenvario.Controls
         /// true => Correct writting
         /// else false
         /// </returns>
-        internal static bool DoWriteEEPROBE(ref byte[] abytDataStage, ushort Addr, ushort Length)
+        internal static bool DoWriteEEProbe(ref byte[] abytDataStage, ushort Addr, ushort Length)
         {
             return DoWriteEEprom(ref abytDataStage, Addr, Length, HWControls.EEProbeSpace, HWControls.EEProbeOffset);
         }

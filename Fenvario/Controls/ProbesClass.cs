@@ -154,7 +154,7 @@ namespace Fenvario.Controls
         internal static bool ReadEEtoProbe(ref ProbesClass myProbe)
         {
             byte[] abytRecord = new byte[RecordLength];
-            if (myProbe == null || !HWControls.DoReadEEPROBE(ref abytRecord, 0, RecordLength))
+            if (myProbe == null || !HWControls.DoReadEEProbe(ref abytRecord, 0, RecordLength))
                 return false;
             if (abytRecord[0] != RecordMark || abytRecord[1] != myProbe.bytId)
                 return false;

@@ -298,14 +298,14 @@ namespace Fenvario.UsbAccess
 	        }
         }
 
-        internal static Boolean RegisterForDEviceNotifications(IntPtr formHandle)
+        internal static Boolean RegisterForDeviceNotifications(IntPtr formHandle)
         {
             // The notification handle is kept in a static field for the lifetime of the
             // registration.
             return myDeviceManagement.RegisterForDeviceNotifications(formHandle, winUsbIIMGuid, ref deviceNotificationHandle);
         }
 
-        internal static void StopReceivingDevicenotifications(IntPtr Handle)
+        internal static void StopReceivingDeviceNotifications(IntPtr Handle)
         {
             myDeviceManagement.StopReceivingDeviceNotifications(Handle);
         }

@@ -181,7 +181,7 @@ namespace Scanner.Tests
                 USImage image = Module1.usImage;
                 int size = image.GetImageBufferSize();
                 Module1.SetCineBuffer(32);
-                byte* frame = (byte*)Module1.dnx((uint)size);
+                byte* frame = (byte*)Module1.@new((uint)size);
                 image.SetScanRunning(true);
                 for (int k = 0; k < 35; k++)
                 {
@@ -189,7 +189,7 @@ namespace Scanner.Tests
                         frame[i] = (byte)k;
                     image.DrawUSImage(frame);
                 }
-                Module1.dnt(frame);
+                Module1.delete(frame);
                 image.StopImageScan();
                 for (int i = 0; i < 32; i++)
                     Assert.Equal(i + 3, image.GetCineFramePtr(i)[100]);
