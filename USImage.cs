@@ -156,10 +156,10 @@ partial class USImage : IDisposable {
     }
     protected virtual void Dispose(bool disposing) {
       if (disposing) {
-        Clean2();
+        ReleaseResources();
       }
     }
-    void Clean2()
+    void ReleaseResources()
     {
       CleanUSImage();
 
